@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace DaldeTix.Mac.UI.Platform;
+
+public enum DialogIconKind { Info, Warning, Error, Question }
+public enum DialogButtonsKind { Ok, YesNo, YesNoCancel }
+public enum DialogResultKind { None, Ok, Yes, No, Cancel }

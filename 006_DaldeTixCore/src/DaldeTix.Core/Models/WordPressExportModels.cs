@@ -1,0 +1,3 @@
+namespace DaldeTix.Core.Word;
+
+public enum WordPressOutputFormat { CleanHtml, HtmlCode, Markdown, PlainText }

@@ -1,0 +1,3 @@
+using DaldeTix.Core.Common;
+
+namespace DaldeTix.Core.Excel.Formula;

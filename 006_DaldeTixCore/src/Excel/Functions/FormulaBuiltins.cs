@@ -1,0 +1,8 @@
+using System.Numerics;
+using DaldeTix.Core.Excel.Financial;
+
+namespace DaldeTix.Core.Excel.Formula;
+
+public delegate FormulaValue EagerFormulaFunc(List<FormulaValue> args, FormulaContext ctx);
+public delegate FormulaValue LazyFormulaFunc(List<FormulaExpr> args, FormulaContext ctx);
+public enum FunctionCategoryKind { LookupAndArray, LogicalAndLambda, MathAndTrig, Statistical, Text, DateAndTime, Financial, Database, Engineering, Information }

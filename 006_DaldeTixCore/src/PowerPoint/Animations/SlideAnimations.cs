@@ -1,0 +1,6 @@
+using DaldeTix.Core.Models;
+
+namespace DaldeTix.Core.PowerPoint;
+
+public enum AnimationTypeKind { None, Fade, FlyIn, Zoom, Wipe }
+public enum SlideTransitionKind { None, Fade, Push, Wipe, Split, Zoom }

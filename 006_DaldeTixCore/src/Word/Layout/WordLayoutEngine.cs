@@ -1,0 +1,10 @@
+using DaldeTix.Core.Models;
+
+namespace DaldeTix.Core.Word.Layout;
+
+public interface ITextMeasurer
+{
+    TextMeasurement MeasureText(string text, string fontFamily, double fontSizePx, TextWeightKind weight, TextSlantKind slant);
+}
+public enum TextSlantKind { Normal, Italic }
+public enum TextWeightKind { Regular, Bold, ExtraBold }

@@ -1,0 +1,5 @@
+namespace DaldeTix.UI.Controls
+{
+    // テキスト位置のヒットテスト結果（ブロック・Run・文字位置）
+    public readonly record struct WordHitTestResult(int BlockIndex, int RunIndex, int CharOffset);
+}
