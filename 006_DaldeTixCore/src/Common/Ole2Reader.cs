@@ -5,4 +5,4 @@ using System.Runtime.CompilerServices;
 
 namespace DaldeTix.Core.Common;
 
-public enum Ole2EntryKind : byte { Unallocated = 0, Storage = 1, Stream = 2, Root = 5 }
+public enum Ole2EntryKind : byte { Unallocated = 0, Invalid = Unallocated, Storage = 1, Stream = 2, Root = 5 }

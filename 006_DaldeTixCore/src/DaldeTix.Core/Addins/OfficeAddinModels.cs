@@ -7,6 +7,7 @@ public enum OfficeAddinKind
 {
     Preinstalled,
     WebAddin,
+    WebManifest = WebAddin,
     VbaAddin
 }
 

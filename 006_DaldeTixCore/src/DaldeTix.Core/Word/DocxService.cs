@@ -134,7 +134,7 @@ public sealed class DocxService
         }
         else if (filePath.EndsWith(".docm", StringComparison.OrdinalIgnoreCase))
         {
-            docType = WordprocessingDocumentType.MacroEnabled;
+            docType = WordprocessingDocumentType.MacroEnabledDocument;
         }
 
         using var document = WordprocessingDocument.Create(filePath, docType);
@@ -215,7 +215,7 @@ public sealed class DocxService
         body.AppendChild(sectPr);
 
         // Embed VBA project if present
-        if (docType == WordprocessingDocumentType.MacroEnabled)
+        if (docType == WordprocessingDocumentType.MacroEnabledDocument)
         {
             var rawVba = model.RawVbaProjectBytes != null && model.RawVbaProjectBytes.Length > 0
                 ? model.RawVbaProjectBytes

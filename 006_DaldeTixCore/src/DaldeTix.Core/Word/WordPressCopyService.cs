@@ -307,7 +307,7 @@ public static class WordPressCopyService
             {
                 encoded = $"<s>{encoded}</s>";
             }
-            if (run.Underline != UnderlineStyleKind.None)
+            if (run.Underline != UnderlineKind.None)
             {
                 encoded = $"<u>{encoded}</u>";
             }

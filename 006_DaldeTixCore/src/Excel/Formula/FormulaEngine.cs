@@ -2,7 +2,7 @@ using System.Numerics;
 
 namespace DaldeTix.Core.Excel.Formula;
 
-public enum FormulaValueKind { Blank, Number, Text, Bool, Error, Array, RangeRef, Lambda }
+public enum FormulaValueKind { Blank, Empty = Blank, Number, Text, Bool, Error, Array, RangeRef, Lambda }
 public enum FormulaErrorKind { None, Div0, NA, Name, Null, Num, Ref, Value, Calc, Spill }
 public enum FormulaDisplayHint { None, Date, Time, DateTime, Currency, Percent }
 public enum FormulaTokenKind

@@ -1,5 +1,4 @@
 using System.Numerics;
-using DaldeTix.Core.Excel.Financial;
 
 namespace DaldeTix.Core.Excel.Formula;
 

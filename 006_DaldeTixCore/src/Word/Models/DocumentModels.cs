@@ -2,7 +2,7 @@ using DaldeTix.Core.Excel;
 
 namespace DaldeTix.Core.Word;
 
-public enum VerticalScriptKind { Normal, Superscript, Subscript }
+public enum VerticalScriptKind { Normal, None = Normal, Superscript, Subscript }
 public enum UnderlineKind { None, Single, Double, Dotted }
 public enum HeadingLevelKind { None, Heading1, Heading2, Heading3 }
 public enum LineSpacingRuleKind { Auto, Exact, AtLeast }

@@ -11,7 +11,7 @@ public sealed class FormulaContext
     public int CurrentRow { get; init; } = 1;
     public int CurrentCol { get; init; } = 1;
     
-    public bool ForceRecalcReferencedCells { get; init; }
+    public bool ForceRecalcReferencedCells { get; set; }
 
     public HashSet<string> EvaluatingCells { get; } = new(StringComparer.OrdinalIgnoreCase);
     public Dictionary<string, FormulaValue> EvalCache { get; } = new(StringComparer.OrdinalIgnoreCase);

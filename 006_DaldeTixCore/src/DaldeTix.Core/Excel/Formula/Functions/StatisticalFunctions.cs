@@ -92,7 +92,7 @@ public static class StatisticalFunctions
     // ------------------------------------------------------------
     private static FormulaValue EvalAverage(List<FormulaValue> args, FormulaContext ctx)
     {
-        if (!FunctionRegistry.TryCollectNumbers(args, ctx, out var nums, out var err, ignoreNonNumeric: true))
+        if (!FunctionRegistry.TryCollectNumbers(args, ctx, out var nums, out var err, includeLiterals: true))
             return err ?? FormulaValue.FromError(FormulaErrorKind.Value);
         if (nums.Count == 0) return FormulaValue.FromError(FormulaErrorKind.Div0);
         return FormulaValue.FromNumber(nums.Average());
@@ -129,7 +129,7 @@ public static class StatisticalFunctions
     private static FormulaValue EvalCount(List<FormulaValue> args, FormulaContext ctx)
     {
         // COUNT 只算數值
-        if (!FunctionRegistry.TryCollectNumbers(args, ctx, out var nums, out var err, ignoreNonNumeric: true))
+        if (!FunctionRegistry.TryCollectNumbers(args, ctx, out var nums, out var err, includeLiterals: true))
             return err ?? FormulaValue.FromError(FormulaErrorKind.Value);
         return FormulaValue.FromNumber(nums.Count);
     }
@@ -273,7 +273,7 @@ public static class StatisticalFunctions
     // ------------------------------------------------------------
     private static FormulaValue EvalMax(List<FormulaValue> args, FormulaContext ctx)
     {
-        if (!FunctionRegistry.TryCollectNumbers(args, ctx, out var nums, out var err, ignoreNonNumeric: true))
+        if (!FunctionRegistry.TryCollectNumbers(args, ctx, out var nums, out var err, includeLiterals: true))
             return err ?? FormulaValue.FromError(FormulaErrorKind.Value);
         if (nums.Count == 0) return FormulaValue.FromNumber(0);
         return FormulaValue.FromNumber(nums.Max());
@@ -288,7 +288,7 @@ public static class StatisticalFunctions
 
     private static FormulaValue EvalMin(List<FormulaValue> args, FormulaContext ctx)
     {
-        if (!FunctionRegistry.TryCollectNumbers(args, ctx, out var nums, out var err, ignoreNonNumeric: true))
+        if (!FunctionRegistry.TryCollectNumbers(args, ctx, out var nums, out var err, includeLiterals: true))
             return err ?? FormulaValue.FromError(FormulaErrorKind.Value);
         if (nums.Count == 0) return FormulaValue.FromNumber(0);
         return FormulaValue.FromNumber(nums.Min());
@@ -306,7 +306,7 @@ public static class StatisticalFunctions
     // ------------------------------------------------------------
     private static FormulaValue EvalMedian(List<FormulaValue> args, FormulaContext ctx)
     {
-        if (!FunctionRegistry.TryCollectNumbers(args, ctx, out var nums, out var err, ignoreNonNumeric: true))
+        if (!FunctionRegistry.TryCollectNumbers(args, ctx, out var nums, out var err, includeLiterals: true))
             return err ?? FormulaValue.FromError(FormulaErrorKind.Value);
         if (nums.Count == 0) return FormulaValue.FromError(FormulaErrorKind.Num);
         nums.Sort();
@@ -317,7 +317,7 @@ public static class StatisticalFunctions
 
     private static FormulaValue EvalMode(List<FormulaValue> args, FormulaContext ctx)
     {
-        if (!FunctionRegistry.TryCollectNumbers(args, ctx, out var nums, out var err, ignoreNonNumeric: true))
+        if (!FunctionRegistry.TryCollectNumbers(args, ctx, out var nums, out var err, includeLiterals: true))
             return err ?? FormulaValue.FromError(FormulaErrorKind.Value);
         var group = nums.GroupBy(x => x).OrderByDescending(g => g.Count()).FirstOrDefault();
         if (group == null || group.Count() <= 1) return FormulaValue.FromError(FormulaErrorKind.NA);
@@ -327,7 +327,7 @@ public static class StatisticalFunctions
     private static FormulaValue EvalNthExtreme(List<FormulaValue> args, FormulaContext ctx, bool isLarge)
     {
         if (args.Count < 2) return FormulaValue.FromError(FormulaErrorKind.Value);
-        if (!FunctionRegistry.TryCollectNumbers([args[0]], ctx, out var nums, out var err, ignoreNonNumeric: true))
+        if (!FunctionRegistry.TryCollectNumbers([args[0]], ctx, out var nums, out var err, includeLiterals: true))
             return err;
 
         if (!FunctionRegistry.ToScalar(args[1], ctx).TryGetNumber(out var nthD)) return FormulaValue.FromError(FormulaErrorKind.Value);
@@ -343,7 +343,7 @@ public static class StatisticalFunctions
     {
         if (args.Count < 2) return FormulaValue.FromError(FormulaErrorKind.Value);
         if (!FunctionRegistry.ToScalar(args[0], ctx).TryGetNumber(out var target)) return FormulaValue.FromError(FormulaErrorKind.Value);
-        if (!FunctionRegistry.TryCollectNumbers([args[1]], ctx, out var nums, out var err, ignoreNonNumeric: true))
+        if (!FunctionRegistry.TryCollectNumbers([args[1]], ctx, out var nums, out var err, includeLiterals: true))
             return err;
 
         bool ascendingOrder = false;
@@ -368,7 +368,7 @@ public static class StatisticalFunctions
     private static FormulaValue EvalPercentile(List<FormulaValue> args, FormulaContext ctx, bool inclusive)
     {
         if (args.Count < 2) return FormulaValue.FromError(FormulaErrorKind.Value);
-        if (!FunctionRegistry.TryCollectNumbers([args[0]], ctx, out var nums, out var err, ignoreNonNumeric: true))
+        if (!FunctionRegistry.TryCollectNumbers([args[0]], ctx, out var nums, out var err, includeLiterals: true))
             return err;
         if (!FunctionRegistry.ToScalar(args[1], ctx).TryGetNumber(out var k)) return FormulaValue.FromError(FormulaErrorKind.Value);
         if (nums.Count == 0 || k < 0 || k > 1) return FormulaValue.FromError(FormulaErrorKind.Num);
@@ -406,7 +406,7 @@ public static class StatisticalFunctions
     private static FormulaValue EvalPercentRank(List<FormulaValue> args, FormulaContext ctx)
     {
         if (args.Count < 2) return FormulaValue.FromError(FormulaErrorKind.Value);
-        if (!FunctionRegistry.TryCollectNumbers([args[0]], ctx, out var nums, out var err, ignoreNonNumeric: true))
+        if (!FunctionRegistry.TryCollectNumbers([args[0]], ctx, out var nums, out var err, includeLiterals: true))
             return err;
         if (!FunctionRegistry.ToScalar(args[1], ctx).TryGetNumber(out var x)) return FormulaValue.FromError(FormulaErrorKind.Value);
 
@@ -420,7 +420,7 @@ public static class StatisticalFunctions
     // ------------------------------------------------------------
     private static FormulaValue EvalVar(List<FormulaValue> args, FormulaContext ctx, bool isSample)
     {
-        if (!FunctionRegistry.TryCollectNumbers(args, ctx, out var nums, out var err, ignoreNonNumeric: true))
+        if (!FunctionRegistry.TryCollectNumbers(args, ctx, out var nums, out var err, includeLiterals: true))
             return err ?? FormulaValue.FromError(FormulaErrorKind.Value);
 
         int reqMin = isSample ? 2 : 1;
@@ -441,7 +441,7 @@ public static class StatisticalFunctions
 
     private static FormulaValue EvalAveDev(List<FormulaValue> args, FormulaContext ctx)
     {
-        if (!FunctionRegistry.TryCollectNumbers(args, ctx, out var nums, out var err, ignoreNonNumeric: true))
+        if (!FunctionRegistry.TryCollectNumbers(args, ctx, out var nums, out var err, includeLiterals: true))
             return err;
         if (nums.Count == 0) return FormulaValue.FromError(FormulaErrorKind.Num);
         double avg = nums.Average();
@@ -450,7 +450,7 @@ public static class StatisticalFunctions
 
     private static FormulaValue EvalDevSq(List<FormulaValue> args, FormulaContext ctx)
     {
-        if (!FunctionRegistry.TryCollectNumbers(args, ctx, out var nums, out var err, ignoreNonNumeric: true))
+        if (!FunctionRegistry.TryCollectNumbers(args, ctx, out var nums, out var err, includeLiterals: true))
             return err;
         if (nums.Count == 0) return FormulaValue.FromError(FormulaErrorKind.Num);
         double avg = nums.Average();
@@ -459,7 +459,7 @@ public static class StatisticalFunctions
 
     private static FormulaValue EvalGeoMean(List<FormulaValue> args, FormulaContext ctx)
     {
-        if (!FunctionRegistry.TryCollectNumbers(args, ctx, out var nums, out var err, ignoreNonNumeric: true))
+        if (!FunctionRegistry.TryCollectNumbers(args, ctx, out var nums, out var err, includeLiterals: true))
             return err;
         if (nums.Count == 0 || nums.Any(v => v <= 0)) return FormulaValue.FromError(FormulaErrorKind.Num);
         double logSum = nums.Average(Math.Log);
@@ -468,7 +468,7 @@ public static class StatisticalFunctions
 
     private static FormulaValue EvalHarMean(List<FormulaValue> args, FormulaContext ctx)
     {
-        if (!FunctionRegistry.TryCollectNumbers(args, ctx, out var nums, out var err, ignoreNonNumeric: true))
+        if (!FunctionRegistry.TryCollectNumbers(args, ctx, out var nums, out var err, includeLiterals: true))
             return err;
         if (nums.Count == 0 || nums.Any(v => v <= 0)) return FormulaValue.FromError(FormulaErrorKind.Num);
         double sum = nums.Sum(v => 1.0 / v);
@@ -478,7 +478,7 @@ public static class StatisticalFunctions
     private static FormulaValue EvalTrimMean(List<FormulaValue> args, FormulaContext ctx)
     {
         if (args.Count < 2) return FormulaValue.FromError(FormulaErrorKind.Value);
-        if (!FunctionRegistry.TryCollectNumbers([args[0]], ctx, out var nums, out var err, ignoreNonNumeric: true))
+        if (!FunctionRegistry.TryCollectNumbers([args[0]], ctx, out var nums, out var err, includeLiterals: true))
             return err;
 
         if (!FunctionRegistry.ToScalar(args[1], ctx).TryGetNumber(out var percent)) return FormulaValue.FromError(FormulaErrorKind.Num);
@@ -620,8 +620,8 @@ public static class StatisticalFunctions
     private static FormulaValue EvalFrequency(List<FormulaValue> args, FormulaContext ctx)
     {
         if (args.Count < 2) return FormulaValue.FromError(FormulaErrorKind.Value);
-        FunctionRegistry.TryCollectNumbers([args[0]], ctx, out var data, out var _, ignoreNonNumeric: true);
-        FunctionRegistry.TryCollectNumbers([args[1]], ctx, out var bins, out var _, ignoreNonNumeric: true);
+        FunctionRegistry.TryCollectNumbers([args[0]], ctx, out var data, out var _, includeLiterals: true);
+        FunctionRegistry.TryCollectNumbers([args[1]], ctx, out var bins, out var _, includeLiterals: true);
         var sortedBins = bins.OrderBy(b => b).ToList();
         var counts = new int[sortedBins.Count + 1];
         foreach (var d in data)
@@ -766,7 +766,7 @@ public static class StatisticalFunctions
 
     private static FormulaValue EvalSkew(List<FormulaValue> args, FormulaContext ctx)
     {
-        if (!FunctionRegistry.TryCollectNumbers(args, ctx, out var nums, out var err, ignoreNonNumeric: true) || nums.Count < 3)
+        if (!FunctionRegistry.TryCollectNumbers(args, ctx, out var nums, out var err, includeLiterals: true) || nums.Count < 3)
             return FormulaValue.FromError(FormulaErrorKind.Div0);
         int n = nums.Count;
         double mean = nums.Average();
@@ -778,7 +778,7 @@ public static class StatisticalFunctions
 
     private static FormulaValue EvalKurt(List<FormulaValue> args, FormulaContext ctx)
     {
-        if (!FunctionRegistry.TryCollectNumbers(args, ctx, out var nums, out var err, ignoreNonNumeric: true) || nums.Count < 4)
+        if (!FunctionRegistry.TryCollectNumbers(args, ctx, out var nums, out var err, includeLiterals: true) || nums.Count < 4)
             return FormulaValue.FromError(FormulaErrorKind.Div0);
         int n = nums.Count;
         double mean = nums.Average();

@@ -1,0 +1,92 @@
+using DocumentFormat.OpenXml.Packaging;
+using A = DocumentFormat.OpenXml.Drawing;
+
+namespace DaldeTix.Core.Common;
+
+/// <summary>文書のテーマパート（配色・フォント）を読み、テーマ色名を RGB に解決する</summary>
+public sealed class OfficeThemePalette
+{
+    private readonly Dictionary<string, string> _schemeColors = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["dk1"] = "000000", ["lt1"] = "FFFFFF", ["dk2"] = "44546A", ["lt2"] = "E7E6E6",
+        ["accent1"] = "4472C4", ["accent2"] = "ED7D31", ["accent3"] = "A5A5A5", ["accent4"] = "FFC000",
+        ["accent5"] = "5B9BD5", ["accent6"] = "70AD47", ["hlink"] = "0563C1", ["folHlink"] = "954F72",
+    };
+
+    public string MinorFont { get; private set; } = "Calibri";
+    public string MajorFont { get; private set; } = "Calibri Light";
+
+    public static OfficeThemePalette FromThemePart(ThemePart? themePart)
+    {
+        var palette = new OfficeThemePalette();
+        var elements = themePart?.Theme?.ThemeElements;
+        if (elements == null) return palette;
+
+        var scheme = elements.ColorScheme;
+        if (scheme != null)
+        {
+            foreach (var child in scheme.ChildElements)
+            {
+                var rgb = child.GetFirstChild<A.RgbColorModelHex>()?.Val?.Value
+                          ?? child.GetFirstChild<A.SystemColor>()?.LastColor?.Value;
+                if (!string.IsNullOrEmpty(rgb)) palette._schemeColors[child.LocalName] = NormalizeRgbHex(rgb);
+            }
+        }
+
+        var fonts = elements.FontScheme;
+        var minor = fonts?.MinorFont?.LatinFont?.Typeface?.Value;
+        var major = fonts?.MajorFont?.LatinFont?.Typeface?.Value;
+        if (!string.IsNullOrWhiteSpace(minor)) palette.MinorFont = minor;
+        if (!string.IsNullOrWhiteSpace(major)) palette.MajorFont = major;
+        return palette;
+    }
+
+    /// <summary>テーマ色名（"accent1", "text1", "tx1", "background2" など）を 6 桁の RGB に解決する</summary>
+    public string ResolveSchemeName(string name)
+    {
+        var key = (name ?? string.Empty).Trim();
+        key = key.ToLowerInvariant() switch
+        {
+            "text1" or "tx1" or "dark1" => "dk1",
+            "text2" or "tx2" or "dark2" => "dk2",
+            "background1" or "bg1" or "light1" => "lt1",
+            "background2" or "bg2" or "light2" => "lt2",
+            "hyperlink" => "hlink",
+            "followedhyperlink" => "folHlink",
+            _ => key,
+        };
+        return _schemeColors.TryGetValue(key, out var hex) ? hex : string.Empty;
+    }
+
+    /// <summary>Word の蛍光ペン色名（"yellow", "darkBlue" など）を RGB に変換する。"none" は空文字</summary>
+    public static string ResolveWordHighlightColor(string name) => (name ?? string.Empty).Trim().ToLowerInvariant() switch
+    {
+        "yellow" => "FFFF00",
+        "green" => "00FF00",
+        "cyan" => "00FFFF",
+        "magenta" => "FF00FF",
+        "blue" => "0000FF",
+        "red" => "FF0000",
+        "darkblue" => "000080",
+        "darkcyan" => "008080",
+        "darkgreen" => "008000",
+        "darkmagenta" => "800080",
+        "darkred" => "800000",
+        "darkyellow" => "808000",
+        "darkgray" => "808080",
+        "lightgray" => "C0C0C0",
+        "black" => "000000",
+        "white" => "FFFFFF",
+        _ => string.Empty,
+    };
+
+    /// <summary>"#RGB" / "RRGGBB" / "AARRGGBB" を大文字 6 桁に揃える。解釈できなければ空文字</summary>
+    public static string NormalizeRgbHex(string hex)
+    {
+        var h = (hex ?? string.Empty).Trim().TrimStart('#');
+        if (h.Length == 3) h = string.Concat(h.Select(c => new string(c, 2)));
+        if (h.Length == 8) h = h[2..];
+        if (h.Length != 6 || !h.All(Uri.IsHexDigit)) return string.Empty;
+        return h.ToUpperInvariant();
+    }
+}
