@@ -17,4 +17,119 @@ public class FormulaTests
 
         Assert.Equal("60", sheet.GetCell(3, 1).Value);
     }
+
+    [Fact]
+    public void RecalculateSheet_SpillsDynamicArrayAndBlocksOnOccupiedCell()
+    {
+        var book = new SpreadsheetWorkbookModel();
+        var sheet = book.ActiveSheet;
+        sheet.SetCellValue(1, 1, "", "=SEQUENCE(3)");
+        sheet.SetCellValue(1, 2, "", "=SUM(A1#)");
+
+        FormulaEvaluator.RecalculateSheet(sheet, book);
+
+        Assert.Equal(["1", "2", "3"], Enumerable.Range(1, 3).Select(r => sheet.GetCell(r, 1).Value));
+        Assert.Equal((3, 1), sheet.SpillRanges["1:1"]);
+        Assert.Equal("1:1", sheet.GetCell(3, 1).SpillOwnerKey);
+        Assert.Equal("6", sheet.GetCell(1, 2).Value);
+
+        // スピル先が埋まっていれば #SPILL!、前回のスピル値は消える
+        sheet.SetCellValue(3, 1, "x");
+        sheet.GetCell(3, 1).SpillOwnerKey = string.Empty;
+        FormulaEvaluator.RecalculateSheet(sheet, book);
+        Assert.Equal("#SPILL!", sheet.GetCell(1, 1).Value);
+        Assert.Equal("", sheet.GetCell(2, 1).Value);
+        Assert.Empty(sheet.SpillRanges);
+    }
+
+    [Fact]
+    public void RecalculateSheet_ErrorsPropagateAndIfErrorCatchesThem()
+    {
+        var book = new SpreadsheetWorkbookModel();
+        var sheet = book.ActiveSheet;
+        sheet.SetCellValue(1, 1, "", "=1/0");
+        sheet.SetCellValue(1, 2, "", "=A1+1");
+        sheet.SetCellValue(1, 3, "", "=IFERROR(A1,\"ok\")");
+        sheet.SetCellValue(1, 4, "", "=\"a\"*2");
+        sheet.SetCellValue(1, 5, "", "=NOSUCHFUNC(1)");
+
+        FormulaEvaluator.RecalculateSheet(sheet, book);
+
+        Assert.Equal("#DIV/0!", sheet.GetCell(1, 1).Value);
+        Assert.Equal("#DIV/0!", sheet.GetCell(1, 2).Value);
+        Assert.Equal("ok", sheet.GetCell(1, 3).Value);
+        Assert.Equal("#VALUE!", sheet.GetCell(1, 4).Value);
+        Assert.Equal("#NAME?", sheet.GetCell(1, 5).Value);
+    }
+
+    [Fact]
+    public void RecalculateSheet_ResolvesReferencesAcrossSheetsAndDefinedNames()
+    {
+        var book = new SpreadsheetWorkbookModel();
+        var data = new SpreadsheetWorksheetModel { Name = "Data Sheet" };
+        book.Worksheets.Add(data);
+        data.SetCellValue(1, 1, "5");
+        data.SetCellValue(2, 1, "", "=A1*3"); // 他シートの数式も評価される
+        book.DefinedNames["Rate"] = "='Data Sheet'!A1";
+        var sheet = book.ActiveSheet;
+        sheet.SetCellValue(1, 1, "", "='Data Sheet'!A2+1");
+        sheet.SetCellValue(1, 2, "", "=SUM('Data Sheet'!A1:A2)");
+        sheet.SetCellValue(1, 3, "", "=Rate*2");
+        sheet.SetCellValue(1, 4, "", "=Missing!A1");
+
+        FormulaEvaluator.RecalculateSheet(sheet, book);
+
+        Assert.Equal("16", sheet.GetCell(1, 1).Value);
+        Assert.Equal("20", sheet.GetCell(1, 2).Value);
+        Assert.Equal("10", sheet.GetCell(1, 3).Value);
+        Assert.Equal("#REF!", sheet.GetCell(1, 4).Value);
+    }
+
+    [Fact]
+    public void RecalculateSheet_CircularReferenceEndsInErrorAndChainsFollowDependencies()
+    {
+        var book = new SpreadsheetWorkbookModel();
+        var sheet = book.ActiveSheet;
+        sheet.SetCellValue(1, 1, "", "=B1+1");
+        sheet.SetCellValue(1, 2, "", "=A1+1");
+        // 下の行を参照する数式は評価順に依らず最新値になる
+        sheet.SetCellValue(2, 1, "", "=A3*2");
+        sheet.SetCellValue(3, 1, "", "=4+1");
+
+        FormulaEvaluator.RecalculateSheet(sheet, book);
+
+        Assert.Equal("#REF!", sheet.GetCell(1, 1).Value);
+        Assert.Equal("#REF!", sheet.GetCell(1, 2).Value);
+        Assert.Equal("10", sheet.GetCell(2, 1).Value);
+    }
+
+    [Fact]
+    public void RecalculateSheet_EvaluatesLetLambdaAndLookups()
+    {
+        var book = new SpreadsheetWorkbookModel();
+        var sheet = book.ActiveSheet;
+        string[,] table = { { "apple", "100" }, { "banana", "250" }, { "cherry", "400" } };
+        for (int r = 0; r < 3; r++)
+        {
+            sheet.SetCellValue(r + 1, 1, table[r, 0]);
+            sheet.SetCellValue(r + 1, 2, table[r, 1]);
+        }
+        sheet.SetCellValue(1, 4, "", "=LET(x,3,LAMBDA(a,a*x)(4))");
+        sheet.SetCellValue(2, 4, "", "=LET(f,LAMBDA(n,n+1),f(f(1)))");
+        sheet.SetCellValue(3, 4, "", "=VLOOKUP(\"banana\",A1:B3,2,FALSE)");
+        sheet.SetCellValue(4, 4, "", "=VLOOKUP(\"durian\",A1:B3,2,FALSE)");
+        sheet.SetCellValue(5, 4, "", "=VLOOKUP(300,B1:B3,1,TRUE)");
+        sheet.SetCellValue(6, 4, "", "=XLOOKUP(\"cherry\",A1:A3,B1:B3)");
+        sheet.SetCellValue(7, 4, "", "=INDEX(A1:B3,MATCH(\"banana\",A1:A3,0),2)");
+
+        FormulaEvaluator.RecalculateSheet(sheet, book);
+
+        Assert.Equal("12", sheet.GetCell(1, 4).Value);
+        Assert.Equal("3", sheet.GetCell(2, 4).Value);
+        Assert.Equal("250", sheet.GetCell(3, 4).Value);
+        Assert.Equal("#N/A", sheet.GetCell(4, 4).Value);
+        Assert.Equal("250", sheet.GetCell(5, 4).Value);
+        Assert.Equal("400", sheet.GetCell(6, 4).Value);
+        Assert.Equal("250", sheet.GetCell(7, 4).Value);
+    }
 }

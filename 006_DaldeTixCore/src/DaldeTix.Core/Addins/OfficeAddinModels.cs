@@ -8,7 +8,12 @@ public enum OfficeAddinKind
     Preinstalled,
     WebAddin,
     WebManifest = WebAddin,
-    VbaAddin
+    VbaAddin,
+    OfficeAddin = WebAddin,
+    OfficeJs = WebAddin,
+    Web = WebAddin,
+    OfficeJsWebView = WebAddin,
+    Html = WebAddin
 }
 
 public enum OfficeHostKind
@@ -17,7 +22,11 @@ public enum OfficeHostKind
     Excel,
     PowerPoint,
     Outlook,
-    OneNote
+    OneNote,
+    Unknown,
+    Slide = PowerPoint,
+    Unspecified = Unknown,
+    WordDocument = Word
 }
 
 public sealed class OfficeAddinCommandModel

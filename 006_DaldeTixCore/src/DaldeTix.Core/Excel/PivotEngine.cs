@@ -26,7 +26,9 @@ public static class PivotEngine
     {
         PivotTableResult result = new() { Title = $"{pivot.Name} ({pivot.SummaryKind})" };
 
-        string[] rangeParts = pivot.SourceRange.Split(':');
+        // 範囲未指定（UI から作成）ならシートの使用範囲（値のある最初の行～最終行）を集計する
+        int firstRow = sheet.Cells.Values.Where(c => c.Value.Length > 0).Select(c => c.Row).DefaultIfEmpty(1).Min();
+        string[] rangeParts = (string.IsNullOrWhiteSpace(pivot.SourceRange) ? $"A{firstRow}:A{sheet.MaxRow}" : pivot.SourceRange).Split(':');
         if (rangeParts.Length != 2)
         {
             return result;

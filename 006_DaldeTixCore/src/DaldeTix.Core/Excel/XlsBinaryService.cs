@@ -496,6 +496,10 @@ public sealed class XlsBinaryService
         }
 
         font.IsStrikeout = cm.IsStrikeThrough;
+        if (NearestPaletteIndex(wb, cm.TextColorHex) is short textColor)
+        {
+            font.Color = textColor;
+        }
 
         style.SetFont(font);
 
@@ -505,11 +509,11 @@ public sealed class XlsBinaryService
             style.DataFormat = wb.CreateDataFormat().GetFormat(cm.NumberFormat);
         }
 
-        // 背景色 (パレットへ色を追加せず、淡黄色で代替)
+        // 背景色 (パレットへ色を追加せず、最も近いパレット色で代替。解釈できなければ淡黄色)
         if (!string.IsNullOrEmpty(cm.BackgroundColorHex))
         {
             style.FillPattern = FillPattern.SolidForeground;
-            style.FillForegroundColor = IndexedColors.LightYellow.Index;
+            style.FillForegroundColor = NearestPaletteIndex(wb, cm.BackgroundColorHex) ?? IndexedColors.LightYellow.Index;
         }
 
         style.Alignment = cm.Alignment switch
@@ -533,5 +537,18 @@ public sealed class XlsBinaryService
 
         cache[key] = style;
         return style;
+    }
+
+    /// <summary>RGB 16 進に最も近いパレット色の索引（解釈できなければ null）</summary>
+    private static short? NearestPaletteIndex(HSSFWorkbook wb, string hex)
+    {
+        string h = OfficeThemePalette.NormalizeRgbHex(hex);
+        if (h.Length != 6)
+        {
+            return null;
+        }
+
+        byte[] rgb = Convert.FromHexString(h);
+        return wb.GetCustomPalette().FindSimilarColor(rgb[0], rgb[1], rgb[2]).Indexed;
     }
 }

@@ -1,3 +1,3 @@
 namespace DaldeTix.Core.Addins;
 
-public enum OfficeCommandActionKind { ShowTaskpane, ExecuteFunction }
+public enum OfficeCommandActionKind { ShowTaskpane, ExecuteFunction, CallFunction = ExecuteFunction }

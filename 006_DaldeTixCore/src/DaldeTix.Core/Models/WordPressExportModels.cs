@@ -1,3 +1,3 @@
 namespace DaldeTix.Core.Word;
 
-public enum WordPressOutputFormat { CleanHtml, HtmlCode, Markdown, PlainText }
+public enum WordPressOutputFormat { CleanHtml, HtmlCode, Markdown, PlainText, Html = CleanHtml, HtmlAndText = CleanHtml }

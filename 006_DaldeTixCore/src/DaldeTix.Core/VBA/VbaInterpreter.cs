@@ -234,7 +234,7 @@ public sealed class VbaInterpreter
                 {
                     frame.InErrorHandler = false;
                     _runtime.Err.Clear();
-                    if (resumeNextIndex > i2)
+                    if (resumeNextIndex > 0)
                     {
                         i2 = resumeNextIndex;
                         continue;

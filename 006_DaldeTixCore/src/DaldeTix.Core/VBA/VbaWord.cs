@@ -26,7 +26,8 @@ public sealed class VbaWordDocument : IVbaObject
     }
 
     public object? InvokeMethod(string name, List<object?> args)
-        => name.Equals("Range", StringComparison.OrdinalIgnoreCase) ? new VbaWordDocRange(Document) : null;
+        => name.Equals("Range", StringComparison.OrdinalIgnoreCase) ? new VbaWordDocRange(Document)
+            : name.ToUpperInvariant() is "PARAGRAPHS" or "TABLES" ? ((IVbaObject)GetMember(name)!).InvokeMethod("Item", args) : null;
 
     public object? GetDefaultValue() => Document.Title;
     public void SetDefaultValue(object? value) => Document.Title = VbaValueHelper.ToStr(value);

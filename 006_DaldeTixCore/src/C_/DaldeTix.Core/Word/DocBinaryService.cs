@@ -607,8 +607,9 @@ public sealed class DocBinaryService {
             var sprms = new List<byte>();
             if (run.IsBold) { sprms.AddRange(BitConverter.GetBytes((ushort)0x0835)); sprms.Add(1); }
             if (run.IsItalic) { sprms.AddRange(BitConverter.GetBytes((ushort)0x0836)); sprms.Add(1); }
-            if (run.Underline != UnderlineKind.None) { sprms.AddRange(BitConverter.GetBytes((ushort)0x2A3E)); sprms.Add(1); sprms.Add((byte)0); }
+            if (run.Underline != UnderlineKind.None) { sprms.AddRange(BitConverter.GetBytes((ushort)0x2A3E)); sprms.Add(1); }
             if (run.FontSizePt > 0) { sprms.AddRange(BitConverter.GetBytes((ushort)0x4A43)); sprms.AddRange(BitConverter.GetBytes((ushort)(run.FontSizePt * 2))); }
+            if (OfficeThemePalette.NormalizeRgbHex(run.TextColorHex) is { Length: 6 } rgb && rgb != "000000") { sprms.AddRange(BitConverter.GetBytes((ushort)0x6870)); sprms.AddRange(Convert.FromHexString(rgb)); sprms.Add(0); }
 
             if (sprms.Count == 0) {
                 fkp[rgbPos + i] = 0;

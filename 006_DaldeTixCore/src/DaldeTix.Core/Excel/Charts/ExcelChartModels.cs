@@ -2,7 +2,7 @@ using DaldeTix.Core.Excel;
 
 namespace DaldeTix.Core.Models;
 
-public enum OfficeChartKind { Column, Bar, Line, Pie, Scatter, Area }
+public enum OfficeChartKind { Column, Bar, Line, Pie, Scatter, Area, XYScatter = Scatter }
 public enum PivotSummaryKind { Sum, Average, Count, Max, Min }
 
 public sealed class SpreadsheetChartModel

@@ -78,7 +78,7 @@ public static class FormulaEvaluator
     public static void RecalculateWorkbook(SpreadsheetWorkbookModel workbook)
         => CalculationEngine.RecalculateWorkbook(workbook);
 
-    public static (int row, int col) ParseCellReference(string cellRef)
+    public static (int Row, int Col) ParseCellReference(string cellRef)
     {
         if (string.IsNullOrWhiteSpace(cellRef)) return (1, 1);
         var match = System.Text.RegularExpressions.Regex.Match(cellRef.Replace("$", string.Empty).Trim(), "^([A-Za-z]+)([0-9]+)$");

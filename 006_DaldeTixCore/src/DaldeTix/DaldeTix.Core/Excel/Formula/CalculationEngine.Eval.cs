@@ -70,7 +70,7 @@ public static class CalculationEngine
             foreach (var kv in ctx.EvalCache) cellCtx.EvalCache[kv.Key] = kv.Value;
 
             FormulaValue result = EvaluateExpr(ParseFormula(cell.Formula), cellCtx);
-            ctx.EvalCache[cellKey] = result;
+            ctx.EvalCache[cellKey] = FunctionRegistry.ToScalar(result, cellCtx);
 
             // scalar の場合は RangeRef を展開
             if (result.Kind == FormulaValueKind.RangeRef)

@@ -1,0 +1,122 @@
+using DaldeTix.Core.Excel;
+using DaldeTix.Core.VBA;
+using DaldeTix.Core.Word;
+
+namespace DaldeTix.Core.Tests;
+
+public class VbaTests
+{
+    private static SpreadsheetWorkbookModel RunExcel(string code, string? sub, List<string>? log = null)
+    {
+        var book = new SpreadsheetWorkbookModel();
+        var rt = new VbaRuntime
+        {
+            Workbook = book,
+            OnDebugPrint = s => log?.Add("print:" + s),
+            OnMsgBox = (msg, title) => { log?.Add($"msg:{msg}|{title}"); return "1"; },
+        };
+        VbaEditorService.ExecuteModules([new VbaModuleModel { Name = "Module1", Code = code }], sub, rt);
+        return book;
+    }
+
+    [Fact]
+    public void ExecuteModules_MacroWritesCellsAndCallsHostCallbacks()
+    {
+        const string code = """
+            Sub Helper()
+                Range("Z1").Value = "wrong sub"
+            End Sub
+
+            Sub Fill()
+                Dim i As Integer, total As Double
+                For i = 1 To 4
+                    Cells(i, 2).Value = i * 10
+                Next i
+                Range("A1").Value = "合計"
+                total = WorksheetFunction.Sum(Range("B1:B4"))
+                Cells(5, 2).Value = total
+                Range("C1").Formula = "=B1*2"
+                Debug.Print "total=" & total
+                MsgBox "done " & Cells(2, 2).Value, vbOKOnly, "Fill"
+            End Sub
+            """;
+        var log = new List<string>();
+
+        var sheet = RunExcel(code, "Fill", log).ActiveSheet;
+
+        Assert.Equal(["10", "20", "30", "40", "100"], Enumerable.Range(1, 5).Select(r => sheet.GetCell(r, 2).Value));
+        Assert.Equal("合計", sheet.GetCell(1, 1).Value);
+        Assert.Equal("=B1*2", sheet.GetCell(1, 3).Formula);
+        Assert.Equal("20", sheet.GetCell(1, 3).Value);
+        Assert.Null(sheet.TryGetCell(1, 26));
+        Assert.Equal(["print:total=100", "msg:done 20|Fill"], log);
+    }
+
+    [Fact]
+    public void ExecuteModules_OnErrorResumeNextGoToLabelAndGoToZero()
+    {
+        const string code = """
+            Sub Main()
+                On Error Resume Next
+                x = 1 / 0
+                Range("A1").Value = "after " & Err.Number
+                Err.Clear
+                On Error GoTo Handler
+                Err.Raise 1004
+                Range("A2").Value = "resumed " & Err.Number
+                Exit Sub
+            Handler:
+                Range("A3").Value = "handled " & Err.Number
+                Resume Next
+            End Sub
+
+            Sub Strict()
+                On Error Resume Next
+                On Error GoTo 0
+                Range("A1").Value = "before"
+                x = 1 / 0
+                Range("A2").Value = "never"
+            End Sub
+            """;
+
+        var sheet = RunExcel(code, "Main").ActiveSheet;
+        Assert.Equal("after 5", sheet.GetCell(1, 1).Value);
+        Assert.Equal("handled 1004", sheet.GetCell(3, 1).Value);
+        Assert.Equal("resumed 0", sheet.GetCell(2, 1).Value);
+
+        var book = new SpreadsheetWorkbookModel();
+        var rt = new VbaRuntime { Workbook = book };
+        Assert.ThrowsAny<Exception>(() => VbaEditorService.ExecuteModules([new VbaModuleModel { Code = code }], "Strict", rt));
+        Assert.Equal("before", book.ActiveSheet.GetCell(1, 1).Value);
+        Assert.Null(book.ActiveSheet.TryGetCell(2, 1));
+    }
+
+    [Fact]
+    public void ExecuteWordMacro_EditsParagraphsFontsAndTables()
+    {
+        var doc = new WordDocumentModel();
+        var first = new WordParagraphModel();
+        first.Runs.Add(new WordRunModel { Text = "見出し" });
+        doc.Paragraphs.Add(first);
+        doc.Blocks.Add(first);
+        const string code = """
+            Sub Edit()
+                ActiveDocument.Paragraphs(1).Range.Font.Bold = True
+                ActiveDocument.Content.InsertAfter "本文 " & ActiveDocument.Paragraphs.Count
+                Dim t
+                Set t = ActiveDocument.Tables.Add(2, 2)
+                t.Cell(2, 1).Range.Text = "セル"
+                Debug.Print ActiveDocument.Paragraphs(2).Range.Text
+            End Sub
+            """;
+        var printed = new List<string>();
+
+        VbaEditorService.ExecuteWordMacro([new VbaModuleModel { Code = code }], "Edit", doc, printed.Add);
+
+        Assert.True(first.Runs[0].IsBold);
+        Assert.Equal(["見出し", "本文 1"], doc.Paragraphs.Select(p => p.FullText));
+        var table = Assert.IsType<WordTableModel>(doc.Blocks[^1]);
+        Assert.Equal("セル", table.Rows[1][0].Text);
+        Assert.Equal(["本文 1"], printed);
+    }
+}
