@@ -125,14 +125,14 @@ public class PresentationIOTests
     }
 
     [Fact]
-    public void Ppt_RoundTripsThroughBinaryService()
+    public void Ppt_RoundTripsThroughBinaryService_On4By3Slide()
     {
-        var model = new PresentationModel { Title = "旧形式" };
+        var model = new PresentationModel { Title = "旧形式", SlideWidthPt = 720, SlideHeightPt = 540 };
         model.Slides[0].Notes = "ノート";
 
         var loaded = RoundTrip(model, ".ppt");
 
-        Assert.Equal("旧形式", loaded.Title);
+        Assert.Equal(("旧形式", 720.0, 540.0), (loaded.Title, loaded.SlideWidthPt, loaded.SlideHeightPt));
         var slide = Assert.Single(loaded.Slides);
         Assert.Equal("ノート", slide.Notes);
         Assert.Equal(["DaldeTix Presentation", "サブタイトルを入力してください"], slide.Shapes.Select(s => s.Text));

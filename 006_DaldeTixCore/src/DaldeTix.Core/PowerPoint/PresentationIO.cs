@@ -332,7 +332,8 @@ public static partial class PresentationIO
             var paragraph = new SlideParagraphModel
             {
                 Alignment = ReadAlignment(pPr?.Alignment?.InnerText ?? inherited?.Alignment?.InnerText),
-                IsBullet = pPr?.GetFirstChild<A.CharacterBullet>() != null || pPr?.GetFirstChild<A.AutoNumberedBullet>() != null
+                // 箇条書き: 段落の指定、無ければ（buNone でない限り）継承元の指定
+                IsBullet = HasBullet(pPr) || (pPr?.GetFirstChild<A.NoBullet>() == null && HasBullet(inherited))
             };
             foreach (var element in p.Elements())
             {
@@ -401,6 +402,8 @@ public static partial class PresentationIO
             if (durations.Count > 0) shape.AnimationDurationSec = durations.Max() / 1000.0;
         }
     }
+
+    private static bool HasBullet(OpenXmlElement? pPr) => pPr?.GetFirstChild<A.CharacterBullet>() != null || pPr?.GetFirstChild<A.AutoNumberedBullet>() != null;
 
     private static PlaceholderShape? Placeholder(Shape sp) => sp.NonVisualShapeProperties?.ApplicationNonVisualDrawingProperties?.PlaceholderShape;
 

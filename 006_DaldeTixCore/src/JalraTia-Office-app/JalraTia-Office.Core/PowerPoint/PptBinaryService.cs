@@ -300,7 +300,7 @@ namespace DaldeTix.Core.PowerPoint
             // 2. 各スライドまたはノート
             foreach (var slide in model.Slides)
             {
-                byte[] slideRec = BuildSlideRecord(slide);
+                byte[] slideRec = BuildSlideRecord(slide, model.SlideWidthPt, model.SlideHeightPt);
                 msDoc.Write(slideRec, 0, slideRec.Length);
 
                 if (!string.IsNullOrEmpty(slide.Notes))
@@ -321,12 +321,12 @@ namespace DaldeTix.Core.PowerPoint
             compound.Save(filePath);
         }
 
-        private static byte[] BuildSlideRecord(SlideModel slide)
+        private static byte[] BuildSlideRecord(SlideModel slide, double slideWpt, double slideHpt)
         {
             using var msShapes = new MemoryStream();
             foreach (var sh in slide.Shapes)
             {
-                byte[] buf = BuildEscherShapeRecord(sh);
+                byte[] buf = BuildEscherShapeRecord(sh, slideWpt, slideHpt);
                 msShapes.Write(buf, 0, buf.Length);
             }
 
@@ -343,7 +343,7 @@ namespace DaldeTix.Core.PowerPoint
             return WrapRecord(0xF, 0, RtNotes, textAtom);
         }
 
-        private static byte[] BuildEscherShapeRecord(SlideShapeModel sh)
+        private static byte[] BuildEscherShapeRecord(SlideShapeModel sh, double slideWpt, double slideHpt)
         {
             using var ms = new MemoryStream();
 
@@ -357,11 +357,12 @@ namespace DaldeTix.Core.PowerPoint
 
             // ClientAnchor (left, top, right, bottom)
             byte[] anchorData = new byte[8];
-            const double PtToMaster = 6.0;
-            BitConverter.GetBytes((short)(sh.Top * PtToMaster)).CopyTo(anchorData, 0);
-            BitConverter.GetBytes((short)(sh.Left * PtToMaster)).CopyTo(anchorData, 2);
-            BitConverter.GetBytes((short)((sh.Left + sh.Width) * PtToMaster)).CopyTo(anchorData, 4);
-            BitConverter.GetBytes((short)((sh.Top + sh.Height) * PtToMaster)).CopyTo(anchorData, 6);
+            // キャンバス (960×540) → マスター単位（読込時の換算と対にする）
+            double scaleW = slideWpt * 8.0 / 960.0, scaleH = slideHpt * 8.0 / 540.0;
+            BitConverter.GetBytes((short)(sh.Top * scaleH)).CopyTo(anchorData, 0);
+            BitConverter.GetBytes((short)(sh.Left * scaleW)).CopyTo(anchorData, 2);
+            BitConverter.GetBytes((short)((sh.Left + sh.Width) * scaleW)).CopyTo(anchorData, 4);
+            BitConverter.GetBytes((short)((sh.Top + sh.Height) * scaleH)).CopyTo(anchorData, 6);
             byte[] anchorRec = WrapRecord(0, 0, RtEscherClientAnchor, anchorData);
             ms.Write(anchorRec, 0, anchorRec.Length);
 
