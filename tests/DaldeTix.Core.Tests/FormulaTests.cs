@@ -19,12 +19,14 @@ public class FormulaTests
     }
 
     [Fact]
-    public void RecalculateSheet_SpillsDynamicArrayAndBlocksOnOccupiedCell()
+    public void RecalculateSheet_SpillsDynamicArraysAndBlocksOnOccupiedCells()
     {
         var book = new SpreadsheetWorkbookModel();
         var sheet = book.ActiveSheet;
         sheet.SetCellValue(1, 1, "", "=SEQUENCE(3)");
         sheet.SetCellValue(1, 2, "", "=SUM(A1#)");
+        sheet.SetCellValue(1, 3, "", "=SEQUENCE(2)");
+        sheet.SetCellValue(2, 3, "x");
 
         FormulaEvaluator.RecalculateSheet(sheet, book);
 
@@ -32,14 +34,16 @@ public class FormulaTests
         Assert.Equal((3, 1), sheet.SpillRanges["1:1"]);
         Assert.Equal("1:1", sheet.GetCell(3, 1).SpillOwnerKey);
         Assert.Equal("6", sheet.GetCell(1, 2).Value);
+        Assert.Equal("#SPILL!", sheet.GetCell(1, 3).Value); // 埋まったセルには溢れない
+        Assert.Equal("x", sheet.GetCell(2, 3).Value);
+        Assert.False(sheet.SpillRanges.ContainsKey("1:3"));
 
-        // スピル先が埋まっていれば #SPILL!、前回のスピル値は消える
-        sheet.SetCellValue(3, 1, "x");
-        sheet.GetCell(3, 1).SpillOwnerKey = string.Empty;
+        // 配列が縮めば前回のスピル値は消える
+        sheet.GetCell(1, 1).Formula = "=SEQUENCE(2)";
         FormulaEvaluator.RecalculateSheet(sheet, book);
-        Assert.Equal("#SPILL!", sheet.GetCell(1, 1).Value);
-        Assert.Equal("", sheet.GetCell(2, 1).Value);
-        Assert.Empty(sheet.SpillRanges);
+        Assert.Equal("", sheet.GetCell(3, 1).Value);
+        Assert.Equal((2, 1), sheet.SpillRanges["1:1"]);
+        Assert.Equal("3", sheet.GetCell(1, 2).Value);
     }
 
     [Fact]
