@@ -1159,6 +1159,11 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
         var dlg = new System.Windows.Controls.PrintDialog();
         if (dlg.ShowDialog() == true) dlg.PrintVisual(SlideCanvas, DocumentTitle);
     }
+    private void OnBackstageExport(object? s, EventArgs e)
+    {
+        var dialog = new SaveFileDialog { Filter = "PowerPoint 97-2003 (*.ppt)|*.ppt|PowerPoint プレゼンテーション (*.pptx)|*.pptx", FileName = "export.ppt" };
+        if (dialog.ShowDialog() == true) Core.PowerPoint.PresentationIO.Save(_presentation, dialog.FileName);
+    }
 
     private static Brush ConvertBrush(string? hex, Brush fallback)
     {

@@ -122,7 +122,7 @@ public partial class VbaIdeWindow : Window
     {
         string prev = SubCombo.SelectedItem?.ToString() ?? string.Empty;
         List<string> procs = VbaEditorService.GetAllProcedures(_modules)
-                                             .Select(p => p.ProcName)
+                                             .Select(p => p.SubName)
                                              .Distinct(StringComparer.OrdinalIgnoreCase)
                                              .ToList();
         SubCombo.ItemsSource = procs;

@@ -67,7 +67,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
         WordPressPane.BindDocumentProvider(() => (_document, _cursorBlockIdx));
         ProofreadPane.BindDocumentProvider(() => _document);
         ProofreadPane.DocumentMutated += (_, _) => MarkDirty();
-        ProofreadPane.NavigateRequested += (_, loc) => NavigateToBlock(loc.blockIdx, loc.charOffset);
+        ProofreadPane.NavigateRequested += (_, loc) => NavigateToBlock(loc.blockIndex, loc.charIndex);
 
         AddinHostPane.AttachBridge(new WordAddinBridge(
             () => _document,
@@ -148,6 +148,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
         }
 
         _document = new WordDocumentModel { Title = "新規ドキュメント" };
+        _undo.Clear();
         EnsureInitialParagraph();
         _currentFilePath = string.Empty;
         _isModified = false;
@@ -169,6 +170,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
         try
         {
             _document = WordDocumentIO.Load(filePath);
+            _undo.Clear();
             EnsureInitialParagraph();
 
             // テンプレートや変換形式は Save で既定形式で保存し直す
@@ -503,6 +505,12 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
         NotifyStateChanged();
     }
 
+    // 編集の直前に呼び、いまの文書状態を元に戻す履歴へ記録する
+    private void RecordUndo()
+    {
+        _undo.Execute(new WordDocumentSnapshotCommand(_document));
+    }
+
     // =================================================================
     // 文字入力パイプライン：PreviewTextInput でIMEの日本語入力（かな漢字変換含む）を確定文字列単位で捕捉
     // =================================================================
@@ -524,6 +532,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
 
     private void InsertTextAtCursor(string text)
     {
+        RecordUndo();
         var para = GetActiveParagraph();
         var run = GetActiveRun(para);
 
@@ -587,6 +596,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
             case Key.Back:
                 if (_cursorOffset > 0 && run.Text.Length > 0)
                 {
+                    RecordUndo();
                     var localOff = Math.Clamp(_cursorOffset - 1, 0, run.Text.Length - 1);
                     run.Text = run.Text.Remove(localOff, 1);
                     _cursorOffset = localOff;
@@ -645,6 +655,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
 
     private void SplitParagraphAtCursor(WordParagraphModel para, WordRunModel run)
     {
+        RecordUndo();
         var local = Math.Clamp(_cursorOffset, 0, run.Text.Length);
         var right = run.Text.Substring(local);
         run.Text = run.Text.Substring(0, local);
@@ -699,6 +710,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
             return;
         }
 
+        RecordUndo();
         var prevPara = (WordParagraphModel)_document.Blocks[pI];
         var cMerge = prevPara.Runs.LastOrDefault()?.Text.Length ?? 0;
 
@@ -862,6 +874,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
         {
             if (item.Content is string fam)
             {
+                RecordUndo();
                 var para = GetActiveParagraph();
                 var run = GetActiveRun(para);
                 run.FontFamily = fam;
@@ -881,6 +894,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
         {
             if (double.TryParse(item.Content?.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out var sz))
             {
+                RecordUndo();
                 var para = GetActiveParagraph();
                 var run = GetActiveRun(para);
                 run.FontSizePt = sz;
@@ -891,6 +905,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
 
     private void OnToggleBold(object sender, RoutedEventArgs e)
     {
+        RecordUndo();
         var para = GetActiveParagraph();
         var run = GetActiveRun(para);
         run.IsBold = !run.IsBold;
@@ -899,6 +914,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
 
     private void OnToggleItalic(object sender, RoutedEventArgs e)
     {
+        RecordUndo();
         var para = GetActiveParagraph();
         var run = GetActiveRun(para);
         run.IsItalic = !run.IsItalic;
@@ -907,6 +923,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
 
     private void OnToggleUnderline(object sender, RoutedEventArgs e)
     {
+        RecordUndo();
         var para = GetActiveParagraph();
         var run = GetActiveRun(para);
         run.Underline = run.Underline == UnderlineKind.None ? UnderlineKind.Single : UnderlineKind.None;
@@ -915,6 +932,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
 
     private void OnToggleStrike(object sender, RoutedEventArgs e)
     {
+        RecordUndo();
         var para = GetActiveParagraph();
         var run = GetActiveRun(para);
         run.IsStrikeThrough = !run.IsStrikeThrough;
@@ -923,6 +941,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
 
     private void OnTextColorSelected(object sender, string hex)
     {
+        RecordUndo();
         var para = GetActiveParagraph();
         var run = GetActiveRun(para);
         run.TextColorHex = string.IsNullOrEmpty(hex) ? "000000" : hex;
@@ -931,6 +950,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
 
     private void OnHighlightColorSelected(object sender, string hex)
     {
+        RecordUndo();
         var para = GetActiveParagraph();
         var run = GetActiveRun(para);
         run.HighlightColorHex = hex;
@@ -939,30 +959,35 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
 
     private void OnAlignLeft(object sender, RoutedEventArgs e)
     {
+        RecordUndo();
         GetActiveParagraph().Alignment = TextAlignmentKind.Left;
         MarkDirty();
     }
 
     private void OnAlignCenter(object sender, RoutedEventArgs e)
     {
+        RecordUndo();
         GetActiveParagraph().Alignment = TextAlignmentKind.Center;
         MarkDirty();
     }
 
     private void OnAlignRight(object sender, RoutedEventArgs e)
     {
+        RecordUndo();
         GetActiveParagraph().Alignment = TextAlignmentKind.Right;
         MarkDirty();
     }
 
     private void OnAlignJustify(object sender, RoutedEventArgs e)
     {
+        RecordUndo();
         GetActiveParagraph().Alignment = TextAlignmentKind.Justify;
         MarkDirty();
     }
 
     private void OnToggleBullet(object sender, RoutedEventArgs e)
     {
+        RecordUndo();
         var para = GetActiveParagraph();
         para.IsBullet = !para.IsBullet;
         para.ListMarkerText = para.IsBullet ? "• " : string.Empty;
@@ -971,6 +996,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
 
     private void OnStyleNormal(object sender, RoutedEventArgs e)
     {
+        RecordUndo();
         var para = GetActiveParagraph();
         para.HeadingLevel = HeadingLevelKind.None;
         foreach (var r in para.Runs)
@@ -984,6 +1010,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
 
     private void OnStyleH1(object sender, RoutedEventArgs e)
     {
+        RecordUndo();
         var para = GetActiveParagraph();
         para.HeadingLevel = HeadingLevelKind.Heading1;
         foreach (var r in para.Runs)
@@ -997,6 +1024,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
 
     private void OnStyleH2(object sender, RoutedEventArgs e)
     {
+        RecordUndo();
         var para = GetActiveParagraph();
         para.HeadingLevel = HeadingLevelKind.Heading2;
         foreach (var r in para.Runs)
@@ -1026,6 +1054,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
             tbl.Rows.Add(row);
         }
 
+        RecordUndo();
         _document.Tables.Add(tbl);
         var idx = Math.Clamp(_cursorBlockIdx + 1, 0, _document.Blocks.Count);
         _document.Blocks.Insert(idx, tbl);
@@ -1050,6 +1079,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
             HeightEmu = 1600000
         };
 
+        RecordUndo();
         _document.Images.Add(img);
         _document.Blocks.Insert(Math.Clamp(_cursorBlockIdx + 1, 0, _document.Blocks.Count), img);
         MarkDirty();
@@ -1067,6 +1097,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
             HeightEmu = 800000
         };
 
+        RecordUndo();
         _document.Shapes.Add(shp);
         _document.Blocks.Insert(Math.Clamp(_cursorBlockIdx + 1, 0, _document.Blocks.Count), shp);
         MarkDirty();
@@ -1081,6 +1112,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
         }
 
         var result = dlg.ResultModel;
+        RecordUndo();
         _document.WordArts.Add(result);
         _document.Blocks.Insert(Math.Clamp(_cursorBlockIdx + 1, 0, _document.Blocks.Count), result);
         MarkDirty();
@@ -1092,6 +1124,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
         var hdr = PromptSimple("ヘッダー設定", "ヘッダー文字列 ({Page}/{TotalPages} 利用可):", _document.Section.HeaderText);
         var ftr = PromptSimple("フッター設定", "フッター文字列 ({Page}/{TotalPages} 利用可):", _document.Section.FooterText);
 
+        RecordUndo();
         _document.Section.HeaderText = hdr;
         _document.Section.FooterText = ftr;
         MarkDirty();
@@ -1099,6 +1132,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
 
     private void OnInsertPageBreakClick(object sender, RoutedEventArgs e)
     {
+        RecordUndo();
         var pBreak = new WordParagraphModel();
         pBreak.Runs.Add(new WordRunModel { IsPageBreak = true });
         _document.Paragraphs.Add(pBreak);
@@ -1108,6 +1142,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
 
     private void OnPortraitClick(object sender, RoutedEventArgs e)
     {
+        RecordUndo();
         _document.Section.IsLandscape = false;
         _document.Section.PageWidthPt = 595.3;
         _document.Section.PageHeightPt = 841.9;
@@ -1116,6 +1151,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
 
     private void OnLandscapeClick(object sender, RoutedEventArgs e)
     {
+        RecordUndo();
         _document.Section.IsLandscape = true;
         _document.Section.PageWidthPt = 841.9;
         _document.Section.PageHeightPt = 595.3;
@@ -1139,6 +1175,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
 
     private void SetMargins(double pt)
     {
+        RecordUndo();
         _document.Section.MarginTopPt = pt;
         _document.Section.MarginBottomPt = pt;
         _document.Section.MarginLeftPt = pt;
@@ -1292,6 +1329,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
             {
                 if (r.Text.Contains(req.FindText, cmp))
                 {
+                    if (count == 0) RecordUndo();
                     r.Text = r.Text.Replace(req.FindText, req.ReplaceText, cmp);
                     count++;
                     if (single)
@@ -1331,8 +1369,8 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
     {
         var ide = new VbaIdeWindow(
             _document.VbaModules,
-            onChanged: () => MarkDirty(),
-            wordDocument: _document)
+            onExecutedOrChanged: () => MarkDirty(),
+            wordDoc: _document)
         {
             Owner = Window.GetWindow(this)
         };
@@ -1349,9 +1387,10 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
 
         try
         {
+            RecordUndo();
             DaldeTix.Core.VBA.VbaEditorService.ExecuteWordMacro(
                 _document.VbaModules,
-                wordDocument: _document);
+                null, _document);
             MarkDirty();
         }
         catch (Exception ex)
@@ -1496,6 +1535,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
 
     private void OnProofreadFixAllClick(object sender, RoutedEventArgs e)
     {
+        RecordUndo();
         var count = ProofreadPane.ApplyAllAutoFixes();
         StatusText.Text = count > 0
             ? $"文章校正: {count} か所を自動修正しました"
@@ -1589,7 +1629,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
             return;
         }
 
-        if (AddinRibbonHelper.TryRunVbaAddin(entry, mods => DaldeTix.Core.VBA.VbaEditorService.ExecuteWordMacro(mods, wordDocument: _document)))
+        if (AddinRibbonHelper.TryRunVbaAddin(entry, mods => DaldeTix.Core.VBA.VbaEditorService.ExecuteWordMacro(mods, null, _document)))
         {
             MarkDirty();
         }

@@ -1068,7 +1068,7 @@ public sealed class SpreadsheetGridControl : System.Windows.Controls.Grid
             var parts = body.Split(':');
             if (parts.Length == 0 || string.IsNullOrWhiteSpace(parts[0])) return false;
 
-            var resStart = FormulaEvaluator.ParseCellReference(parts[0]);
+            (int RowIndex, int ColIndex) resStart = FormulaEvaluator.ParseCellReference(parts[0]);
             int rowS = resStart.RowIndex;
             int colS = resStart.ColIndex;
 
@@ -1077,7 +1077,7 @@ public sealed class SpreadsheetGridControl : System.Windows.Controls.Grid
             int rowE = rowS, colE = colS;
             if (parts.Length >= 2)
             {
-                var resEnd = FormulaEvaluator.ParseCellReference(parts[1]);
+                (int RowIndex, int ColIndex) resEnd = FormulaEvaluator.ParseCellReference(parts[1]);
                 int rowEnd = resEnd.RowIndex;
                 int colEnd = resEnd.ColIndex;
                 if (rowEnd > 0 && colEnd > 0)
@@ -1338,10 +1338,10 @@ public sealed class SpreadsheetGridControl : System.Windows.Controls.Grid
             {
                 var parts = range.Split(':');
                 if (parts.Length != 2) continue;
-                var resP1 = FormulaEvaluator.ParseCellReference(parts[0]);
+                (int RowIndex, int ColIndex) resP1 = FormulaEvaluator.ParseCellReference(parts[0]);
                 int r1 = resP1.RowIndex;
                 int c1 = resP1.ColIndex;
-                var resP2 = FormulaEvaluator.ParseCellReference(parts[1]);
+                (int RowIndex, int ColIndex) resP2 = FormulaEvaluator.ParseCellReference(parts[1]);
                 int r2 = resP2.RowIndex;
                 int c2 = resP2.ColIndex;
                 if (r2 < minR || r1 > maxR || c2 < minC || c1 > maxC) continue;
