@@ -6,8 +6,8 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Avalonia.Platform.Storage;
+using DaldeTix.Core.Word.Layout;
 using DaldeTix.Mac.UI.Platform;
-using DaldeTix.Mac.UI.Views;
 
 namespace DaldeTix.Mac.App
 {
@@ -15,7 +15,12 @@ namespace DaldeTix.Mac.App
     {
         private MainWindow? _mainWindow;
 
-        public override void Initialize() => AvaloniaXamlLoader.Load(this);
+        public override void Initialize()
+        {
+            AvaloniaXamlLoader.Load(this);
+            // Word のレイアウトとキャレットを同じ Avalonia の計測で揃える
+            LayoutEngine.TextMeasurer = new AvaloniaTextMeasurer();
+        }
 
         public override void OnFrameworkInitializationCompleted()
         {

@@ -46,9 +46,9 @@ namespace DaldeTix.Mac.UI.Workspaces
             BindWorkbook();
 
             AddinHostPane.AttachBridge(new ExcelAddinBridge(
-                GetWorkbook: () => _workbook,
-                GetSelection: () => (GridControl.SelMinRow, GridControl.SelMinCol, GridControl.SelMaxRow, GridControl.SelMaxCol),
-                RecalculateWorkbook: () => Dispatcher.UIThread.Post(() =>
+                () => _workbook,
+                () => (GridControl.SelMinRow, GridControl.SelMinCol, GridControl.SelMaxRow, GridControl.SelMaxCol),
+                () => Dispatcher.UIThread.Post(() =>
                 {
                     FormulaEvaluator.RecalculateSheet(_workbook.ActiveSheet, _workbook);
                     _isModified = true;

@@ -315,7 +315,7 @@ public sealed class DocumentPageCanvas : Control
     {
         var rect = new Rect(shape.X, shape.Y, Math.Max(4, shape.Width), Math.Max(4, shape.Height));
         var fill = !shape.FillColorHex.Equals("Transparent", StringComparison.OrdinalIgnoreCase)
-            ? new SolidColorBrush(ParseColor(shape.FillColorHex, Colors.White), 1)
+            ? (IBrush)new SolidColorBrush(ParseColor(shape.FillColorHex, Colors.White), 1)
             : Brushes.Transparent;
         var pen = new Pen(new SolidColorBrush(ParseColor(shape.OutlineColorHex, Colors.Black), 1),
             Math.Max(0.75, shape.OutlineWidthPt * PtToPx));

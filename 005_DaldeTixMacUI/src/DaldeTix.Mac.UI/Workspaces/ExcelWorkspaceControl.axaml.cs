@@ -9,10 +9,7 @@ using Avalonia.Layout;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using DaldeTix.Core.Excel;
-using DaldeTix.Core.Clipboard;
-using DaldeTix.Core.Logging;
 using DaldeTix.Mac.UI.Controls;
-using DaldeTix.Mac.UI.Interop;
 
 namespace DaldeTix.Mac.UI.Workspaces;
 

@@ -231,10 +231,14 @@ namespace DaldeTix.Mac.UI.Workspaces
                 cellPanel.Children.Add(thumbFrame);
                 cellPanel.Children.Add(new TextBlock { Text = $"{idx + 1}. {slide.Title}", FontSize = 11, FontWeight = isSelected ? FontWeight.Bold : FontWeight.Normal, Foreground = isSelected ? new SolidColorBrush(Color.FromRgb(196, 62, 28)) : new SolidColorBrush(Color.FromRgb(55, 65, 81)), TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis, Margin = new Thickness(2, 3, 2, 0) });
 
-                cellPanel.PointerPressed += (_, __) =>
+                cellPanel.PointerPressed += (_, e) =>
                 {
                     _currentSlideIdx = idx;
                     _selectedShape = null;
+                    if (e.ClickCount >= 2)
+                    {
+                        SetViewMode(SlideViewModeKind.Normal);
+                    }
                     RefreshAll();
                 };
 

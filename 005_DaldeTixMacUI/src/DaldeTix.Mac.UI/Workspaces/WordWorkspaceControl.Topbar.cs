@@ -35,8 +35,8 @@ namespace DaldeTix.Mac.UI.Workspaces
                     case Key.U: OnToggleUnderline(sender, e); e.Handled = true; return;
                     case Key.S: _ = SaveAsync(); e.Handled = true; return;
                     case Key.F: OpenFindDialog(); e.Handled = true; return;
-                    case Key.Z: _undo.Undo(); MarkDirty(); e.Handled = true; return;
-                    case Key.Y: _undo.Redo(); MarkDirty(); e.Handled = true; return;
+                    case Key.Z: _undo.Undo(); ClampCursorToRun(); MarkDirty(); e.Handled = true; return;
+                    case Key.Y: _undo.Redo(); ClampCursorToRun(); MarkDirty(); e.Handled = true; return;
                 }
             }
 
@@ -46,6 +46,7 @@ namespace DaldeTix.Mac.UI.Workspaces
                     if (_cursorOffset > 0 && run.Text.Length > 0)
                     {
                         int ptr = System.Math.Clamp(_cursorOffset - 1, 0, run.Text.Length - 1);
+                        RecordUndo();
                         run.Text = run.Text.Remove(ptr, 1);
                         _cursorOffset = ptr;
                         MarkDirty();
@@ -96,6 +97,7 @@ namespace DaldeTix.Mac.UI.Workspaces
         private void SplitParagraphAtCursor(WordParagraphModel para, WordRunModel run)
         {
             int splitPos = System.Math.Clamp(_cursorOffset, 0, run.Text.Length);
+            RecordUndo();
             string after = run.Text.Substring(splitPos);
             run.Text = run.Text.Substring(0, splitPos);
 
@@ -132,6 +134,7 @@ namespace DaldeTix.Mac.UI.Workspaces
             if (prevIdx < 0) return;
 
             var prevPara = (WordParagraphModel)_document.Blocks[prevIdx];
+            RecordUndo();
             int oldTextLen = prevPara.Runs.LastOrDefault()?.Text.Length ?? 0;
 
             foreach (var r in curPara.Runs)
@@ -218,8 +221,8 @@ namespace DaldeTix.Mac.UI.Workspaces
         private async void OnOpenClick(object? sender, RoutedEventArgs e) { await ShowOpenDialogAsync(); }
         private async void OnSaveClick(object? sender, RoutedEventArgs e) { await SaveAsync(); }
         private async void OnSaveAsClick(object? sender, RoutedEventArgs e) { await SaveAsAsync(); }
-        private void OnUndoClick(object? sender, RoutedEventArgs e) { _undo.Undo(); MarkDirty(); }
-        private void OnRedoClick(object? sender, RoutedEventArgs e) { _undo.Redo(); MarkDirty(); }
+        private void OnUndoClick(object? sender, RoutedEventArgs e) { _undo.Undo(); ClampCursorToRun(); MarkDirty(); }
+        private void OnRedoClick(object? sender, RoutedEventArgs e) { _undo.Redo(); ClampCursorToRun(); MarkDirty(); }
 
         public async Task ShowOpenDialogAsync()
         {
@@ -238,6 +241,7 @@ namespace DaldeTix.Mac.UI.Workspaces
             if (_isInitializing) return;
             if (FontFamilyCombo.SelectedItem is ComboBoxItem item && item.Content is string fontName)
             {
+                RecordUndo();
                 GetActiveRun(GetActiveParagraph()).FontFamily = fontName;
                 MarkDirty();
             }
@@ -248,26 +252,28 @@ namespace DaldeTix.Mac.UI.Workspaces
             if (_isInitializing) return;
             if (FontSizeCombo.SelectedItem is ComboBoxItem item && double.TryParse(item.Content?.ToString(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double pt))
             {
+                RecordUndo();
                 GetActiveRun(GetActiveParagraph()).FontSizePt = pt;
                 MarkDirty();
             }
         }
 
-        private void OnToggleBold(object? sender, RoutedEventArgs e) { var r = GetActiveRun(GetActiveParagraph()); r.IsBold = !r.IsBold; MarkDirty(); }
-        private void OnToggleItalic(object? sender, RoutedEventArgs e) { var r = GetActiveRun(GetActiveParagraph()); r.IsItalic = !r.IsItalic; MarkDirty(); }
-        private void OnToggleUnderline(object? sender, RoutedEventArgs e) { var r = GetActiveRun(GetActiveParagraph()); r.Underline = r.Underline == UnderlineKind.None ? UnderlineKind.Single : UnderlineKind.None; MarkDirty(); }
-        private void OnToggleStrike(object? sender, RoutedEventArgs e) { var r = GetActiveRun(GetActiveParagraph()); r.IsStrikeThrough = !r.IsStrikeThrough; MarkDirty(); }
+        private void OnToggleBold(object? sender, RoutedEventArgs e) { RecordUndo(); var r = GetActiveRun(GetActiveParagraph()); r.IsBold = !r.IsBold; MarkDirty(); }
+        private void OnToggleItalic(object? sender, RoutedEventArgs e) { RecordUndo(); var r = GetActiveRun(GetActiveParagraph()); r.IsItalic = !r.IsItalic; MarkDirty(); }
+        private void OnToggleUnderline(object? sender, RoutedEventArgs e) { RecordUndo(); var r = GetActiveRun(GetActiveParagraph()); r.Underline = r.Underline == UnderlineKind.None ? UnderlineKind.Single : UnderlineKind.None; MarkDirty(); }
+        private void OnToggleStrike(object? sender, RoutedEventArgs e) { RecordUndo(); var r = GetActiveRun(GetActiveParagraph()); r.IsStrikeThrough = !r.IsStrikeThrough; MarkDirty(); }
 
-        private void OnTextColorSelected(object? sender, string hex) { GetActiveRun(GetActiveParagraph()).TextColorHex = string.IsNullOrEmpty(hex) ? "000000" : hex; MarkDirty(); }
-        private void OnHighlightColorSelected(object? sender, string hex) { GetActiveRun(GetActiveParagraph()).HighlightColorHex = hex; MarkDirty(); }
+        private void OnTextColorSelected(object? sender, string hex) { RecordUndo(); GetActiveRun(GetActiveParagraph()).TextColorHex = string.IsNullOrEmpty(hex) ? "000000" : hex; MarkDirty(); }
+        private void OnHighlightColorSelected(object? sender, string hex) { RecordUndo(); GetActiveRun(GetActiveParagraph()).HighlightColorHex = hex; MarkDirty(); }
 
-        private void OnAlignLeft(object? sender, RoutedEventArgs e) { GetActiveParagraph().Alignment = TextAlignmentKind.Left; MarkDirty(); }
-        private void OnAlignCenter(object? sender, RoutedEventArgs e) { GetActiveParagraph().Alignment = TextAlignmentKind.Center; MarkDirty(); }
-        private void OnAlignRight(object? sender, RoutedEventArgs e) { GetActiveParagraph().Alignment = TextAlignmentKind.Right; MarkDirty(); }
-        private void OnAlignJustify(object? sender, RoutedEventArgs e) { GetActiveParagraph().Alignment = TextAlignmentKind.Justify; MarkDirty(); }
+        private void OnAlignLeft(object? sender, RoutedEventArgs e) { RecordUndo(); GetActiveParagraph().Alignment = TextAlignmentKind.Left; MarkDirty(); }
+        private void OnAlignCenter(object? sender, RoutedEventArgs e) { RecordUndo(); GetActiveParagraph().Alignment = TextAlignmentKind.Center; MarkDirty(); }
+        private void OnAlignRight(object? sender, RoutedEventArgs e) { RecordUndo(); GetActiveParagraph().Alignment = TextAlignmentKind.Right; MarkDirty(); }
+        private void OnAlignJustify(object? sender, RoutedEventArgs e) { RecordUndo(); GetActiveParagraph().Alignment = TextAlignmentKind.Justify; MarkDirty(); }
 
         private void OnToggleBullet(object? sender, RoutedEventArgs e)
         {
+            RecordUndo();
             var p = GetActiveParagraph();
             p.IsBullet = !p.IsBullet;
             p.ListMarkerText = p.IsBullet ? "• " : string.Empty;
@@ -276,6 +282,7 @@ namespace DaldeTix.Mac.UI.Workspaces
 
         private void OnStyleNormal(object? sender, RoutedEventArgs e) 
         {
+            RecordUndo();
             var p = GetActiveParagraph();
             p.HeadingLevel = HeadingLevelKind.None;
             foreach (var r in p.Runs) { r.FontSizePt = 11.0; r.IsBold = false; r.TextColorHex = "000000"; }
@@ -284,6 +291,7 @@ namespace DaldeTix.Mac.UI.Workspaces
 
         private void OnStyleH1(object? sender, RoutedEventArgs e) 
         {
+            RecordUndo();
             var p = GetActiveParagraph();
             p.HeadingLevel = HeadingLevelKind.Heading1;
             foreach (var r in p.Runs) { r.FontSizePt = 20.0; r.IsBold = true; r.TextColorHex = "185ABD"; }
@@ -292,6 +300,7 @@ namespace DaldeTix.Mac.UI.Workspaces
 
         private void OnStyleH2(object? sender, RoutedEventArgs e) 
         {
+            RecordUndo();
             var p = GetActiveParagraph();
             p.HeadingLevel = HeadingLevelKind.Heading2;
             foreach (var r in p.Runs) { r.FontSizePt = 15.0; r.IsBold = true; r.TextColorHex = "2B579A"; }
@@ -310,6 +319,7 @@ namespace DaldeTix.Mac.UI.Workspaces
                 }
                 tbl.Rows.Add(row);
             }
+            RecordUndo();
             _document.Tables.Add(tbl);
             _document.Blocks.Insert(System.Math.Clamp(_cursorBlockIdx + 1, 0, _document.Blocks.Count), tbl);
             MarkDirty();
@@ -323,6 +333,7 @@ namespace DaldeTix.Mac.UI.Workspaces
 
             byte[] bytes = File.ReadAllBytes(files[0]);
             var img = new WordImageModel { ImageData = bytes, ContentType = "image/png", WidthEmu = 2200000, HeightEmu = 1600000 };
+            RecordUndo();
             _document.Images.Add(img);
             _document.Blocks.Insert(System.Math.Clamp(_cursorBlockIdx + 1, 0, _document.Blocks.Count), img);
             MarkDirty();
@@ -331,6 +342,7 @@ namespace DaldeTix.Mac.UI.Workspaces
         private void OnInsertShapeClick(object? sender, RoutedEventArgs e)
         {
             var shape = new WordShapeModel { ShapeType = ShapeTypeKind.FlowchartProcess, FillColorHex = "DBEAFE", OutlineColorHex = "185ABD", Text = "図形テキスト", WidthEmu = 2000000, HeightEmu = 800000 };
+            RecordUndo();
             _document.Shapes.Add(shape);
             _document.Blocks.Insert(System.Math.Clamp(_cursorBlockIdx + 1, 0, _document.Blocks.Count), shape);
             MarkDirty();
@@ -344,6 +356,7 @@ namespace DaldeTix.Mac.UI.Workspaces
             if (ok != true) return;
 
             var model = dlg.ResultModel;
+            RecordUndo();
             _document.WordArts.Add(model);
             _document.Blocks.Insert(System.Math.Clamp(_cursorBlockIdx + 1, 0, _document.Blocks.Count), model);
             MarkDirty();
@@ -353,6 +366,7 @@ namespace DaldeTix.Mac.UI.Workspaces
         private async void OnHeaderFooterClick(object? sender, RoutedEventArgs e)
         {
             var h = await MacDialogHelper.ShowPromptAsync(this, "ヘッダー設定", "ヘッダー文字列 ({Page}/{TotalPages} 利用可):", _document.Section.HeaderText);
+            RecordUndo();
             if (h != null) _document.Section.HeaderText = h;
 
             var f = await MacDialogHelper.ShowPromptAsync(this, "フッター設定", "フッター文字列 ({Page}/{TotalPages} 利用可):", _document.Section.FooterText);
@@ -364,18 +378,19 @@ namespace DaldeTix.Mac.UI.Workspaces
         private void OnInsertPageBreakClick(object? sender, RoutedEventArgs e)
         {
             var p = new WordParagraphModel();
+            RecordUndo();
             p.Runs.Add(new WordRunModel { IsPageBreak = true });
             _document.Paragraphs.Add(p);
             _document.Blocks.Insert(System.Math.Clamp(_cursorBlockIdx + 1, 0, _document.Blocks.Count), p);
             MarkDirty();
         }
 
-        private void OnPortraitClick(object? sender, RoutedEventArgs e) { _document.Section.IsLandscape = false; _document.Section.PageWidthPt = 595.3; _document.Section.PageHeightPt = 841.9; MarkDirty(); }
-        private void OnLandscapeClick(object? sender, RoutedEventArgs e) { _document.Section.IsLandscape = true; _document.Section.PageWidthPt = 841.9; _document.Section.PageHeightPt = 595.3; MarkDirty(); }
+        private void OnPortraitClick(object? sender, RoutedEventArgs e) { RecordUndo(); _document.Section.IsLandscape = false; _document.Section.PageWidthPt = 595.3; _document.Section.PageHeightPt = 841.9; MarkDirty(); }
+        private void OnLandscapeClick(object? sender, RoutedEventArgs e) { RecordUndo(); _document.Section.IsLandscape = true; _document.Section.PageWidthPt = 841.9; _document.Section.PageHeightPt = 595.3; MarkDirty(); }
         private void OnMarginsNarrowClick(object? sender, RoutedEventArgs e) => SetMargins(36.0);
         private void OnMarginsNormalClick(object? sender, RoutedEventArgs e) => SetMargins(72.0);
         private void OnMarginsWideClick(object? sender, RoutedEventArgs e) => SetMargins(96.0);
-        private void SetMargins(double pt) { _document.Section.MarginTopPt = pt; _document.Section.MarginBottomPt = pt; _document.Section.MarginLeftPt = pt; _document.Section.MarginRightPt = pt; MarkDirty(); }
+        private void SetMargins(double pt) { RecordUndo(); _document.Section.MarginTopPt = pt; _document.Section.MarginBottomPt = pt; _document.Section.MarginLeftPt = pt; _document.Section.MarginRightPt = pt; MarkDirty(); }
 
         private void OnViewPrintLayoutClick(object? sender, RoutedEventArgs e) => SetViewMode(WordViewModeKind.PrintLayout);
         private void OnViewWebLayoutClick(object? sender, RoutedEventArgs e) => SetViewMode(WordViewModeKind.WebLayout);

@@ -71,6 +71,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
             {
                 if (r.Text.Contains(req.FindText, comparison))
                 {
+                    if (replacedCount == 0) RecordUndo();
                     r.Text = r.Text.Replace(req.FindText, req.ReplaceText, comparison);
                     replacedCount++;
                     if (single) break;

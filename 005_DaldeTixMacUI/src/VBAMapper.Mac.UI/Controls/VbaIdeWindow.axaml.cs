@@ -93,7 +93,7 @@ public partial class VbaIdeWindow : Window
     {
         var prev = SubCombo.SelectedItem?.ToString() ?? string.Empty;
         var names = VbaEditorService.GetAllProcedures(_modules)
-            .Select(p => p.Proc)
+            .Select(p => p.SubName)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
         SubCombo.ItemsSource = names;

@@ -91,6 +91,7 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
             };
             textBox.TextChanged += (_, _) =>
             {
+                if (model.Text == (textBox.Text ?? string.Empty)) return; // 遅れて届く初期化時の通知は編集ではない
                 model.Text = textBox.Text ?? string.Empty; _isModified = true;
                 if (model == CurrentSlide.Shapes.FirstOrDefault()) CurrentSlide.Title = model.Text.Split('\n')[0];
                 NotifyStateChanged();

@@ -11,7 +11,6 @@ using DaldeTix.Core.Excel;
 using DaldeTix.Core.Models;
 using DaldeTix.Mac.UI.Controls;
 using DaldeTix.Mac.UI.Platform;
-using DaldeTix.Mac.UI.Views;
 
 namespace DaldeTix.Mac.UI.Workspaces;
 
@@ -195,18 +194,8 @@ public partial class ExcelWorkspaceControl : UserControl, IDocumentWorkspace
         NotifyStateChanged();
     }
 
-    private async void OnOpenInsertFunction(object? sender, RoutedEventArgs e)
-    {
-        var picker = new ExcelFunctionPickerDialog();
-        var parentWindow = TopLevel.GetTopLevel(this) as Window;
-        if (parentWindow == null) return;
-
-        var selectedFormula = await picker.ShowDialog<string?>(parentWindow);
-        if (!string.IsNullOrEmpty(selectedFormula))
-        {
-            GridControl.ApplyCellInput(GridControl.ActiveRow, GridControl.ActiveCol, selectedFormula);
-        }
-    }
+    // 関数の挿入ダイアログ (InsertFunctionDialog) は数式バーに "=関数名()" を入れて引数の入力を待つ
+    private void OnOpenInsertFunction(object? sender, RoutedEventArgs e) => OnInsertFunctionClick(sender, e);
 
     private void OnAutoSumClick(object? sender, RoutedEventArgs e)
     {

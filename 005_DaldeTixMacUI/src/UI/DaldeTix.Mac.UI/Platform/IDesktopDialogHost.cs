@@ -3,5 +3,5 @@ using Avalonia.Controls;
 namespace DaldeTix.Mac.UI.Platform;
 
 public enum DialogIconKind { Info, Warning, Error, Question }
-public enum DialogButtonsKind { Ok, YesNo, YesNoCancel }
+public enum DialogButtonsKind { Ok, YesNo, YesNoCancel, OkCancel, OK = Ok }
 public enum DialogResultKind { None, Ok, Yes, No, Cancel }

@@ -7,7 +7,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using DaldeTix.Core.Models;
 using DaldeTix.Core.PowerPoint;
-using DaldeTix.Core.Renderers;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -178,6 +177,7 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
     private void OnNotesChanged(object sender, TextChangedEventArgs e)
     {
         if (_suppressSync || NotesTextBox == null) return;
+        if (CurrentSlide.Notes == (NotesTextBox.Text ?? string.Empty)) return; // TextChanged は遅れて届くので、変化のない通知は無視する
         CurrentSlide.Notes = NotesTextBox.Text ?? string.Empty;
         _isModified = true;
         NotifyStateChanged();
@@ -412,6 +412,116 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
         else showWin.Show();
     }
 
+    #region フルスクリーンプレゼンテーション実行 (F5)
+
+    private bool _isPresenting;
+
+    private void OnStartPresenterView(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => _ = ShowPresenterViewAsync();
+
+    private Task ShowPresenterViewAsync()
+    {
+        if (_isPresenting) return Task.CompletedTask;
+        if (VisualRoot is not Window owner) return Task.CompletedTask;
+        _isPresenting = true;
+
+        int slideIdx = _currentSlideIdx;
+        var win = new Window
+        {
+            Title = "Presentation",
+            WindowState = WindowState.FullScreen,
+            Background = Brushes.Black,
+            Topmost = true,
+            CanResize = false
+        };
+        win.Closed += (_, _) => _isPresenting = false;
+
+        var canvas = new Canvas { Background = Brushes.White };
+        win.Content = new Grid
+        {
+            Children =
+            {
+                canvas,
+                new TextBlock
+                {
+                    Text = "Esc: End | Right arrow or Enter: Next animation / Next slide",
+                    Foreground = Brushes.LightGray,
+                    FontSize = 11,
+                    Margin = new Thickness(15),
+                    VerticalAlignment = Avalonia.Layout.VerticalAlignment.Bottom,
+                    HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch,
+                    TextAlignment = TextAlignment.Center,
+                    IsHitTestVisible = false
+                }
+            }
+        };
+
+        int revealStep = 0;
+
+        void RenderPresenter()
+        {
+            canvas.Children.Clear();
+            var slide = _presentation.Slides[slideIdx];
+            canvas.Background = ConvertBrush(slide.BackgroundColorHex, Brushes.White);
+
+            var animatedShapes = slide.Shapes.Where(s => s.Animation != AnimationTypeKind.None).ToList();
+            foreach (var model in slide.Shapes)
+            {
+                if (model.Animation == AnimationTypeKind.None || animatedShapes.IndexOf(model) + 1 <= revealStep)
+                {
+                    canvas.Children.Add(BuildReadOnlyShapeVisual(model));
+                }
+            }
+        }
+
+        void AdvanceStep()
+        {
+            var animatedCount = _presentation.Slides[slideIdx].Shapes.Count(s => s.Animation != AnimationTypeKind.None);
+            if (revealStep < animatedCount)
+            {
+                revealStep++;
+                RenderPresenter();
+            }
+            else if (slideIdx + 1 < _presentation.Slides.Count)
+            {
+                slideIdx++;
+                revealStep = 0;
+                RenderPresenter();
+            }
+            else
+            {
+                win.Close();
+            }
+        }
+
+        canvas.PointerPressed += (_, __) => AdvanceStep();
+
+        win.KeyDown += (_, ke) =>
+        {
+            if (ke.Key is Key.Enter or Key.Space or Key.Right or Key.Down)
+            {
+                AdvanceStep();
+            }
+            else if (ke.Key is Key.Back or Key.Left or Key.Up)
+            {
+                if (slideIdx > 0)
+                {
+                    slideIdx--;
+                    revealStep = 0;
+                    RenderPresenter();
+                }
+            }
+            else if (ke.Key == Key.Escape)
+            {
+                win.Close();
+            }
+        };
+
+        RenderPresenter();
+        return win.ShowDialog(owner);
+    }
+
+    #endregion
+
     private async void OnOpenVbaIdeClick(object sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         var win = TopLevel.GetTopLevel(this) as Window;
@@ -472,6 +582,35 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
     {
         bool ok = Platform.MacPrintHelper.PrintViaMacPreview(new Control[] { SlideCanvas }, DocumentTitle);
         StatusText.Text = ok ? "プレビュー.app で印刷用PDFを開きました。" : "印刷用PDFの生成に失敗しました。";
+    }
+
+    private async void OnBackstageExport(object? s, EventArgs e)
+    {
+        var target = await Platform.MacDialogHelper.SaveFileAsync(this, "エクスポート", System.IO.Path.ChangeExtension(DocumentTitle, ".pdf"), "pdf",
+            ("PDF文書", new[] { "pdf" }),
+            ("PowerPoint プレゼンテーション", new[] { "pptx" }),
+            ("PowerPoint 97-2003", new[] { "ppt" }));
+        if (string.IsNullOrEmpty(target)) return;
+
+        if (!System.IO.Path.GetExtension(target).Equals(".pdf", StringComparison.OrdinalIgnoreCase))
+        {
+            PresentationIO.Save(_presentation, target);
+            StatusText.Text = "エクスポート完了: " + System.IO.Path.GetFileName(target);
+            return;
+        }
+
+        // 全スライドを 960×540 のキャンバスに描いて 1 スライド 1 ページの PDF にする
+        var pages = new List<Control>();
+        foreach (var slide in _presentation.Slides)
+        {
+            var page = new Canvas { Width = 960, Height = 540, Background = ConvertBrush(slide.BackgroundColorHex, Brushes.White) };
+            foreach (var shape in slide.Shapes) page.Children.Add(BuildReadOnlyShapeVisual(shape));
+            page.Measure(new Size(960, 540));
+            page.Arrange(new Rect(0, 0, 960, 540));
+            pages.Add(page);
+        }
+        bool ok = Platform.MacPrintHelper.ExportVisualsToPdf(pages, target);
+        StatusText.Text = ok ? "PDF書き出し完了: " + System.IO.Path.GetFileName(target) : "PDFの書き出しに失敗しました。";
     }
 
     // ── ヘルパー (Color変換) ──

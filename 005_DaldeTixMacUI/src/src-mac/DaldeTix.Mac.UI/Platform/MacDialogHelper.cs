@@ -147,6 +147,11 @@ public static class MacDialogHelper
         {
             AddButton("OK", DialogResultKind.Ok, primary: true);
         }
+        else if (buttons == DialogButtonsKind.OkCancel)
+        {
+            AddButton("キャンセル", DialogResultKind.Cancel);
+            AddButton("OK", DialogResultKind.Ok, primary: true);
+        }
         else if (buttons == DialogButtonsKind.YesNo)
         {
             AddButton("いいえ", DialogResultKind.No);
@@ -166,7 +171,7 @@ public static class MacDialogHelper
         {
             if (e.Key == Key.Escape)
             {
-                result = buttons == DialogButtonsKind.YesNoCancel ? DialogResultKind.Cancel : DialogResultKind.None;
+                result = buttons is DialogButtonsKind.YesNoCancel or DialogButtonsKind.OkCancel ? DialogResultKind.Cancel : DialogResultKind.None;
                 dialog.Close();
             }
         };

@@ -7,7 +7,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using DaldeTix.Core.Hosting;
 using DaldeTix.Mac.UI.Controls;
 
 namespace DaldeTix.Mac.UI.Workspaces;
@@ -44,6 +43,7 @@ public partial class ExcelWorkspaceControl : UserControl, IDocumentWorkspace
         var scope = new NameScope();
 
         Background = Solid(0xFFF3F3F3);
+        Resources["RibbonAccentBrush"] = Solid(0xFF107C41);
 
         var root = new Grid { RowDefinitions = new RowDefinitions("Auto,Auto,*,30,26") };
         Content = root;

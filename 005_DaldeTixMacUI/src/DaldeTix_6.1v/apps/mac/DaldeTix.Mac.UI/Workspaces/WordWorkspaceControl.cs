@@ -73,9 +73,9 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
         // アドイン pane wiring: the bridge reads the live document and
         // cursor block; refresh requests are posted to the UI thread.
         AddinHostPane.AttachBridge(new DaldeTix.Mac.UI.Controls.WordAddinBridge(
-            getDocument: () => _document,
-            getCursorBlockIndex: () => _cursorBlockIdx,
-            refreshAll: () => Dispatcher.UIThread.Post(MarkDirty)));
+            () => _document,
+            () => _cursorBlockIdx,
+            () => Dispatcher.UIThread.Post(MarkDirty)));
 
         ImeInputBox.AddHandler(InputElement.TextInputEvent, OnImeTextInput, RoutingStrategies.Tunnel, handledEventsToo: false);
         ImeInputBox.AddHandler(InputElement.KeyDownEvent, OnImeKeyDown, RoutingStrategies.Tunnel, handledEventsToo: false);
@@ -103,7 +103,8 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
         AttachedToVisualTree += (_, _) =>
         {
             DrawRuler();
-            ImeInputBox.Focus();
+            // タブの表示はこの後に切り替わるので、表示が済んでからフォーカスする
+            Dispatcher.UIThread.Post(() => ImeInputBox.Focus());
         };
 
         RefreshAddinRibbon();
@@ -143,6 +144,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
     {
         if (!await ConfirmCloseAsync()) return;
         _document = new WordDocumentModel { Title = "新規ドキュメント" };
+        _undo.Clear();
         EnsureInitialParagraph();
         _currentFilePath = string.Empty;
         _isModified = false;
@@ -158,6 +160,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
         try
         {
             _document = WordDocumentIO.Load(filePath);
+            _undo.Clear();
             EnsureInitialParagraph();
             var ext = System.IO.Path.GetExtension(filePath).ToLowerInvariant();
             _currentFilePath = (ext == ".dotx" || ext == ".jtt") ? string.Empty : filePath;
@@ -436,6 +439,12 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
 
     private void MarkDirty() { _isModified = true; RefreshView(); NotifyStateChanged(); }
 
+    // 編集の直前に文書全体を退避し、元に戻す／やり直すの履歴に積む
+    private void RecordUndo() => _undo.Execute(new WordDocumentSnapshotCommand(_document));
+
+    // 元に戻す／やり直しの後、カーソルを今の段落・ランの文字数の内側に戻す
+    private void ClampCursorToRun() { var r = GetActiveRun(GetActiveParagraph()); _cursorOffset = Math.Clamp(_cursorOffset, 0, r.Text.Length); }
+
     private void OnImeTextInput(object? sender, TextInputEventArgs e)
     {
         if (string.IsNullOrEmpty(e.Text) || e.Text == "\r" || e.Text == "\n" || e.Text == "\b") return;
@@ -450,6 +459,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
         var para = GetActiveParagraph();
         var run = GetActiveRun(para);
         var pos = System.Math.Clamp(_cursorOffset, 0, run.Text.Length);
+        RecordUndo();
         run.Text = run.Text.Insert(pos, text);
         _cursorOffset = pos + text.Length;
         MarkDirty();
