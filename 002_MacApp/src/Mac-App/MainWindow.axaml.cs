@@ -50,7 +50,7 @@ public partial class MainWindow : Window
             foreach (var arg in args)
             {
                 if (!string.IsNullOrWhiteSpace(arg) && File.Exists(arg))
-                    OpenFileInNewTab(arg);
+                    Opened += (_, _) => OpenFileInNewTab(arg); // 読み込みエラーを出せるよう、ウィンドウが開いてから開く
             }
         }
     }
@@ -210,6 +210,8 @@ public partial class MainWindow : Window
 
     private async Task CloseTabAsync(DocumentTabEntry entry)
     {
+        // 未保存の確認はウィンドウに接続されたコントロールからしか出せないので、先にそのタブを表示する
+        if (entry.Workspace.IsModified) { _activeTab = entry; ShowActiveView(); }
         if (!await entry.Workspace.ConfirmCloseAsync())
             return;
 

@@ -88,8 +88,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
 
     private void OnPrintClick(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
     {
-        var printed = MacPrintHelper.PrintViaMacPreview(PagesHost.Children.OfType<DocumentPageCanvas>(), DocumentTitle);
-        StatusText.Text = printed ? "プレビュー.app で印刷用PDFを開きました。" : "印刷用PDFの生成に失敗しました。";
+        StatusText.Text = MacPrintHelper.PrintViaMacPreview(PagesHost.Children.OfType<DocumentPageCanvas>(), DocumentTitle);
     }
 
     private async void OnOpenVbaIdeClick(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)

@@ -156,7 +156,12 @@ public partial class VbaIdeWindow : Window
             },
             OnInputBox = msg =>
             {
-                return Platform.MacDialogHelper.ShowPromptAsync(this, "InputBox", msg, string.Empty).GetAwaiter().GetResult() ?? string.Empty;
+                // マクロは UI スレッドで同期実行中なので、入力が済むまで入れ子のディスパッチャーフレームを回す
+                var prompt = Platform.MacDialogHelper.ShowPromptAsync(this, "InputBox", msg, string.Empty);
+                var frame = new Avalonia.Threading.DispatcherFrame();
+                prompt.ContinueWith(_ => frame.Continue = false);
+                Avalonia.Threading.Dispatcher.UIThread.PushFrame(frame);
+                return prompt.GetAwaiter().GetResult() ?? string.Empty;
             }
         };
     }

@@ -448,8 +448,7 @@ public partial class ExcelWorkspaceControl : UserControl, IDocumentWorkspace
     // --- Platform integrations ---
     private void OnPrintClick(object? sender, RoutedEventArgs e)
     {
-        var success = MacPrintHelper.PrintViaMacPreview(new Control[] { GridControl }, DocumentTitle);
-        StatusText.Text = success ? "プレビュー.app で印刷用PDFを開きました。" : "印刷用PDFの生成に失敗しました。";
+        StatusText.Text = MacPrintHelper.PrintViaMacPreview(new Control[] { GridControl }, DocumentTitle);
     }
 
     private async void OnOpenVbaIdeClick(object? sender, RoutedEventArgs e)

@@ -580,8 +580,7 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
 
     private void OnBackstagePrint(object? s, EventArgs e)
     {
-        bool ok = Platform.MacPrintHelper.PrintViaMacPreview(new Control[] { SlideCanvas }, DocumentTitle);
-        StatusText.Text = ok ? "プレビュー.app で印刷用PDFを開きました。" : "印刷用PDFの生成に失敗しました。";
+        StatusText.Text = Platform.MacPrintHelper.PrintViaMacPreview(new Control[] { SlideCanvas }, DocumentTitle);
     }
 
     private async void OnBackstageExport(object? s, EventArgs e)
@@ -589,7 +588,9 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
         var target = await Platform.MacDialogHelper.SaveFileAsync(this, "エクスポート", System.IO.Path.ChangeExtension(DocumentTitle, ".pdf"), "pdf",
             ("PDF文書", new[] { "pdf" }),
             ("PowerPoint プレゼンテーション", new[] { "pptx" }),
-            ("PowerPoint 97-2003", new[] { "ppt" }));
+            ("マクロ有効", new[] { "pptm" }),
+            ("PowerPoint 97-2003", new[] { "ppt" }),
+            ("PowerPoint テンプレート", new[] { "potx" }));
         if (string.IsNullOrEmpty(target)) return;
 
         if (!System.IO.Path.GetExtension(target).Equals(".pdf", StringComparison.OrdinalIgnoreCase))

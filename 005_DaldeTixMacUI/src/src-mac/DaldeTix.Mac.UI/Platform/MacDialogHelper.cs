@@ -47,7 +47,9 @@ public static class MacDialogHelper
         DialogButtonsKind buttons = DialogButtonsKind.Ok,
         DialogIconKind icon = DialogIconKind.Info)
     {
-        var win = TopLevel.GetTopLevel(ownerVisual) as Window;
+        // まだウィンドウに接続されていないコントロール (読み込み中のタブ) からはメインウィンドウに出す
+        var win = TopLevel.GetTopLevel(ownerVisual) as Window
+            ?? (Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow;
         if (win == null)
         {
             // ownerVisual からウィンドウが取得できない場合のフォールバック

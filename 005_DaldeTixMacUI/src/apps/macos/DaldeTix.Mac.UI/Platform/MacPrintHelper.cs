@@ -44,15 +44,17 @@ public static class MacPrintHelper
         return File.Exists(outputPdfPath);
     }
 
-    public static bool PrintViaMacPreview(IEnumerable<Control> visuals, string documentTitle)
+    /// <summary>印刷用PDFを書き出してビューアーで開き、ステータス表示用の結果文 (PDFの場所を含む) を返す。</summary>
+    public static string PrintViaMacPreview(IEnumerable<Control> visuals, string documentTitle)
     {
+        string pdfPath = string.Empty;
         try
         {
             var safeName = string.Concat(documentTitle.Split(Path.GetInvalidFileNameChars()));
             if (string.IsNullOrWhiteSpace(safeName)) safeName = "DaldeTix_Print";
-            string pdfPath = Path.Combine(Path.GetTempPath(), $"{safeName}_{Guid.NewGuid():N}.pdf");
+            pdfPath = Path.Combine(Path.GetTempPath(), $"{safeName}_{Guid.NewGuid():N}.pdf");
 
-            if (!ExportVisualsToPdf(visuals, pdfPath)) return false;
+            if (!ExportVisualsToPdf(visuals, pdfPath)) return "印刷用PDFの生成に失敗しました。";
 
             if (OperatingSystem.IsMacOS())
             {
@@ -62,12 +64,22 @@ public static class MacPrintHelper
                     ArgumentList = { "-a", "Preview", pdfPath },
                     UseShellExecute = false
                 });
+                return "プレビュー.app で印刷用PDFを開きました: " + pdfPath;
             }
-            return true;
+
+            // Linux などではデスクトップ既定のビューアー (xdg-open) に渡す。ビューアーが終わるまで戻らない環境もあるので待つのは少しだけ
+            using var viewer = Process.Start(new ProcessStartInfo { FileName = "xdg-open", ArgumentList = { pdfPath }, UseShellExecute = false });
+            if (viewer != null && viewer.WaitForExit(2000) && viewer.ExitCode != 0)
+                return $"xdg-open が印刷用PDFを開けませんでした (終了コード {viewer.ExitCode})。PDF: {pdfPath}";
+            return "印刷用PDFを既定のビューアーで開きました: " + pdfPath;
+        }
+        catch (System.ComponentModel.Win32Exception) when (File.Exists(pdfPath))
+        {
+            return "xdg-open がないため印刷用PDFを開けませんでした。PDF: " + pdfPath;
         }
         catch
         {
-            return false;
+            return "印刷用PDFの生成に失敗しました。";
         }
     }
 }

@@ -1,0 +1,241 @@
+using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using DaldeTix.Core.Common;
+using DaldeTix.Core.Excel;
+using DaldeTix.Core.Models;
+using DaldeTix.Core.PowerPoint;
+using DaldeTix.Core.Word;
+using DaldeTix.Core.Word.Layout;
+using DaldeTix.Mac.App;
+using DaldeTix.Mac.UI.Controls;
+using DaldeTix.Mac.UI.Workspaces;
+
+[assembly: AvaloniaTestApplication(typeof(DaldeTix.Mac.Tests.TestAppBuilder))]
+
+namespace DaldeTix.Mac.Tests;
+
+public static class TestAppBuilder
+{
+    // 最近使用したファイルの設定 (ApplicationData = $XDG_CONFIG_HOME) を利用者のものから切り離す
+    [ModuleInitializer]
+    internal static void IsolateSettings()
+    {
+        string config = Directory.CreateTempSubdirectory("daldetix-config").FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(config, true);
+    }
+
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App.App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+}
+
+// 本物の App と MainWindow を、利用者と同じクリックとキー入力で動かす (設定ファイルを共有するので 1 クラスで順に実行)
+public class SuiteTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("daldetix-mac").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    [AvaloniaFact]
+    public void CommandLineFiles_OpenEachInTheWorkspaceOfItsKind()
+    {
+        var window = Show(WriteDocx("start.docx", "コマンドラインの本文"), WriteXlsx("start.xlsx", "売上"), WritePptx("start.pptx", "発表"));
+
+        var tabs = window.FindControl<StackPanel>("DocTabsPanel")!;
+        Assert.Equal(3, tabs.Children.Count);
+        Assert.Equal("start.pptx - DaldeTix Suite v6.1", window.Title);
+
+        Click(window, (Control)tabs.Children[0]);
+        Assert.Contains("コマンドラインの本文", WordText(Active<WordWorkspaceControl>(window)));
+
+        Click(window, (Control)tabs.Children[1]);
+        var grid = Active<ExcelWorkspaceControl>(window).GetVisualDescendants().OfType<SpreadsheetGridControl>().Single();
+        Assert.Equal("売上", grid.Worksheet.GetCell(1, 1).Value);
+
+        Click(window, (Control)tabs.Children[2]);
+        var slide = Active<SlideWorkspaceControl>(window);
+        Assert.Equal("スライド 1 / 2", slide.FindControl<TextBlock>("SlideCounterText")!.Text);
+        Assert.Contains("発表", slide.FindControl<Canvas>("SlideCanvas")!.GetVisualDescendants().Select(v => (v as TextBlock)?.Text ?? (v as TextBox)?.Text));
+    }
+
+    [AvaloniaFact]
+    public void HomeScreen_OpensANewTabOfEachKind_AndTabsClose()
+    {
+        var window = Show();
+        var tabs = window.FindControl<StackPanel>("DocTabsPanel")!;
+
+        // Word はカード自体を押す、Excel / Slide はカードのボタンを押す
+        Click(window, Find<TextBlock>(window, t => t.Text == "JalraTia Word"));
+        Active<WordWorkspaceControl>(window);
+        Click(window, window.FindControl<Button>("HomeTabBtn")!);
+        Assert.True(window.FindControl<Control>("HomeDashboardView")!.IsVisible);
+        Click(window, Find<Button>(window, b => (string?)b.Content == "新しいブックを作成"));
+        Active<ExcelWorkspaceControl>(window);
+        Click(window, window.FindControl<Button>("HomeTabBtn")!);
+        Click(window, Find<Button>(window, b => (string?)b.Content == "新しいスライドを作成"));
+        Active<SlideWorkspaceControl>(window);
+        Assert.Equal(3, tabs.Children.Count);
+
+        // 作業中のタブを × で閉じると左隣のタブが作業中になり、最後のタブを閉じるとホームに戻る
+        Click(window, Find<Button>(tabs, b => (string?)b.Content == "×", last: true));
+        Assert.Equal(2, tabs.Children.Count);
+        Active<ExcelWorkspaceControl>(window);
+        Click(window, Find<Button>(tabs, b => (string?)b.Content == "×"));
+        Active<ExcelWorkspaceControl>(window);
+        Click(window, Find<Button>(tabs, b => (string?)b.Content == "×"));
+        Assert.Empty(tabs.Children);
+        Assert.True(window.FindControl<Control>("HomeDashboardView")!.IsVisible);
+        Assert.Null(window.FindControl<ContentControl>("ActiveWorkspacePresenter")!.Content);
+    }
+
+    [AvaloniaFact]
+    public void RecentList_SearchesRemovesOneAndClearsAllAfterOk()
+    {
+        RecentFilesService.ClearRecent();
+        var notes = WriteDocx("alpha-notes.docx", "a");
+        var window = Show(notes, WriteXlsx("beta-sales.xlsx", "b"), WritePptx("gamma-deck.pptx", "c"));
+        Click(window, window.FindControl<Button>("HomeTabBtn")!);
+        var list = window.FindControl<ItemsControl>("RecentFilesControl")!;
+        Assert.Equal(3, list.ItemCount);
+
+        var search = window.FindControl<TextBox>("RecentSearchBox")!;
+        Click(window, search);
+        window.KeyTextInput("SALES");
+        Pump();
+        Assert.Equal("beta-sales.xlsx", Assert.Single(list.Items.Cast<RecentFileEntry>()).FileName);
+        search.Text = string.Empty;
+        Pump();
+
+        Click(window, Find<Button>(list, b => (string?)b.Content == "削除" && (string?)b.Tag == notes));
+        Assert.Equal(["gamma-deck.pptx", "beta-sales.xlsx"], list.Items.Cast<RecentFileEntry>().Select(r => r.FileName));
+        Assert.Equal(2, RecentFilesService.Load().RecentFiles.Count);
+
+        // 「履歴をすべて消去」は OK/キャンセルを尋ね、キャンセルでは何も消さない
+        var clear = Find<Button>(window, b => (string?)b.Content == "履歴をすべて消去");
+        Click(window, clear);
+        AnswerDialog(window, "キャンセル");
+        Assert.Equal(2, list.ItemCount);
+        Click(window, clear);
+        AnswerDialog(window, "OK");
+        Assert.Equal(0, list.ItemCount);
+        Assert.Empty(RecentFilesService.Load().RecentFiles);
+    }
+
+    [AvaloniaFact]
+    public void Word_TypingUndoesAndRedoesWithCtrlZAndCtrlY()
+    {
+        var window = Show();
+        Click(window, Find<Button>(window, b => (string?)b.Content == "新しい文書を作成"));
+        var word = Active<WordWorkspaceControl>(window);
+        Assert.Same(word.FindControl<TextBox>("ImeInputBox"), window.FocusManager!.GetFocusedElement());
+
+        window.KeyTextInput("こんにちは");
+        window.KeyTextInput("世界");
+        Pump();
+        Assert.Equal("こんにちは世界", WordText(word));
+        Assert.True(word.IsModified);
+
+        window.KeyPressQwerty(PhysicalKey.Z, RawInputModifiers.Control);
+        Pump();
+        Assert.Equal("こんにちは", WordText(word));
+        window.KeyPressQwerty(PhysicalKey.Z, RawInputModifiers.Control);
+        Pump();
+        Assert.Equal(string.Empty, WordText(word));
+        window.KeyPressQwerty(PhysicalKey.Y, RawInputModifiers.Control);
+        window.KeyPressQwerty(PhysicalKey.Y, RawInputModifiers.Control);
+        Pump();
+        Assert.Equal("こんにちは世界", WordText(word));
+    }
+
+    // ---- 操作の補助 ----
+
+    private static MainWindow Show(params string[] args)
+    {
+        // Program/App と同じく、コマンドライン引数を MainWindow に渡す
+        var window = new MainWindow(args);
+        window.Show();
+        Pump();
+        return window;
+    }
+
+    private static void Pump()
+    {
+        Dispatcher.UIThread.RunJobs();
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static void Click(TopLevel top, Control target)
+    {
+        target.BringIntoView();
+        Pump();
+        var point = target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), top)!.Value;
+        top.MouseDown(point, MouseButton.Left);
+        top.MouseUp(point, MouseButton.Left);
+        Pump();
+    }
+
+    private static T Find<T>(Visual root, Func<T, bool> match, bool last = false) where T : Control
+    {
+        var found = root.GetVisualDescendants().OfType<T>().Where(c => c.IsEffectivelyVisible && match(c));
+        return last ? found.Last() : found.First();
+    }
+
+    private static T Active<T>(MainWindow window)
+        => Assert.IsType<T>(window.FindControl<ContentControl>("ActiveWorkspacePresenter")!.Content);
+
+    // MacDialogHelper の問い合わせダイアログ (MainWindow が持ち主) のボタンを押す
+    private static void AnswerDialog(Window owner, string button)
+    {
+        var dialog = Assert.Single(owner.OwnedWindows);
+        Click(dialog, Find<Button>(dialog, b => (string?)b.Content == button));
+        Assert.Empty(owner.OwnedWindows);
+    }
+
+    // Word の画面に描かれている本文 (ページのレイアウトの行)
+    private static string WordText(WordWorkspaceControl word)
+        => string.Concat(word.GetVisualDescendants().OfType<DocumentPageCanvas>()
+            .SelectMany(c => c.PageData!.Blocks.OfType<ParagraphLayout>())
+            .SelectMany(p => p.Lines).SelectMany(l => l.Runs).Select(r => r.Text));
+
+    // ---- 試験用ファイル (コアの書き出しで作る) ----
+
+    private string WriteDocx(string name, string text)
+    {
+        var doc = new WordDocumentModel();
+        var p = new WordParagraphModel();
+        p.Runs.Add(new WordRunModel { Text = text });
+        doc.Paragraphs.Add(p);
+        doc.Blocks.Add(p);
+        return Save(name, path => WordDocumentIO.Save(doc, path));
+    }
+
+    private string WriteXlsx(string name, string a1)
+    {
+        var book = new SpreadsheetWorkbookModel();
+        book.Worksheets[0].SetCellValue(1, 1, a1);
+        return Save(name, path => WorkbookIO.Save(book, path));
+    }
+
+    private string WritePptx(string name, string text)
+    {
+        var model = new PresentationModel();
+        model.Slides.Clear();
+        var first = new SlideModel { Title = "表紙" };
+        first.Shapes.Add(new SlideShapeModel { ShapeKind = ShapeKind.TextBox, Text = text, Left = 100, Top = 100, Width = 400, Height = 100 });
+        model.Slides.AddRange([first, new SlideModel { Title = "二枚目" }]);
+        return Save(name, path => PresentationIO.Save(model, path));
+    }
+
+    private string Save(string name, Action<string> write)
+    {
+        string path = Path.Combine(_dir, name);
+        write(path);
+        return path;
+    }
+}
