@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -31,7 +32,20 @@ public static class TestAppBuilder
         AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(config, true);
     }
 
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App.App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+}
+
+// Program と同じくデスクトップのライフタイムを持つ App (試験ごとに作り直されるので、前の試験のライフタイムは片付ける)
+public class TestApp : App.App
+{
+    private static ClassicDesktopStyleApplicationLifetime? s_lifetime;
+
+    public override void RegisterServices()
+    {
+        s_lifetime?.Dispose();
+        ApplicationLifetime = s_lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        base.RegisterServices();
+    }
 }
 
 // 本物の App と MainWindow を、利用者と同じクリックとキー入力で動かす (設定ファイルを共有するので 1 クラスで順に実行)
@@ -152,12 +166,82 @@ public class SuiteTests : IDisposable
         Assert.Equal("こんにちは世界", WordText(word));
     }
 
+    [AvaloniaFact]
+    public void ClosingAnInactiveModifiedTab_Asks_CancelKeepsIt_NoClosesIt()
+    {
+        var window = Show();
+        var tabs = window.FindControl<StackPanel>("DocTabsPanel")!;
+        Click(window, Find<Button>(window, b => (string?)b.Content == "新しい文書を作成"));
+        window.KeyTextInput("下書き");
+        Click(window, window.FindControl<Button>("HomeTabBtn")!);
+        Click(window, Find<Button>(window, b => (string?)b.Content == "新しいブックを作成"));
+
+        // 裏にある Word タブの × は変更を捨てずに尋ね、キャンセルならタブを残す
+        Click(window, Find<Button>(tabs, b => (string?)b.Content == "×"));
+        AnswerDialog(window, "キャンセル");
+        Assert.Equal(2, tabs.Children.Count);
+        Assert.Equal("下書き", WordText(Active<WordWorkspaceControl>(window)));
+
+        Click(window, (Control)tabs.Children[1]);
+        Click(window, Find<Button>(tabs, b => (string?)b.Content == "×"));
+        AnswerDialog(window, "いいえ");
+        Assert.Single(tabs.Children);
+        Active<ExcelWorkspaceControl>(window);
+    }
+
+    [AvaloniaFact]
+    public void BrokenFileFromCommandLine_ShowsALoadErrorOverTheMainWindow()
+    {
+        var bytes = new byte[4096];
+        new Random(6).NextBytes(bytes);
+        string broken = Save("broken.docx", path => File.WriteAllBytes(path, bytes));
+
+        // 読み込みはウィンドウが開いてから走り、まだウィンドウにないタブの読み込みエラーはメインウィンドウに出る
+        var window = Show(broken);
+        Assert.Contains(Assert.Single(window.OwnedWindows).GetVisualDescendants().OfType<TextBlock>(), t => t.Text!.StartsWith("読み込みエラー"));
+        AnswerDialog(window, "OK");
+        Assert.Empty(window.FindControl<StackPanel>("DocTabsPanel")!.Children);
+    }
+
+    [AvaloniaFact]
+    public void VbaInputBox_WaitsForTheTypedAnswerAndTheMacroGoesOn()
+    {
+        var window = Show();
+        Click(window, Find<Button>(window, b => (string?)b.Content == "新しいブックを作成"));
+        var excel = Active<ExcelWorkspaceControl>(window);
+        Click(window, Find<TabItem>(excel, t => (string?)t.Header == "開発 (VBA)"));
+        Click(window, Find<Button>(excel, b => (string?)b.Content == "Visual Basic エディタ (⌥F11)"));
+        var ide = Assert.IsType<VbaIdeWindow>(Assert.Single(window.OwnedWindows));
+        Click(ide, ide.FindControl<TextBox>("CodeTextBox")!);
+        ide.KeyPressQwerty(PhysicalKey.A, RawInputModifiers.Control);
+        ide.KeyTextInput("Sub Ask()\nx = InputBox(\"name?\")\nRange(\"A1\").Value = x\nEnd Sub\n");
+        Pump();
+
+        // マクロは入れ子のディスパッチャーフレームの中で問い合わせるので、問い合わせが開いたら答える操作をそのフレームに積む
+        using var answer = Window.WindowOpenedEvent.AddClassHandler<Window>((prompt, _) =>
+        {
+            if (prompt.Title == "InputBox")
+                Dispatcher.UIThread.Post(() =>
+                {
+                    prompt.KeyTextInput("太郎");
+                    Click(prompt, Find<Button>(prompt, b => b.Content as string == "OK"));
+                    if (prompt.IsVisible) prompt.Close(); // OK で閉じなければ答えなしで進め、試験を止めない
+                });
+        });
+        Click(ide, Find<Button>(ide, b => (string?)b.Content == "▶ 実行 (F5)"));
+
+        Assert.Empty(ide.OwnedWindows);
+        Assert.Equal("太郎", excel.GetVisualDescendants().OfType<SpreadsheetGridControl>().Single().Worksheet.GetCell(1, 1).Value);
+        ide.Close();
+    }
+
     // ---- 操作の補助 ----
 
     private static MainWindow Show(params string[] args)
     {
-        // Program/App と同じく、コマンドライン引数を MainWindow に渡す
+        // Program/App と同じく、コマンドライン引数を MainWindow に渡し、ライフタイムの MainWindow にして表示する
         var window = new MainWindow(args);
+        ((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).MainWindow = window;
         window.Show();
         Pump();
         return window;
