@@ -204,6 +204,35 @@ public class SuiteTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void Excel_NameBoxAndFormulaBarEnterCells_TypingIntoASpillKeepsTheValue()
+    {
+        var window = Show();
+        Click(window, Find<Button>(window, b => (string?)b.Content == "新しいブックを作成"));
+        var excel = Active<ExcelWorkspaceControl>(window);
+        void Enter(string cell, string text)
+        {
+            foreach (var (box, value) in new[] { ("NameBox", cell), ("FormulaBarBox", text) })
+            {
+                var input = excel.FindControl<TextBox>(box)!;
+                Click(window, input);
+                input.Text = string.Empty;
+                window.KeyTextInput(value);
+                window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+                Pump();
+            }
+        }
+
+        Enter("A1", "=SEQUENCE(3)");
+        var sheet = excel.GetVisualDescendants().OfType<SpreadsheetGridControl>().Single().Worksheet;
+        Assert.Equal("3", sheet.GetCell(3, 1).Value);
+
+        // スピル範囲に入力した値は再計算で消えず、元の数式が #SPILL! になる
+        Enter("A2", "x");
+        Assert.Equal("x", sheet.GetCell(2, 1).Value);
+        Assert.Equal("#SPILL!", sheet.GetCell(1, 1).Value);
+    }
+
+    [AvaloniaFact]
     public void VbaInputBox_WaitsForTheTypedAnswerAndTheMacroGoesOn()
     {
         var window = Show();
@@ -212,6 +241,8 @@ public class SuiteTests : IDisposable
         Click(window, Find<TabItem>(excel, t => (string?)t.Header == "開発 (VBA)"));
         Click(window, Find<Button>(excel, b => (string?)b.Content == "Visual Basic エディタ (⌥F11)"));
         var ide = Assert.IsType<VbaIdeWindow>(Assert.Single(window.OwnedWindows));
+        Pump();
+        Assert.False(excel.IsModified); // エディタを開いただけでは変更にならない
         Click(ide, ide.FindControl<TextBox>("CodeTextBox")!);
         ide.KeyPressQwerty(PhysicalKey.A, RawInputModifiers.Control);
         ide.KeyTextInput("Sub Ask()\nx = InputBox(\"name?\")\nRange(\"A1\").Value = x\nEnd Sub\n");

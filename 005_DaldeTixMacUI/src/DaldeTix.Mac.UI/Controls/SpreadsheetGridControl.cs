@@ -267,6 +267,7 @@ public sealed class SpreadsheetGridControl : Grid
     public void ApplyCellInput(int row, int col, string text)
     {
         var cell = _worksheet.GetCell(row, col);
+        cell.SpillOwnerKey = string.Empty;
         if (text.StartsWith('='))
         {
             cell.Formula = text;

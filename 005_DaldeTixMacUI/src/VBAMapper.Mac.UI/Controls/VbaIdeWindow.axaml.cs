@@ -65,6 +65,7 @@ public partial class VbaIdeWindow : Window
     {
         if (_suppressCodeChange) return;
         if (ModuleListBox.SelectedItem is not VbaModuleModel mod) return;
+        if (mod.Code == (CodeTextBox.Text ?? string.Empty)) return; // Avalonia は TextChanged を後から通知する: 変化のない通知は無視
         mod.Code = CodeTextBox.Text ?? string.Empty;
         ClearRawVbaBytes();
         _onExecutedOrChanged?.Invoke();

@@ -242,6 +242,7 @@ public sealed class SpreadsheetGridControl : System.Windows.Controls.Grid
     public void ApplyCellInput(int row, int col, string text)
     {
         var cell = _worksheet.GetCell(row, col);
+        cell.SpillOwnerKey = string.Empty;
         if (text.StartsWith('='))
         {
             cell.Formula = text;
