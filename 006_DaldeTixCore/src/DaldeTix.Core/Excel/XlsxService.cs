@@ -113,14 +113,7 @@ public sealed class XlsxService
             dv.AllowedValues = ResolveListSource(source, sheet, model);
         }
 
-        if (wbPart.VbaProjectPart is { } vbaPart)
-        {
-            using Stream vbaStream = vbaPart.GetStream();
-            using MemoryStream ms = new();
-            vbaStream.CopyTo(ms);
-            model.RawVbaProjectBytes = ms.ToArray();
-            model.VbaModules = VbaProjectBinaryCodec.ExtractModules(model.RawVbaProjectBytes);
-        }
+        (model.RawVbaProjectBytes, model.VbaModules) = VbaProjectPartIO.Read(wbPart.VbaProjectPart);
 
         if (model.Worksheets.Count == 0)
         {
@@ -619,15 +612,8 @@ public sealed class XlsxService
                         break;
                     }
                 case Xdr.AbsoluteAnchor abs when abs.Position != null && abs.Extent != null:
-                    {
-                        long x0 = abs.Position.X?.Value ?? 0, y0 = abs.Position.Y?.Value ?? 0;
-                        var (fc, fco) = Advance(ws, 1, 0, x0, false);
-                        var (fr, fro) = Advance(ws, 1, 0, y0, true);
-                        var (tc, tco) = Advance(ws, 1, 0, x0 + (abs.Extent.Cx?.Value ?? 0), false);
-                        var (tr, tro) = Advance(ws, 1, 0, y0 + (abs.Extent.Cy?.Value ?? 0), true);
-                        anchor = new Anchor(fr, fro, fc, fco, tr, tro, tc, tco);
-                        break;
-                    }
+                    anchor = AnchorOfRect(ws, abs.Position.X?.Value ?? 0, abs.Position.Y?.Value ?? 0, abs.Extent.Cx?.Value ?? 0, abs.Extent.Cy?.Value ?? 0);
+                    break;
                 default:
                     continue;
             }
@@ -981,15 +967,7 @@ public sealed class XlsxService
         // マクロ有効形式なら VBA プロジェクトを埋め込む
         if (docType == SpreadsheetDocumentType.MacroEnabledWorkbook || docType == SpreadsheetDocumentType.MacroEnabledTemplate || docType == SpreadsheetDocumentType.AddIn)
         {
-            byte[]? rawVba = model.RawVbaProjectBytes is { Length: > 0 } raw && IsVbaProjectContainer(raw)
-                ? raw
-                : (model.VbaModules.Count > 0 ? VbaProjectBinaryCodec.BuildProjectBinary(model.VbaModules) : null);
-            if (rawVba is { Length: > 0 })
-            {
-                VbaProjectPart vbaPart = wbPart.AddNewPart<VbaProjectPart>();
-                using MemoryStream ms = new(rawVba);
-                vbaPart.FeedData(ms);
-            }
+            VbaProjectPartIO.Write(wbPart, model.RawVbaProjectBytes is { } raw && IsVbaProjectContainer(raw) ? raw : null, model.VbaModules);
         }
     }
 
@@ -1524,11 +1502,16 @@ public sealed class XlsxService
 
         long x0 = DistanceEmu(ws, 1, 0, a.FromCol, a.FromColOff, false), y0 = DistanceEmu(ws, 1, 0, a.FromRow, a.FromRowOff, true);
         long w = DistanceEmu(ws, a.FromCol, a.FromColOff, a.ToCol, a.ToColOff, false), h = DistanceEmu(ws, a.FromRow, a.FromRowOff, a.ToRow, a.ToRowOff, true);
-        long left = x0 + (long)(s.RelX * w), top = y0 + (long)(s.RelY * h);
-        var (fc, fco) = Advance(ws, 1, 0, left, false);
-        var (fr, fro) = Advance(ws, 1, 0, top, true);
-        var (tc, tco) = Advance(ws, 1, 0, left + (long)(s.RelW * w), false);
-        var (tr, tro) = Advance(ws, 1, 0, top + (long)(s.RelH * h), true);
+        return AnchorOfRect(ws, x0 + (long)(s.RelX * w), y0 + (long)(s.RelY * h), (long)(s.RelW * w), (long)(s.RelH * h));
+    }
+
+    /// <summary>シート左上からの EMU 矩形（x, y, cx, cy）をセルアンカーへ</summary>
+    private static Anchor AnchorOfRect(SpreadsheetWorksheetModel ws, long x, long y, long cx, long cy)
+    {
+        var (fc, fco) = Advance(ws, 1, 0, x, false);
+        var (fr, fro) = Advance(ws, 1, 0, y, true);
+        var (tc, tco) = Advance(ws, 1, 0, x + cx, false);
+        var (tr, tro) = Advance(ws, 1, 0, y + cy, true);
         return new Anchor(fr, fro, fc, fco, tr, tro, tc, tco);
     }
 
@@ -1873,8 +1856,7 @@ public sealed class XlsxService
 
         return MapOutsideQuotes(formula, seg => CellRefRegex.Replace(seg, m =>
         {
-            int col = 0;
-            foreach (char ch in m.Groups[2].Value) col = col * 26 + (char.ToUpperInvariant(ch) - 'A' + 1);
+            int col = Formula.CalculationEngine.ColumnLettersToIndex(m.Groups[2].Value);
             if (!int.TryParse(m.Groups[4].Value, out int row) || col > MaxCols || row < 1 || row > MaxRows)
             {
                 return m.Value;

@@ -126,17 +126,7 @@ public static partial class PresentationIO
 
         // VBA プロジェクト（.pptm）: 読み込んだ生バイトを優先、無ければモジュールから組み立てる
         if (docType == PresentationDocumentType.MacroEnabledPresentation)
-        {
-            var rawVba = model.RawVbaProjectBytes is { Length: > 0 }
-                ? model.RawVbaProjectBytes
-                : (model.VbaModules.Count > 0 ? VbaProjectBinaryCodec.BuildProjectBinary(model.VbaModules) : null);
-            if (rawVba is { Length: > 0 })
-            {
-                var vbaPart = presPart.AddNewPart<VbaProjectPart>();
-                using var ms = new MemoryStream(rawVba);
-                vbaPart.FeedData(ms);
-            }
-        }
+            VbaProjectPartIO.Write(presPart, model.RawVbaProjectBytes, model.VbaModules);
     }
 
     private static Slide BuildSlide(SlideModel slide, SlidePart slidePart, SlideGeometry geo)

@@ -96,14 +96,7 @@ public static partial class PresentationIO
         }
 
         // VBA プロジェクト（.pptm）
-        if (presPart.VbaProjectPart != null)
-        {
-            using var vbaStream = presPart.VbaProjectPart.GetStream();
-            using var ms = new MemoryStream();
-            vbaStream.CopyTo(ms);
-            model.RawVbaProjectBytes = ms.ToArray();
-            model.VbaModules = VbaProjectBinaryCodec.ExtractModules(model.RawVbaProjectBytes);
-        }
+        (model.RawVbaProjectBytes, model.VbaModules) = VbaProjectPartIO.Read(presPart.VbaProjectPart);
 
         return model;
     }

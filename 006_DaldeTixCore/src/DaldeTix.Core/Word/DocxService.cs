@@ -111,14 +111,7 @@ public sealed class DocxService
         }
 
         // Extract VBA macro bytes as raw container
-        if (mainPart.VbaProjectPart != null)
-        {
-            using var vbaStream = mainPart.VbaProjectPart.GetStream();
-            using var ms = new MemoryStream();
-            vbaStream.CopyTo(ms);
-            model.RawVbaProjectBytes = ms.ToArray();
-            model.VbaModules = VbaProjectBinaryCodec.ExtractModules(model.RawVbaProjectBytes);
-        }
+        (model.RawVbaProjectBytes, model.VbaModules) = VbaProjectPartIO.Read(mainPart.VbaProjectPart);
 
         return model;
     }
@@ -217,16 +210,7 @@ public sealed class DocxService
         // Embed VBA project if present
         if (docType == WordprocessingDocumentType.MacroEnabledDocument)
         {
-            var rawVba = model.RawVbaProjectBytes != null && model.RawVbaProjectBytes.Length > 0
-                ? model.RawVbaProjectBytes
-                : (model.VbaModules.Count > 0 ? VbaProjectBinaryCodec.BuildProjectBinary(model.VbaModules) : null);
-
-            if (rawVba != null && rawVba.Length > 0)
-            {
-                var vbaPart = mainPart.AddNewPart<VbaProjectPart>();
-                using var ms = new MemoryStream(rawVba);
-                vbaPart.FeedData(ms);
-            }
+            VbaProjectPartIO.Write(mainPart, model.RawVbaProjectBytes, model.VbaModules);
         }
 
         mainPart.Document.Save();
