@@ -1,5 +1,8 @@
 using DaldeTix.Core.Models;
 using DaldeTix.Core.Word;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using W = DocumentFormat.OpenXml.Wordprocessing;
 
 namespace DaldeTix.Core.Tests;
 
@@ -84,5 +87,38 @@ public class WordFormatTests
         var doc = RoundTrip(ext);
 
         Assert.Equal(["太字赤 and italic", "日本語の段落です。", "見出し\tB", "1\t値", "末尾"], Texts(doc));
+    }
+
+    [Fact]
+    public void Docx_WordAttributesResolve_ThemeColourHighlightNumberingAndLandscapeSaveAgain()
+    {
+        // Word が書く属性: テーマ色・蛍光ペン・番号付き段落・横向き
+        string path = Path.Combine(Path.GetTempPath(), $"daldetix-{Guid.NewGuid():N}.docx");
+        try
+        {
+            using (var pkg = WordprocessingDocument.Create(path, WordprocessingDocumentType.Document))
+            {
+                var main = pkg.AddMainDocumentPart();
+                main.AddNewPart<NumberingDefinitionsPart>().Numbering = new W.Numbering(
+                    new W.AbstractNum(new W.Level(new W.NumberingFormat { Val = W.NumberFormatValues.Decimal }) { LevelIndex = 0 }) { AbstractNumberId = 1 },
+                    new W.NumberingInstance(new W.AbstractNumId { Val = 1 }) { NumberID = 1 });
+                var run = new W.Run(new W.RunProperties(new W.Color { Val = "auto", ThemeColor = W.ThemeColorValues.Accent2 }, new W.Highlight { Val = W.HighlightColorValues.Yellow }), new W.Text("色"));
+                var item = new W.Paragraph(new W.ParagraphProperties(new W.NumberingProperties(new W.NumberingLevelReference { Val = 0 }, new W.NumberingId { Val = 1 })), new W.Run(new W.Text("一")));
+                main.Document = new W.Document(new W.Body(new W.Paragraph(run), item,
+                    new W.SectionProperties(new W.PageSize { Width = 16838, Height = 11906, Orient = W.PageOrientationValues.Landscape })));
+            }
+
+            var doc = WordDocumentIO.Load(path);
+            var colored = doc.Paragraphs[0].Runs[0];
+            Assert.Equal("ED7D31", colored.TextColorHex); // テーマ無しの既定 accent2
+            Assert.Equal("FFFF00", colored.HighlightColorHex);
+            Assert.Equal("1. ", doc.Paragraphs[1].ListMarkerText);
+            Assert.True(doc.Section.IsLandscape);
+
+            doc.Section.IsLandscape = false; // 画面で縦向きにして保存し直す
+            WordDocumentIO.Save(doc, path);
+            Assert.False(WordDocumentIO.Load(path).Section.IsLandscape);
+        }
+        finally { File.Delete(path); }
     }
 }

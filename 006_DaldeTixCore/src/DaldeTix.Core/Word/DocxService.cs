@@ -228,7 +228,7 @@ public sealed class DocxService
                 if (pgSz.Height != null) model.Section.PageHeightPt = pgSz.Height.Value / 20.0;
                 if (pgSz.Orient != null)
                 {
-                    model.Section.Orient = pgSz.Orient.Value.ToString();
+                    model.Section.Orient = pgSz.Orient.InnerText;
                     model.Section.IsLandscape = pgSz.Orient.Value == PageOrientationValues.Landscape;
                 }
             }
@@ -307,13 +307,9 @@ public sealed class DocxService
             Width = (uint)(model.Section.PageWidthPt * 20),
             Height = (uint)(model.Section.PageHeightPt * 20)
         };
-        if (!string.IsNullOrEmpty(model.Section.Orient) && Enum.TryParse<PageOrientationValues>(model.Section.Orient, true, out var orient))
+        if (!string.IsNullOrEmpty(model.Section.Orient) || model.Section.IsLandscape)
         {
-            pgSz.Orient = orient;
-        }
-        else if (model.Section.IsLandscape)
-        {
-            pgSz.Orient = PageOrientationValues.Landscape;
+            pgSz.Orient = model.Section.IsLandscape ? PageOrientationValues.Landscape : PageOrientationValues.Portrait;
         }
         sectPr.AppendChild(pgSz);
 
@@ -738,7 +734,7 @@ public sealed class DocxService
                         UnderlineKind.Single;
         }
 
-        string highlight = rPr?.Highlight?.Val != null ? OfficeThemePalette.ResolveWordHighlightColor(rPr.Highlight.Val.Value.ToString()) : string.Empty;
+        string highlight = rPr?.Highlight?.Val != null ? OfficeThemePalette.ResolveWordHighlightColor(rPr.Highlight.Val.InnerText) : string.Empty;
 
         VerticalScriptKind scriptKind = VerticalScriptKind.Normal;
         if (rPr?.VerticalTextAlignment?.Val != null)
@@ -797,7 +793,7 @@ public sealed class DocxService
             {
                 var abs = numbering.Elements<AbstractNum>().FirstOrDefault(a => a.AbstractNumberId?.Value == absId);
                 var lvl = abs?.Elements<Level>().FirstOrDefault(l => l.LevelIndex?.Value == level);
-                type = lvl?.NumberingFormat?.Val?.Value.ToString().ToLowerInvariant() ?? "bullet";
+                type = lvl?.NumberingFormat?.Val?.InnerText?.ToLowerInvariant() ?? "bullet";
             }
         }
 
@@ -831,7 +827,7 @@ public sealed class DocxService
 
         if (color.ThemeColor != null)
         {
-            return palette.ResolveSchemeName(color.ThemeColor.Value.ToString());
+            return palette.ResolveSchemeName(color.ThemeColor.InnerText);
         }
 
         return string.Empty;
@@ -889,7 +885,7 @@ public sealed class DocxService
             string fillHex = "FFFFFF";
             var solidFill = spPr?.GetFirstChild<SolidFill>();
             var rgbHex = solidFill?.GetFirstChild<RgbColorModelHex>()?.Val?.Value;
-            var schemeColor = solidFill?.GetFirstChild<SchemeColor>()?.Val?.Value.ToString();
+            var schemeColor = solidFill?.GetFirstChild<SchemeColor>()?.Val?.InnerText;
             if (!string.IsNullOrEmpty(rgbHex)) fillHex = rgbHex;
             else if (!string.IsNullOrEmpty(schemeColor)) fillHex = palette.ResolveSchemeName(schemeColor);
 
