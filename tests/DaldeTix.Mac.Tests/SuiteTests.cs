@@ -7,6 +7,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using DaldeTix.Core.Addins;
 using DaldeTix.Core.Common;
 using DaldeTix.Core.Excel;
 using DaldeTix.Core.Models;
@@ -15,6 +16,7 @@ using DaldeTix.Core.Word;
 using DaldeTix.Core.Word.Layout;
 using DaldeTix.Mac.App;
 using DaldeTix.Mac.UI.Controls;
+using DaldeTix.Mac.UI.Platform;
 using DaldeTix.Mac.UI.Workspaces;
 
 [assembly: AvaloniaTestApplication(typeof(DaldeTix.Mac.Tests.TestAppBuilder))]
@@ -264,6 +266,32 @@ public class SuiteTests : IDisposable
         Assert.Empty(ide.OwnedWindows);
         Assert.Equal("太郎", excel.GetVisualDescendants().OfType<SpreadsheetGridControl>().Single().Worksheet.GetCell(1, 1).Value);
         ide.Close();
+    }
+
+    [AvaloniaFact]
+    public void WebAddin_InstalledManifestGetsARibbonButton_ItsPaneShowsTheFallbackOffMac()
+    {
+        // アドイン管理ダイアログの「追加」と同じく manifest.xml を登録してから Word タブを開く
+        var addin = OfficeAddinManager.InstallFromFile(Save("manifest.xml", path => File.WriteAllText(path, """
+            <OfficeApp xmlns="http://schemas.microsoft.com/office/appforoffice/1.1">
+              <Id>daldetix-test-addin</Id><ProviderName>Contoso</ProviderName><DisplayName DefaultValue="校正パネル" />
+              <Hosts><Host Name="Document" /></Hosts>
+              <DefaultSettings><SourceLocation DefaultValue="https://localhost:3000/taskpane.html" /></DefaultSettings>
+            </OfficeApp>
+            """)));
+        var window = Show();
+        Click(window, Find<Button>(window, b => (string?)b.Content == "新しい文書を作成"));
+        var word = Active<WordWorkspaceControl>(window);
+        Click(window, Find<TabItem>(word, t => (string?)t.Header == "アドイン"));
+        Click(window, Find<Button>(word.FindControl<StackPanel>("AddinButtonsPanel")!, b => (string?)b.Content == "校正パネル"));
+
+        // macOS 以外では WKWebView の代わりに案内文を出し、空のネイティブ窓 (X11 では黒い箱) は隠す
+        var pane = word.FindControl<OfficeAddinHostPane>("AddinHostPane")!;
+        Assert.True(pane.IsVisible);
+        Assert.Equal("校正パネル", pane.FindControl<TextBlock>("AddinTitleText")!.Text);
+        Assert.True(pane.FindControl<TextBlock>("FallbackText")!.IsEffectivelyVisible);
+        Assert.False(pane.FindControl<MacNativeWebViewHost>("AddinWebView")!.IsVisible);
+        OfficeAddinManager.Remove(addin.Id);
     }
 
     // ---- 操作の補助 ----

@@ -62,6 +62,7 @@ public partial class OfficeAddinHostPane : UserControl
 
         if (!OperatingSystem.IsMacOS())
         {
+            AddinWebView.IsVisible = false; // macOS 以外では空のネイティブ窓が案内文を覆うので出さない
             FallbackText.IsVisible = true;
             FallbackText.Text = "WKWebView Web Add-in ホストは macOS 実行時に有効になります。";
             HostStatusText.Text = "非macOS環境";
