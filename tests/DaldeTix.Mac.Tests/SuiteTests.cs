@@ -20,6 +20,7 @@ using DaldeTix.Mac.UI.Platform;
 using DaldeTix.Mac.UI.Workspaces;
 
 [assembly: AvaloniaTestApplication(typeof(DaldeTix.Mac.Tests.TestAppBuilder))]
+[assembly: CollectionBehavior(DisableTestParallelization = true)] // 画面と設定を共有するので試験は一つずつ
 
 namespace DaldeTix.Mac.Tests;
 
@@ -296,7 +297,7 @@ public class SuiteTests : IDisposable
 
     // ---- 操作の補助 ----
 
-    private static MainWindow Show(params string[] args)
+    internal static MainWindow Show(params string[] args)
     {
         // Program/App と同じく、コマンドライン引数を MainWindow に渡し、ライフタイムの MainWindow にして表示する
         var window = new MainWindow(args);
@@ -306,14 +307,14 @@ public class SuiteTests : IDisposable
         return window;
     }
 
-    private static void Pump()
+    internal static void Pump()
     {
         Dispatcher.UIThread.RunJobs();
         AvaloniaHeadlessPlatform.ForceRenderTimerTick();
         Dispatcher.UIThread.RunJobs();
     }
 
-    private static void Click(TopLevel top, Control target)
+    internal static void Click(TopLevel top, Control target)
     {
         target.BringIntoView();
         Pump();
@@ -323,17 +324,17 @@ public class SuiteTests : IDisposable
         Pump();
     }
 
-    private static T Find<T>(Visual root, Func<T, bool> match, bool last = false) where T : Control
+    internal static T Find<T>(Visual root, Func<T, bool> match, bool last = false) where T : Control
     {
         var found = root.GetVisualDescendants().OfType<T>().Where(c => c.IsEffectivelyVisible && match(c));
         return last ? found.Last() : found.First();
     }
 
-    private static T Active<T>(MainWindow window)
+    internal static T Active<T>(MainWindow window)
         => Assert.IsType<T>(window.FindControl<ContentControl>("ActiveWorkspacePresenter")!.Content);
 
     // MacDialogHelper の問い合わせダイアログ (MainWindow が持ち主) のボタンを押す
-    private static void AnswerDialog(Window owner, string button)
+    internal static void AnswerDialog(Window owner, string button)
     {
         var dialog = Assert.Single(owner.OwnedWindows);
         Click(dialog, Find<Button>(dialog, b => (string?)b.Content == button));
@@ -341,7 +342,7 @@ public class SuiteTests : IDisposable
     }
 
     // Word の画面に描かれている本文 (ページのレイアウトの行)
-    private static string WordText(WordWorkspaceControl word)
+    internal static string WordText(WordWorkspaceControl word)
         => string.Concat(word.GetVisualDescendants().OfType<DocumentPageCanvas>()
             .SelectMany(c => c.PageData!.Blocks.OfType<ParagraphLayout>())
             .SelectMany(p => p.Lines).SelectMany(l => l.Runs).Select(r => r.Text));
