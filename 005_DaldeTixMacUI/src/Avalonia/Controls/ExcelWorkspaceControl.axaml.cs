@@ -183,7 +183,7 @@ namespace DaldeTix.Mac.UI.Workspaces
             foreach (var kv in src.Cells.Values) { dup.SetCellValue(kv.Row, kv.Column, kv.Value, kv.Formula); dup.GetCell(kv.Row, kv.Column).NumberFormat = kv.NumberFormat; }
             _workbook.Worksheets.Add(dup); _workbook.ActiveSheetIndex = _workbook.Worksheets.Count - 1; _isModified = true; BindWorkbook(); NotifyStateChanged();
         }
-        private void DeleteSheet(int idx) { if (_workbook.Worksheets.Count > 1) { _workbook.Worksheets.RemoveAt(idx); _workbook.ActiveSheetIndex = Math.Clamp(_workbook.ActiveSheetIndex, 0, _workbook.Worksheets.Count - 1); _isModified = true; BindWorkbook(); NotifyStateChanged(); } }
+        private void DeleteSheet(int idx) { if (_workbook.Worksheets.Count > 1) { _workbook.Worksheets.RemoveAt(idx); _workbook.ActiveSheetIndex = Math.Clamp(_workbook.ActiveSheetIndex - (idx < _workbook.ActiveSheetIndex ? 1 : 0), 0, _workbook.Worksheets.Count - 1); _isModified = true; BindWorkbook(); NotifyStateChanged(); } }
 
         private void OnAddSheetClick(object sender, RoutedEventArgs e)
         {

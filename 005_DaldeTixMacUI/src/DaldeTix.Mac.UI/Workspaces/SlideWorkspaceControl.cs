@@ -227,7 +227,7 @@ namespace DaldeTix.Mac.UI.Workspaces
                     Child = new Viewbox { Child = virtualCanvas }
                 };
 
-                var cellPanel = new StackPanel { Orientation = Orientation.Vertical, Margin = new Thickness(0, 0, 0, 10), Cursor = new Cursor(StandardCursorType.Hand) };
+                var cellPanel = new StackPanel { Orientation = Orientation.Vertical, Margin = new Thickness(0, 0, 0, 10), Background = Brushes.Transparent, Cursor = new Cursor(StandardCursorType.Hand) };
                 cellPanel.Children.Add(thumbFrame);
                 cellPanel.Children.Add(new TextBlock { Text = $"{idx + 1}. {slide.Title}", FontSize = 11, FontWeight = isSelected ? FontWeight.Bold : FontWeight.Normal, Foreground = isSelected ? new SolidColorBrush(Color.FromRgb(196, 62, 28)) : new SolidColorBrush(Color.FromRgb(55, 65, 81)), TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis, Margin = new Thickness(2, 3, 2, 0) });
 

@@ -69,11 +69,12 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
         {
             foreach (var r in p.Runs)
             {
-                if (r.Text.Contains(req.FindText, comparison))
+                int at = r.Text.IndexOf(req.FindText, comparison);
+                if (at >= 0)
                 {
                     if (replacedCount == 0) RecordUndo();
-                    r.Text = r.Text.Replace(req.FindText, req.ReplaceText, comparison);
-                    replacedCount++;
+                    replacedCount += single ? 1 : (r.Text.Length - r.Text.Replace(req.FindText, "", comparison).Length) / req.FindText.Length;
+                    r.Text = single ? r.Text.Remove(at, req.FindText.Length).Insert(at, req.ReplaceText) : r.Text.Replace(req.FindText, req.ReplaceText, comparison);
                     if (single) break;
                 }
             }

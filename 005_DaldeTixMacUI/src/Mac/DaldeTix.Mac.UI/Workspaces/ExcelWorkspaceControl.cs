@@ -114,6 +114,9 @@ public partial class ExcelWorkspaceControl : UserControl, IDocumentWorkspace
 
     private void OnUnmergeCellsClick(object? sender, RoutedEventArgs e)
     {
+        // Drop the merged ranges the selection touches too (the grid and the save read MergedRanges)
+        _workbook.ActiveSheet.MergedRanges.RemoveAll(m => m.Split(':') is [var a, var b] && FormulaEvaluator.ParseCellReference(a) is var (r1, c1) && FormulaEvaluator.ParseCellReference(b) is var (r2, c2)
+            && r1 <= GridControl.SelMaxRow && r2 >= GridControl.SelMinRow && c1 <= GridControl.SelMaxCol && c2 >= GridControl.SelMinCol);
         ApplyToSelection(c =>
         {
             c.IsMergedOrigin = false;
@@ -253,7 +256,7 @@ public partial class ExcelWorkspaceControl : UserControl, IDocumentWorkspace
         }
 
         var sorted = descending
-            ? rowsData.OrderByDescending(row => ParseSortKey(row.FirstOrDefault(x => x.Column == col)?.Value)).ToList()
+            ? rowsData.OrderBy(row => ParseSortKey(row.FirstOrDefault(x => x.Column == col)?.Value).SortType == 2).ThenByDescending(row => ParseSortKey(row.FirstOrDefault(x => x.Column == col)?.Value)).ToList() // Empty at bottom in both orders
             : rowsData.OrderBy(row => ParseSortKey(row.FirstOrDefault(x => x.Column == col)?.Value)).ToList();
 
         var dest = startRow;

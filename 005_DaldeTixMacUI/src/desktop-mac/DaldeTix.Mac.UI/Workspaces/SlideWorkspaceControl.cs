@@ -322,7 +322,7 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
         var win = TopLevel.GetTopLevel(this) as Window;
         int slideIdx = fromStart ? 0 : _currentSlideIdx;
         
-        var showWin = new Window { SystemDecorations = SystemDecorations.None, WindowState = WindowState.FullScreen, Background = Brushes.Black, Topmost = true };
+        var showWin = new Window { SystemDecorations = SystemDecorations.None, WindowState = WindowState.FullScreen, Background = Brushes.Black, Topmost = true, Focusable = true };
         var showCanvas = new Canvas { Width = 960, Height = 540 };
         var vbox = new Viewbox { Child = showCanvas, Stretch = Stretch.Uniform };
         showWin.Content = vbox;
@@ -431,7 +431,7 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
             WindowState = WindowState.FullScreen,
             Background = Brushes.Black,
             Topmost = true,
-            CanResize = false
+            CanResize = false, Focusable = true
         };
         win.Closed += (_, _) => _isPresenting = false;
 
