@@ -314,7 +314,7 @@ public partial class ExcelWorkspaceControl : UserControl, IDocumentWorkspace
     {
         if (_workbook.Worksheets.Count <= 1) return;
         _workbook.Worksheets.RemoveAt(idx);
-        _workbook.ActiveSheetIndex = Math.Clamp(_workbook.ActiveSheetIndex, 0, _workbook.Worksheets.Count - 1);
+        _workbook.ActiveSheetIndex = Math.Clamp(_workbook.ActiveSheetIndex - (idx < _workbook.ActiveSheetIndex ? 1 : 0), 0, _workbook.Worksheets.Count - 1);
         _isModified = true;
         BindWorkbook();
         NotifyStateChanged();
@@ -490,6 +490,9 @@ public partial class ExcelWorkspaceControl : UserControl, IDocumentWorkspace
 
     private void OnUnmergeCellsClick(object sender, RoutedEventArgs e)
     {
+        // Drop the merged ranges the selection touches too (the grid and the save read MergedRanges)
+        _workbook.ActiveSheet.MergedRanges.RemoveAll(m => m.Split(':') is [var a, var b] && FormulaEvaluator.ParseCellReference(a) is var (r1, c1) && FormulaEvaluator.ParseCellReference(b) is var (r2, c2)
+            && r1 <= GridControl.SelMaxRow && r2 >= GridControl.SelMinRow && c1 <= GridControl.SelMaxCol && c2 >= GridControl.SelMinCol);
         ApplyToSelection(c => { c.IsMergedOrigin = false; c.IsMergedChild = false; c.MergeAcross = 0; c.MergeDown = 0; });
     }
 
@@ -620,7 +623,7 @@ public partial class ExcelWorkspaceControl : UserControl, IDocumentWorkspace
         }
 
         var ordered = descending
-            ? rows.OrderByDescending(row => ParseSortKey(row.FirstOrDefault(x => x.Column == col)?.Value))
+            ? rows.OrderBy(row => ParseSortKey(row.FirstOrDefault(x => x.Column == col)?.Value).Type == 2).ThenByDescending(row => ParseSortKey(row.FirstOrDefault(x => x.Column == col)?.Value)) // Empty at bottom in both orders
             : rows.OrderBy(row => ParseSortKey(row.FirstOrDefault(x => x.Column == col)?.Value));
 
         int writeR = startRow;

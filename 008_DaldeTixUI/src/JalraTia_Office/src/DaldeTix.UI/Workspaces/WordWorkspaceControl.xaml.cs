@@ -1327,11 +1327,12 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
         {
             foreach (var r in p.Runs)
             {
-                if (r.Text.Contains(req.FindText, cmp))
+                int at = r.Text.IndexOf(req.FindText, cmp);
+                if (at >= 0)
                 {
                     if (count == 0) RecordUndo();
-                    r.Text = r.Text.Replace(req.FindText, req.ReplaceText, cmp);
-                    count++;
+                    count += single ? 1 : (r.Text.Length - r.Text.Replace(req.FindText, "", cmp).Length) / req.FindText.Length;
+                    r.Text = single ? r.Text.Remove(at, req.FindText.Length).Insert(at, req.ReplaceText) : r.Text.Replace(req.FindText, req.ReplaceText, cmp);
                     if (single)
                     {
                         break;
