@@ -1,4 +1,5 @@
 using DaldeTix.Core.Excel;
+using DaldeTix.Core.PowerPoint;
 using DaldeTix.Core.VBA;
 using DaldeTix.Core.Word;
 
@@ -118,5 +119,28 @@ public class VbaTests
         var table = Assert.IsType<WordTableModel>(doc.Blocks[^1]);
         Assert.Equal("セル", table.Rows[1][0].Text);
         Assert.Equal(["本文 1"], printed);
+    }
+
+    [Fact]
+    public void ExecuteSlideMacro_AddsSlidesAndEditsThemByIndex()
+    {
+        var pres = new PresentationModel();
+        const string code = """
+            Sub Build()
+                ActivePresentation.Slides.Add
+                ActivePresentation.Slides(2).Title = "まとめ"
+                Slides(1).Notes = "話すこと"
+                Dim s
+                Set s = Slides(2).Shapes.AddTextbox(1, 40, 50, 300, 60)
+                s.Text = "本文"
+            End Sub
+            """;
+
+        VbaEditorService.ExecuteSlideMacro([new VbaModuleModel { Code = code }], "Build", pres);
+
+        Assert.Equal(2, pres.Slides.Count);
+        Assert.Equal("まとめ", pres.Slides[1].Title);
+        Assert.Equal("話すこと", pres.Slides[0].Notes);
+        Assert.Equal("本文", pres.Slides[1].Shapes[^1].Text);
     }
 }

@@ -1039,6 +1039,8 @@ public sealed class VbaInterpreter
             }
             case "WORKBOOKS":
                 return _runtime.Workbook != null ? new VbaWorkbook(_runtime, _runtime.Workbook) : null;
+            case "SLIDES":
+                return _runtime.Presentation != null ? new VbaSlides(_runtime.Presentation).InvokeMethod("Item", args) : null;
             case "EVALUATE":
                 return args.Count > 0 ? _runtime.EvaluateExcelFormula(VbaValueHelper.ToStr(args[0])) : null;
         }

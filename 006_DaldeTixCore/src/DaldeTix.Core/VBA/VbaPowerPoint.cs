@@ -23,7 +23,8 @@ public sealed class VbaPresentation : IVbaObject
             Presentation.Title = VbaValueHelper.ToStr(value);
     }
 
-    public object? InvokeMethod(string name, List<object?> args) => null;
+    public object? InvokeMethod(string name, List<object?> args)
+        => name.Equals("Slides", StringComparison.OrdinalIgnoreCase) ? new VbaSlides(Presentation).InvokeMethod("Item", args) : null;
     public object? GetDefaultValue() => Presentation.Title;
     public void SetDefaultValue(object? value) { }
 }
