@@ -190,6 +190,15 @@ public class SlideJobTests : IDisposable
 
     // ---- 補助 ----
 
+    [AvaloniaFact]
+    public void ClickingAShapeAlreadyOnTheSlide_SelectsItForFormatting()
+    {
+        var (window, slide) = NewSlide();
+        Click(window, Find<TextBox>(Canvas(slide), t => t.Text == "サブタイトルを入力してください"));
+        Ribbon(window, slide, "ホーム", "B");
+        Assert.Equal(FontWeight.Bold, Find<TextBox>(Canvas(slide), t => t.Text == "サブタイトルを入力してください").FontWeight);
+    }
+
     private static (MainWindow, SlideWorkspaceControl) NewSlide()
     {
         var window = Show();

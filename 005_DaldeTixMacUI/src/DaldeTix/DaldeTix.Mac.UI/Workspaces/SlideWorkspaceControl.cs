@@ -96,6 +96,7 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
                 if (model == CurrentSlide.Shapes.FirstOrDefault()) CurrentSlide.Title = model.Text.Split('\n')[0];
                 NotifyStateChanged();
             };
+            textBox.GotFocus += (_, _) => { if (_selectedShape != model) { _selectedShape = model; SyncControlsFromSlide(); } }; // 文字欄がクリックを受け取るので、そのフォーカスで図形を選ぶ
             textBox.LostFocus += (_, _) => RebuildThumbnails();
             baseGrid.Children.Add(textBox);
         }
