@@ -437,6 +437,7 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
                 if (model == CurrentSlide.Shapes.FirstOrDefault()) CurrentSlide.Title = tb.Text.Split('\n')[0];
                 NotifyStateChanged();
             };
+            tb.GotFocus += (_, _) => { if (_selectedShape != model) { _selectedShape = model; SyncControlsFromSlide(); } }; // 文字欄がクリックを受け取るので、そのフォーカスで図形を選ぶ
             tb.LostFocus += (_, _) => RebuildThumbnails();
             grid2.Children.Add(tb);
         }
