@@ -1,5 +1,8 @@
 using DaldeTix.Core.Excel;
 
+// 関数表は初回の評価で一度だけ (プログラムでは UI スレッドから) 登録されるので、試験も一つずつ流す
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DaldeTix.Core.Tests;
 
 public class FormulaTests
