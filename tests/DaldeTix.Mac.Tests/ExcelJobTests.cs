@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -52,17 +51,8 @@ public class ExcelJobTests : IDisposable
         Book();
         SelectCells(1, 1, 2, 2);
         Press(_excel, "B");
-        Popup? popup = null;
-        using (Popup.IsOpenProperty.Changed.AddClassHandler<Popup>((p, _) => popup = p))
-        {
-            Click(_window, _excel.FindControl<ColorPickerButton>("FillColorBtn")!);
-            var swatch = Find<Button>(popup!.Child!, b => ToolTip.GetTip(b) as string == "#FFFF00");
-            Click(TopLevel.GetTopLevel(swatch)!, swatch);
-        }
-        var numFmt = _excel.FindControl<ComboBox>("NumFmtCombo")!;
-        Click(_window, numFmt);
-        var item = numFmt.Items.Cast<ComboBoxItem>().Single(i => i.Content as string == "数値 (#,##0)");
-        Click(TopLevel.GetTopLevel(item)!, item);
+        Pick(_window, _excel.FindControl<ColorPickerButton>("FillColorBtn")!, "#FFFF00");
+        Pick(_window, _excel.FindControl<ComboBox>("NumFmtCombo")!, "数値 (#,##0)");
         Press(_excel, "格子");
         Press(_excel, "セル結合");
 
@@ -258,12 +248,6 @@ public class ExcelJobTests : IDisposable
     {
         string[] table = ["地域", "売上", "東", "10", "西", "20", "東", "30"];
         for (int i = 0; i < 8; i++) TypeCell(i / 2 + 1, i % 2 + 1, table[i]);
-    }
-
-    private static void Press(Visual root, string text)
-    {
-        var button = Find<Button>(root, b => b.Content as string == text);
-        Click(TopLevel.GetTopLevel(button)!, button);
     }
 
     private void Ribbon(string tab) => Click(_window, Find<TabItem>(_excel, t => t.Header as string == tab));

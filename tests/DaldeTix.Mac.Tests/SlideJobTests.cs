@@ -28,17 +28,17 @@ public class SlideJobTests : IDisposable
     {
         var (window, slide) = NewSlide();
         Ribbon(window, slide, "ホーム", "新しいスライド");
-        Click(window, Btn(slide, "複製"));
-        Click(window, Btn(slide, "上へ"));
+        Press(slide, "複製");
+        Press(slide, "上へ");
         Assert.Equal(["1. タイトル スライド", "2. スライド 2 (コピー)", "3. スライド 2"], Thumbs(slide));
         Assert.Equal("スライド 2 / 3", Counter(slide));
 
         // サムネイルを押すとそのスライドが選ばれ、下へ・削除はその選ばれたスライドに効く
         var stack = slide.FindControl<StackPanel>("ThumbnailStack")!;
         Click(window, (Control)stack.Children[0]);
-        Click(window, Btn(slide, "下へ"));
+        Press(slide, "下へ");
         Assert.Equal(["1. スライド 2 (コピー)", "2. タイトル スライド", "3. スライド 2"], Thumbs(slide));
-        Click(window, Btn(slide, "スライド削除"));
+        Press(slide, "スライド削除");
         Assert.Equal(["1. スライド 2 (コピー)", "2. スライド 2"], Thumbs(slide));
         Assert.Equal("スライド 2 / 2", Counter(slide));
         Assert.Contains("タイトルを入力", Texts(stack.Children[1])); // サムネイルにはスライドの図形が描かれる
@@ -67,7 +67,7 @@ public class SlideJobTests : IDisposable
         Ribbon(window, slide, "挿入", "ワードアート");
         var dialog = Assert.IsType<WordArtDialog>(Assert.Single(window.OwnedWindows));
         dialog.KeyTextInput("祝賀会");
-        Click(dialog, Btn(dialog, "挿入する"));
+        Press(dialog, "挿入する");
         Assert.Empty(window.OwnedWindows);
         Assert.Equal("祝賀会", Find<WordArtCanvasElement>(Canvas(slide), _ => true).LayoutModel!.Text);
         Assert.Single(slide.FindControl<StackPanel>("ThumbnailStack")!.GetVisualDescendants().OfType<Ellipse>());
@@ -154,7 +154,7 @@ public class SlideJobTests : IDisposable
         Key(show, PhysicalKey.Escape);
         Assert.Empty(window.OwnedWindows);
 
-        Click(window, Btn(slide, "現在のスライドから"));
+        Press(slide, "現在のスライドから");
         show = Assert.Single(window.OwnedWindows);
         Assert.Contains("タイトルを入力", Texts(show));
         Key(show, PhysicalKey.ArrowLeft);
@@ -162,7 +162,7 @@ public class SlideJobTests : IDisposable
         Key(show, PhysicalKey.Escape);
 
         // 発表者ビューも現在のスライドから始まり、最後のスライドで進むと閉じる
-        Click(window, Btn(slide, "発表者ビュー"));
+        Press(slide, "発表者ビュー");
         var presenter = Assert.Single(window.OwnedWindows);
         Assert.Contains("タイトルを入力", Texts(presenter));
         Key(presenter, PhysicalKey.ArrowRight);
@@ -183,7 +183,7 @@ public class SlideJobTests : IDisposable
         Pump();
         Assert.Equal(["1. タイトル スライド"], Thumbs(slide));
 
-        Click(window, Btn(slide, "マクロ実行"));
+        Press(slide, "マクロ実行");
         Assert.Equal(["1. マクロ", "2. スライド 2"], Thumbs(slide));
         Assert.True(slide.IsModified);
     }
@@ -206,7 +206,6 @@ public class SlideJobTests : IDisposable
         return (window, Active<SlideWorkspaceControl>(window));
     }
 
-    private static Button Btn(Visual root, string text) => Find<Button>(root, b => b.Content as string == text);
     private static Canvas Canvas(SlideWorkspaceControl slide) => slide.FindControl<Canvas>("SlideCanvas")!;
     private static string? Counter(SlideWorkspaceControl slide) => slide.FindControl<TextBlock>("SlideCounterText")!.Text;
     private static IEnumerable<string?> Texts(Visual root) => root.GetVisualDescendants().Select(v => (v as TextBlock)?.Text ?? (v as TextBox)?.Text);
@@ -224,16 +223,6 @@ public class SlideJobTests : IDisposable
     private static void Ribbon(MainWindow window, SlideWorkspaceControl slide, string tab, string button)
     {
         Click(window, Find<TabItem>(slide, t => (string?)t.Header == tab));
-        Click(window, Btn(slide, button));
-    }
-
-    // ドロップダウン (コンボボックス・色の Flyout) を開き、開いたポップアップの中の項目 (文字か色のツールチップ) を押す
-    private static void Pick(MainWindow window, Control opener, string item)
-    {
-        Popup? popup = null;
-        using var watch = Popup.IsOpenProperty.Changed.AddClassHandler<Popup>((p, _) => { if (p.IsOpen) popup = p; });
-        Click(window, opener);
-        var root = (TopLevel)popup!.Child!.GetVisualRoot()!;
-        Click(root, Find<Control>(root, c => (c as ContentControl)?.Content as string == item || ToolTip.GetTip(c) as string == item, last: true));
+        Press(slide, button);
     }
 }

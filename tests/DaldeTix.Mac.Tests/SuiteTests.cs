@@ -2,6 +2,7 @@ using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -336,9 +337,25 @@ public class SuiteTests : IDisposable
     // MacDialogHelper の問い合わせダイアログ (MainWindow が持ち主) のボタンを押す
     internal static void AnswerDialog(Window owner, string button)
     {
-        var dialog = Assert.Single(owner.OwnedWindows);
-        Click(dialog, Find<Button>(dialog, b => (string?)b.Content == button));
+        Press(Assert.Single(owner.OwnedWindows), button);
         Assert.Empty(owner.OwnedWindows);
+    }
+
+    // 表示文字でボタンを探して押す (アイコンだけのボタンは飛ばす)
+    internal static void Press(Visual root, string text)
+    {
+        var button = Find<Button>(root, b => b.Content as string == text);
+        Click(TopLevel.GetTopLevel(button)!, button);
+    }
+
+    // ドロップダウン (コンボボックス・色の Flyout) を開き、開いたポップアップの中の項目 (文字か色のツールチップ) を押す
+    internal static void Pick(TopLevel window, Control opener, string item)
+    {
+        Popup? popup = null;
+        using var watch = Popup.IsOpenProperty.Changed.AddClassHandler<Popup>((p, _) => { if (p.IsOpen) popup = p; });
+        Click(window, opener);
+        var root = (TopLevel)popup!.Child!.GetVisualRoot()!;
+        Click(root, Find<Control>(root, c => (c as ContentControl)?.Content as string == item || ToolTip.GetTip(c) as string == item, last: true));
     }
 
     // Word の画面に描かれている本文 (ページのレイアウトの行)

@@ -25,21 +25,21 @@ public class WordJobTests : IDisposable
     {
         var (window, word) = NewWord("見出しの文");
         window.KeyPressQwerty(PhysicalKey.I, RawInputModifiers.Control);
-        Click(window, Find<Button>(word, b => b.Content as string == "B"));
+        Press(word, "B");
         Click(window, Find<Button>(word, b => ToolTip.GetTip(b) as string == "下線 (⌘U / Ctrl+U)"));
         var sizes = word.FindControl<ComboBox>("FontSizeCombo")!;
         Click(window, sizes);
         var item = (ComboBoxItem)sizes.ContainerFromIndex(8)!; // 24
         Click((TopLevel)item.GetVisualRoot()!, item);
-        Click(window, Find<Button>(word, b => b.Content as string == "中央揃え"));
+        Press(word, "中央揃え");
 
         var run = Runs(word).Single();
         Assert.Equal((true, true, UnderlineKind.Single, 24.0), (run.IsBold, run.IsItalic, run.Underline, run.FontSizePt));
         Assert.Equal(TextAlignmentKind.Center, Paragraphs(word).Single().Alignment);
 
         // 見出し 1 は段落のランを見出しの書式にし、ナビゲーションに載る。箇条書きは行頭に記号を付ける
-        Click(window, Find<Button>(word, b => b.Content as string == "見出し 1"));
-        Click(window, Find<Button>(word, b => b.Content as string == "箇条書き"));
+        Press(word, "見出し 1");
+        Press(word, "箇条書き");
         run = Runs(word).Last();
         Assert.Equal((20.0, "185ABD"), (run.FontSizePt, run.TextColorHex));
         Assert.Equal("• 見出しの文", WordText(word));
@@ -51,15 +51,15 @@ public class WordJobTests : IDisposable
     {
         var (window, word) = NewWord("本文");
         Click(window, Find<TabItem>(word, t => (string?)t.Header == "挿入"));
-        Click(window, Find<Button>(word, b => b.Content as string == "表"));
-        Click(window, Find<Button>(word, b => b.Content as string == "改ページ")); // 挿入はカーソルの段落の直後に入る
-        Click(window, Find<Button>(word, b => b.Content as string == "ヘッダーとフッター"));
+        Press(word, "表");
+        Press(word, "改ページ"); // 挿入はカーソルの段落の直後に入る
+        Press(word, "ヘッダーとフッター");
         foreach (var answer in new[] { "社外秘", "{Page} ページ" })
         {
             var prompt = Assert.Single(window.OwnedWindows);
             Click(prompt, Find<TextBox>(prompt, _ => true));
             prompt.KeyTextInput(answer);
-            Click(prompt, Find<Button>(prompt, b => b.Content as string == "OK"));
+            Press(prompt, "OK");
         }
 
         // 改ページは表を次のページに送り、表は 3×3 の見出し行つき
@@ -70,8 +70,8 @@ public class WordJobTests : IDisposable
         Assert.All(pages, p => Assert.Equal(("社外秘", "{Page} ページ"), (p.HeaderText, p.FooterText)));
 
         Click(window, Find<TabItem>(word, t => (string?)t.Header == "レイアウト"));
-        Click(window, Find<Button>(word, b => b.Content as string == "横"));
-        Click(window, Find<Button>(word, b => b.Content as string == "余白: 狭い"));
+        Press(word, "横");
+        Press(word, "余白: 狭い");
         var page = Pages(word)[0];
         Assert.True(page.Width > page.Height);
         Assert.Equal(48, page.MarginLeft, 3); // 36pt
@@ -89,14 +89,13 @@ public class WordJobTests : IDisposable
         dialog.KeyTextInput("りんご");
         Click(dialog, dialog.FindControl<TextBox>("ReplaceBox")!);
         dialog.KeyTextInput("林檎");
-        void Press(string button) => Click(dialog, Find<Button>(dialog, b => b.Content as string == button));
         TextBlock status = dialog.FindControl<TextBlock>("StatusLabel")!;
 
-        Press("次を検索");
+        Press(dialog, "次を検索");
         Assert.Equal("段落 1 で見つかりました。", status.Text);
-        Press("置換して次へ");
+        Press(dialog, "置換して次へ");
         Assert.Equal("林檎とりんご青いりんごと赤いりんご", WordText(word));
-        Press("すべて置換");
+        Press(dialog, "すべて置換");
         Assert.Equal("林檎と林檎青い林檎と赤い林檎", WordText(word));
         Assert.Equal("3 か所置換しました。", status.Text);
         dialog.Close();
@@ -114,12 +113,12 @@ public class WordJobTests : IDisposable
         Assert.Equal(2, pane.FindControl<StackPanel>("IssuesPanel")!.Children.Count);
 
         Click(window, Find<TabItem>(word, t => (string?)t.Header == "校閲"));
-        Click(window, Find<Button>(word, b => b.Content as string == "一括自動修正"));
+        Press(word, "一括自動修正");
         Assert.Equal("専門の講義を受けた。", WordText(word));
         Assert.Equal("文章校正: 2 か所を自動修正しました", word.FindControl<TextBlock>("StatusText")!.Text);
         Assert.Equal("誤り 0", pane.FindControl<TextBlock>("ErrorCountText")!.Text);
 
-        Click(window, Find<Button>(word, b => b.Content as string == "文字カウント"));
+        Press(word, "文字カウント");
         var report = Assert.Single(window.OwnedWindows).GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).First(t => t!.StartsWith("文字数"));
         Assert.Contains("文字数（空白含む）: 10 文字", report);
         Assert.Contains("段落数: 1 段落", report);
@@ -141,7 +140,7 @@ public class WordJobTests : IDisposable
         var word = Active<WordWorkspaceControl>(window);
         window.KeyTextInput("追記");
         window.KeyPressQwerty(PhysicalKey.B, RawInputModifiers.Control);
-        Click(window, Find<Button>(word, b => b.Content as string == "上書き保存"));
+        Press(word, "上書き保存");
 
         Assert.False(word.IsModified);
         var saved = WordDocumentIO.Load(path).Paragraphs.Single();
@@ -175,7 +174,7 @@ public class WordJobTests : IDisposable
     private static (MainWindow, WordWorkspaceControl) NewWord(string text)
     {
         var window = Show();
-        Click(window, Find<Button>(window, b => b.Content as string == "新しい文書を作成"));
+        Press(window, "新しい文書を作成");
         window.KeyTextInput(text);
         Pump();
         return (window, Active<WordWorkspaceControl>(window));
