@@ -1,3 +1,4 @@
+using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using A = DocumentFormat.OpenXml.Drawing;
 
@@ -56,6 +57,24 @@ public sealed class OfficeThemePalette
             _ => key,
         };
         return _schemeColors.TryGetValue(key, out var hex) ? hex : string.Empty;
+    }
+
+    /// <summary>DrawingML の色を持つ要素 (solidFill・gs・fillRef など) の最初の色 (srgbClr / schemeClr / sysClr) を 6 桁の RGB にする。無ければ空文字</summary>
+    public string ResolveColorElement(OpenXmlElement? holder)
+    {
+        if (holder == null) return string.Empty;
+        foreach (var child in holder.ChildElements)
+        {
+            var hex = child switch
+            {
+                A.RgbColorModelHex rgb => rgb.Val?.Value,
+                A.SchemeColor scheme => ResolveSchemeName(scheme.Val?.InnerText ?? string.Empty),
+                A.SystemColor system => system.LastColor?.Value,
+                _ => null
+            };
+            if (hex != null) return NormalizeRgbHex(hex);
+        }
+        return string.Empty;
     }
 
     /// <summary>Word の蛍光ペン色名（"yellow", "darkBlue" など）を RGB に変換する。"none" は空文字</summary>

@@ -742,17 +742,17 @@ public sealed class XlsxService
         else if (spPr?.GetFirstChild<A.SolidFill>() is { } solid)
         {
             shape.HasFill = true;
-            shape.FillColorHex = DrawingColor(solid, theme);
+            shape.FillColorHex = theme.ResolveColorElement(solid);
         }
         else if (spPr?.GetFirstChild<A.GradientFill>()?.Descendants<A.GradientStop>().FirstOrDefault() is { } stop)
         {
             shape.HasFill = true;
-            shape.FillColorHex = DrawingColor(stop, theme);
+            shape.FillColorHex = theme.ResolveColorElement(stop);
         }
         else if (style?.FillReference is { } fillRef && (fillRef.Index?.Value ?? 0) > 0)
         {
             shape.HasFill = true;
-            shape.FillColorHex = DrawingColor(fillRef, theme);
+            shape.FillColorHex = theme.ResolveColorElement(fillRef);
         }
 
         // 枠線
@@ -769,12 +769,12 @@ public sealed class XlsxService
         else if (ln?.GetFirstChild<A.SolidFill>() is { } lnFill)
         {
             shape.HasOutline = true;
-            shape.OutlineColorHex = DrawingColor(lnFill, theme);
+            shape.OutlineColorHex = theme.ResolveColorElement(lnFill);
         }
         else if (style?.LineReference is { } lnRef && (lnRef.Index?.Value ?? 0) > 0)
         {
             shape.HasOutline = true;
-            shape.OutlineColorHex = DrawingColor(lnRef, theme);
+            shape.OutlineColorHex = theme.ResolveColorElement(lnRef);
         }
 
         // テキスト（先頭の実行書式を代表とする）
@@ -789,8 +789,8 @@ public sealed class XlsxService
         shape.IsBold = rPr?.Bold?.Value == true;
         shape.IsItalic = rPr?.Italic?.Value == true;
         shape.FontFamily = rPr?.GetFirstChild<A.LatinFont>()?.Typeface?.Value ?? string.Empty;
-        shape.TextColorHex = rPr?.GetFirstChild<A.SolidFill>() is { } textFill ? DrawingColor(textFill, theme)
-            : style?.FontReference is { } fontRef ? DrawingColor(fontRef, theme) : string.Empty;
+        shape.TextColorHex = rPr?.GetFirstChild<A.SolidFill>() is { } textFill ? theme.ResolveColorElement(textFill)
+            : style?.FontReference is { } fontRef ? theme.ResolveColorElement(fontRef) : string.Empty;
 
         A.TextAlignmentTypeValues? algn = paragraphs.FirstOrDefault()?.ParagraphProperties?.Alignment?.Value;
         shape.TextAlignment = algn == A.TextAlignmentTypeValues.Center ? TextAlignmentKind.Center
@@ -798,32 +798,6 @@ public sealed class XlsxService
             : algn == A.TextAlignmentTypeValues.Justified ? TextAlignmentKind.Justify
             : TextAlignmentKind.Left;
         return shape;
-    }
-
-    /// <summary>DrawingML の色要素（srgbClr / schemeClr / sysClr）を含む親から RGB を得る</summary>
-    private static string DrawingColor(OpenXmlElement? container, OfficeThemePalette theme)
-    {
-        if (container == null)
-        {
-            return string.Empty;
-        }
-
-        if (container.GetFirstChild<A.RgbColorModelHex>()?.Val?.Value is string rgb)
-        {
-            return OfficeThemePalette.NormalizeRgbHex(rgb);
-        }
-
-        if (container.GetFirstChild<A.SchemeColor>()?.Val?.InnerText is string scheme)
-        {
-            return theme.ResolveSchemeName(scheme);
-        }
-
-        if (container.GetFirstChild<A.SystemColor>()?.LastColor?.Value is string sys)
-        {
-            return OfficeThemePalette.NormalizeRgbHex(sys);
-        }
-
-        return string.Empty;
     }
 
     private static SpreadsheetChartModel? ReadChart(ChartPart chartPart)

@@ -122,7 +122,7 @@ public static partial class PresentationIO
         // 背景: スライド → レイアウト → マスターの順に最初に見つかった色
         slide.BackgroundColorHex = new[] { cSld, layoutPart?.SlideLayout?.CommonSlideData, layoutPart?.SlideMasterPart?.SlideMaster?.CommonSlideData }
             .Select(c => c?.Background)
-            .Select(bg => ReadColor(bg?.BackgroundProperties?.GetFirstChild<A.SolidFill>(), ctx.Theme) is { Length: 6 } hex ? hex : ReadColor(bg?.BackgroundStyleReference, ctx.Theme))
+            .Select(bg => ctx.Theme.ResolveColorElement(bg?.BackgroundProperties?.GetFirstChild<A.SolidFill>()) is { Length: 6 } hex ? hex : ctx.Theme.ResolveColorElement(bg?.BackgroundStyleReference))
             .FirstOrDefault(hex => hex.Length == 6) ?? "FFFFFF";
 
         if (cSld?.ShapeTree != null) ReadShapeTree(cSld.ShapeTree, slide, ctx, r => r);
@@ -229,13 +229,13 @@ public static partial class PresentationIO
         if (spPr?.GetFirstChild<A.GradientFill>() is { } gradient)
         {
             var stops = gradient.GradientStopList?.Elements<A.GradientStop>().OrderBy(s => s.Position?.Value ?? 0).ToList() ?? new();
-            shape.FillColorHex = stops.Count > 0 ? Or(ReadColor(stops[0], ctx.Theme), "Transparent") : "Transparent";
-            shape.GradientEndColorHex = stops.Count > 1 ? ReadColor(stops[^1], ctx.Theme) : string.Empty;
+            shape.FillColorHex = stops.Count > 0 ? Or(ctx.Theme.ResolveColorElement(stops[0]), "Transparent") : "Transparent";
+            shape.GradientEndColorHex = stops.Count > 1 ? ctx.Theme.ResolveColorElement(stops[^1]) : string.Empty;
         }
         else if (spPr?.GetFirstChild<A.SolidFill>() is { } solid)
-            shape.FillColorHex = Or(ReadColor(solid, ctx.Theme), "Transparent");
+            shape.FillColorHex = Or(ctx.Theme.ResolveColorElement(solid), "Transparent");
         else if (spPr?.GetFirstChild<A.NoFill>() == null && style?.FillReference?.Index?.Value > 0)
-            shape.FillColorHex = Or(ReadColor(style.FillReference, ctx.Theme), "Transparent");
+            shape.FillColorHex = Or(ctx.Theme.ResolveColorElement(style.FillReference), "Transparent");
         else
             shape.FillColorHex = "Transparent";
 
@@ -243,14 +243,14 @@ public static partial class PresentationIO
 
         // テキスト: 書式の既定値はマスターのテキスト スタイル（プレースホルダー）かプレゼンテーション既定
         var inherited = InheritedLevel1(ph, ctx);
-        ReadText(sp.TextBody, shape, ctx.Theme, inherited, ReadColor(style?.FontReference, ctx.Theme));
+        ReadText(sp.TextBody, shape, ctx.Theme, inherited, ctx.Theme.ResolveColorElement(style?.FontReference));
 
         // WordArt の輪郭と影は文字（最初のラン）に付いている
         if (shape.WordArtPreset != null)
         {
             var rPr = sp.TextBody?.Descendants<A.RunProperties>().FirstOrDefault();
             var textOutline = rPr?.GetFirstChild<A.Outline>();
-            shape.OutlineColorHex = ReadColor(textOutline?.GetFirstChild<A.SolidFill>(), ctx.Theme);
+            shape.OutlineColorHex = ctx.Theme.ResolveColorElement(textOutline?.GetFirstChild<A.SolidFill>());
             if (textOutline?.Width?.Value is int w) shape.OutlineWidthPt = w / EmuPerPt;
             shape.WordArtHasShadow = rPr?.GetFirstChild<A.EffectList>()?.GetFirstChild<A.OuterShadow>() != null;
         }
@@ -310,8 +310,8 @@ public static partial class PresentationIO
     {
         if (line?.Width?.Value is int w) shape.OutlineWidthPt = w / EmuPerPt;
         if (line?.GetFirstChild<A.NoFill>() != null) shape.OutlineColorHex = string.Empty;
-        else if (line?.GetFirstChild<A.SolidFill>() is { } fill) shape.OutlineColorHex = ReadColor(fill, theme);
-        else shape.OutlineColorHex = lineRef?.Index?.Value > 0 ? ReadColor(lineRef, theme) : string.Empty;
+        else if (line?.GetFirstChild<A.SolidFill>() is { } fill) shape.OutlineColorHex = theme.ResolveColorElement(fill);
+        else shape.OutlineColorHex = lineRef?.Index?.Value > 0 ? theme.ResolveColorElement(lineRef) : string.Empty;
     }
 
     /// <summary>段落・ランを読み、図形単位の書式（最初のラン）と Text を埋める</summary>
@@ -362,9 +362,9 @@ public static partial class PresentationIO
         var underline = (rPr?.Underline ?? inherited?.Underline)?.InnerText;
         run.IsUnderline = underline != null && underline != "none";
 
-        var color = ReadColor(rPr?.GetFirstChild<A.SolidFill>(), theme);
+        var color = theme.ResolveColorElement(rPr?.GetFirstChild<A.SolidFill>());
         if (color.Length == 0) color = styleColor;
-        if (color.Length == 0) color = ReadColor(inherited?.GetFirstChild<A.SolidFill>(), theme);
+        if (color.Length == 0) color = theme.ResolveColorElement(inherited?.GetFirstChild<A.SolidFill>());
         run.TextColorHex = color.Length == 6 ? color : Or(theme.ResolveSchemeName("tx1"), "000000");
 
         var font = rPr?.GetFirstChild<A.LatinFont>()?.Typeface?.Value ?? rPr?.GetFirstChild<A.EastAsianFont>()?.Typeface?.Value
@@ -444,24 +444,6 @@ public static partial class PresentationIO
         "just" or "justLow" or "dist" or "thaiDist" => TextAlignmentKind.Justify,
         _ => TextAlignmentKind.Left
     };
-
-    /// <summary>色要素（srgbClr / schemeClr / sysClr）を 6 桁 RGB に。無ければ空文字</summary>
-    private static string ReadColor(OpenXmlElement? holder, OfficeThemePalette theme)
-    {
-        if (holder == null) return string.Empty;
-        foreach (var child in holder.ChildElements)
-        {
-            var hex = child switch
-            {
-                A.RgbColorModelHex rgb => rgb.Val?.Value,
-                A.SchemeColor scheme => theme.ResolveSchemeName(scheme.Val?.InnerText ?? string.Empty),
-                A.SystemColor system => system.LastColor?.Value,
-                _ => null
-            };
-            if (hex != null) return OfficeThemePalette.NormalizeRgbHex(hex);
-        }
-        return string.Empty;
-    }
 
     private static string Or(string value, string fallback) => value.Length > 0 ? value : fallback;
 
