@@ -303,13 +303,7 @@ public static class OfficeAddinManager
         return modules;
     }
 
-    private static List<VbaModuleModel> ReadVbaStream(VbaProjectPart vbaPart)
-    {
-        using var stream = vbaPart.GetStream();
-        using var mem = new MemoryStream();
-        stream.CopyTo(mem);
-        return VbaProjectBinaryCodec.ExtractModules(mem.ToArray());
-    }
+    private static List<VbaModuleModel> ReadVbaStream(VbaProjectPart vbaPart) => VbaProjectPartIO.Read(vbaPart).Modules;
 
     private static OfficeAddinEntry ParseVbaAddinMetadata(string path)
     {
