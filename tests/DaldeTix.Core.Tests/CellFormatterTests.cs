@@ -72,4 +72,14 @@ public class CellFormatterTests
     [InlineData("61", "yyyy-mm-dd ddd", "1900-03-01 Thu")]
     public void Dates_FromSerialWith1900LeapYearBug(string value, string format, string expected)
         => Assert.Equal(expected, CellFormatter.FormatValue(value, format));
+
+    // 和暦: g/gg/ggg は元号、e/ee は元号の年。数値書式の combo と XlsxService の組み込み書式 27–58 が使う
+    [Theory]
+    [InlineData("45000", "ggge\"年\"m\"月\"d\"日\"", "令和5年3月15日")]
+    [InlineData("45000", "[$-411]ge.m.d", "R5.3.15")]
+    [InlineData("43585", "gge\"年\"", "平31年")]      // 2019/4/30 は平成の最後の日
+    [InlineData("43586", "ggg ee", "令和 01")]        // 2019/5/1 から令和
+    [InlineData("1", "ggge\"年\"", "明治33年")]
+    public void JapaneseEra_NameAndYear(string value, string format, string expected)
+        => Assert.Equal(expected, CellFormatter.FormatValue(value, format));
 }

@@ -4,6 +4,7 @@ using DaldeTix.Core.VBA;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Validation;
+using S = DocumentFormat.OpenXml.Spreadsheet;
 
 namespace DaldeTix.Core.Tests;
 
@@ -83,6 +84,28 @@ public class XlsxRoundTripTests : IDisposable
         Assert.Equal("'売上'!$A$1:$D$10", r1.PrintArea);
         Assert.Equal("'売上'!$B$4", loaded.DefinedNames["Total"]);
         Assert.Equal(("TRUE", "=LET(x,2,x*3)"), (loaded.Worksheets[1].GetCell(1, 1).Value, loaded.Worksheets[1].GetCell(2, 1).Formula));
+    }
+
+    // スクリプトで書かれた .xlsx のように、数式セルに計算済みの値 (<v>) が無くても読み込むと値が出る
+    [Fact]
+    public void Xlsx_FormulasWithoutCachedValues_AreCalculatedOnLoad()
+    {
+        string path = Path.Combine(_dir, "nocache.xlsx");
+        using (var doc = SpreadsheetDocument.Create(path, SpreadsheetDocumentType.Workbook))
+        {
+            var wb = doc.AddWorkbookPart();
+            wb.Workbook = new S.Workbook(new S.Sheets(new S.Sheet { Name = "Sheet1", SheetId = 1, Id = "rId1" }));
+            var ws = wb.AddNewPart<WorksheetPart>("rId1");
+            S.Cell Number(string r, string v) => new() { CellReference = r, CellValue = new S.CellValue(v) };
+            S.Cell Formula(string r, string f) => new() { CellReference = r, CellFormula = new S.CellFormula(f) };
+            ws.Worksheet = new S.Worksheet(new S.SheetData(
+                new S.Row(Number("B2", "3"), Number("C2", "1.5"), Formula("D2", "B2*C2")) { RowIndex = 2 },
+                new S.Row(Formula("D5", "SUM(D2:D4)")) { RowIndex = 5 }));
+        }
+
+        var sheet = WorkbookIO.Load(path).ActiveSheet;
+        Assert.Equal(("4.5", "=B2*C2"), (sheet.GetCell(2, 4).Value, sheet.GetCell(2, 4).Formula));
+        Assert.Equal("4.5", sheet.GetCell(5, 4).Value);
     }
 
     [Fact]

@@ -43,6 +43,12 @@ public class ExcelJobTests : IDisposable
         Assert.Equal(["Sheet2", "売上 (2)"], _excel.FindControl<StackPanel>("SheetTabsPanel")!.Children.Select(t => ((Button)t).Content as string));
         Assert.Equal("Sheet2", _grid.Worksheet.Name);
         Assert.True(_excel.IsModified);
+
+        // 表示中のシートの見出しをダブルクリックすると名前の変更
+        var point = Tab("Sheet2").TranslatePoint(new Point(10, 10), _window)!.Value;
+        for (int i = 0; i < 2; i++) { _window.MouseDown(point, MouseButton.Left); _window.MouseUp(point, MouseButton.Left); Pump(); }
+        Prompt("集計");
+        Assert.Equal("集計", _grid.Worksheet.Name);
     }
 
     [AvaloniaFact]

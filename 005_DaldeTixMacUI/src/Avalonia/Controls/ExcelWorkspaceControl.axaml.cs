@@ -157,7 +157,8 @@ namespace DaldeTix.Mac.UI.Workspaces
                 };
                 if (!string.IsNullOrEmpty(ws.TabColorHex) && Color.TryParse("#" + ws.TabColorHex.TrimStart('#'), out var tc)) btn.BorderBrush = new SolidColorBrush(tc);
 
-                btn.Click += (_, _) => SwitchSheet(idx);
+                // 表示中のシートのタブはそのまま残す（作り直すとダブルクリックが届かない）
+                btn.Click += (_, _) => { if (idx != _workbook.ActiveSheetIndex) SwitchSheet(idx); };
                 btn.DoubleTapped += async (_, _) => await RenameSheetAsync(idx);
                 
                 var ctx = new ContextMenu();

@@ -12,7 +12,14 @@ public static class CellFormatter
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     const string JapaneseDays = "日月火水木金土";
 
-    // Kind: L=文字, 0=数字 (0 # ?), .=小数点, ,=桁区切り/千単位, %=百分率, E=指数, @=文字列, G=General, D=日付・時刻
+    // 和暦の元号: 始まりの日、略号 (g)、名前 (ggg)。gg は名前の 1 文字目
+    static readonly (DateTime Start, char Letter, string Name)[] JapaneseEras =
+    [
+        (new DateTime(2019, 5, 1), 'R', "令和"), (new DateTime(1989, 1, 8), 'H', "平成"),
+        (new DateTime(1926, 12, 25), 'S', "昭和"), (new DateTime(1912, 7, 30), 'T', "大正"), (DateTime.MinValue, 'M', "明治"),
+    ];
+
+    // Kind: L=文字, 0=数字 (0 # ?), .=小数点, ,=桁区切り/千単位, %=百分率, E=指数, @=文字列, G=General, D=日付・時刻（g/e は和暦）
     readonly record struct Token(char Kind, string Text);
 
     public static string FormatValue(string value, string numberFormat)
@@ -107,7 +114,7 @@ public static class CellFormatter
             else if (rest.StartsWith("AM/PM", StringComparison.OrdinalIgnoreCase)) { tokens.Add(new('D', rest[..5])); i += 4; }
             else if (rest.StartsWith("A/P", StringComparison.OrdinalIgnoreCase)) { tokens.Add(new('D', rest[..3])); i += 2; }
             else if (lower == 'e' && i + 1 < s.Length && s[i + 1] is '+' or '-') { tokens.Add(new('E', rest[..2])); i++; }
-            else if ("ymdhsa".Contains(lower))
+            else if ("ymdhsage".Contains(lower))
             {
                 int end = i;
                 while (end < s.Length && char.ToLowerInvariant(s[end]) == lower) end++;
@@ -218,6 +225,9 @@ public static class CellFormatter
         int weekday = (days + 6) % 7;   // 0 = 日曜（シリアル 1 を日曜とする Excel の数え方）
         bool twelveHour = tokens.Any(t => t.Kind == 'D' && t.Text.Contains('/'));
         var names = Inv.DateTimeFormat;
+        // 1900/1/0 と 1900/2/29 は DateTime にないので明治として数える
+        var era = JapaneseEras.First(e => year > 1900 && e.Start <= new DateTime(year, month, day) || e.Letter == 'M');
+        int eraYear = year - Math.Max(era.Start.Year, 1868) + 1;
 
         var sb = new StringBuilder();
         for (int i = 0; i < tokens.Count; i++)
@@ -245,6 +255,8 @@ public static class CellFormatter
                     _ => names.DayNames[weekday],
                 },
                 'a' => s.Length == 3 ? JapaneseDays[weekday].ToString() : JapaneseDays[weekday] + "曜日",
+                'g' => s.Length switch { 1 => era.Letter.ToString(), 2 => era.Name[..1], _ => era.Name },
+                'e' => eraYear.ToString(pad, Inv),
                 'h' => (twelveHour ? (hour % 12 == 0 ? 12 : hour % 12) : hour).ToString(pad, Inv),
                 's' => second.ToString(pad, Inv),
                 _ => Elapsed(s, totalSeconds),

@@ -120,6 +120,9 @@ public sealed class XlsxService
             model.Worksheets.Add(new SpreadsheetWorksheetModel { Name = "Sheet1" });
         }
 
+        // 計算済みの値を持たない数式セルもあるため、CSV と同じく読み込み後に再計算する
+        if (model.Worksheets.Any(ws => ws.Cells.Values.Any(c => c.Formula.Length > 0)))
+            FormulaEvaluator.RecalculateWorkbook(model);
         return model;
     }
 

@@ -250,7 +250,8 @@ public partial class ExcelWorkspaceControl : UserControl, IDocumentWorkspace
                 catch { }
             }
 
-            tab.Click += (_, _) => SwitchSheet(idx);
+            // 表示中のシートのタブはそのまま残す（作り直すとダブルクリックが届かない）
+            tab.Click += (_, _) => { if (idx != _workbook.ActiveSheetIndex) SwitchSheet(idx); };
             tab.MouseDoubleClick += (_, _) => RenameSheet(idx);
 
             var ctxMenu = new ContextMenu();
