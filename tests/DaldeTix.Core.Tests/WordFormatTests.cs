@@ -61,6 +61,7 @@ public class WordFormatTests
         Assert.Equal(UnderlineKind.Single, italic.Underline);
         Assert.Equal(12, italic.FontSizePt);
         Assert.False(p.Runs.Single(r => r.Text == " and ").IsBold);
+        Assert.NotEqual("FF0000", p.Runs.Single(r => r.Text == " and ").TextColorHex);   // 赤の後の既定色は赤にならない
         Assert.Contains("日本語の段落です。", Texts(doc));
     }
 
@@ -87,6 +88,28 @@ public class WordFormatTests
         var doc = RoundTrip(ext);
 
         Assert.Equal(["太字赤 and italic", "日本語の段落です。", "見出し\tB", "1\t値", "末尾"], Texts(doc));
+    }
+
+    [Fact]
+    public void Docx_KeepsRibbonHeadingsAndHighlight_AndWritesTheTableGrid()
+    {
+        var doc = Sample();
+        doc.Paragraphs[1].HeadingLevel = HeadingLevelKind.Heading1;   // 見出し 1 は HeadingLevel だけを変える
+        doc.Paragraphs[2].StyleId = "Heading2";                        // 読み込んだ見出しを「標準」に戻した段落
+        doc.Paragraphs[0].Runs[2].HighlightColorHex = "FFFF00";
+        string path = Path.Combine(Path.GetTempPath(), $"daldetix-{Guid.NewGuid():N}.docx");
+        try
+        {
+            WordDocumentIO.Save(doc, path);
+            using (var pkg = WordprocessingDocument.Open(path, false))
+                Assert.Equal(2, pkg.MainDocumentPart!.Document.Body!.Descendants<W.GridColumn>().Count());
+
+            var back = WordDocumentIO.Load(path);
+            Assert.Equal(HeadingLevelKind.Heading1, back.Paragraphs[1].HeadingLevel);
+            Assert.Equal(HeadingLevelKind.None, back.Paragraphs[2].HeadingLevel);
+            Assert.Equal("FFFF00", back.Paragraphs[0].Runs.Single(r => r.Text == "italic").HighlightColorHex);
+        }
+        finally { File.Delete(path); }
     }
 
     [Fact]

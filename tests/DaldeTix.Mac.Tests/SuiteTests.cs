@@ -168,6 +168,15 @@ public class SuiteTests : IDisposable
         window.KeyPressQwerty(PhysicalKey.Y, RawInputModifiers.Control);
         Pump();
         Assert.Equal("こんにちは世界", WordText(word));
+        // リボンのボタンはフォーカスを取らない: 押した後もキー入力と Ctrl+Y はページに届く
+        Press(word, "元に戻す");
+        Assert.Equal("こんにちは", WordText(word));
+        window.KeyPressQwerty(PhysicalKey.Y, RawInputModifiers.Control);
+        Pump();
+        Assert.Equal("こんにちは世界", WordText(word));
+        window.KeyTextInput("!");   // カーソルは空に戻したときの先頭のまま
+        Pump();
+        Assert.Equal("!こんにちは世界", WordText(word));
     }
 
     [AvaloniaFact]

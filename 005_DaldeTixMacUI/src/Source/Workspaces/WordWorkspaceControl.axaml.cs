@@ -89,7 +89,17 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
 
     private void OnPrintClick(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
     {
-        StatusText.Text = MacPrintHelper.PrintViaMacPreview(PagesHost.Children.OfType<DocumentPageCanvas>(), DocumentTitle);
+        StatusText.Text = WithoutCaret(pages => MacPrintHelper.PrintViaMacPreview(pages, DocumentTitle));
+    }
+
+    // 印刷・PDF 書き出しのページにはカーソルを描かない (描き終えたら戻す)
+    private T WithoutCaret<T>(Func<IEnumerable<DocumentPageCanvas>, T> render)
+    {
+        var pages = PagesHost.Children.OfType<DocumentPageCanvas>().ToList();
+        var carets = pages.Select(p => p.CursorPosition).ToList();
+        pages.ForEach(p => p.CursorPosition = null);
+        try { return render(pages); }
+        finally { for (int i = 0; i < pages.Count; i++) pages[i].CursorPosition = carets[i]; }
     }
 
     private async void OnOpenVbaIdeClick(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
@@ -176,7 +186,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
 
         if (Path.GetExtension(target).Equals(".pdf", StringComparison.OrdinalIgnoreCase))
         {
-            MacPrintHelper.ExportVisualsToPdf(PagesHost.Children.OfType<DocumentPageCanvas>(), target);
+            WithoutCaret(pages => MacPrintHelper.ExportVisualsToPdf(pages, target));
             StatusText.Text = "PDF書き出し完了: " + Path.GetFileName(target);
             return;
         }

@@ -99,6 +99,18 @@ public sealed class OfficeThemePalette
         _ => string.Empty,
     };
 
+    /// <summary>RGB に最も近い Word の蛍光ペン色名（w:highlight の値）。解釈できなければ空文字</summary>
+    public static string ToWordHighlightName(string hex)
+    {
+        string rgb = NormalizeRgbHex(hex);
+        if (rgb.Length == 0) return string.Empty;
+        int Distance(string other) => Enumerable.Range(0, 3).Sum(i =>
+            (int)Math.Pow(Convert.ToInt32(rgb.Substring(i * 2, 2), 16) - Convert.ToInt32(other.Substring(i * 2, 2), 16), 2));
+        string[] names = ["yellow", "green", "cyan", "magenta", "blue", "red", "darkBlue", "darkCyan", "darkGreen",
+            "darkMagenta", "darkRed", "darkYellow", "darkGray", "lightGray", "black", "white"];
+        return names.MinBy(n => Distance(ResolveWordHighlightColor(n)))!;
+    }
+
     /// <summary>"#RGB" / "RRGGBB" / "AARRGGBB" を大文字 6 桁に揃える。解釈できなければ空文字</summary>
     public static string NormalizeRgbHex(string hex)
     {

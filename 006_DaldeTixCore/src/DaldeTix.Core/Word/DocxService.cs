@@ -171,7 +171,7 @@ public sealed class DocxService
             }
             else if (block is WordTableModel tModel)
             {
-                body.AppendChild(CreateTable(tModel, mainPart));
+                body.AppendChild(CreateTable(tModel, mainPart, model.Section.PageWidthPt - model.Section.MarginLeftPt - model.Section.MarginRightPt));
             }
             else if (block is WordImageModel img)
             {
@@ -924,9 +924,12 @@ public sealed class DocxService
         var p = new Paragraph();
         var props = new ParagraphProperties();
 
-        if (!string.IsNullOrEmpty(model.StyleId))
+        // 見出しはリボンが HeadingLevel だけを変えるので、それをスタイルにする（見出しを外せば見出しスタイルも外す）
+        string styleId = model.HeadingLevel != HeadingLevelKind.None ? "Heading" + (int)model.HeadingLevel
+            : DetectHeadingLevel(model.StyleId) != HeadingLevelKind.None ? string.Empty : model.StyleId;
+        if (!string.IsNullOrEmpty(styleId))
         {
-            props.AppendChild(new ParagraphStyleId { Val = model.StyleId });
+            props.AppendChild(new ParagraphStyleId { Val = styleId });
         }
 
         if (model.PageBreakBefore)
@@ -1033,6 +1036,8 @@ public sealed class DocxService
             if (rm.IsStrikeThrough) rp.AppendChild(new Strike());
             if (!string.IsNullOrEmpty(rm.TextColorHex)) rp.AppendChild(new Color { Val = rm.TextColorHex.Replace("#", "") });
             if (rm.FontSizePt > 0) rp.AppendChild(new FontSize { Val = ((int)(rm.FontSizePt * 2)).ToString() });
+            if (OfficeThemePalette.ToWordHighlightName(rm.HighlightColorHex) is { Length: > 0 } highlightName)
+                rp.AppendChild(new Highlight { Val = new HighlightColorValues(highlightName) });
 
             if (rm.Underline != UnderlineKind.None)
             {
@@ -1167,7 +1172,7 @@ public sealed class DocxService
         return model;
     }
 
-    private Table CreateTable(WordTableModel model, MainDocumentPart mainPart)
+    private Table CreateTable(WordTableModel model, MainDocumentPart mainPart, double textWidthPt)
     {
         var table = new Table();
 
@@ -1185,15 +1190,19 @@ public sealed class DocxService
 
         table.AppendChild(props);
 
-        if (model.ColumnWidthsPt.Count > 0)
+        // w:tblGrid は必須。列幅が無ければ一番多いセルの行の列数で本文幅を等分する（レイアウトと同じ）
+        var widths = model.ColumnWidthsPt.ToList();
+        if (widths.Count == 0)
         {
-            var grid = new TableGrid();
-            foreach (var w in model.ColumnWidthsPt)
-            {
-                grid.AppendChild(new GridColumn { Width = ((int)(w * 20)).ToString() });
-            }
-            table.AppendChild(grid);
+            int columns = Math.Max(1, model.Rows.Select(r => r.Sum(c => Math.Max(1, c.ColSpan))).DefaultIfEmpty(0).Max());
+            widths.AddRange(Enumerable.Repeat(textWidthPt / columns, columns));
         }
+        var grid = new TableGrid();
+        foreach (var w in widths)
+        {
+            grid.AppendChild(new GridColumn { Width = ((int)(w * 20)).ToString() });
+        }
+        table.AppendChild(grid);
 
         foreach (var row in model.Rows)
         {

@@ -458,7 +458,7 @@ public sealed class RtfService
             var fi = ensureFont(run.FontFamily);
             var ci = ensureColor(run.TextColorHex);
             sb.Append($"\\f{fi}\\fs{(int)(run.FontSizePt * 2)}");
-            if (ci > 0) sb.Append($"\\cf{ci}");
+            sb.Append($"\\cf{ci}");   // 既定色 (\cf0) も書く。書かないと前の段落の色が続く
             if (run.IsBold) sb.Append("\\b");
             if (run.IsItalic) sb.Append("\\i");
             if (run.Underline != UnderlineKind.None) sb.Append("\\ul");

@@ -1361,7 +1361,12 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
         {
             foreach (var canvas in PagesHost.Children.OfType<DocumentPageCanvas>())
             {
+                // 印刷するページにはカーソルを描かない
+                var caret = canvas.CursorPosition;
+                canvas.CursorPosition = null;
+                canvas.UpdateLayout();
                 pd.PrintVisual(canvas, DocumentTitle);
+                canvas.CursorPosition = caret;
             }
         }
     }
