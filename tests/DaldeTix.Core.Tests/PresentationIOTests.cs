@@ -128,13 +128,13 @@ public class PresentationIOTests
     public void Ppt_RoundTripsThroughBinaryService_On4By3Slide()
     {
         var model = new PresentationModel { Title = "旧形式", SlideWidthPt = 720, SlideHeightPt = 540 };
-        model.Slides[0].Notes = "ノート";
+        model.Slides.Add(new SlideModel { Notes = "ノート" });   // ノートは 2 枚目だけ
 
         var loaded = RoundTrip(model, ".ppt");
 
         Assert.Equal(("旧形式", 720.0, 540.0), (loaded.Title, loaded.SlideWidthPt, loaded.SlideHeightPt));
-        var slide = Assert.Single(loaded.Slides);
-        Assert.Equal("ノート", slide.Notes);
+        Assert.Equal(["", "ノート"], loaded.Slides.Select(s => s.Notes));
+        var slide = loaded.Slides[0];
         Assert.Equal(["DaldeTix Presentation", "サブタイトルを入力してください"], slide.Shapes.Select(s => s.Text));
         Assert.Equal((100.0, 150.0, 760.0, 100.0), (slide.Shapes[0].Left, slide.Shapes[0].Top, slide.Shapes[0].Width, slide.Shapes[0].Height));
     }

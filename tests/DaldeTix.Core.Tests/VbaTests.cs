@@ -143,4 +143,28 @@ public class VbaTests
         Assert.Equal("話すこと", pres.Slides[0].Notes);
         Assert.Equal("本文", pres.Slides[1].Shapes[^1].Text);
     }
+
+    // 開いた .pptx の図形は段落 (Paragraphs) から描かれ保存される: マクロで入れた文字がそこに届く
+    [Fact]
+    public void SlideMacro_SetsTheTextOfALoadedShape_AndTheSavedPptxHoldsIt()
+    {
+        string path = Path.Combine(Path.GetTempPath(), $"daldetix-{Guid.NewGuid():N}.pptx");
+        try
+        {
+            PresentationIO.Save(new PresentationModel(), path);
+            var pres = PresentationIO.Load(path);
+            const string code = """
+                Sub Retitle()
+                    Slides(1).Shapes(1).Text = "Title 42"
+                    Slides(1).Shapes(2) = "副題"
+                End Sub
+                """;
+
+            VbaEditorService.ExecuteSlideMacro([new VbaModuleModel { Code = code }], "Retitle", pres);
+            PresentationIO.Save(pres, path);
+
+            Assert.Equal(["Title 42", "副題"], PresentationIO.Load(path).Slides[0].Shapes.Select(s => s.Text));
+        }
+        finally { File.Delete(path); }
+    }
 }

@@ -188,6 +188,38 @@ public class SlideJobTests : IDisposable
         Assert.True(slide.IsModified);
     }
 
+    [AvaloniaFact]
+    public void DraggingAPicture_MovesIt_AndItsCornerHandleResizesIt()
+    {
+        var deck = new PresentationModel();
+        var picture = new SlideShapeModel { Left = 300, Top = 50, Width = 100, Height = 80, ImageData = Convert.FromBase64String(
+            "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==") };
+        deck.Slides[0].Shapes.Add(picture);
+        string path = Path.Combine(_dir, "picture.pptx");
+        PresentationIO.Save(deck, path);
+        var window = Show(path);
+        var slide = Active<SlideWorkspaceControl>(window);
+
+        // 押して数歩に分けて動かし、離す。どの歩みも図形に届く
+        Border Box() => Find<Border>(Canvas(slide), b => b.Child is Image);
+        void Drag(Control from, Point offset, double dx, double dy)
+        {
+            var start = from.TranslatePoint(offset, window)!.Value;
+            window.MouseDown(start, MouseButton.Left);
+            for (int i = 1; i <= 4; i++) { window.MouseMove(start + new Point(dx * i / 4, dy * i / 4)); Pump(); }
+            window.MouseUp(start + new Point(dx, dy), MouseButton.Left);
+            Pump();
+        }
+        Drag(Box(), new Point(50, 40), 80, -40);
+        Assert.Equal((380d, 10d), (Avalonia.Controls.Canvas.GetLeft(Box()), Avalonia.Controls.Canvas.GetTop(Box())));
+
+        // 選ばれた図形の右下のつまみ
+        var corner = Find<Avalonia.Controls.Shapes.Rectangle>(Canvas(slide), r => Avalonia.Controls.Canvas.GetLeft(r) > 470 && Avalonia.Controls.Canvas.GetTop(r) > 80);
+        Drag(corner, new Point(4.5, 4.5), 40, 20);
+        Assert.Equal((140d, 100d), (Box().Width, Box().Height));
+        Assert.True(slide.IsModified);
+    }
+
     // ---- 補助 ----
 
     [AvaloniaFact]
@@ -195,6 +227,7 @@ public class SlideJobTests : IDisposable
     {
         var (window, slide) = NewSlide();
         Click(window, Find<TextBox>(Canvas(slide), t => t.Text == "サブタイトルを入力してください"));
+        Assert.Equal(8, Canvas(slide).Children.OfType<Avalonia.Controls.Shapes.Rectangle>().Count()); // 選んだ図形に大きさを変えるつまみが付く
         Ribbon(window, slide, "ホーム", "B");
         Assert.Equal(FontWeight.Bold, Find<TextBox>(Canvas(slide), t => t.Text == "サブタイトルを入力してください").FontWeight);
     }

@@ -287,7 +287,8 @@ namespace DaldeTix.Mac.UI.Workspaces
                 BorderBrush = isSelected ? new SolidColorBrush(Color.FromRgb(196, 62, 28)) : Brushes.Transparent,
                 BorderThickness = new Thickness(isSelected ? 1.8 : 0),
                 Background = Brushes.Transparent,
-                Cursor = new Cursor(StandardCursorType.SizeAll)
+                Cursor = new Cursor(StandardCursorType.SizeAll),
+                Tag = model
             };
             Canvas.SetLeft(container, model.Left); Canvas.SetTop(container, model.Top);
             if (model.RotationDeg != 0) { container.RenderTransformOrigin = RelativePoint.Center; container.RenderTransform = new RotateTransform(model.RotationDeg); }
@@ -299,8 +300,7 @@ namespace DaldeTix.Mac.UI.Workspaces
                 _dragStart = e.GetPosition(SlideCanvas);
                 _isDraggingShape = true;
                 e.Pointer.Capture(container);
-                RenderMainSlide();
-                SyncControlsFromSlide();
+                SyncControlsFromSlide();   // 作り直しは離したときに一度だけ（作り直すとキャプチャした図形が外れる）
             };
 
             container.PointerMoved += (_, e) =>
@@ -311,7 +311,7 @@ namespace DaldeTix.Mac.UI.Workspaces
                 model.Top = Math.Max(0, model.Top + cur.Y - _dragStart.Y);
                 _dragStart = cur;
                 _isModified = true;
-                RenderMainSlide();
+                Canvas.SetLeft(container, model.Left); Canvas.SetTop(container, model.Top);
             };
 
             container.PointerReleased += (_, e) =>
@@ -320,6 +320,7 @@ namespace DaldeTix.Mac.UI.Workspaces
                 {
                     _isDraggingShape = false;
                     e.Pointer.Capture(null);
+                    RenderMainSlide();
                     RebuildThumbnails();
                     NotifyStateChanged();
                 }

@@ -93,7 +93,8 @@ public sealed class VbaSlide : IVbaObject
         }
     }
 
-    public object? InvokeMethod(string name, List<object?> args) => null;
+    public object? InvokeMethod(string name, List<object?> args)
+        => name.Equals("Shapes", StringComparison.OrdinalIgnoreCase) ? new VbaSlideShapes(_slide).InvokeMethod("Item", args) : null;
     public object? GetDefaultValue() => _slide.Title;
     public void SetDefaultValue(object? value) { }
 }

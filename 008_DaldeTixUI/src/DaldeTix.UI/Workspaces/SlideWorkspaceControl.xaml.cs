@@ -280,7 +280,8 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
             BorderBrush = isSelected ? new SolidColorBrush(Color.FromRgb(196, 62, 28)) : Brushes.Transparent,
             BorderThickness = new Thickness(isSelected ? 1.8 : 0),
             Background = Brushes.Transparent,
-            Cursor = Cursors.SizeAll
+            Cursor = Cursors.SizeAll,
+            Tag = model
         };
         Canvas.SetLeft(container, model.Left);
         Canvas.SetTop(container, model.Top);
@@ -298,8 +299,7 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
             _dragStart = e.GetPosition(SlideCanvas);
             _isDraggingShape = true;
             container.CaptureMouse();
-            RenderMainSlide();
-            SyncControlsFromSlide();
+            SyncControlsFromSlide();   // 作り直しは離したときに一度だけ（作り直すとキャプチャした図形が外れる）
         };
 
         container.MouseMove += (s, e) =>
@@ -312,7 +312,8 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
             model.Top = Math.Max(0, model.Top + dy);
             _dragStart = pos;
             _isModified = true;
-            RenderMainSlide();
+            Canvas.SetLeft(container, model.Left);
+            Canvas.SetTop(container, model.Top);
         };
 
         container.MouseLeftButtonUp += (s, e) =>
@@ -321,6 +322,7 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
             {
                 _isDraggingShape = false;
                 container.ReleaseMouseCapture();
+                RenderMainSlide();
                 RebuildThumbnails();
                 NotifyStateChanged();
             }
@@ -437,7 +439,7 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
                 if (model == CurrentSlide.Shapes.FirstOrDefault()) CurrentSlide.Title = tb.Text.Split('\n')[0];
                 NotifyStateChanged();
             };
-            tb.GotFocus += (_, _) => { if (_selectedShape != model) { _selectedShape = model; SyncControlsFromSlide(); } }; // 文字欄がクリックを受け取るので、そのフォーカスで図形を選ぶ
+            tb.GotFocus += (_, _) => { if (_selectedShape != model) { _selectedShape = model; SyncControlsFromSlide(); ShowSelection(); } }; // 文字欄がクリックを受け取るので、そのフォーカスで図形を選ぶ
             tb.LostFocus += (_, _) => RebuildThumbnails();
             grid2.Children.Add(tb);
         }
@@ -486,6 +488,19 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
         return poly;
     }
 
+    // 選んだ図形に枠とつまみを付け直す（作り直すとフォーカスのある文字欄が消えるので、今ある図形の見た目だけを直す）
+    private void ShowSelection()
+    {
+        foreach (var handle in SlideCanvas.Children.OfType<Rectangle>().ToList()) SlideCanvas.Children.Remove(handle);
+        foreach (var box in SlideCanvas.Children.OfType<Border>())
+        {
+            bool selected = box.Tag == _selectedShape;
+            box.BorderBrush = selected ? new SolidColorBrush(Color.FromRgb(196, 62, 28)) : Brushes.Transparent;
+            box.BorderThickness = new Thickness(selected ? 1.8 : 0);
+        }
+        if (_selectedShape != null) DrawSelectionAdorner(_selectedShape);
+    }
+
     private void DrawSelectionAdorner(SlideShapeModel model)
     {
         var handles = new (string Tag, double DirX, double DirY, Cursor Cursor)[]
@@ -494,6 +509,18 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
             ("ML", 0, 0.5, Cursors.SizeWE), ("MR", 1, 0.5, Cursors.SizeWE),
             ("BL", 0, 1, Cursors.SizeNESW), ("BC", 0.5, 1, Cursors.SizeNS), ("BR", 1, 1, Cursors.SizeNWSE)
         };
+
+        // ドラッグ中はつまみと図形を動かすだけにする（作り直すとキャプチャしたつまみが外れる）。作り直しは離したとき
+        var placed = new List<(Rectangle Handle, double X, double Y)>();
+        void Place()
+        {
+            foreach (var (h, x, y) in placed) { Canvas.SetLeft(h, model.Left + model.Width * x - 4.5); Canvas.SetTop(h, model.Top + model.Height * y - 4.5); }
+            if (SlideCanvas.Children.OfType<Border>().FirstOrDefault(b => b.Tag == model) is { } box)
+            {
+                box.Width = Math.Max(16, model.Width); box.Height = Math.Max(16, model.Height);
+                Canvas.SetLeft(box, model.Left); Canvas.SetTop(box, model.Top);
+            }
+        }
 
         foreach (var (tag, dx, dy, cursor) in handles)
         {
@@ -507,6 +534,7 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
             };
             Canvas.SetLeft(handle, model.Left + model.Width * dx - 4.5);
             Canvas.SetTop(handle, model.Top + model.Height * dy - 4.5);
+            placed.Add((handle, dx, dy));
 
             bool resizing = false;
             Point lastPt = default;
@@ -545,12 +573,13 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
                 }
                 lastPt = pos;
                 _isModified = true;
-                RenderMainSlide();
+                Place();
             };
             handle.MouseLeftButtonUp += (s, e) =>
             {
                 resizing = false;
                 handle.ReleaseMouseCapture();
+                RenderMainSlide();
                 RebuildThumbnails();
                 NotifyStateChanged();
             };

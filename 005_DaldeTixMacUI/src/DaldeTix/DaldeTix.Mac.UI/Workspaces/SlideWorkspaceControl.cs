@@ -96,7 +96,7 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
                 if (model == CurrentSlide.Shapes.FirstOrDefault()) CurrentSlide.Title = model.Text.Split('\n')[0];
                 NotifyStateChanged();
             };
-            textBox.GotFocus += (_, _) => { if (_selectedShape != model) { _selectedShape = model; SyncControlsFromSlide(); } }; // 文字欄がクリックを受け取るので、そのフォーカスで図形を選ぶ
+            textBox.GotFocus += (_, _) => { if (_selectedShape != model) { _selectedShape = model; SyncControlsFromSlide(); ShowSelection(); } }; // 文字欄がクリックを受け取るので、そのフォーカスで図形を選ぶ
             textBox.LostFocus += (_, _) => RebuildThumbnails();
             baseGrid.Children.Add(textBox);
         }
@@ -132,6 +132,19 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
         return p;
     }
 
+    // 選んだ図形に枠とつまみを付け直す（作り直すとフォーカスのある文字欄が消えるので、今ある図形の見た目だけを直す）
+    private void ShowSelection()
+    {
+        foreach (var handle in SlideCanvas.Children.OfType<Rectangle>().ToList()) SlideCanvas.Children.Remove(handle);
+        foreach (var box in SlideCanvas.Children.OfType<Border>())
+        {
+            bool selected = box.Tag == _selectedShape;
+            box.BorderBrush = selected ? new SolidColorBrush(Color.FromRgb(196, 62, 28)) : Brushes.Transparent;
+            box.BorderThickness = new Thickness(selected ? 1.8 : 0);
+        }
+        if (_selectedShape != null) DrawSelectionAdorner(_selectedShape);
+    }
+
     private void DrawSelectionAdorner(SlideShapeModel model)
     {
         var handles = new[]
@@ -141,6 +154,18 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
             ("MR", 1, 0.5, StandardCursorType.SizeWestEast), ("BL", 0, 1, StandardCursorType.BottomLeftCorner),
             ("BC", 0.5, 1, StandardCursorType.SizeNorthSouth), ("BR", 1, 1, StandardCursorType.BottomRightCorner)
         };
+
+        // ドラッグ中はつまみと図形を動かすだけにする（作り直すとキャプチャしたつまみが外れる）。作り直しは離したとき
+        var placed = new List<(Rectangle Handle, double X, double Y)>();
+        void Place()
+        {
+            foreach (var (h, x, y) in placed) { Canvas.SetLeft(h, model.Left + model.Width * x - 4.5); Canvas.SetTop(h, model.Top + model.Height * y - 4.5); }
+            if (SlideCanvas.Children.OfType<Border>().FirstOrDefault(b => b.Tag == model) is { } box)
+            {
+                box.Width = Math.Max(16, model.Width); box.Height = Math.Max(16, model.Height);
+                Canvas.SetLeft(box, model.Left); Canvas.SetTop(box, model.Top);
+            }
+        }
 
         foreach (var (tag, px, py, cur) in handles)
         {
@@ -152,6 +177,7 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
             };
             Canvas.SetLeft(handle, model.Left + model.Width * px - 4.5);
             Canvas.SetTop(handle, model.Top + model.Height * py - 4.5);
+            placed.Add((handle, px, py));
 
             bool resizing = false;
             Avalonia.Point lastPt = default;
@@ -165,9 +191,9 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
                 if (tag.Contains('R')) { model.Width = Math.Max(20, model.Width + dx); }
                 if (tag.Contains('T')) { model.Top += dy; model.Height = Math.Max(20, model.Height - dy); }
                 if (tag.Contains('B')) { model.Height = Math.Max(20, model.Height + dy); }
-                lastPt = currPt; _isModified = true; RenderMainSlide();
+                lastPt = currPt; _isModified = true; Place();
             };
-            handle.PointerReleased += (_, e) => { resizing = false; e.Pointer.Capture(null); RebuildThumbnails(); NotifyStateChanged(); };
+            handle.PointerReleased += (_, e) => { resizing = false; e.Pointer.Capture(null); RenderMainSlide(); RebuildThumbnails(); NotifyStateChanged(); };
             SlideCanvas.Children.Add(handle);
         }
     }

@@ -303,11 +303,9 @@ namespace DaldeTix.Core.PowerPoint
                 byte[] slideRec = BuildSlideRecord(slide, model.SlideWidthPt, model.SlideHeightPt);
                 msDoc.Write(slideRec, 0, slideRec.Length);
 
-                if (!string.IsNullOrEmpty(slide.Notes))
-                {
-                    byte[] notesRec = BuildNotesRecord(slide.Notes);
-                    msDoc.Write(notesRec, 0, notesRec.Length);
-                }
+                // ノートの無いスライドにも空のノートを書く（読込はノートを並び順でスライドに戻す）
+                byte[] notesRec = BuildNotesRecord(slide.Notes ?? string.Empty);
+                msDoc.Write(notesRec, 0, notesRec.Length);
             }
 
             // Document全体レコード
