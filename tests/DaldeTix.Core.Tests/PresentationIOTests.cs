@@ -108,6 +108,20 @@ public class PresentationIOTests
             (wordArt.WordArtPreset, wordArt.WordArtHasShadow, wordArt.OutlineColorHex, wordArt.ShapeKind, wordArt.FillColorHex));
     }
 
+    // WPF のリボンが選べる画面切り替え「カバー」とアニメーション「アピール」
+    [Fact]
+    public void Pptx_KeepsCoverTransitionAndAppearAnimation()
+    {
+        var model = new PresentationModel();
+        model.Slides[0].Transition = SlideTransitionKind.Cover;
+        model.Slides[0].Shapes[1].Animation = AnimationTypeKind.Appear;
+
+        var slide = RoundTrip(model, ".pptx").Slides[0];
+
+        Assert.Equal(SlideTransitionKind.Cover, slide.Transition);
+        Assert.Equal([AnimationTypeKind.None, AnimationTypeKind.Appear], slide.Shapes.Select(s => s.Animation));
+    }
+
     [Fact]
     public void Save_AfterEditingTextAndShapeFormat_WritesTheEditInsteadOfLoadedRuns()
     {

@@ -178,6 +178,7 @@ public static partial class PresentationIO
             SlideTransitionKind.Wipe => new WipeTransition(),
             SlideTransitionKind.Split => new SplitTransition(),
             SlideTransitionKind.Zoom => new ZoomTransition(),
+            SlideTransitionKind.Cover => new CoverTransition(),
             _ => (OpenXmlElement)new FadeTransition()
         });
         return transition;
@@ -414,6 +415,7 @@ public static partial class PresentationIO
                 AnimationTypeKind.FlyIn => (2, 4, Anim("ppt_x", "#ppt_x", "#ppt_x") + Anim("ppt_y", "1+#ppt_h/2", "#ppt_y")),
                 AnimationTypeKind.Zoom => (53, 16, Anim("ppt_w", "0", "#ppt_w") + Anim("ppt_h", "0", "#ppt_h") + Effect("fade")),
                 AnimationTypeKind.Wipe => (22, 4, Effect("wipe(down)")),
+                AnimationTypeKind.Appear => (1, 0, string.Empty),   // アピール: 表示するだけ
                 _ => (10, 0, Effect("fade"))
             };
             var grp = isTextShape ? " grpId=\"0\"" : string.Empty;

@@ -154,6 +154,7 @@ public static partial class PresentationIO
                 WipeTransition => SlideTransitionKind.Wipe,
                 SplitTransition => SlideTransitionKind.Split,
                 ZoomTransition => SlideTransitionKind.Zoom,
+                CoverTransition => SlideTransitionKind.Cover,
                 _ => SlideTransitionKind.None
             }).FirstOrDefault(k => k != SlideTransitionKind.None);
             // 対応表にない効果はフェードとして扱う
@@ -385,6 +386,7 @@ public static partial class PresentationIO
             if (spid == null || !byId.TryGetValue(spid, out var shape) || shape.Animation != AnimationTypeKind.None) continue;
             shape.Animation = node.PresetId?.Value switch
             {
+                1 => AnimationTypeKind.Appear,
                 2 => AnimationTypeKind.FlyIn,
                 22 => AnimationTypeKind.Wipe,
                 23 or 53 => AnimationTypeKind.Zoom,

@@ -74,7 +74,7 @@ public sealed class WordAddinBridge : IOfficeAddinBridge
                 return Task.FromResult<object>(new
                 {
                     html = result.HtmlContent ?? string.Empty,
-                    plain_text = result.PlainContent,
+                    text = result.PlainContent,
                     paragraphs = pList
                 });
 
