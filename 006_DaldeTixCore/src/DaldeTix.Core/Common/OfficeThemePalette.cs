@@ -77,27 +77,17 @@ public sealed class OfficeThemePalette
         return string.Empty;
     }
 
+    /// <summary>Word の蛍光ペン色名（w:highlight の値）と RGB</summary>
+    private static readonly (string Name, string Hex)[] WordHighlightColors =
+    [
+        ("yellow", "FFFF00"), ("green", "00FF00"), ("cyan", "00FFFF"), ("magenta", "FF00FF"), ("blue", "0000FF"), ("red", "FF0000"),
+        ("darkBlue", "000080"), ("darkCyan", "008080"), ("darkGreen", "008000"), ("darkMagenta", "800080"), ("darkRed", "800000"),
+        ("darkYellow", "808000"), ("darkGray", "808080"), ("lightGray", "C0C0C0"), ("black", "000000"), ("white", "FFFFFF"),
+    ];
+
     /// <summary>Word の蛍光ペン色名（"yellow", "darkBlue" など）を RGB に変換する。"none" は空文字</summary>
-    public static string ResolveWordHighlightColor(string name) => (name ?? string.Empty).Trim().ToLowerInvariant() switch
-    {
-        "yellow" => "FFFF00",
-        "green" => "00FF00",
-        "cyan" => "00FFFF",
-        "magenta" => "FF00FF",
-        "blue" => "0000FF",
-        "red" => "FF0000",
-        "darkblue" => "000080",
-        "darkcyan" => "008080",
-        "darkgreen" => "008000",
-        "darkmagenta" => "800080",
-        "darkred" => "800000",
-        "darkyellow" => "808000",
-        "darkgray" => "808080",
-        "lightgray" => "C0C0C0",
-        "black" => "000000",
-        "white" => "FFFFFF",
-        _ => string.Empty,
-    };
+    public static string ResolveWordHighlightColor(string name)
+        => WordHighlightColors.FirstOrDefault(c => c.Name.Equals((name ?? string.Empty).Trim(), StringComparison.OrdinalIgnoreCase)).Hex ?? string.Empty;
 
     /// <summary>RGB に最も近い Word の蛍光ペン色名（w:highlight の値）。解釈できなければ空文字</summary>
     public static string ToWordHighlightName(string hex)
@@ -106,9 +96,7 @@ public sealed class OfficeThemePalette
         if (rgb.Length == 0) return string.Empty;
         int Distance(string other) => Enumerable.Range(0, 3).Sum(i =>
             (int)Math.Pow(Convert.ToInt32(rgb.Substring(i * 2, 2), 16) - Convert.ToInt32(other.Substring(i * 2, 2), 16), 2));
-        string[] names = ["yellow", "green", "cyan", "magenta", "blue", "red", "darkBlue", "darkCyan", "darkGreen",
-            "darkMagenta", "darkRed", "darkYellow", "darkGray", "lightGray", "black", "white"];
-        return names.MinBy(n => Distance(ResolveWordHighlightColor(n)))!;
+        return WordHighlightColors.MinBy(c => Distance(c.Hex)).Name;
     }
 
     /// <summary>"#RGB" / "RRGGBB" / "AARRGGBB" を大文字 6 桁に揃える。解釈できなければ空文字</summary>

@@ -13,10 +13,9 @@ public static class CellFormatter
     const string JapaneseDays = "日月火水木金土";
 
     // 和暦の元号: 始まりの日、略号 (g)、名前 (ggg)。gg は名前の 1 文字目
-    static readonly (DateTime Start, char Letter, string Name)[] JapaneseEras =
+    static readonly ((int Year, int Month, int Day) Start, char Letter, string Name)[] JapaneseEras =
     [
-        (new DateTime(2019, 5, 1), 'R', "令和"), (new DateTime(1989, 1, 8), 'H', "平成"),
-        (new DateTime(1926, 12, 25), 'S', "昭和"), (new DateTime(1912, 7, 30), 'T', "大正"), (DateTime.MinValue, 'M', "明治"),
+        ((2019, 5, 1), 'R', "令和"), ((1989, 1, 8), 'H', "平成"), ((1926, 12, 25), 'S', "昭和"), ((1912, 7, 30), 'T', "大正"), ((1868, 9, 8), 'M', "明治"),
     ];
 
     // Kind: L=文字, 0=数字 (0 # ?), .=小数点, ,=桁区切り/千単位, %=百分率, E=指数, @=文字列, G=General, D=日付・時刻（g/e は和暦）
@@ -225,9 +224,9 @@ public static class CellFormatter
         int weekday = (days + 6) % 7;   // 0 = 日曜（シリアル 1 を日曜とする Excel の数え方）
         bool twelveHour = tokens.Any(t => t.Kind == 'D' && t.Text.Contains('/'));
         var names = Inv.DateTimeFormat;
-        // 1900/1/0 と 1900/2/29 は DateTime にないので明治として数える
-        var era = JapaneseEras.First(e => year > 1900 && e.Start <= new DateTime(year, month, day) || e.Letter == 'M');
-        int eraYear = year - Math.Max(era.Start.Year, 1868) + 1;
+        // 年月日の組で比べる（1900/1/0 と 1900/2/29 は DateTime にない）
+        var era = JapaneseEras.First(e => (year, month, day).CompareTo(e.Start) >= 0);
+        int eraYear = year - era.Start.Year + 1;
 
         var sb = new StringBuilder();
         for (int i = 0; i < tokens.Count; i++)

@@ -304,7 +304,7 @@ namespace DaldeTix.Core.PowerPoint
                 msDoc.Write(slideRec, 0, slideRec.Length);
 
                 // ノートの無いスライドにも空のノートを書く（読込はノートを並び順でスライドに戻す）
-                byte[] notesRec = BuildNotesRecord(slide.Notes ?? string.Empty);
+                byte[] notesRec = BuildNotesRecord(slide.Notes);
                 msDoc.Write(notesRec, 0, notesRec.Length);
             }
 
