@@ -115,11 +115,12 @@ public partial class OfficeAddinHostPane : UserControl
             return;
         }
 
+        int? callId = null;
         try
         {
             using var doc = JsonDocument.Parse(json);
             var root = doc.RootElement;
-            var callId = root.GetProperty("id").GetInt32();
+            callId = root.GetProperty("id").GetInt32();
             var method = root.GetProperty("method").GetString() ?? string.Empty;
             var args = root.TryGetProperty("args", out var a) ? a : default;
 
@@ -131,7 +132,12 @@ public partial class OfficeAddinHostPane : UserControl
         }
         catch (Exception)
         {
-            // 安全側の黙認
+            // 安全側で空の結果を返す
+            if (callId is int id)
+            {
+                try { await AddinWebView.ExecuteScriptAsync($"window.__jalraTiaResolve({id}, {{}});"); }
+                catch (Exception) { }
+            }
         }
     }
 
@@ -314,7 +320,7 @@ public partial class OfficeAddinHostPane : UserControl
                   address: address || '',
                   values: [[]],
                   formulas: [[]],
-                  format: { fill: { color: '' } },
+                  format: { fill: { _color: '', get color() { return this._color; }, set color(v) { this._color = v; rObj._dirty = true; } } },
                   load: function() {
                     queue.push(async function() {
                       var d = await invokeHost('excel.getRange', { address: address });
@@ -398,8 +404,8 @@ public partial class OfficeAddinHostPane : UserControl
                 InsertLocation: { Replace: 'Replace', Start: 'Start', End: 'End', Before: 'Before', After: 'After' },
                 onReady: function(cb) {
                   if (typeof cb === 'function') {
-                    readyCallbacks.push(cb);
-                    if (document.readyState !== 'loading') setTimeout(function() { cb({ host: '{{hostName}}', platform: 'Mac' }); }, 10);
+                    if (document.readyState === 'loading') readyCallbacks.push(cb);
+                    else setTimeout(function() { cb({ host: '{{hostName}}', platform: 'Mac' }); }, 10);
                   }
                   return Promise.resolve({ host: '{{hostName}}', platform: 'Mac' });
                 },
