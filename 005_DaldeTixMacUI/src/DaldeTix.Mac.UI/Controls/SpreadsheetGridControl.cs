@@ -529,17 +529,12 @@ public sealed class SpreadsheetGridControl : Grid
                 if (c > SelMinCol) sb.Append('\t');
                 var cell = _worksheet.TryGetCell(r, c);
                 sb.Append(cell?.Value ?? string.Empty);
-                if (cut && cell != null) { cell.Value = string.Empty; cell.Formula = string.Empty; }
             }
             if (r < SelMaxRow) sb.AppendLine();
         }
-        await MacClipboardHelper.SetPlainTextAsync(this, sb.ToString());
-        if (cut)
-        {
-            FormulaEvaluator.RecalculateSheet(_worksheet, _workbook);
-            _viewport.InvalidateVisual();
-            CellCommitted?.Invoke(this, EventArgs.Empty);
-        }
+        try { await MacClipboardHelper.SetPlainTextAsync(this, sb.ToString()); }
+        catch { return; } // クリップボードに書けなければ切り取らない
+        if (cut) ClearSelectionContents();
     }
 
     private async Task PasteFromClipboardAsync()
@@ -665,8 +660,9 @@ public sealed class SpreadsheetGridControl : Grid
 
     private static string ShiftFormulaRefs(string formula, int dRow, int dCol)
     {
-        return Regex.Replace(formula, @"(\$?)([A-Z]{1,3})(\$?)(\d+)", m =>
+        return Regex.Replace(formula, @"(?<![A-Za-z0-9_.])(\$?)([A-Z]{1,3})(\$?)(\d+)(?![A-Za-z0-9_(])|(""[^""]*"")", m =>
         {
+            if (m.Groups[5].Success) return m.Value;
             bool absCol = m.Groups[1].Value == "$";
             string colStr = m.Groups[2].Value;
             bool absRow = m.Groups[3].Value == "$";
