@@ -245,7 +245,7 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
         var newSlide = new SlideModel { Title = srcSlide.Title + " (コピー)", BackgroundColorHex = srcSlide.BackgroundColorHex, Notes = srcSlide.Notes, Transition = srcSlide.Transition };
         foreach (var shp in srcSlide.Shapes)
         {
-            newSlide.Shapes.Add(new SlideShapeModel { ShapeKind = shp.ShapeKind, Text = shp.Text, Left = shp.Left, Top = shp.Top, Width = shp.Width, Height = shp.Height, FillColorHex = shp.FillColorHex, OutlineColorHex = shp.OutlineColorHex, TextColorHex = shp.TextColorHex, FontSizePt = shp.FontSizePt, IsBold = shp.IsBold, ImageData = shp.ImageData, WordArtPreset = shp.WordArtPreset, FontFamily = shp.FontFamily, WordArtHasShadow = shp.WordArtHasShadow });
+            newSlide.Shapes.Add(new SlideShapeModel { ShapeKind = shp.ShapeKind, Text = shp.Text, Left = shp.Left, Top = shp.Top, Width = shp.Width, Height = shp.Height, FillColorHex = shp.FillColorHex, GradientEndColorHex = shp.GradientEndColorHex, OutlineColorHex = shp.OutlineColorHex, OutlineWidthPt = shp.OutlineWidthPt, TextColorHex = shp.TextColorHex, FontSizePt = shp.FontSizePt, IsBold = shp.IsBold, Alignment = shp.Alignment, ImageData = shp.ImageData, Table = shp.Table, RotationDeg = shp.RotationDeg, Animation = shp.Animation, AnimationDurationSec = shp.AnimationDurationSec, AnimationOrder = shp.AnimationOrder, WordArtPreset = shp.WordArtPreset, FontFamily = shp.FontFamily, WordArtHasShadow = shp.WordArtHasShadow });
         }
         _presentation.Slides.Insert(_currentSlideIdx + 1, newSlide);
         _currentSlideIdx++; _isModified = true; RefreshAll(); NotifyStateChanged();
