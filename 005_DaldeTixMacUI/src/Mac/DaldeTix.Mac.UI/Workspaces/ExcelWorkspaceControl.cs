@@ -248,6 +248,18 @@ public partial class ExcelWorkspaceControl : UserControl, IDocumentWorkspace
                     Formula = cell.Formula,
                     NumberFormat = cell.NumberFormat,
                     IsBold = cell.IsBold,
+                    IsItalic = cell.IsItalic,
+                    IsUnderline = cell.IsUnderline,
+                    IsStrikeThrough = cell.IsStrikeThrough,
+                    FontFamily = cell.FontFamily,
+                    FontSizePt = cell.FontSizePt,
+                    Alignment = cell.Alignment,
+                    VerticalAlignment = cell.VerticalAlignment,
+                    WrapText = cell.WrapText,
+                    Borders = cell.Borders,
+                    BorderStyle = cell.BorderStyle,
+                    Comment = cell.Comment,
+                    HyperlinkUrl = cell.HyperlinkUrl,
                     BackgroundColorHex = cell.BackgroundColorHex,
                     TextColorHex = cell.TextColorHex
                 });
@@ -269,6 +281,18 @@ public partial class ExcelWorkspaceControl : UserControl, IDocumentWorkspace
                 target.Formula = cellData.Formula;
                 target.NumberFormat = cellData.NumberFormat;
                 target.IsBold = cellData.IsBold;
+                target.IsItalic = cellData.IsItalic;
+                target.IsUnderline = cellData.IsUnderline;
+                target.IsStrikeThrough = cellData.IsStrikeThrough;
+                target.FontFamily = cellData.FontFamily;
+                target.FontSizePt = cellData.FontSizePt;
+                target.Alignment = cellData.Alignment;
+                target.VerticalAlignment = cellData.VerticalAlignment;
+                target.WrapText = cellData.WrapText;
+                target.Borders = cellData.Borders;
+                target.BorderStyle = cellData.BorderStyle;
+                target.Comment = cellData.Comment;
+                target.HyperlinkUrl = cellData.HyperlinkUrl;
                 target.BackgroundColorHex = cellData.BackgroundColorHex;
                 target.TextColorHex = cellData.TextColorHex;
             }
@@ -428,7 +452,8 @@ public partial class ExcelWorkspaceControl : UserControl, IDocumentWorkspace
     {
         var comp = req.MatchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
         var count = 0;
-        foreach (var cell in _workbook.ActiveSheet.Cells.Values)
+        // 検索で移動したアクティブセルから行順に探す (1 件の置換は見つけたセルを置き換える)
+        foreach (var cell in _workbook.ActiveSheet.Cells.Values.OrderBy(c => c.Row < GridControl.ActiveRow || (c.Row == GridControl.ActiveRow && c.Column < GridControl.ActiveCol)).ThenBy(c => c.Row).ThenBy(c => c.Column))
         {
             if (cell.Value.Contains(req.FindText, comp))
             {
