@@ -470,9 +470,8 @@ public partial class ExcelWorkspaceControl : UserControl, IDocumentWorkspace
             Orientation = Orientation.Horizontal
         });
 
-        tabBar.Child = new StackPanel
+        tabBar.Child = new DockPanel
         {
-            Orientation = Orientation.Horizontal,
             VerticalAlignment = VerticalAlignment.Center,
             Children =
             {
