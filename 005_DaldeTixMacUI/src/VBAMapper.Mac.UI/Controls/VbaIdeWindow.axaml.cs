@@ -175,7 +175,13 @@ public partial class VbaIdeWindow : Window
 
     private void OnAddModuleClick(object? sender, RoutedEventArgs e)
     {
-        var name = $"Module{_modules.Count + 1}";
+        int n = _modules.Count + 1;
+        while (_modules.Any(m => string.Equals(m.Name, $"Module{n}", StringComparison.OrdinalIgnoreCase))
+               || VbaEditorService.GetAllProcedures(_modules).Any(p => string.Equals(p.SubName, $"Module{n}_Macro", StringComparison.OrdinalIgnoreCase)))
+        {
+            n++;
+        }
+        var name = $"Module{n}";
         _modules.Add(new VbaModuleModel { Name = name, Code = "Sub " + name + "_Macro()\n    \nEnd Sub\n" });
         ClearRawVbaBytes();
         RefreshModuleList(_modules.Count - 1);
@@ -205,8 +211,16 @@ public partial class VbaIdeWindow : Window
     {
         var paths = await Platform.MacDialogHelper.OpenFilesAsync(this, "VBA モジュール読込", false, ("VBA ファイル", new[] { "bas", "json", "txt" }));
         if (paths.Count == 0) return;
-        var file = VbaEditorService.LoadMacroFromFile(paths[0]);
-        _modules.Add(new VbaModuleModel { Name = file.Name, Code = file.Code });
+        try
+        {
+            var file = VbaEditorService.LoadMacroFromFile(paths[0]);
+            _modules.Add(new VbaModuleModel { Name = file.Name, Code = file.Code });
+        }
+        catch (Exception ex)
+        {
+            await Platform.MacDialogHelper.ShowMessageAsync(this, "VBA エラー", "VBA モジュール読込エラー:\n" + ex.Message, Platform.DialogButtonsKind.Ok, Platform.DialogIconKind.Error);
+            return;
+        }
         ClearRawVbaBytes();
         RefreshModuleList(_modules.Count - 1);
     }
