@@ -255,9 +255,11 @@ public sealed class MacNativeWebViewHost : NativeControlHost
     private static string NsObjectToJsonString(nint body)
     {
         if (body == 0) return "{}";
-        nint utf8 = MsgSend0(body, sel_registerName("UTF8String"));
+        bool isString = (MsgSend1(body, sel_registerName("isKindOfClass:"), objc_getClass("NSString")) & 0xFF) != 0;
+        nint utf8 = isString ? MsgSend0(body, sel_registerName("UTF8String")) : 0;
         if (utf8 != 0) return Marshal.PtrToStringUTF8(utf8) ?? "{}";
         const nint NSUTF8StringEncoding = 4;
+        if ((MsgSend1(objc_getClass("NSJSONSerialization"), sel_registerName("isValidJSONObject:"), body) & 0xFF) == 0) return "{}";
         var jsonData = MsgSend2(objc_getClass("NSJSONSerialization"), sel_registerName("dataWithJSONObject:options:error:"), body, 0);
         if (jsonData == 0) return "{}";
         var strObj = MsgSend2(MsgSend0(objc_getClass("NSString"), sel_registerName("alloc")), sel_registerName("initWithData:encoding:"), jsonData, NSUTF8StringEncoding);
@@ -316,7 +318,12 @@ public sealed class LocalAddinHttpServer : IDisposable
             try
             {
                 var ctx = await _listener.GetContextAsync();
-                ServeRequest(ctx);
+                try { ServeRequest(ctx); }
+                catch
+                {
+                    try { ctx.Response.StatusCode = 500; ctx.Response.Close(); }
+                    catch { try { ctx.Response.Abort(); } catch { } }
+                }
             }
             catch { break; }
         }
