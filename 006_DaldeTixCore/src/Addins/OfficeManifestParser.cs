@@ -82,7 +82,7 @@ public static class OfficeManifestParser
             entry.FunctionFileUrl = funcFileUrl;
         }
 
-        foreach (var ctrl in vo.Descendants().Where(e => e.Name.LocalName == "Control"))
+        foreach (var ctrl in vo.Descendants().Where(e => e.Name.LocalName == "Control" && e.Ancestors().First(a => a.Name.LocalName == "VersionOverrides") == vo))
         {
             var controlId = ctrl.Attribute("id")?.Value ?? string.Empty;
 
