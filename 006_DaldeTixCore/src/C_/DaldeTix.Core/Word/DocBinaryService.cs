@@ -96,10 +96,10 @@ public sealed class DocBinaryService {
         var blocks = model.Blocks.Count > 0 ? model.Blocks : model.Paragraphs.Cast<IWordBlockModel>().Concat(model.Tables).ToList();
         var fullTextSb = new StringBuilder();
         var chpRuns = new List<(int FcStart, int FcEnd, WordRunModel Run)>();
-        var papEntries = new List<(int FcStart, int FcEnd, TextAlignmentKind Align)>();
+        var papEntries = new List<(int FcStart, int FcEnd, TextAlignmentKind Align, bool InCell)>();
         var curFc = 2048;
 
-        void AppendParaToBinary(WordParagraphModel para, bool endsWithCellMark) {
+        void AppendParaToBinary(WordParagraphModel para, bool endsWithCellMark, bool inCell = false) {
             var start = curFc;
             foreach (var run in para.Runs) {
                 var text = run.IsTab ? "\t" : run.IsLineBreak ? "\x0B" : run.Text;
@@ -114,7 +114,7 @@ public sealed class DocBinaryService {
             var mark = endsWithCellMark ? '\x07' : '\r';
             fullTextSb.Append(mark);
             curFc += 2;
-            papEntries.Add((start, curFc, para.Alignment));
+            papEntries.Add((start, curFc, para.Alignment, inCell));
         }
 
         foreach (var block in blocks) {
@@ -123,7 +123,10 @@ public sealed class DocBinaryService {
             } else if (block is WordTableModel table) {
                 foreach (var row in table.Rows) {
                     foreach (var cell in row) {
-                        var cellPara = cell.Paragraphs.FirstOrDefault();
+                        foreach (var extraPara in cell.Paragraphs.SkipLast(1)) {
+                            AppendParaToBinary(extraPara, false, true);
+                        }
+                        var cellPara = cell.Paragraphs.LastOrDefault();
                         if (cellPara == null) {
                             cellPara = new WordParagraphModel();
                             cellPara.Runs.Add(new WordRunModel { Text = cell.Text, IsBold = cell.IsBold });
@@ -133,7 +136,7 @@ public sealed class DocBinaryService {
                     var rowMarkStart = curFc;
                     fullTextSb.Append('\x07');
                     curFc += 2;
-                    papEntries.Add((rowMarkStart, curFc, TextAlignmentKind.Left));
+                    papEntries.Add((rowMarkStart, curFc, TextAlignmentKind.Left, false));
                 }
             }
         }
@@ -141,7 +144,7 @@ public sealed class DocBinaryService {
         if (fullTextSb.Length == 0) {
             fullTextSb.Append('\r');
             curFc += 2;
-            papEntries.Add((2048, curFc, TextAlignmentKind.Left));
+            papEntries.Add((2048, curFc, TextAlignmentKind.Left, false));
         }
 
         var fullTextBytes = Encoding.Unicode.GetBytes(fullTextSb.ToString());
@@ -150,8 +153,13 @@ public sealed class DocBinaryService {
         var chpPn = 1;
         var papPn = 2;
 
-        var chpFkp = BuildChpFkp(chpRuns);
-        var papFkp = BuildPapFkp(papEntries);
+        // 1 FKP(512バイト)に最大書式の CHPX/PAPX が必ず収まる件数で分割する
+        const int entriesPerFkp = 18;
+        var chpFcs = chpRuns.Chunk(entriesPerFkp).Select((c, idx) => idx == 0 ? 2048u : (uint)c[0].FcStart).DefaultIfEmpty(2048u).Append((uint)fcClx).ToList();
+        // 各 FKP の最終 FC は次の FKP の先頭 FC と一致させる（FKP 間に隙間を作らない）
+        var chpFkp = chpRuns.Chunk(entriesPerFkp).Select((c, idx) => BuildChpFkp(c.ToList(), (int)chpFcs[idx + 1])).DefaultIfEmpty(new byte[512]).ToList();
+        var papFkp = papEntries.Chunk(entriesPerFkp).Select(c => BuildPapFkp(c.ToList())).DefaultIfEmpty(new byte[512]).ToList();
+        var papFcs = papEntries.Chunk(entriesPerFkp).Select((c, idx) => idx == 0 ? 2048u : (uint)c[0].FcStart).DefaultIfEmpty(2048u).Append((uint)fcClx).ToList();
 
         var tableStreamBytes = new MemoryStream();
         uint clxFc = 0;
@@ -162,19 +170,19 @@ public sealed class DocBinaryService {
         uint chpBinFc = (uint)tableStreamBytes.Position;
 
         // CHP bin table in table stream
-        var chpBinTable = BuildSingleBinTable(2048, (uint)fcClx, (uint)chpPn);
+        var chpBinTable = BuildBinTable(chpFcs, (uint)chpPn);
         tableStreamBytes.Write(chpBinTable);
         uint chpBinLcb = (uint)chpBinTable.Length;
         uint papBinFc = (uint)tableStreamBytes.Position;
 
-        var papBinTable = BuildSingleBinTable(2048, (uint)fcClx, (uint)papPn);
+        var papBinTable = BuildBinTable(papFcs, (uint)papPn);
         tableStreamBytes.Write(papBinTable);
         uint papBinLcb = (uint)papBinTable.Length;
 
         var tableStreamData = tableStreamBytes.ToArray();
 
         var wordDocLen = (fcClx + 511) / 512 * 512;
-        var wordDoc = new byte[Math.Max(4096, wordDocLen + 1024 + 512)];
+        var wordDoc = new byte[Math.Max(4096, wordDocLen + (chpFkp.Count + papFkp.Count) * 512 + 512)];
 
         // FIB
         BitConverter.GetBytes((ushort)0xA5EC).CopyTo(wordDoc, 0); // wIdent
@@ -201,14 +209,17 @@ public sealed class DocBinaryService {
 
         // Write FKPs on the pages following the text
         chpPn = wordDocLen / 512;
-        papPn = chpPn + 1;
+        papPn = chpPn + chpFkp.Count;
 
         // Update page numbers in the bin tables
-        BitConverter.GetBytes((uint)chpPn).CopyTo(tableStreamData, (int)chpBinFc + 8);
-        BitConverter.GetBytes((uint)papPn).CopyTo(tableStreamData, (int)papBinFc + 8);
-
-        Buffer.BlockCopy(chpFkp, 0, wordDoc, chpPn * 512, 512);
-        Buffer.BlockCopy(papFkp, 0, wordDoc, papPn * 512, 512);
+        for (var k = 0; k < chpFkp.Count; k++) {
+            BitConverter.GetBytes((uint)(chpPn + k)).CopyTo(tableStreamData, (int)chpBinFc + chpFcs.Count * 4 + k * 4);
+            Buffer.BlockCopy(chpFkp[k], 0, wordDoc, (chpPn + k) * 512, 512);
+        }
+        for (var k = 0; k < papFkp.Count; k++) {
+            BitConverter.GetBytes((uint)(papPn + k)).CopyTo(tableStreamData, (int)papBinFc + papFcs.Count * 4 + k * 4);
+            Buffer.BlockCopy(papFkp[k], 0, wordDoc, (papPn + k) * 512, 512);
+        }
 
         if (tableStreamData.Length < 4096) {
             Array.Resize(ref tableStreamData, 4096);
@@ -372,6 +383,7 @@ public sealed class DocBinaryService {
             pos += 2;
             var operandSize = GetSprmOperandSize(sprm, data, pos, end);
             if (pos + operandSize > end) break;
+            if (sprm == 0x2416 && operandSize >= 1) span.InTable = data[pos] != 0;
             if (sprm == 0x2403 || sprm == 0x2461) {
                 if (operandSize >= 1) {
                     span.Alignment = data[pos] switch {
@@ -450,6 +462,13 @@ public sealed class DocBinaryService {
                 FlushRun();
                 var pap = papSpans.FirstOrDefault(p => fc >= p.FcStart && fc < p.FcEnd);
                 if (pap != null) curPara.Alignment = pap.Alignment;
+
+                // セル内の途中段落（sprmPFInTable 付きの段落記号）はセルに残す
+                if (ch == '\r' && pap?.InTable == true) {
+                    currentTableParagraphs.Add(curPara);
+                    curPara = new WordParagraphModel();
+                    continue;
+                }
 
                 if (ch == '\x07') {
                     if (curPara.Runs.Count == 0 && currentTableParagraphs.Count == 0 && currentTableRows.Count > 0) {
@@ -569,7 +588,7 @@ public sealed class DocBinaryService {
         using var ms = new MemoryStream();
         using var bw = new BinaryWriter(ms);
         bw.Write((byte)0x02);
-        bw.Write((uint)20); // lcb
+        bw.Write((uint)16); // lcb
         bw.Write(0); // cp[0]
         bw.Write(ccpText); // cp[1]
         bw.Write((ushort)0); // pcd flags
@@ -587,7 +606,15 @@ public sealed class DocBinaryService {
         return ms.ToArray();
     }
 
-    private static byte[] BuildChpFkp(List<(int FcStart, int FcEnd, WordRunModel Run)> runs) {
+    private static byte[] BuildBinTable(List<uint> fcs, uint pn) {
+        using var ms = new MemoryStream();
+        using var bw = new BinaryWriter(ms);
+        foreach (var fc in fcs) bw.Write(fc);
+        for (var i = 0; i < fcs.Count - 1; i++) bw.Write(pn + (uint)i);
+        return ms.ToArray();
+    }
+
+    private static byte[] BuildChpFkp(List<(int FcStart, int FcEnd, WordRunModel Run)> runs, int fcLim) {
         var fkp = new byte[512];
         if (runs.Count == 0) return fkp;
 
@@ -598,7 +625,7 @@ public sealed class DocBinaryService {
         for (var i = 0; i < count; i++) {
             BitConverter.GetBytes(runs[i].FcStart).CopyTo(fkp, i * 4);
         }
-        BitConverter.GetBytes(runs[count - 1].FcEnd).CopyTo(fkp, count * 4);
+        BitConverter.GetBytes(fcLim).CopyTo(fkp, count * 4);
 
         var rgbPos = (count + 1) * 4;
 
@@ -629,7 +656,7 @@ public sealed class DocBinaryService {
         return fkp;
     }
 
-    private static byte[] BuildPapFkp(List<(int FcStart, int FcEnd, TextAlignmentKind Align)> paras) {
+    private static byte[] BuildPapFkp(List<(int FcStart, int FcEnd, TextAlignmentKind Align, bool InCell)> paras) {
         var fkp = new byte[512];
         if (paras.Count == 0) return fkp;
 
@@ -651,11 +678,18 @@ public sealed class DocBinaryService {
                 _ => 0
             };
 
-            if (alignCode == 0) {
+            // istd(2) + sprmPJc80 + sprmPFInTable（セル内の途中段落）
+            var grpprl = new List<byte> { 0x00, 0x00 };
+            if (alignCode != 0) grpprl.AddRange(new byte[] { 0x03, 0x24, alignCode });
+            if (paras[i].InCell) grpprl.AddRange(new byte[] { 0x16, 0x24, 0x01 });
+            if (grpprl.Count == 2) {
                 continue;
             }
 
-            var papx = new byte[] { 0x02, 0x00, 0x00, 0x03, 0x24, alignCode };
+            // PapxInFkp: cb!=0 なら 2*cb-1 バイト、偶数長なら cb=0 と cb'(=長さ/2)
+            var papx = grpprl.Count % 2 == 1
+                ? grpprl.Prepend((byte)((grpprl.Count + 1) / 2)).ToArray()
+                : grpprl.Prepend((byte)(grpprl.Count / 2)).Prepend((byte)0).ToArray();
             var aligned = ((rgbOffset - papx.Length) / 2) * 2;
             if (aligned <= rgbPos + count * 13) break;
 
@@ -682,5 +716,6 @@ public sealed class DocBinaryService {
         public int FcStart { get; set; }
         public int FcEnd { get; set; }
         public TextAlignmentKind Alignment { get; set; }
+        public bool InTable { get; set; }
     }
 }
