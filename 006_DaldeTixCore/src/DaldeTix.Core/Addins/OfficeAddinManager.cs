@@ -37,6 +37,28 @@ public static class OfficeAddinManager
         }
     }
 
+    private static bool TryLoadAll(out List<OfficeAddinEntry> entries)
+    {
+        try
+        {
+            entries = File.Exists(RegistryFilePath)
+                ? JsonSerializer.Deserialize<List<OfficeAddinEntry>>(File.ReadAllText(RegistryFilePath)) ?? new List<OfficeAddinEntry>()
+                : new List<OfficeAddinEntry>();
+            return true;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            entries = new List<OfficeAddinEntry>();
+            return false;
+        }
+        catch
+        {
+            // 壊れた登録情報は空として扱い、再登録で上書きして復旧できるようにする
+            entries = new List<OfficeAddinEntry>();
+            return true;
+        }
+    }
+
     public static void SaveAll(List<OfficeAddinEntry> entries)
     {
         try
@@ -69,7 +91,10 @@ public static class OfficeAddinManager
         entry.IsFromMicrosoftOffice = isFromMicrosoftOffice;
         entry.IsEnabled = true;
 
-        var all = LoadAll();
+        if (!TryLoadAll(out var all))
+        {
+            throw new IOException("アドイン登録情報を読み込めません。");
+        }
         all.RemoveAll(a => a.SourcePath.Equals(fullPath, StringComparison.OrdinalIgnoreCase)
                            || (!string.IsNullOrEmpty(a.Id) && a.Id.Equals(entry.Id, StringComparison.OrdinalIgnoreCase)));
         all.Add(entry);
@@ -79,7 +104,10 @@ public static class OfficeAddinManager
 
     public static void SetEnabled(string id, bool enabled)
     {
-        var all = LoadAll();
+        if (!TryLoadAll(out var all))
+        {
+            return;
+        }
         var target = all.FirstOrDefault(a => a.Id == id);
         if (target is null)
         {
@@ -92,7 +120,10 @@ public static class OfficeAddinManager
 
     public static void Remove(string id)
     {
-        var all = LoadAll();
+        if (!TryLoadAll(out var all))
+        {
+            return;
+        }
         if (all.RemoveAll(a => a.Id == id) > 0)
         {
             SaveAll(all);
@@ -120,10 +151,17 @@ public static class OfficeAddinManager
             DiscoverMacOfficePaths(candidatePaths);
         }
 
+        var registered = LoadAll();
         foreach (var candidate in candidatePaths.Distinct(StringComparer.OrdinalIgnoreCase))
         {
             try
             {
+                var candidateFullPath = Path.GetFullPath(candidate);
+                if (registered.Any(a => a.SourcePath.Equals(candidateFullPath, StringComparison.OrdinalIgnoreCase)))
+                {
+                    continue;
+                }
+
                 InstallFromFile(candidate, isFromMicrosoftOffice: true);
                 found++;
             }
