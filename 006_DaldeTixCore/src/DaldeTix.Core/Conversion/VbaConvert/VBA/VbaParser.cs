@@ -480,7 +480,11 @@ namespace DaldeTix.Core.VBA
                 SkipStatementSeparators();
                 var body = ParseStatements(VbaTokenKind.Next);
                 Consume(VbaTokenKind.Next, "Expected 'Next'");
-                if (Current.Kind == VbaTokenKind.Identifier) Advance();
+                if (Current.Kind == VbaTokenKind.Identifier)
+                {
+                    Advance();
+                    if (Current.Kind == VbaTokenKind.Comma) _tokens[_pos] = new VbaToken(VbaTokenKind.Next, "Next", Current.Line, false);
+                }
                 return new VbaForEachStmt { Line = line, VarName = varName, Collection = collection, Body = body };
             }
             else
@@ -495,7 +499,11 @@ namespace DaldeTix.Core.VBA
                 SkipStatementSeparators();
                 var body = ParseStatements(VbaTokenKind.Next);
                 Consume(VbaTokenKind.Next, "Expected 'Next'");
-                if (Current.Kind == VbaTokenKind.Identifier) Advance();
+                if (Current.Kind == VbaTokenKind.Identifier)
+                {
+                    Advance();
+                    if (Current.Kind == VbaTokenKind.Comma) _tokens[_pos] = new VbaToken(VbaTokenKind.Next, "Next", Current.Line, false);
+                }
                 return new VbaForStmt { Line = line, VarName = varName, StartExpr = start, EndExpr = end, StepExpr = step, Body = body };
             }
         }
@@ -704,6 +712,7 @@ namespace DaldeTix.Core.VBA
                 if (Current.Kind == VbaTokenKind.Comma)
                 {
                     namedArgs.Add(new VbaArgExpr { Value = new VbaLiteralExpr { Value = VbaMissingValue.Instance } });
+                    args.Add(new VbaLiteralExpr { Value = VbaMissingValue.Instance });
                     Advance();
                     continue;
                 }
