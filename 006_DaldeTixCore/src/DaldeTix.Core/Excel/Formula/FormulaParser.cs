@@ -156,6 +156,14 @@ public sealed class FormulaParser
             return ParseArrayLiteral();
         if (Current.Kind == FormulaTokenKind.Number)
         {
+            if (Peek(1).Kind == FormulaTokenKind.Colon && Peek(2).Kind == FormulaTokenKind.Number
+                && IsColumnOrRowToken(Current.Value) && IsColumnOrRowToken(Peek(2).Value))
+            {
+                var startRow = Current.Value;
+                var endRow = Peek(2).Value;
+                _pos += 3;
+                return new FormulaRefExpr { StartRef = startRow, EndRef = endRow };
+            }
             double.TryParse(Current.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out var d);
             _pos++;
             return new FormulaLiteralExpr { Value = FormulaValue.FromNumber(d) };
@@ -226,7 +234,7 @@ public sealed class FormulaParser
             _pos++;
             if (IsColumnOrRowToken(ident))
             {
-                if (Current.Kind == FormulaTokenKind.Colon)
+                if (Current.Kind == FormulaTokenKind.Colon || (_pos >= 2 && _tokens[_pos - 2].Kind == FormulaTokenKind.Colon))
                 {
                     return new FormulaRefExpr { StartRef = ident };
                 }
@@ -244,7 +252,8 @@ public sealed class FormulaParser
 
     private FormulaExpr ParseSheetTargetRef(string startSheet, string endSheet)
     {
-        if (Current.Kind != FormulaTokenKind.CellRef && Current.Kind != FormulaTokenKind.Identifier)
+        if (Current.Kind != FormulaTokenKind.CellRef && Current.Kind != FormulaTokenKind.Identifier
+            && !(Current.Kind == FormulaTokenKind.Number && Peek().Kind == FormulaTokenKind.Colon))
             return new FormulaLiteralExpr { Value = FormulaValue.FromError(FormulaErrorKind.Ref) };
             
         string startRef = Current.Value;
@@ -253,7 +262,7 @@ public sealed class FormulaParser
         string endRef = null;
         if (Current.Kind == FormulaTokenKind.Colon)
         {
-            if (Peek().Kind == FormulaTokenKind.CellRef || Peek().Kind == FormulaTokenKind.Identifier)
+            if (Peek().Kind == FormulaTokenKind.CellRef || Peek().Kind == FormulaTokenKind.Identifier || Peek().Kind == FormulaTokenKind.Number)
             {
                 _pos++;
                 endRef = Current.Value;
