@@ -143,10 +143,10 @@ public sealed class FormulaValue
                 }
                 if (double.TryParse(TextValue, NumberStyles.Any, CultureInfo.InvariantCulture, out num))
                     return true;
-                if (DateTime.TryParse(TextValue, CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt) ||
-                    DateTime.TryParse(TextValue, CultureInfo.CurrentCulture, DateTimeStyles.None, out dt))
+                if (DateTime.TryParse(TextValue, CultureInfo.InvariantCulture, DateTimeStyles.NoCurrentDateDefault, out var dt) ||
+                    DateTime.TryParse(TextValue, CultureInfo.CurrentCulture, DateTimeStyles.NoCurrentDateDefault, out dt))
                 {
-                    num = DateTimeToSerial(dt);
+                    num = dt.Date == DateTime.MinValue.Date ? dt.TimeOfDay.TotalDays : DateTimeToSerial(dt);
                     return true;
                 }
                 return false;
@@ -308,7 +308,8 @@ public sealed class FormulaValue
     {
         if (string.IsNullOrEmpty(raw))
             return Blank;
-        if (raw.StartsWith('#'))
+        if (raw.StartsWith('#') &&
+            ErrorToString(FromErrorString(raw).ErrorKind).Equals(raw, StringComparison.OrdinalIgnoreCase))
             return FromErrorString(raw);
         if (raw.Equals("TRUE", StringComparison.OrdinalIgnoreCase))
             return True;
@@ -445,7 +446,7 @@ public sealed class FormulaValue
         // 3. Plain equality/pattern match
         if (string.IsNullOrEmpty(op))
         {
-            if (criteriaVal.Kind == FormulaValueKind.Number && val.TryGetNumber(out var valNum))
+            if (criteriaVal.Kind == FormulaValueKind.Number && val.Kind != FormulaValueKind.Blank && val.TryGetNumber(out var valNum))
             {
                 return Math.Abs(valNum - criteriaVal.NumberValue) < 1e-11;
             }
