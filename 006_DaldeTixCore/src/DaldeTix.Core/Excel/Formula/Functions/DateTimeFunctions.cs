@@ -220,6 +220,7 @@ public static class DateTimeFunctions
         }
         else
         {
+            if (d1.Month == 2 && d1d == DateTime.DaysInMonth(d1.Year, 2)) d1d = 30;
             if (d1d == 31) d1d = 30;
             if (d2d == 31 && d1d == 30) d2d = 30;
         }
@@ -297,6 +298,9 @@ public static class DateTimeFunctions
             !FormulaValue.TryParseDateOrSerial(FunctionRegistry.ToScalar(args[1], ctx), out var d2))
             return FormulaValue.FromError(FormulaErrorKind.Value);
         int basis = args.Count >= 3 && FunctionRegistry.ToScalar(args[2], ctx).TryGetNumber(out var b) ? (int)b : 0;
+        if (basis < 0 || basis > 4) return FormulaValue.FromError(FormulaErrorKind.Num);
+        var s = d1.Date <= d2.Date ? d1.Date : d2.Date;
+        var e = d1.Date <= d2.Date ? d2.Date : d1.Date;
         double days = Math.Abs((d2.Date - d1.Date).TotalDays);
         double denom = basis switch
         {
@@ -304,7 +308,50 @@ public static class DateTimeFunctions
             3 => 365,
             _ => 365.25
         };
-        return FormulaValue.FromNumber(days / denom, FormulaDisplayHint.None);
+        double frac = basis switch
+        {
+            0 => Days360Count(s, e, false) / 360.0,
+            1 => ActualYearFrac(s, e),
+            4 => Days360Count(s, e, true) / 360.0,
+            _ => days / denom
+        };
+        return FormulaValue.FromNumber(frac, FormulaDisplayHint.None);
+    }
+
+    private static int Days360Count(DateTime start, DateTime end, bool european)
+    {
+        int sd = start.Day, ed = end.Day;
+        if (european)
+        {
+            if (sd == 31) sd = 30;
+            if (ed == 31) ed = 30;
+        }
+        else
+        {
+            bool startFebEnd = start.Month == 2 && sd == DateTime.DaysInMonth(start.Year, 2);
+            bool endFebEnd = end.Month == 2 && ed == DateTime.DaysInMonth(end.Year, 2);
+            if (ed == 31 && sd >= 30) ed = 30;
+            if (sd == 31) sd = 30;
+            if (startFebEnd && endFebEnd) ed = 30;
+            if (startFebEnd) sd = 30;
+        }
+        return (end.Year - start.Year) * 360 + (end.Month - start.Month) * 30 + (ed - sd);
+    }
+
+    private static double ActualYearFrac(DateTime start, DateTime end)
+    {
+        double days = (end - start).TotalDays;
+        if (start.Year == end.Year)
+            return days / (DateTime.IsLeapYear(start.Year) ? 366 : 365);
+        if (end <= start.AddYears(1))
+        {
+            bool leap = (DateTime.IsLeapYear(start.Year) && start <= new DateTime(start.Year, 2, 29)) ||
+                        (DateTime.IsLeapYear(end.Year) && end >= new DateTime(end.Year, 2, 29));
+            return days / (leap ? 366 : 365);
+        }
+        double total = 0;
+        for (int y = start.Year; y <= end.Year; y++) total += DateTime.IsLeapYear(y) ? 366 : 365;
+        return days / (total / (end.Year - start.Year + 1));
     }
 
     private static HashSet<DateTime> CollectHolidays(List<FormulaValue> args, int idx, FormulaContext ctx)
