@@ -109,7 +109,7 @@ public static class FinancialDatabaseEngFunctions
         if (per == 1 && type == 1) return 0;
         if (Math.Abs(rate) < 1e-12) return 0;
         var fvp = Math.Pow(1 + rate, per - 1);
-        return -(-(pv * fvp + (pmt * (type == 1 ? (1 + rate) : 1)) * (fvp - 1) / rate)) * rate;
+        return -(pv * fvp + (pmt * (type == 1 ? (1 + rate) : 1)) * (fvp - 1) / rate) * rate / (type == 1 ? 1 + rate : 1);
     }
 
     private static FormulaValue EvalIpmt(List<FormulaValue> args, FormulaContext ctx)
@@ -198,7 +198,7 @@ public static class FinancialDatabaseEngFunctions
             if (Math.Abs(nextGuess - guess) < 1e-9) return FormulaValue.FromNumber(nextGuess);
             guess = nextGuess;
         }
-        return FormulaValue.FromNumber(guess);
+        return FormulaValue.FromError(FormulaErrorKind.Num);
     }
 
     private static FormulaValue EvalNpv(List<FormulaValue> args, FormulaContext ctx)
