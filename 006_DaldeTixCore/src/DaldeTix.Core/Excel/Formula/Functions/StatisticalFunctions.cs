@@ -593,6 +593,7 @@ public static class StatisticalFunctions
             ? FunctionRegistry.ToArray(args[2], ctx)
             : null;
         int nn = Math.Min(knownX.Count, knownY.Count);
+        if (nn == 0) return FormulaValue.FromError(FormulaErrorKind.Value);
         double mx = knownX.Take(nn).Average();
         double my = knownY.Take(nn).Average();
         double num = 0, den = 0;
