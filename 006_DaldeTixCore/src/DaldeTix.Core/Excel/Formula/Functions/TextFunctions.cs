@@ -356,7 +356,17 @@ public static class TextFunctions
     {
         if (args.Count == 0) return FormulaValue.FromError(FormulaErrorKind.Value);
         var s = FunctionRegistry.ToScalar(args[0], ctx).AsString();
-        return FormulaValue.FromText(s.Normalize(NormalizationForm.FormKC));
+        var sb = new StringBuilder(s.Length);
+        foreach (char c in s)
+        {
+            if (c >= '\uFF01' && c <= '\uFF5E')
+                sb.Append((char)(c - 0xFF01 + 33));
+            else if (c == '\u3000')
+                sb.Append(' ');
+            else
+                sb.Append(c);
+        }
+        return FormulaValue.FromText(sb.ToString());
     }
 
     static FormulaValue EvalJis(List<FormulaValue> args, FormulaContext ctx)
