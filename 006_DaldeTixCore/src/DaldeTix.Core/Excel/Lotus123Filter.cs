@@ -651,7 +651,7 @@ public sealed class Lotus123Filter
                 byte col13 = data[p + 3];
                 p += 4;
                 bool absCol = (info1 & 0x80) == 0;
-                ushort physCol = (ushort)(col13 | (absCol ? 0x8000 : 0));
+                ushort physCol = (ushort)(col13 | (absCol ? 0 : 0x8000));
                 stack.Push(FormatLotusRef(physCol, row, curCol, curRow));
             }
             else if (op == 0x02 && p + 8 <= end)
@@ -663,7 +663,9 @@ public sealed class Lotus123Filter
                 byte ch2 = data[p + 6];
                 byte cl2 = data[p + 7];
                 p += 8;
-                stack.Push($"{FormatLotusRef(cl1, r1, curCol, curRow)}:{FormatLotusRef(cl2, r2, curCol, curRow)}");
+                ushort pc1 = (ushort)(cl1 | ((ch1 & 0x80) != 0 ? 0x8000 : 0));
+                ushort pc2 = (ushort)(cl2 | ((ch2 & 0x80) != 0 ? 0x8000 : 0));
+                stack.Push($"{FormatLotusRef(pc1, r1, curCol, curRow)}:{FormatLotusRef(pc2, r2, curCol, curRow)}");
             }
             else if (op == 0x05 && p + 2 <= end)
             {
