@@ -54,13 +54,18 @@ public static class PivotEngine
                 continue;
             }
 
-            double.TryParse(sheet.GetCell(r, pivot.ValueFieldColumn).Value, NumberStyles.Any, CultureInfo.InvariantCulture, out double val);
+            string rawValue = sheet.GetCell(r, pivot.ValueFieldColumn).Value;
+            bool parsed = double.TryParse(rawValue, NumberStyles.Any, CultureInfo.InvariantCulture, out double val);
             if (!groups.TryGetValue(rowLabel, out List<double>? list))
             {
                 list = [];
                 groups[rowLabel] = list;
             }
-            list.Add(val);
+            // 空白は集計しない。個数は Excel と同じく文字列も数える
+            if (parsed || (pivot.SummaryKind == PivotSummaryKind.Count && !string.IsNullOrWhiteSpace(rawValue)))
+            {
+                list.Add(val);
+            }
         }
 
         // 各グループの集計
