@@ -40,6 +40,10 @@ public static class WorkbookIO
                 new XlsBinaryService().SaveWorkbook(model, filePath);
                 break;
             case ".wk1":
+            case ".wk3":
+            case ".wk4":
+            case ".wks":
+            case ".123":
                 new Lotus123Filter().SaveWk1(model, filePath);
                 break;
             case ".csv":
