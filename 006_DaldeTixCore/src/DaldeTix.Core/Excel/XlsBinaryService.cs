@@ -478,7 +478,7 @@ public sealed class XlsBinaryService
     /// </summary>
     private static ICellStyle GetOrCreateHssfStyle(HSSFWorkbook wb, SpreadsheetCellModel cm, Dictionary<string, ICellStyle> cache)
     {
-        string key = $"{cm.FontFamily}|{cm.FontSizePt}|{cm.IsBold}|{cm.IsItalic}|{cm.IsUnderline}|{cm.IsStrikeThrough}|{cm.TextColorHex}|{cm.BackgroundColorHex}|{cm.NumberFormat}|{cm.Alignment}|{cm.WrapText}|{cm.Borders.Bottom.Style}|{cm.Borders.HasAny}|{cm.BorderStyle}";
+        string key = $"{cm.FontFamily}|{cm.FontSizePt}|{cm.IsBold}|{cm.IsItalic}|{cm.IsUnderline}|{cm.IsStrikeThrough}|{cm.TextColorHex}|{cm.BackgroundColorHex}|{cm.NumberFormat}|{cm.Alignment}|{cm.WrapText}|{cm.Borders.Left.Style}|{cm.Borders.Right.Style}|{cm.Borders.Top.Style}|{cm.Borders.Bottom.Style}|{cm.Borders.HasAny}|{cm.BorderStyle}";
         if (cache.TryGetValue(key, out ICellStyle? cached))
         {
             return cached;
@@ -527,7 +527,14 @@ public sealed class XlsBinaryService
         style.WrapText = cm.WrapText;
 
         // 罫線適用
-        if (cm.Borders.HasAny || !string.IsNullOrEmpty(cm.BorderStyle))
+        if (cm.Borders.HasAny)
+        {
+            style.BorderBottom = ToNpoiBorder(cm.Borders.Bottom.Style);
+            style.BorderTop = ToNpoiBorder(cm.Borders.Top.Style);
+            style.BorderLeft = ToNpoiBorder(cm.Borders.Left.Style);
+            style.BorderRight = ToNpoiBorder(cm.Borders.Right.Style);
+        }
+        else if (!string.IsNullOrEmpty(cm.BorderStyle))
         {
             style.BorderBottom = BorderStyle.Thin;
             style.BorderTop = BorderStyle.Thin;
@@ -537,6 +544,20 @@ public sealed class XlsBinaryService
 
         cache[key] = style;
         return style;
+    }
+
+    private static BorderStyle ToNpoiBorder(CellBorderStyleKind kind)
+    {
+        return kind switch
+        {
+            CellBorderStyleKind.Medium => BorderStyle.Medium,
+            CellBorderStyleKind.Thick => BorderStyle.Thick,
+            CellBorderStyleKind.Double => BorderStyle.Double,
+            CellBorderStyleKind.Dashed => BorderStyle.Dashed,
+            CellBorderStyleKind.Dotted => BorderStyle.Dotted,
+            CellBorderStyleKind.None => BorderStyle.None,
+            _ => BorderStyle.Thin,
+        };
     }
 
     /// <summary>RGB 16 進に最も近いパレット色の索引（解釈できなければ null）</summary>
