@@ -24,7 +24,9 @@ public sealed class IchitaroFilter
 
         var text = EncodingInit.DecodeAuto(raw);
         var model2 = new WordDocumentModel { Title = Path.GetFileNameWithoutExtension(filePath) };
-        foreach (var line in text.Replace("\r\n", "\n").Split('\n'))
+        var lines = text.Replace("\r\n", "\n").Split('\n');
+        if (lines.Length > 1 && lines[^1].Length == 0) lines = lines[..^1];
+        foreach (var line in lines)
         {
             var para = new WordParagraphModel();
             para.Runs.Add(new WordRunModel { Text = line, FontFamily = "MS Mincho", FontSizePt = 10.5 });
@@ -244,7 +246,7 @@ public sealed class IchitaroFilter
                         var buf = inflated.ToArray();
                         decompressed.Write(buf, 0, buf.Length);
                         anyUnzip = true;
-                        pos += Math.Max(2, (int)input.Position);
+                        pos += ZlibChunkLength(stream, pos, buf, Math.Max(2, (int)input.Position));
                         continue;
                     }
                 }
@@ -253,6 +255,17 @@ public sealed class IchitaroFilter
             pos++;
         }
         return anyUnzip ? decompressed.ToArray() : stream;
+    }
+
+    private static int ZlibChunkLength(byte[] stream, int start, byte[] inflated, int fallback)
+    {
+        uint a = 1, b = 0;
+        foreach (var x in inflated) { a = (a + x) % 65521; b = (b + a) % 65521; }
+        var sum = (b << 16) | a;
+        for (var i = start + 2; i + 4 <= stream.Length && i + 4 <= start + fallback; i++)
+            if ((uint)(stream[i] << 24 | stream[i + 1] << 16 | stream[i + 2] << 8 | stream[i + 3]) == sum)
+                return i + 4 - start;
+        return fallback;
     }
 
     private static void ExtractIchitaroBody(byte[] data, WordDocumentModel model)
