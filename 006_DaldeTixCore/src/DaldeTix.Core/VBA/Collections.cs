@@ -202,7 +202,7 @@ namespace DaldeTix.Core.VBA
                 case "REMOVE":
                     {
                         object key = NormalizeKey(args.Count > 0 ? args[0] : string.Empty)!;
-                        if (_map.Remove(key)) _order.Remove(key);
+                        if (_map.Remove(key)) _order.RemoveAll(k => _map.Comparer.Equals(k, key));
                         return null;
                     }
                 case "REMOVEALL":
