@@ -349,7 +349,9 @@ namespace DaldeTix.Core.VBA
                 case "ITEM":
                     return args.Count > 0 ? GetItem(args[0]) : null;
                 case "ADD":
-                    string sheetName = $"Sheet{_wb.Worksheets.Count + 1}";
+                    int sheetNo = _wb.Worksheets.Count + 1;
+                    while (_wb.Worksheets.Any(w => w.Name.Equals($"Sheet{sheetNo}", StringComparison.OrdinalIgnoreCase))) sheetNo++;
+                    string sheetName = $"Sheet{sheetNo}";
                     SpreadsheetWorksheetModel newWs = new SpreadsheetWorksheetModel { Name = sheetName };
                     _wb.Worksheets.Add(newWs);
                     _wb.ActiveSheetIndex = _wb.Worksheets.Count - 1;
