@@ -120,6 +120,29 @@ namespace DaldeTix.Core.VBA
                         SetValue(oldData[oldIdx], i, j);
                     }
             }
+            else
+            {
+                int rank = newBounds.Length;
+                var lo = new int[rank];
+                var hi = new int[rank];
+                for (int d = 0; d < rank; d++)
+                {
+                    lo[d] = Math.Max(oldBounds[d].Lower, newBounds[d].Lower);
+                    hi[d] = Math.Min(oldBounds[d].Upper, newBounds[d].Upper);
+                    if (lo[d] > hi[d]) return;
+                }
+                var idx = (int[])lo.Clone();
+                while (true)
+                {
+                    int oldIdx = 0;
+                    for (int d = 0; d < rank; d++)
+                        oldIdx = oldIdx * oldBounds[d].Length + (idx[d] - oldBounds[d].Lower);
+                    SetValue(oldData[oldIdx], idx);
+                    int k = rank - 1;
+                    while (k >= 0 && ++idx[k] > hi[k]) { idx[k] = lo[k]; k--; }
+                    if (k < 0) break;
+                }
+            }
         }
 
         // ===== IVbaObject =====
