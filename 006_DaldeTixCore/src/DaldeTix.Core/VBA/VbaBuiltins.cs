@@ -401,13 +401,28 @@ public static class VbaBuiltins
         var s = VbaValueHelper.ToStr(Arg(a, 0));
         var find = VbaValueHelper.ToStr(Arg(a, 1));
         var replacement = VbaValueHelper.ToStr(Arg(a, 2));
+        int start = HasArg(a, 3) ? VbaValueHelper.ToInt(Arg(a, 3)) : 1;
+        int count = HasArg(a, 4) ? VbaValueHelper.ToInt(Arg(a, 4)) : -1;
+        if (start > 1) s = start - 1 < s.Length ? s[(start - 1)..] : string.Empty;
 
         if (string.IsNullOrEmpty(find)) return s;
 
         int compare = HasArg(a, 5) ? VbaValueHelper.ToInt(Arg(a, 5)) : 0;
         var comparison = compare == 1 ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
 
-        return s.Replace(find, replacement, comparison);
+        if (count < 0) return s.Replace(find, replacement, comparison);
+
+        var sb = new System.Text.StringBuilder();
+        int pos = 0;
+        while (count-- > 0)
+        {
+            int idx = s.IndexOf(find, pos, comparison);
+            if (idx < 0) break;
+            sb.Append(s, pos, idx - pos).Append(replacement);
+            pos = idx + find.Length;
+        }
+        sb.Append(s, pos, s.Length - pos);
+        return sb.ToString();
     }
 
     private static VbaArray CallSplit(List<object?> a)
