@@ -190,6 +190,13 @@ public sealed class VbaRange : IVbaObject, IEnumerable<VbaRange>
                     WriteSingleCell(StartRow + r, StartCol + c, cellVal);
                 }
         }
+        else if (val is VbaArray vec && vec.Rank == 1)
+        {
+            int lo = vec.GetLBound(1), hi = vec.GetUBound(1);
+            for (int r = StartRow; r <= EndRow; r++)
+                for (int c = 0; c < ColCount && lo + c <= hi; c++)
+                    WriteSingleCell(r, StartCol + c, vec.GetValue(lo + c));
+        }
         else
         {
             for (int r = StartRow; r <= EndRow; r++)
@@ -379,6 +386,7 @@ public sealed class VbaRange : IVbaObject, IEnumerable<VbaRange>
                 }
                 return null;
             case "UNMERGE":
+                Sheet.MergedRanges.Remove(FormulaEvaluator.ToCellReference(StartRow, StartCol) + ":" + FormulaEvaluator.ToCellReference(EndRow, EndCol));
                 ForEachCell(c => { c.IsMergedOrigin = false; c.IsMergedChild = false; c.MergeAcross = 0; c.MergeDown = 0; });
                 return null;
             case "COPY":
@@ -436,6 +444,11 @@ public sealed class VbaRange : IVbaObject, IEnumerable<VbaRange>
             case -4162: // xlUp
                 {
                     int target = r - 1;
+                    if (HasVal(r, c) && target >= 1 && HasVal(target, c))
+                    {
+                        while (target >= 1 && HasVal(target, c)) target--;
+                        return new VbaRange(_runtime, Sheet, target + 1, c, target + 1, c);
+                    }
                     while (target >= 1 && !HasVal(target, c)) target--;
                     int result = Math.Max(1, target);
                     return new VbaRange(_runtime, Sheet, result, c, result, c);
@@ -455,6 +468,11 @@ public sealed class VbaRange : IVbaObject, IEnumerable<VbaRange>
             case -4159: // xlToLeft
                 {
                     int target = c - 1;
+                    if (HasVal(r, c) && target >= 1 && HasVal(r, target))
+                    {
+                        while (target >= 1 && HasVal(r, target)) target--;
+                        return new VbaRange(_runtime, Sheet, r, target + 1, r, target + 1);
+                    }
                     while (target >= 1 && !HasVal(r, target)) target--;
                     int result = Math.Max(1, target);
                     return new VbaRange(_runtime, Sheet, r, result, r, result);
@@ -468,8 +486,8 @@ public sealed class VbaRange : IVbaObject, IEnumerable<VbaRange>
         for (int i = 0; i < RowCount; i++)
             for (int j = 0; j < ColCount; j++)
             {
-                var src = Sheet.TryGetCell(StartRow + i, StartCol + j);
-                if (src is null) continue;
+                // 源为空时按空单元格复制（不在源表中新建单元格）
+                var src = Sheet.TryGetCell(StartRow + i, StartCol + j) ?? new SpreadsheetCellModel();
                 var dst = dest.Sheet.GetCell(dest.StartRow + i, dest.StartCol + j);
                 dst.Value = src.Value;
                 dst.Formula = src.Formula;
