@@ -154,6 +154,10 @@ public sealed class VbaInterpreter
             RunProcedureBody(body, frame);
             return hasReturn && frame.Variables.TryGetValue(procName, out var result) ? result : null;
         }
+        catch (VbaEndException) when (_callStack.Count == 2)
+        {
+            return null;
+        }
         finally
         {
             _ = _callStack.Pop();
@@ -256,7 +260,11 @@ public sealed class VbaInterpreter
             {
                 throw;
             }
-            catch (Exception ex) when (allowGoToCatch && frame.ErrorKind != VbaErrorHandlerKind.None)
+            catch (VbaEndException)
+            {
+                throw;
+            }
+            catch (Exception ex) when ((allowGoToCatch || frame.ErrorKind == VbaErrorHandlerKind.ResumeNext) && frame.ErrorKind != VbaErrorHandlerKind.None)
             {
                 if (_runtime.Err.Number == 0)
                     _runtime.Err.Number = 5;
@@ -307,7 +315,7 @@ public sealed class VbaInterpreter
             case VbaOnErrorStmt oe: ExecOnError(oe); break;
             case VbaGoToStmt g: throw new VbaGoToException(g.Label);
             case VbaResumeStmt rs: ExecResume(rs); break;
-            case VbaEndStmt: throw new VbaExitControlException(VbaExitKind.Sub);
+            case VbaEndStmt: throw new VbaEndException();
             case VbaCallStmt c: ExecCall(c); break;
             case VbaExprStmt expr: ExecExprStmt(expr.Expr); break;
             case VbaLabelStmt: break;
@@ -797,6 +805,11 @@ public sealed class VbaInterpreter
 
             return retVal;
         }
+        catch (VbaEndException) when (_callStack.Count == 2 && _callStack.Peek() == frame)
+        {
+            _callStack.Pop();
+            return null;
+        }
         catch
         {
             if (_callStack.Count > 0 && _callStack.Peek() == frame)
@@ -1256,6 +1269,10 @@ public sealed class VbaInterpreter
         {
             Kind = kind;
         }
+    }
+
+    private sealed class VbaEndException : Exception
+    {
     }
 
     private sealed class VbaGoToException : Exception
