@@ -263,13 +263,16 @@ namespace DaldeTix.Core.VBA
             while (IsHexOrOctDigit(CurrentChar, prefix)) Advance();
             var digits = _source.Substring(start, _position - start);
             // 允许尾部的 & 后缀
-            if (CurrentChar == '&') Advance();
+            bool longSuffix = false;
+            if (CurrentChar == '&') { Advance(); longSuffix = true; }
 
             long value = 0;
             if (digits.Length > 0)
             {
                 int @base = prefix == 'H' ? 16 : 8;
                 value = Convert.ToInt64(digits, @base);
+                if (!longSuffix && value is >= 0x8000L and <= 0xFFFFL) value -= 0x10000L;
+                else if (value is >= 0x80000000L and <= 0xFFFFFFFFL) value -= 0x100000000L;
             }
             return new VbaToken(VbaTokenKind.NumberLiteral, value.ToString(CultureInfo.InvariantCulture), line, startCol);
         }
