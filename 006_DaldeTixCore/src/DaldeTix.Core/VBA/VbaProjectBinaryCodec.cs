@@ -164,6 +164,9 @@ public static class VbaProjectBinaryCodec
         using var bw = new BinaryWriter(dirMs);
 
         WriteDirRecord(bw, 0x0003, BitConverter.GetBytes((ushort)932));
+        WriteDirRecord(bw, 0x000F, BitConverter.GetBytes((ushort)modules.Count));
+        WriteDirRecord(bw, 0x0013, BitConverter.GetBytes((ushort)0xFFFF));
+        var projectText = new StringBuilder("ID=\"{00000000-0000-0000-0000-000000000000}\"\r\n");
 
         foreach (var mod in modules)
         {
@@ -182,10 +185,12 @@ public static class VbaProjectBinaryCodec
             var sourceText = $"Attribute VB_Name = \"{name}\"\r\n{mod.Code}";
             var modBytes = enc.GetBytes(sourceText);
             cf.SetStream($"VBA/{name}", Compress(modBytes));
+            projectText.Append(mod.Kind == VbaModuleKind.Standard ? "Module=" : "Class=").Append(name).Append("\r\n");
         }
 
+        WriteDirRecord(bw, 0x0010, Array.Empty<byte>());
         cf.SetStream("VBA/dir", Compress(dirMs.ToArray()));
-        cf.SetStream("PROJECT", enc.GetBytes("ID=\"{00000000-0000-0000-0000-000000000000}\"\r\n"));
+        cf.SetStream("PROJECT", enc.GetBytes(projectText.ToString()));
 
         return cf.ToArray();
     }
@@ -278,7 +283,7 @@ public static class VbaProjectBinaryCodec
 
             if (recId == 0x0009)
             {
-                pos += 4;
+                pos += 6;
                 continue;
             }
 
