@@ -189,6 +189,7 @@ public sealed class VbaWordDocRange : IVbaObject
         {
             // Replace whole document content with the given text
             _doc.Paragraphs.Clear();
+            _doc.Tables.Clear();
             _doc.Blocks.Clear();
             foreach (var line in VbaValueHelper.ToStr(value).Replace("\r\n", "\n").Split('\n'))
             {
