@@ -326,6 +326,8 @@ public sealed class DocxService
         return sectPr;
     }
 
+    private const string DefaultParagraphStyleKey = "\0defaultParagraph";
+
     private static Dictionary<string, ResolvedStyle> BuildStylesMap(Styles? styles, OfficeThemePalette palette)
     {
         var map = new Dictionary<string, ResolvedStyle>(StringComparer.OrdinalIgnoreCase);
@@ -348,6 +350,7 @@ public sealed class DocxService
             ExtractRunPropsIntoStyle(s.StyleRunProperties, rs, palette);
 
             map[styleId] = rs;
+            if (s.Default?.Value == true && s.Type?.Value == StyleValues.Paragraph) map[DefaultParagraphStyleKey] = rs;
         }
 
         return map;
@@ -466,7 +469,7 @@ public sealed class DocxService
     private static ResolvedStyle ResolveStyleChain(string? styleId, Dictionary<string, ResolvedStyle> map, ResolvedStyle def)
     {
         var chain = new List<ResolvedStyle>();
-        var currentId = styleId;
+        var currentId = string.IsNullOrEmpty(styleId) ? DefaultParagraphStyleKey : styleId;
         var visited = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         while (!string.IsNullOrEmpty(currentId) && visited.Add(currentId) && map.TryGetValue(currentId, out var style))
@@ -805,8 +808,28 @@ public sealed class DocxService
         int key = numId * 16 + level;
         int value = counters.TryGetValue(key, out var v) ? v + 1 : 1;
         counters[key] = value;
+        for (int deeper = level + 1; deeper < 16; deeper++) counters.Remove(numId * 16 + deeper);
 
-        return $"{value}. ";
+        return $"{FormatListNumber(value, type)}. ";
+    }
+
+    private static string FormatListNumber(int value, string type)
+    {
+        if (type == "lowerletter" || type == "upperletter")
+        {
+            string letters = new string((char)('A' + (value - 1) % 26), (value - 1) / 26 + 1);
+            return type == "lowerletter" ? letters.ToLowerInvariant() : letters;
+        }
+        if (type == "lowerroman" || type == "upperroman")
+        {
+            var sb = new System.Text.StringBuilder();
+            int[] nums = { 1000, 900, 500, 400, 100, 90, 50, 40, 10, 9, 5, 4, 1 };
+            string[] syms = { "M", "CM", "D", "CD", "C", "XC", "L", "XL", "X", "IX", "V", "IV", "I" };
+            int n = value;
+            for (int i = 0; i < nums.Length; i++) while (n >= nums[i]) { sb.Append(syms[i]); n -= nums[i]; }
+            return type == "lowerroman" ? sb.ToString().ToLowerInvariant() : sb.ToString();
+        }
+        return value.ToString();
     }
 
     private static HeadingLevelKind DetectHeadingLevel(string? styleId)
@@ -1123,7 +1146,7 @@ public sealed class DocxService
             {
                 var cellProps = cell.TableCellProperties;
                 int colSpan = cellProps?.GridSpan?.Val?.Value ?? 1;
-                bool isMerged = cellProps?.VerticalMerge != null && cellProps.VerticalMerge.Val == null;
+                bool isMerged = cellProps?.VerticalMerge != null && (cellProps.VerticalMerge.Val == null || cellProps.VerticalMerge.Val.Value == MergedCellValues.Continue);
                 
                 string bgHex = "FFFFFF";
                 if (cellProps != null)
@@ -1204,9 +1227,13 @@ public sealed class DocxService
         }
         table.AppendChild(grid);
 
+        int rowIndex = 0;
         foreach (var row in model.Rows)
         {
             var tr = new TableRow();
+            var nextRow = model.Rows.ElementAtOrDefault(rowIndex + 1);
+            rowIndex++;
+            int gridCol = 0;
             foreach (var cell in row)
             {
                 var tc = new TableCell();
@@ -1220,6 +1247,14 @@ public sealed class DocxService
                 if (cell.ColSpan > 1)
                 {
                     tcProps.AppendChild(new GridSpan { Val = cell.ColSpan });
+                }
+                if (cell.IsMergedContinuation)
+                {
+                    tcProps.AppendChild(new VerticalMerge());
+                }
+                else if (nextRow != null && IsContinuationAt(nextRow, gridCol))
+                {
+                    tcProps.AppendChild(new VerticalMerge { Val = MergedCellValues.Restart });
                 }
                 if (!string.IsNullOrEmpty(cell.BackgroundColorHex) && !cell.BackgroundColorHex.Equals("FFFFFF", StringComparison.OrdinalIgnoreCase))
                 {
@@ -1244,11 +1279,24 @@ public sealed class DocxService
                     tc.AppendChild(fallbackP);
                 }
                 tr.AppendChild(tc);
+                gridCol += Math.Max(1, cell.ColSpan);
             }
             table.AppendChild(tr);
         }
 
         return table;
+    }
+
+    private static bool IsContinuationAt(IEnumerable<WordTableCellModel> row, int gridCol)
+    {
+        int col = 0;
+        foreach (var cell in row)
+        {
+            if (col == gridCol) return cell.IsMergedContinuation;
+            col += Math.Max(1, cell.ColSpan);
+            if (col > gridCol) return false;
+        }
+        return false;
     }
 
     private static void EnsureStyleDefinitionsPart(MainDocumentPart mainPart)
