@@ -113,10 +113,10 @@ public static class LayoutEngine
             var line = lines[lIdx];
             bool containsBreak = line.Runs.Any(r => r.Text == "\f");
 
-            if (currentY + line.Height > yBorderLimit && paraLayout.Lines.Count > 0)
+            if (currentY + line.Height > yBorderLimit && (paraLayout.Lines.Count > 0 || currentPage.Blocks.Count > 0))
             {
                 paraLayout.Height = currentY - paraLayout.Y;
-                currentPage.Blocks.Add(paraLayout);
+                if (paraLayout.Lines.Count > 0) currentPage.Blocks.Add(paraLayout);
                 currentPage = newPage();
                 yBorderLimit = currentPage.Height - currentPage.MarginBottom;
 
@@ -400,11 +400,11 @@ public static class LayoutEngine
                 cellLeft += cellW;
             }
 
-            if (currentY + rowH > currentPage.Height - currentPage.MarginBottom && tLayout.Rows.Count > 0)
+            if (currentY + rowH > currentPage.Height - currentPage.MarginBottom && (tLayout.Rows.Count > 0 || currentPage.Blocks.Count > 0))
             {
                 tLayout.RowCount = tLayout.Rows.Count;
                 tLayout.Height = currentY - tLayout.Y;
-                currentPage.Blocks.Add(tLayout);
+                if (tLayout.Rows.Count > 0) currentPage.Blocks.Add(tLayout);
                 currentPage = newPage();
 
                 tLayout = new TableLayout
