@@ -32,7 +32,7 @@ public sealed class RtfService
     public WordDocumentModel LoadDocument(string filePath)
     {
         if (!File.Exists(filePath)) return new WordDocumentModel();
-        var rtf = File.ReadAllText(filePath, Encoding.ASCII);
+        var rtf = File.ReadAllText(filePath, EncodingInit.GetCp932());
         return ParseRtf(rtf, Path.GetFileNameWithoutExtension(filePath));
     }
 
@@ -311,6 +311,9 @@ public sealed class RtfService
                         state.Alignment = TextAlignmentKind.Left;
                         inTableRow = false;
                         break;
+                    case "intbl":
+                        inTableRow = true;
+                        break;
                     case "plain":
                         FlushRun();
                         state.Bold = false;
@@ -393,11 +396,16 @@ public sealed class RtfService
                     {
                         if (cell.Paragraphs.Count > 0)
                         {
+                            var firstPara = true;
                             foreach (var cellPara in cell.Paragraphs)
+                            {
+                                if (!firstPara) body.Append("\\par");
+                                firstPara = false;
                                 AppendRtfParagraph(body, cellPara, EnsureFont, EnsureColor, isTableCell: true);
+                            }
                         }
                         else
-                            body.Append(EscapeRtfText(cell.Text));
+                            body.Append(' ').Append(EscapeRtfText(cell.Text));
                         body.Append("\\cell");
                     }
                     body.AppendLine("\\row");
