@@ -54,6 +54,7 @@ public static class WordDocumentIO
         var doc = new WordDocumentModel { Title = Path.GetFileNameWithoutExtension(filePath) };
         var text = EncodingInit.DecodeAuto(File.ReadAllBytes(filePath));
         var lines = text.Replace("\r\n", "\n").Split('\n');
+        if (lines.Length > 1 && lines[^1].Length == 0) lines = lines[..^1];
         foreach (var line in lines)
         {
             var para = new WordParagraphModel();
