@@ -46,7 +46,8 @@ public static class WordPressCopyService
                 htmlSb.AppendLine("<ul>");
                 while (i < sourceBlocks.Count && sourceBlocks[i] is WordParagraphModel bp && bp.IsBullet)
                 {
-                    string runHtml = RenderRunsHtml(bp.Runs, options, ref imageCounter);
+                    int htmlImageCounter = imageCounter;
+                    string runHtml = RenderRunsHtml(bp.Runs, options, ref htmlImageCounter);
                     string runMd = RenderRunsMarkdown(bp.Runs, options, ref imageCounter);
                     if (!options.RemoveEmptyBlocks || !string.IsNullOrWhiteSpace(bp.FullText))
                     {
@@ -203,7 +204,8 @@ public static class WordPressCopyService
 
         int targetLevel = ResolveTargetHeadingLevel(para, options);
 
-        string itemHtml = RenderRunsHtml(para.Runs, options, ref imageCounter);
+        int htmlImageCounter = imageCounter;
+        string itemHtml = RenderRunsHtml(para.Runs, options, ref htmlImageCounter);
         string itemMd = RenderRunsMarkdown(para.Runs, options, ref imageCounter);
         string itemPlain = para.FullText.Trim();
 
