@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Globalization;
 using DaldeTix.Core.Common;
 using DaldeTix.Core.Models;
 
@@ -114,7 +115,7 @@ namespace DaldeTix.Core.PowerPoint
                     }
                     model.Slides.Add(slide);
                 }
-                else if (recType == RtNotes)
+                else if (recType == RtNotes && !IsNotesMaster(data, pos, recEnd))
                 {
                     var sb = new System.Text.StringBuilder();
                     ExtractAllTextsInRange(data, pos, recEnd, sb);
@@ -130,6 +131,16 @@ namespace DaldeTix.Core.PowerPoint
                 pos = recEnd;
             }
             }
+        }
+
+        /// <summary>
+        /// NotesAtom の slideIdRef が 0（仕様）またはマスター ID（0x80000000 以上）ならノートマスター。スライドのノートとして数えない
+        /// </summary>
+        private static bool IsNotesMaster(byte[] data, int pos, int end)
+        {
+            if (pos + 12 > end || BitConverter.ToUInt16(data, pos + 2) != 0x03F1) return false;
+            uint slideIdRef = BitConverter.ToUInt32(data, pos + 8);
+            return slideIdRef == 0 || slideIdRef >= 0x80000000;
         }
 
         private static void ParseSlideContainer(byte[] data, int start, int end, SlideModel slide, double slideWpt, double slideHpt)
@@ -191,7 +202,7 @@ namespace DaldeTix.Core.PowerPoint
 
                 if (recType == RtEscherSp)
                 {
-                    if (recInst == 0x2) sm.ShapeKind = ShapeKind.Ellipse;
+                    if (recInst == 0x3) sm.ShapeKind = ShapeKind.Ellipse;
                     else if (recInst == 0x1 || recInst == 0xCA) sm.ShapeKind = ShapeKind.TextBox;
                 }
                 else if (recType == RtEscherOpt)
@@ -262,10 +273,13 @@ namespace DaldeTix.Core.PowerPoint
             int pos = start;
             while (pos + 8 <= end)
             {
+                ushort recVer = (ushort)(BitConverter.ToUInt16(data, pos) & 0x0F);
                 ushort recType = BitConverter.ToUInt16(data, pos + 2);
                 uint recLen = BitConverter.ToUInt32(data, pos + 4);
                 pos += 8;
                 int recEnd = (int)Math.Min(end, pos + recLen);
+
+                if (recVer == 0xF) continue; // コンテナは中身を続けて走査
 
                 if (recType == 0x0FA0 && recEnd > pos)
                 {
@@ -349,9 +363,21 @@ namespace DaldeTix.Core.PowerPoint
             byte[] spData = new byte[8];
             BitConverter.GetBytes((uint)0x0401).CopyTo(spData, 0);
             BitConverter.GetBytes((uint)0xA00).CopyTo(spData, 4);
-            ushort shapeType = sh.ShapeKind == ShapeKind.Ellipse ? (ushort)2 : (ushort)202;
+            ushort shapeType = sh.ShapeKind == ShapeKind.Ellipse ? (ushort)3 : (ushort)202;
             byte[] spAtom = WrapRecord(2, shapeType, RtEscherSp, spData);
             ms.Write(spAtom, 0, spAtom.Length);
+
+            // OPT (fill color)
+            if (!string.Equals(sh.FillColorHex, "Transparent", StringComparison.OrdinalIgnoreCase)
+                && uint.TryParse(sh.FillColorHex?.TrimStart('#'), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint rgb))
+            {
+                uint frgb = ((rgb >> 16) & 0xFF) | (rgb & 0xFF00) | ((rgb & 0xFF) << 16);
+                byte[] optData = new byte[6];
+                BitConverter.GetBytes((ushort)0x0181).CopyTo(optData, 0);
+                BitConverter.GetBytes(frgb).CopyTo(optData, 2);
+                byte[] optRec = WrapRecord(3, 1, RtEscherOpt, optData);
+                ms.Write(optRec, 0, optRec.Length);
+            }
 
             // ClientAnchor (left, top, right, bottom)
             byte[] anchorData = new byte[8];
