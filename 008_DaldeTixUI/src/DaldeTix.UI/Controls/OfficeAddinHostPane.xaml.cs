@@ -90,8 +90,9 @@ namespace DaldeTix.UI.Controls
 
             core.ServerCertificateErrorDetected += (_, e) =>
             {
-                if (e.RequestUri.StartsWith("https://localhost", StringComparison.OrdinalIgnoreCase) ||
-                    e.RequestUri.StartsWith("https://127.0.0.1", StringComparison.OrdinalIgnoreCase))
+                if (Uri.TryCreate(e.RequestUri, UriKind.Absolute, out Uri? certUri) &&
+                    certUri.Scheme == Uri.UriSchemeHttps &&
+                    (certUri.Host.Equals("localhost", StringComparison.OrdinalIgnoreCase) || certUri.Host == "127.0.0.1"))
                 {
                     e.Action = CoreWebView2ServerCertificateErrorAction.AlwaysAllow;
                 }
@@ -141,11 +142,12 @@ namespace DaldeTix.UI.Controls
                 !string.Equals(sourceOrigin, _addinOrigin, StringComparison.OrdinalIgnoreCase))
                 return;
 
+            int? callId = null;
             try
             {
                 using var doc = JsonDocument.Parse(e.WebMessageAsJson);
                 var root = doc.RootElement;
-                int callId = root.GetProperty("id").GetInt32();
+                callId = root.GetProperty("id").GetInt32();
                 string method = root.GetProperty("method").GetString() ?? string.Empty;
                 JsonElement args = root.TryGetProperty("args", out var argsEl) ? argsEl : default;
 
@@ -153,7 +155,14 @@ namespace DaldeTix.UI.Controls
                 string json = JsonSerializer.Serialize<object>(result);
                 await AddinWebView.CoreWebView2.ExecuteScriptAsync($"window.__jalraTiaResolve({callId}, {json});");
             }
-            catch { }
+            catch
+            {
+                if (callId.HasValue)
+                {
+                    try { await AddinWebView.CoreWebView2.ExecuteScriptAsync($"window.__jalraTiaResolve({callId.Value}, {{}});"); }
+                    catch { }
+                }
+            }
         }
 
         private string ResolveTargetUrl(OfficeAddinEntry entry, string targetUrl)
@@ -399,8 +408,8 @@ namespace DaldeTix.UI.Controls
     InsertLocation: {{ Replace: 'Replace', Start: 'Start', End: 'End', Before: 'Before', After: 'After' }},
     onReady: function(cb) {{
       if (typeof cb === 'function') {{
-        readyCallbacks.push(cb);
-        if (document.readyState !== 'loading') setTimeout(function() {{ cb({{ host: '{hostTypeName}', platform: 'PC' }}); }}, 10);
+        if (document.readyState === 'loading') readyCallbacks.push(cb);
+        else setTimeout(function() {{ cb({{ host: '{hostTypeName}', platform: 'PC' }}); }}, 10);
       }}
       return Promise.resolve({{ host: '{hostTypeName}', platform: 'PC' }});
     }},
