@@ -554,7 +554,9 @@ public partial class ExcelWorkspaceControl : UserControl, IDocumentWorkspace
     private void OnAddCommentClick(object sender, RoutedEventArgs e)
     {
         var cell = _workbook.ActiveSheet.GetCell(GridControl.ActiveRow, GridControl.ActiveCol);
-        cell.Comment = PromptSimple("コメント挿入", "セルコメント:", cell.Comment);
+        var val = PromptSimple("コメント挿入", "セルコメント:", cell.Comment);
+        if (val == null) return;
+        cell.Comment = val;
         _isModified = true;
         GridControl.RefreshView();
         UpdateSelectionUi();
@@ -616,6 +618,18 @@ public partial class ExcelWorkspaceControl : UserControl, IDocumentWorkspace
                     Formula = orig.Formula,
                     NumberFormat = orig.NumberFormat,
                     IsBold = orig.IsBold,
+                    IsItalic = orig.IsItalic,
+                    IsUnderline = orig.IsUnderline,
+                    IsStrikeThrough = orig.IsStrikeThrough,
+                    FontFamily = orig.FontFamily,
+                    FontSizePt = orig.FontSizePt,
+                    Alignment = orig.Alignment,
+                    VerticalAlignment = orig.VerticalAlignment,
+                    WrapText = orig.WrapText,
+                    Borders = orig.Borders,
+                    BorderStyle = orig.BorderStyle,
+                    Comment = orig.Comment,
+                    HyperlinkUrl = orig.HyperlinkUrl,
                     BackgroundColorHex = orig.BackgroundColorHex,
                     TextColorHex = orig.TextColorHex
                 });
@@ -637,6 +651,18 @@ public partial class ExcelWorkspaceControl : UserControl, IDocumentWorkspace
                 target.Formula = rc.Formula;
                 target.NumberFormat = rc.NumberFormat;
                 target.IsBold = rc.IsBold;
+                target.IsItalic = rc.IsItalic;
+                target.IsUnderline = rc.IsUnderline;
+                target.IsStrikeThrough = rc.IsStrikeThrough;
+                target.FontFamily = rc.FontFamily;
+                target.FontSizePt = rc.FontSizePt;
+                target.Alignment = rc.Alignment;
+                target.VerticalAlignment = rc.VerticalAlignment;
+                target.WrapText = rc.WrapText;
+                target.Borders = rc.Borders;
+                target.BorderStyle = rc.BorderStyle;
+                target.Comment = rc.Comment;
+                target.HyperlinkUrl = rc.HyperlinkUrl;
                 target.BackgroundColorHex = rc.BackgroundColorHex;
                 target.TextColorHex = rc.TextColorHex;
             }
@@ -779,7 +805,8 @@ public partial class ExcelWorkspaceControl : UserControl, IDocumentWorkspace
     {
         var comparison = req.MatchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
         int count = 0;
-        foreach (var c in _workbook.ActiveSheet.Cells.Values)
+        // 検索で移動したアクティブセルから行順に探す (1 件の置換は見つけたセルを置き換える)
+        foreach (var c in _workbook.ActiveSheet.Cells.Values.OrderBy(x => x.Row < GridControl.ActiveRow || (x.Row == GridControl.ActiveRow && x.Column < GridControl.ActiveCol)).ThenBy(x => x.Row).ThenBy(x => x.Column))
         {
             if (c.Value.Contains(req.FindText, comparison))
             {
@@ -863,10 +890,12 @@ public partial class ExcelWorkspaceControl : UserControl, IDocumentWorkspace
     private void OnBackstageExport(object? s, EventArgs e)
     {
         var dialog = new SaveFileDialog { Filter = "CSV (*.csv)|*.csv|Lotus 1-2-3 (*.wk1)|*.wk1", FileName = "export.csv" };
-        if (dialog.ShowDialog() == true) WorkbookIO.Save(_workbook, dialog.FileName);
+        if (dialog.ShowDialog() != true) return;
+        try { WorkbookIO.Save(_workbook, dialog.FileName); }
+        catch (Exception ex) { MessageBox.Show("保存エラー:\n" + ex.Message, "JalraTia Excel", MessageBoxButton.OK, MessageBoxImage.Error); }
     }
 
-    private string PromptSimple(string title, string label, string defaultVal)
+    private string? PromptSimple(string title, string label, string defaultVal)
     {
         var win = new Window { Title = title, Width = 360, Height = 150, WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = Window.GetWindow(this), ResizeMode = ResizeMode.NoResize };
         var stack = new StackPanel { Margin = new Thickness(14) };
@@ -877,7 +906,7 @@ public partial class ExcelWorkspaceControl : UserControl, IDocumentWorkspace
         btn.Click += (_, _) => { win.DialogResult = true; };
         stack.Children.Add(btn);
         win.Content = stack;
-        return win.ShowDialog() == true ? tb.Text : defaultVal;
+        return win.ShowDialog() == true ? tb.Text : null;
     }
 
     private void OnCloseAddinPane(object sender, EventArgs e)
