@@ -655,8 +655,10 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
             clone.Shapes.Add(new SlideShapeModel
             {
                 ShapeKind = sh.ShapeKind, Text = sh.Text, Left = sh.Left, Top = sh.Top, Width = sh.Width, Height = sh.Height,
-                FillColorHex = sh.FillColorHex, OutlineColorHex = sh.OutlineColorHex, TextColorHex = sh.TextColorHex,
+                FillColorHex = sh.FillColorHex, GradientEndColorHex = sh.GradientEndColorHex, OutlineColorHex = sh.OutlineColorHex, TextColorHex = sh.TextColorHex,
                 FontSizePt = sh.FontSizePt, IsBold = sh.IsBold, ImageData = sh.ImageData,
+                RotationDeg = sh.RotationDeg, Animation = sh.Animation, OutlineWidthPt = sh.OutlineWidthPt,
+                AnimationDurationSec = sh.AnimationDurationSec, AnimationOrder = sh.AnimationOrder,
                 WordArtPreset = sh.WordArtPreset, FontFamily = sh.FontFamily, WordArtHasShadow = sh.WordArtHasShadow,
                 Table = sh.Table, Alignment = sh.Alignment
             });
@@ -791,7 +793,14 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
     {
         var d = new OpenFileDialog { Filter = "画像ファイル (*.png;*.jpg;*.bmp)|*.png;*.jpg;*.bmp" };
         if (d.ShowDialog() != true) return;
-        var sh = new SlideShapeModel { Left = 180, Top = 120, Width = 340, Height = 240, ImageData = File.ReadAllBytes(d.FileName) };
+        byte[] imageData;
+        try { imageData = File.ReadAllBytes(d.FileName); }
+        catch (Exception ex)
+        {
+            MessageBox.Show("読み込みエラー:\n" + ex.Message, "JalraTia PowerPoint", MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
+        var sh = new SlideShapeModel { Left = 180, Top = 120, Width = 340, Height = 240, ImageData = imageData };
         CurrentSlide.Shapes.Add(sh);
         _selectedShape = sh;
         _isModified = true;
@@ -1192,7 +1201,12 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
     private void OnBackstageExport(object? s, EventArgs e)
     {
         var dialog = new SaveFileDialog { Filter = "PowerPoint 97-2003 (*.ppt)|*.ppt|PowerPoint プレゼンテーション (*.pptx)|*.pptx", FileName = "export.ppt" };
-        if (dialog.ShowDialog() == true) Core.PowerPoint.PresentationIO.Save(_presentation, dialog.FileName);
+        if (dialog.ShowDialog() != true) return;
+        try { Core.PowerPoint.PresentationIO.Save(_presentation, dialog.FileName); }
+        catch (Exception ex)
+        {
+            MessageBox.Show("保存エラー:\n" + ex.Message, "JalraTia PowerPoint", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     private static Brush ConvertBrush(string? hex, Brush fallback)
