@@ -215,7 +215,13 @@ public partial class VbaIdeWindow : Window
     // Buttons
     private void OnAddModuleClick(object sender, RoutedEventArgs e)
     {
-        string name = $"Module{_modules.Count + 1}";
+        int n = _modules.Count + 1;
+        while (_modules.Any(m => string.Equals(m.Name, $"Module{n}", StringComparison.OrdinalIgnoreCase))
+               || VbaEditorService.GetAllProcedures(_modules).Any(p => string.Equals(p.SubName, $"Module{n}_Macro", StringComparison.OrdinalIgnoreCase)))
+        {
+            n++;
+        }
+        string name = $"Module{n}";
         _modules.Add(new VbaModuleModel { Name = name, Code = "Sub " + name + "_Macro()\n    \nEnd Sub\n" });
         ClearRawVbaBytes();
         RefreshModuleList(_modules.Count - 1);
@@ -251,8 +257,16 @@ public partial class VbaIdeWindow : Window
         };
         if (dlg.ShowDialog() == true)
         {
-            VbaMacroFile loaded = VbaEditorService.LoadMacroFromFile(dlg.FileName);
-            _modules.Add(new VbaModuleModel { Name = loaded.Name, Code = loaded.Code });
+            try
+            {
+                VbaMacroFile loaded = VbaEditorService.LoadMacroFromFile(dlg.FileName);
+                _modules.Add(new VbaModuleModel { Name = loaded.Name, Code = loaded.Code });
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("VBA モジュール読込エラー:\n" + ex.Message, "VBA エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             ClearRawVbaBytes();
             RefreshModuleList(_modules.Count - 1);
         }
