@@ -602,6 +602,28 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
                     _cursorOffset = localOff;
                     MarkDirty();
                 }
+                else if (_cursorRunIdx > 0)
+                {
+                    var prevRun = para.Runs[_cursorRunIdx - 1];
+                    _cursorRunIdx -= 1;
+                    if (prevRun.IsTab || prevRun.IsLineBreak || prevRun.IsPageBreak)
+                    {
+                        // タブ・改行のランは 1 文字としてランごと消す
+                        RecordUndo();
+                        para.Runs.RemoveAt(_cursorRunIdx);
+                        _cursorOffset = 0;
+                    }
+                    else
+                    {
+                        if (prevRun.Text.Length > 0)
+                        {
+                            RecordUndo();
+                            prevRun.Text = prevRun.Text.Remove(prevRun.Text.Length - 1, 1);
+                        }
+                        _cursorOffset = prevRun.Text.Length;
+                    }
+                    MarkDirty();
+                }
                 else if (_cursorBlockIdx > 0)
                 {
                     MergeWithPreviousParagraph(para);
@@ -673,6 +695,13 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
             FontSizePt = run.FontSizePt,
             IsBold = run.IsBold,
             IsItalic = run.IsItalic,
+            Underline = run.Underline,
+            IsStrikeThrough = run.IsStrikeThrough,
+            HighlightColorHex = run.HighlightColorHex,
+            VerticalScript = run.VerticalScript,
+            AsciiFontFamily = run.AsciiFontFamily,
+            EastAsiaFontFamily = run.EastAsiaFontFamily,
+            HyperlinkUrl = run.HyperlinkUrl,
             TextColorHex = run.TextColorHex
         });
 
@@ -713,24 +742,18 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
         RecordUndo();
         var prevPara = (WordParagraphModel)_document.Blocks[pI];
         var cMerge = prevPara.Runs.LastOrDefault()?.Text.Length ?? 0;
+        var rMerge = Math.Max(0, prevPara.Runs.Count - 1);
 
         foreach (var r in curPara.Runs)
         {
-            if (prevPara.Runs.Count > 0)
-            {
-                prevPara.Runs[^1].Text += r.Text;
-            }
-            else
-            {
-                prevPara.Runs.Add(r);
-            }
+            prevPara.Runs.Add(r);
         }
 
         _document.Blocks.Remove(curPara);
         _document.Paragraphs.Remove(curPara);
 
         _cursorBlockIdx = pI;
-        _cursorRunIdx = Math.Max(0, prevPara.Runs.Count - 1);
+        _cursorRunIdx = rMerge;
         _cursorOffset = cMerge;
 
         MarkDirty();
@@ -1070,7 +1093,17 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
             return;
         }
 
-        var bytes = File.ReadAllBytes(dlg.FileName);
+        byte[] bytes;
+        try
+        {
+            bytes = File.ReadAllBytes(dlg.FileName);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show($"読み込みエラー:\n{ex.Message}", "JalraTia Word", MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
+
         var img = new WordImageModel
         {
             ImageData = bytes,
@@ -1123,6 +1156,7 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
     {
         var hdr = PromptSimple("ヘッダー設定", "ヘッダー文字列 ({Page}/{TotalPages} 利用可):", _document.Section.HeaderText);
         var ftr = PromptSimple("フッター設定", "フッター文字列 ({Page}/{TotalPages} 利用可):", _document.Section.FooterText);
+        if (hdr == _document.Section.HeaderText && ftr == _document.Section.FooterText) return;
 
         RecordUndo();
         _document.Section.HeaderText = hdr;
@@ -1323,7 +1357,11 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
         var count = 0;
         var cmp = req.MatchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
 
-        foreach (var p in _document.Paragraphs)
+        var targets = single
+            ? _document.Blocks.Skip(_cursorBlockIdx).Concat(_document.Blocks.Take(_cursorBlockIdx)).OfType<WordParagraphModel>()
+            : _document.Paragraphs.AsEnumerable();
+
+        foreach (var p in targets)
         {
             foreach (var r in p.Runs)
             {
@@ -1462,7 +1500,14 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
         var dlg = new SaveFileDialog { Filter = "テキスト (*.txt)|*.txt|一太郎 (*.jtd)|*.jtd|RTF (*.rtf)|*.rtf", FileName = "export.txt" };
         if (dlg.ShowDialog() == true)
         {
-            WordDocumentIO.Save(_document, dlg.FileName);
+            try
+            {
+                WordDocumentIO.Save(_document, dlg.FileName);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"保存エラー:\n{ex.Message}", "JalraTia Word", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
     }
 
