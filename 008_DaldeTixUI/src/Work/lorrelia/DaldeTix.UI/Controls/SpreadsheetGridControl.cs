@@ -540,11 +540,6 @@ public sealed class SpreadsheetGridControl : System.Windows.Controls.Grid
                 if (c > SelMinCol) sb.Append('\t');
                 var cell = _worksheet.TryGetCell(r, c);
                 sb.Append(cell?.Value ?? string.Empty);
-                if (cut && cell is not null)
-                {
-                    cell.Value = string.Empty;
-                    cell.Formula = string.Empty;
-                }
             }
             if (r < SelMaxRow) sb.AppendLine();
         }
@@ -554,12 +549,11 @@ public sealed class SpreadsheetGridControl : System.Windows.Controls.Grid
         }
         catch
         {
+            return;
         }
         if (cut)
         {
-            FormulaEvaluator.RecalculateSheet(_worksheet, _workbook);
-            _viewport.InvalidateVisual();
-            CellCommitted?.Invoke(this, EventArgs.Empty);
+            ClearSelectionContents();
         }
     }
 
@@ -687,8 +681,9 @@ public sealed class SpreadsheetGridControl : System.Windows.Controls.Grid
 
     private static string ShiftFormulaRefs(string formula, int dRow, int dCol)
     {
-        return Regex.Replace(formula, @"(\$?)([A-Z]{1,3})(\$?)(\d+)", m =>
+        return Regex.Replace(formula, @"""[^""]*""|(?<![A-Za-z0-9_$])(\$?)([A-Z]{1,3})(\$?)(\d+)(?![A-Za-z0-9_(])", m =>
         {
+            if (m.Value.StartsWith('"')) return m.Value;
             bool colAbsolute = m.Groups[1].Value == "$";
             string letters = m.Groups[2].Value;
             bool rowAbsolute = m.Groups[3].Value == "$";
