@@ -51,6 +51,27 @@ namespace DaldeTix.Mac.UI.Workspaces
                         _cursorOffset = ptr;
                         MarkDirty();
                     }
+                    else if (_cursorRunIdx > 0)
+                    {
+                        // ランの先頭では前のランの最後の 1 文字を消す (タブ・改行のランはランごと)
+                        var prevRun = para.Runs[--_cursorRunIdx];
+                        if (prevRun.IsTab || prevRun.IsLineBreak || prevRun.IsPageBreak)
+                        {
+                            RecordUndo();
+                            para.Runs.RemoveAt(_cursorRunIdx);
+                            _cursorOffset = 0;
+                        }
+                        else
+                        {
+                            if (prevRun.Text.Length > 0)
+                            {
+                                RecordUndo();
+                                prevRun.Text = prevRun.Text.Remove(prevRun.Text.Length - 1, 1);
+                            }
+                            _cursorOffset = prevRun.Text.Length;
+                        }
+                        MarkDirty();
+                    }
                     else if (_cursorBlockIdx > 0)
                     {
                         MergeWithPreviousParagraph(para);
@@ -113,8 +134,22 @@ namespace DaldeTix.Mac.UI.Workspaces
                 FontSizePt = run.FontSizePt,
                 IsBold = run.IsBold,
                 IsItalic = run.IsItalic,
+                Underline = run.Underline,
+                IsStrikeThrough = run.IsStrikeThrough,
+                HighlightColorHex = run.HighlightColorHex,
+                VerticalScript = run.VerticalScript,
+                AsciiFontFamily = run.AsciiFontFamily,
+                EastAsiaFontFamily = run.EastAsiaFontFamily,
+                HyperlinkUrl = run.HyperlinkUrl,
                 TextColorHex = run.TextColorHex
             });
+
+            int runIdx = para.Runs.IndexOf(run);
+            if (runIdx >= 0 && runIdx < para.Runs.Count - 1)
+            {
+                nextPara.Runs.AddRange(para.Runs.GetRange(runIdx + 1, para.Runs.Count - runIdx - 1));
+                para.Runs.RemoveRange(runIdx + 1, para.Runs.Count - runIdx - 1);
+            }
 
             int pIdx = _document.Paragraphs.IndexOf(para);
             _document.Paragraphs.Insert(pIdx >= 0 ? pIdx + 1 : _document.Paragraphs.Count, nextPara);
@@ -136,24 +171,15 @@ namespace DaldeTix.Mac.UI.Workspaces
             var prevPara = (WordParagraphModel)_document.Blocks[prevIdx];
             RecordUndo();
             int oldTextLen = prevPara.Runs.LastOrDefault()?.Text.Length ?? 0;
+            int oldRunIdx = System.Math.Max(0, prevPara.Runs.Count - 1);
 
-            foreach (var r in curPara.Runs)
-            {
-                if (prevPara.Runs.Count > 0)
-                {
-                    prevPara.Runs[prevPara.Runs.Count - 1].Text += r.Text;
-                }
-                else
-                {
-                    prevPara.Runs.Add(r);
-                }
-            }
+            prevPara.Runs.AddRange(curPara.Runs);
 
             _document.Blocks.Remove(curPara);
             _document.Paragraphs.Remove(curPara);
 
             _cursorBlockIdx = prevIdx;
-            _cursorRunIdx = System.Math.Max(0, prevPara.Runs.Count - 1);
+            _cursorRunIdx = oldRunIdx;
             _cursorOffset = oldTextLen;
             MarkDirty();
         }
@@ -331,7 +357,13 @@ namespace DaldeTix.Mac.UI.Workspaces
             var files = await MacDialogHelper.OpenFilesAsync(this, "画像を挿入", false, new[] { ("画像ファイル", new[] { "png", "jpg", "jpeg", "bmp" }) });
             if (files.Count == 0) return;
 
-            byte[] bytes = File.ReadAllBytes(files[0]);
+            byte[] bytes;
+            try { bytes = File.ReadAllBytes(files[0]); }
+            catch (Exception ex)
+            {
+                await MacDialogHelper.ShowMessageAsync(this, "JalraTia Word", $"読み込みエラー:\n{ex.Message}", DialogButtonsKind.Ok, DialogIconKind.Error);
+                return;
+            }
             var img = new WordImageModel { ImageData = bytes, ContentType = "image/png", WidthEmu = 2200000, HeightEmu = 1600000 };
             RecordUndo();
             _document.Images.Add(img);

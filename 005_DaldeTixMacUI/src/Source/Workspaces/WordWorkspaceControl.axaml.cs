@@ -65,7 +65,11 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
         int replacedCount = 0;
         var comparison = req.MatchCase ? System.StringComparison.Ordinal : System.StringComparison.OrdinalIgnoreCase;
 
-        foreach (var p in _document.Paragraphs)
+        // 1 件の置換は検索で見つけたカーソルの段落から探す
+        var targets = single
+            ? _document.Blocks.Skip(_cursorBlockIdx).Concat(_document.Blocks.Take(_cursorBlockIdx)).OfType<WordParagraphModel>()
+            : _document.Paragraphs;
+        foreach (var p in targets)
         {
             foreach (var r in p.Runs)
             {
@@ -191,7 +195,8 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
             return;
         }
 
-        WordDocumentIO.Save(_document, target);
+        try { WordDocumentIO.Save(_document, target); }
+        catch (Exception ex) { await MacDialogHelper.ShowMessageAsync(this, "JalraTia Word", $"保存エラー:\n{ex.Message}", DialogButtonsKind.Ok, DialogIconKind.Error); }
     }
 
     // ---- WordPress / 文章校正 ----
