@@ -62,7 +62,13 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
         var paths = await Platform.MacDialogHelper.OpenFilesAsync(this, "画像を挿入", false, ("画像ファイル", new[] { "png", "jpg", "jpeg", "bmp" }));
         if (paths.Count == 0) return;
 
-        var bytes = File.ReadAllBytes(paths[0]);
+        byte[] bytes;
+        try { bytes = File.ReadAllBytes(paths[0]); }
+        catch (Exception ex)
+        {
+            await Platform.MacDialogHelper.ShowMessageAsync(this, "JalraTia PowerPoint", "読み込みエラー:\n" + ex.Message, Platform.DialogButtonsKind.Ok, Platform.DialogIconKind.Error);
+            return;
+        }
         var newShape = new SlideShapeModel
         {
             Left = 180, Top = 120, Width = 340, Height = 240,
@@ -595,7 +601,12 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
 
         if (!System.IO.Path.GetExtension(target).Equals(".pdf", StringComparison.OrdinalIgnoreCase))
         {
-            PresentationIO.Save(_presentation, target);
+            try { PresentationIO.Save(_presentation, target); }
+            catch (Exception ex)
+            {
+                await Platform.MacDialogHelper.ShowMessageAsync(this, "JalraTia PowerPoint", "保存エラー:\n" + ex.Message, Platform.DialogButtonsKind.Ok, Platform.DialogIconKind.Error);
+                return;
+            }
             StatusText.Text = "エクスポート完了: " + System.IO.Path.GetFileName(target);
             return;
         }

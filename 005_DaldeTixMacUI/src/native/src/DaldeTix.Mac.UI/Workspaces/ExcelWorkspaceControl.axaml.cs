@@ -25,7 +25,7 @@ private async void OnBackstageExport(object? s, EventArgs e) {
 var p = await MacDialogHelper.SaveFileAsync(this, "エクスポート", "export.pdf", "pdf", ("PDF", new[]{"pdf"}), ("CSV", new[]{"csv"}), ("Lotus 1-2-3", new[]{"wk1"}));
 if (string.IsNullOrEmpty(p)) return;
 if (Path.GetExtension(p).Equals(".pdf", StringComparison.OrdinalIgnoreCase)) MacPrintHelper.ExportVisualsToPdf(new Control[]{ GridControl }, p);
-else WorkbookIO.Save(_workbook!, p); }
+else try { WorkbookIO.Save(_workbook!, p); } catch (Exception ex) { await MacDialogHelper.ShowMessageAsync(this, "JalraTia Excel", "保存エラー:\n" + ex.Message, DialogButtonsKind.Ok, DialogIconKind.Error); } }
 
 private void OnCloseAddinPane(object? sender, EventArgs e) => AddinHostPane.IsVisible = false;
 
