@@ -139,4 +139,67 @@ public class FormulaTests
         Assert.Equal("400", sheet.GetCell(6, 4).Value);
         Assert.Equal("250", sheet.GetCell(7, 4).Value);
     }
+
+    [Fact]
+    public void RecalculateSheet_WholeColumnAndRowRangesAndZeroCriterionSkipsBlanks()
+    {
+        var book = new SpreadsheetWorkbookModel();
+        var sheet = book.ActiveSheet;
+        sheet.SetCellValue(1, 1, "1");
+        sheet.SetCellValue(2, 1, "0");
+        sheet.SetCellValue(4, 1, "2"); // A3 は空白
+        sheet.SetCellValue(1, 2, "10");
+        sheet.SetCellValue(5, 3, "", "=SUM(A:A)");
+        sheet.SetCellValue(6, 3, "", "=SUM(A:B)");
+        sheet.SetCellValue(7, 3, "", "=SUM(1:2)");
+        sheet.SetCellValue(8, 3, "", "=SUM(Sheet1!1:1)");
+        sheet.SetCellValue(9, 3, "", "=COUNTIF(A1:A4,0)");
+
+        FormulaEvaluator.RecalculateSheet(sheet, book);
+
+        Assert.Equal("3", sheet.GetCell(5, 3).Value);
+        Assert.Equal("13", sheet.GetCell(6, 3).Value);
+        Assert.Equal("11", sheet.GetCell(7, 3).Value);
+        Assert.Equal("11", sheet.GetCell(8, 3).Value);
+        Assert.Equal("1", sheet.GetCell(9, 3).Value); // 空白は 0 と数えない
+    }
+
+    [Fact]
+    public void RecalculateSheet_TrendWithoutNumericKnownXIsErrorNotCrash()
+    {
+        var book = new SpreadsheetWorkbookModel();
+        var sheet = book.ActiveSheet;
+        sheet.SetCellValue(1, 1, "1");
+        sheet.SetCellValue(2, 1, "2");
+        sheet.SetCellValue(1, 2, "x");
+        sheet.SetCellValue(1, 3, "", "=TREND(A1:A2,B1:B2)");
+        sheet.SetCellValue(1, 4, "", "=1+1");
+
+        FormulaEvaluator.RecalculateSheet(sheet, book);
+
+        Assert.Equal("#VALUE!", sheet.GetCell(1, 3).Value);
+        Assert.Equal("2", sheet.GetCell(1, 4).Value); // 再計算は最後まで進む
+    }
+
+    [Theory]
+    [InlineData("=IPMT(0.1/12,1,36,8000)", -66.6667)]
+    [InlineData("=PPMT(0.1/12,1,24,2000)", -75.6232)]
+    [InlineData("=CUMIPMT(0.1/12,36,8000,1,36,1)", -1216.1487)]
+    [InlineData("=YEARFRAC(DATE(2012,1,1),DATE(2012,7,30))", 0.5806)]
+    [InlineData("=YEARFRAC(DATE(2012,1,1),DATE(2012,7,30),1)", 0.5765)]
+    [InlineData("=YEARFRAC(DATE(2023,2,28),DATE(2023,3,31))", 0.0861)]
+    [InlineData("=DAYS360(DATE(2023,2,28),DATE(2023,3,31))", 30)]
+    [InlineData("=\"12:30\"+0", 0.5208)]
+    public void Evaluate_FinancialAndDateFunctionsMatchExcel(string formula, double expected)
+    {
+        var result = FormulaEvaluator.Evaluate(formula, new SpreadsheetWorkbookModel().ActiveSheet);
+        Assert.Equal(expected, double.Parse(result, System.Globalization.CultureInfo.InvariantCulture), 4);
+    }
+
+    [Theory]
+    [InlineData("=RATE(10,100,1000)", "#NUM!")]
+    [InlineData("=YEARFRAC(1,2,5)", "#NUM!")]
+    [InlineData("=ASC(\"ＡＢ１ｱｲ\")", "AB1ｱｲ")]
+    public void Evaluate_ErrorAndTextResultsMatchExcel(string formula, string expected)
+        => Assert.Equal(expected, FormulaEvaluator.Evaluate(formula, new SpreadsheetWorkbookModel().ActiveSheet));
 }

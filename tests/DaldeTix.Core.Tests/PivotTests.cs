@@ -25,4 +25,23 @@ public class PivotTests
         Assert.Equal(["East", "12.50", "West", "5.00", "総計", "17.50"],
             new[] { (4, 1), (4, 2), (5, 1), (5, 2), (6, 1), (6, 2) }.Select(c => result.GetCell(c.Item1, c.Item2).Value));
     }
+
+    [Theory]
+    [InlineData(PivotSummaryKind.Average, "10.00", "7.00")]
+    [InlineData(PivotSummaryKind.Min, "10.00", "4.00")]
+    [InlineData(PivotSummaryKind.Count, "2.00", "3.00")] // 個数は空白を除き文字列は数える
+    public void GeneratePivot_BlankOrTextValuesAreNotZero(PivotSummaryKind kind, string east, string total)
+    {
+        var sheet = new SpreadsheetWorksheetModel { Name = "Sales" };
+        string[,] data = { { "Region", "Amount" }, { "East", "10" }, { "East", "" }, { "East", "n/a" }, { "West", "4" } };
+        for (int r = 0; r < 5; r++)
+        {
+            sheet.SetCellValue(r + 1, 1, data[r, 0]);
+            sheet.SetCellValue(r + 1, 2, data[r, 1]);
+        }
+
+        var result = PivotEngine.GeneratePivot(sheet, new SpreadsheetPivotModel { RowFieldColumn = 1, ValueFieldColumn = 2, SummaryKind = kind });
+
+        Assert.Equal([east, total], new[] { result.Rows[0][1], result.TotalSummary });
+    }
 }

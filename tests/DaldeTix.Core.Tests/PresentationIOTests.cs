@@ -166,4 +166,18 @@ public class PresentationIOTests
         Assert.Contains("Debug.Print \"hi\"", module.Code);
         Assert.NotNull(loaded.RawVbaProjectBytes);
     }
+
+    [Fact]
+    public void Ppt_KeepsFilledEllipseWithoutText()
+    {
+        var model = new PresentationModel { SlideWidthPt = 720, SlideHeightPt = 540 };
+        model.Slides.Clear();
+        var slide = new SlideModel();
+        slide.Shapes.Add(new SlideShapeModel { ShapeKind = ShapeKind.Ellipse, FillColorHex = "FF8000", Left = 100, Top = 100, Width = 200, Height = 100 });
+        model.Slides.Add(slide);
+
+        var shape = Assert.Single(RoundTrip(model, ".ppt").Slides[0].Shapes);
+
+        Assert.Equal((ShapeKind.Ellipse, "FF8000"), (shape.ShapeKind, shape.FillColorHex));
+    }
 }

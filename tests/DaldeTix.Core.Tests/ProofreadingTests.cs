@@ -92,4 +92,14 @@ public class ProofreadingTests
         Assert.True(p.Runs[0].IsBold);
         Assert.Equal("この機能を使用でき", p.Runs[0].Text);
     }
+
+    [Fact]
+    public void ApplyAllFixes_RedundantExprKeepsTheEnding()
+    {
+        var doc = Doc("この機能を使用することが可能です。");
+
+        ProofreadingService.ApplyAllFixes(doc, new ProofreadOptions());
+
+        Assert.Equal("この機能を使用可能です。", doc.Paragraphs.Single().FullText);
+    }
 }

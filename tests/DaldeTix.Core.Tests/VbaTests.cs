@@ -1,3 +1,4 @@
+using DaldeTix.Core.Common;
 using DaldeTix.Core.Excel;
 using DaldeTix.Core.PowerPoint;
 using DaldeTix.Core.VBA;
@@ -166,5 +167,113 @@ public class VbaTests
             Assert.Equal(["Title 42", "副題"], PresentationIO.Load(path).Slides[0].Shapes.Select(s => s.Text));
         }
         finally { File.Delete(path); }
+    }
+
+    // End は呼び出し元も含めて実行全体を止める。On Error Resume Next はブロックの中でも失敗した文の次から続ける
+    [Fact]
+    public void ExecuteModules_EndStopsTheCallers_ResumeNextWorksInsideBlocks()
+    {
+        const string code = """
+            Sub Inner()
+                Range("A1").Value = "inner"
+                End
+            End Sub
+
+            Sub Main()
+                Inner
+                Range("A2").Value = "after End"
+            End Sub
+
+            Sub Loop3()
+                On Error Resume Next
+                Dim i
+                For i = 1 To 3
+                    If i = 2 Then
+                        x = 1 / 0
+                    End If
+                    Cells(i, 2).Value = i
+                Next i
+            End Sub
+            """;
+
+        var sheet = RunExcel(code, "Main").ActiveSheet;
+        Assert.Equal("inner", sheet.GetCell(1, 1).Value);
+        Assert.Null(sheet.TryGetCell(2, 1));
+
+        sheet = RunExcel(code, "Loop3").ActiveSheet;
+        Assert.Equal(["1", "2", "3"], Enumerable.Range(1, 3).Select(r => sheet.GetCell(r, 2).Value));
+    }
+
+    // "Next j, i" で二重ループを閉じる; 括弧なし呼び出しで省いた引数の後ろの ByRef 引数が正しい変数に戻る
+    [Fact]
+    public void ExecuteModules_NextWithSeveralCounters_AndOmittedArgument()
+    {
+        const string code = """
+            Sub SetLast(Optional a, Optional b)
+                b = 5
+            End Sub
+
+            Sub Main()
+                Dim i, j, n, x
+                For i = 1 To 2
+                    For j = 1 To 3
+                        n = n + 1
+                Next j, i
+                x = 1
+                SetLast , x
+                Range("A1").Value = n
+                Range("A2").Value = x
+            End Sub
+            """;
+
+        var sheet = RunExcel(code, "Main").ActiveSheet;
+        Assert.Equal(["6", "5"], new[] { sheet.GetCell(1, 1).Value, sheet.GetCell(2, 1).Value });
+    }
+
+    // 空のセルも写す (写し先の古い値・書式が残らない)。End(xlUp) は連続ブロックの端まで進む
+    [Fact]
+    public void RangeCopy_CopiesEmptyCells_AndEndUpGoesToTheBlockEdge()
+    {
+        const string code = """
+            Sub Main()
+                Range("A1").Value = "src"
+                Range("D1:D2").Value = "old"
+                Range("D2").Font.Bold = True
+                Range("A1:A2").Copy Range("D1")
+                Range("F1:F4").Value = 1
+                Range("G1").Value = Range("F4").End(xlUp).Row
+            End Sub
+            """;
+
+        var sheet = RunExcel(code, "Main").ActiveSheet;
+        Assert.Equal(["src", ""], new[] { sheet.GetCell(1, 4).Value, sheet.GetCell(2, 4).Value });
+        Assert.False(sheet.GetCell(2, 4).IsBold);
+        Assert.Null(sheet.TryGetCell(2, 1));
+        Assert.Equal("1", sheet.GetCell(1, 7).Value);
+    }
+
+    // 実ファイルの dir ストリームには PROJECTVERSION (Id, Reserved=4, Major 4 バイト, Minor 2 バイト) がある
+    [Fact]
+    public void ExtractModules_ReadsPastTheProjectVersionRecord()
+    {
+        using var dir = new MemoryStream();
+        using var bw = new BinaryWriter(dir);
+        void Rec(ushort id, byte[] payload) { bw.Write(id); bw.Write((uint)payload.Length); bw.Write(payload); }
+        Rec(0x0003, BitConverter.GetBytes((ushort)1252));
+        bw.Write((ushort)0x0009); bw.Write(4u); bw.Write(0x5A3F1C2Bu); bw.Write((ushort)0x0019);
+        Rec(0x0019, "Module1"u8.ToArray());
+        Rec(0x001A, "Module1"u8.ToArray());
+        Rec(0x0031, BitConverter.GetBytes(0));
+        Rec(0x0021, []);
+        Rec(0x002B, []);
+        Rec(0x0010, []);
+        var cf = new Ole2CompoundFile();
+        cf.SetStream("VBA/dir", VbaProjectBinaryCodec.Compress(dir.ToArray()));
+        cf.SetStream("VBA/Module1", VbaProjectBinaryCodec.Compress("Attribute VB_Name = \"Module1\"\r\nSub A()\r\nEnd Sub"u8.ToArray()));
+
+        var module = Assert.Single(VbaProjectBinaryCodec.ExtractModules(cf.ToArray()));
+
+        Assert.Equal("Module1", module.Name);
+        Assert.Equal("Sub A()" + Environment.NewLine + "End Sub", module.Code);
     }
 }

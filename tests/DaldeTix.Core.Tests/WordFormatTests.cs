@@ -28,12 +28,12 @@ public class WordFormatTests
         return doc;
     }
 
-    private static WordDocumentModel RoundTrip(string ext)
+    private static WordDocumentModel RoundTrip(string ext, WordDocumentModel? doc = null)
     {
         string path = Path.Combine(Path.GetTempPath(), $"daldetix-{Guid.NewGuid():N}{ext}");
         try
         {
-            WordDocumentIO.Save(Sample(), path);
+            WordDocumentIO.Save(doc ?? Sample(), path);
             return WordDocumentIO.Load(path);
         }
         finally { File.Delete(path); }
@@ -143,5 +143,125 @@ public class WordFormatTests
             Assert.False(WordDocumentIO.Load(path).Section.IsLandscape);
         }
         finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public void Jtd_ReadsEverySmallZlibChunkOfTheBody()
+    {
+        static byte[] Z(string s)
+        {
+            using var ms = new MemoryStream();
+            using (var z = new System.IO.Compression.ZLibStream(ms, System.IO.Compression.CompressionLevel.Optimal)) z.Write(System.Text.Encoding.Unicode.GetBytes(s));
+            return ms.ToArray();
+        }
+        var ole = new DaldeTix.Core.Common.Ole2CompoundFile();
+        ole.SetStream("DocumentText", [.. Z("一行目です。\r\n"), .. Z("二行目です。\r\n"), .. Z("三行目です。\r\n")]);
+        string path = Path.Combine(Path.GetTempPath(), $"daldetix-{Guid.NewGuid():N}.jtd");
+        try
+        {
+            ole.Save(path);
+            Assert.Equal(["一行目です。", "二行目です。", "三行目です。"], WordDocumentIO.Load(path).Paragraphs.Select(p => p.FullText));
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Theory]
+    [InlineData(".doc")]
+    [InlineData(".rtf")]
+    public void RoundTrip_KeepsEveryParagraphOfATableCell(string ext)
+    {
+        var doc = Sample();
+        var second = new WordParagraphModel();
+        second.Runs.Add(new WordRunModel { Text = "二段落目" });
+        doc.Tables[0].Rows[0][0].Paragraphs.Add(second);   // 1 行目 1 列目のセルに 2 段落
+
+        var table = Assert.Single(RoundTrip(ext, doc).Tables);
+
+        Assert.Equal([["見出し\n二段落目", "B"], ["1", "値"]], table.Rows.Select(r => r.Select(c => c.Text).ToArray()).ToArray());
+    }
+
+    [Fact]
+    public void Doc_KeepsAlignmentAndRunFormattingPastOneFormattingPage()
+    {
+        var doc = new WordDocumentModel();
+        for (int i = 0; i < 50; i++)
+        {
+            var p = new WordParagraphModel { Alignment = TextAlignmentKind.Center };
+            p.Runs.Add(new WordRunModel { Text = $"段落{i}", IsBold = true, IsItalic = true, Underline = UnderlineKind.Single, FontSizePt = 14, TextColorHex = "FF0000" });
+            doc.Paragraphs.Add(p);
+            doc.Blocks.Add(p);
+        }
+
+        var back = RoundTrip(".doc", doc);
+
+        Assert.Equal(50, back.Paragraphs.Count);
+        Assert.All(back.Paragraphs, p => Assert.Equal(TextAlignmentKind.Center, p.Alignment));
+        Assert.All(back.Paragraphs, p => Assert.True(p.Runs.Single().IsBold && p.Runs.Single().IsItalic && p.Runs.Single().TextColorHex == "FF0000"));
+    }
+
+    [Fact]
+    public void Rtf_KeepsJapaneseFontName()
+    {
+        var doc = Sample();
+        doc.Paragraphs[1].Runs[0].FontFamily = "ＭＳ 明朝";
+
+        var back = RoundTrip(".rtf", doc);
+
+        Assert.Equal("ＭＳ 明朝", back.Paragraphs.Single(p => p.FullText == "日本語の段落です。").Runs[0].FontFamily);
+    }
+
+    [Fact]
+    public void Txt_LoadAndSaveAgain_DoesNotAddABlankParagraph()
+    {
+        string path = Path.Combine(Path.GetTempPath(), $"daldetix-{Guid.NewGuid():N}.txt");
+        try
+        {
+            File.WriteAllText(path, "一行目\n二行目\n");
+            var doc = WordDocumentIO.Load(path);
+            Assert.Equal(["一行目", "二行目"], doc.Paragraphs.Select(p => p.FullText));
+
+            WordDocumentIO.Save(doc, path);
+            Assert.Equal(2, WordDocumentIO.Load(path).Paragraphs.Count);
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public void Docx_KeepsVerticallyMergedCells()
+    {
+        var doc = Sample();
+        doc.Tables[0].Rows[1][0].IsMergedContinuation = true;   // 「見出し」を下の行と縦結合
+
+        var table = Assert.Single(RoundTrip(".docx", doc).Tables);
+
+        Assert.Equal([false, true], table.Rows.Select(r => r[0].IsMergedContinuation));
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void Layout_BlockThatDoesNotFitAtTheBottomStartsOnTheNextPage(bool isTable)
+    {
+        var doc = new WordDocumentModel();
+        var first = new WordParagraphModel { SpacingAfterPt = 680 };   // 次の段落/表が下余白の直前から始まる
+        first.Runs.Add(new WordRunModel { Text = "前" });
+        doc.Blocks.Add(first);
+        if (isTable)
+        {
+            var table = new WordTableModel { RowCount = 1, ColumnCount = 1 };
+            table.Rows.Add([new() { Text = "表" }]);
+            doc.Blocks.Add(table);
+        }
+        else
+        {
+            var next = new WordParagraphModel();
+            next.Runs.Add(new WordRunModel { Text = "後" });
+            doc.Blocks.Add(next);
+        }
+
+        var layout = DaldeTix.Core.Word.Layout.LayoutEngine.CalculateLayout(doc);
+
+        Assert.Equal([1, 1], layout.Pages.Select(p => p.Blocks.Count));
+        Assert.Equal(1, layout.Pages[1].Blocks[0].SourceBlockIndex);
     }
 }

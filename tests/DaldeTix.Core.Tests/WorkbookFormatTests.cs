@@ -84,4 +84,52 @@ public class WorkbookFormatTests
         Assert.Equal("-240", ls.GetCell(3, 1).Value); // WK1 保存は数式を値として書く
         Assert.Equal(15, ls.ColumnWidths[1]);
     }
+
+    [Theory]
+    [InlineData(".wk3")]
+    [InlineData(".123")]
+    public void OtherLotusExtensions_SaveWk1RecordsThatLoadBack(string ext)
+    {
+        var book = new SpreadsheetWorkbookModel();
+        book.ActiveSheet.SetCellValue(1, 1, "売上");
+        book.ActiveSheet.SetCellValue(2, 1, "12");
+
+        var ls = RoundTrip(book, ext).ActiveSheet;
+
+        Assert.Equal(["売上", "12"], new[] { ls.GetCell(1, 1).Value, ls.GetCell(2, 1).Value });
+    }
+
+    [Fact]
+    public void Xls_KeepsEachBorderSideAndStyle()
+    {
+        var book = new SpreadsheetWorkbookModel();
+        var cell = book.ActiveSheet.GetCell(2, 2);
+        cell.Value = "x";
+        cell.Borders.Left.Style = CellBorderStyleKind.Medium;
+        cell.Borders.Bottom.Style = CellBorderStyleKind.Double;
+
+        var b = RoundTrip(book, ".xls").ActiveSheet.GetCell(2, 2).Borders;
+
+        Assert.Equal((CellBorderStyleKind.Medium, CellBorderStyleKind.None, CellBorderStyleKind.None, CellBorderStyleKind.Double),
+            (b.Left.Style, b.Right.Style, b.Top.Style, b.Bottom.Style));
+    }
+
+    [Fact]
+    public void Wk3_FormulaKeepsAbsoluteAndRelativeColumns()
+    {
+        // WK3 の数式セル (C5): 絶対参照 $A$1 ＋ 列相対の範囲 (列オフセット 0～1, 行は絶対)
+        using var ms = new MemoryStream();
+        using var bw = new BinaryWriter(ms);
+        void Rec(ushort op, byte[] p) { bw.Write(op); bw.Write((ushort)p.Length); bw.Write(p); }
+        Rec(0x0000, [0x00, 0x10]);
+        Rec(0x0019, [4, 0, 0, 2, .. new byte[10], 0x01, 0, 0, 0x00, 0, 0x02, 0, 0, 0x80, 0, 0, 0, 0x80, 1, 0x09, 0x03]);
+        Rec(0x0001, []);
+        string path = Path.Combine(Path.GetTempPath(), $"daldetix-{Guid.NewGuid():N}.wk3");
+        try
+        {
+            File.WriteAllBytes(path, ms.ToArray());
+            Assert.Equal("=$A$1+C$1:D$1", WorkbookIO.Load(path).ActiveSheet.GetCell(5, 3).Formula);
+        }
+        finally { File.Delete(path); }
+    }
 }

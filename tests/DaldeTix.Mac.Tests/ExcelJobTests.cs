@@ -197,6 +197,54 @@ public class ExcelJobTests : IDisposable
         Assert.True(_excel.IsModified);
     }
 
+    [AvaloniaFact]
+    public void SortDescending_MovesItalicAndCommentsWithTheirRows()
+    {
+        Book();
+        TypeTable();
+        SelectCells(2, 1);
+        Press(_excel, "I");
+        Ribbon("挿入");
+        Press(_excel, "コメント追加...");
+        Prompt("最初の行");
+        SelectCells(2, 2);
+        Ribbon("データ");
+        Press(_excel, "降順並び替え (Z→A)");
+        // 売上 10 の行 (斜体・コメント付き) は 4 行目に移り、書式とコメントも一緒に動く
+        var sheet = _grid.Worksheet;
+        Assert.Equal(("10", true, "最初の行"), (sheet.GetCell(4, 2).Value, sheet.GetCell(4, 1).IsItalic, sheet.GetCell(4, 1).Comment));
+        Assert.Equal((false, ""), (sheet.GetCell(2, 1).IsItalic, sheet.GetCell(2, 1).Comment));
+    }
+
+    [AvaloniaTheory]
+    [InlineData("=LOG10(B1)", "=LOG10(B3)")]
+    [InlineData("=B1&\"A1\"", "=B3&\"A1\"")]
+    public void FillHandleDrag_ShiftsCellReferencesOnly(string formula, string third)
+    {
+        Book();
+        TypeCell(1, 1, formula);
+        _window.KeyPressQwerty(PhysicalKey.ArrowUp, RawInputModifiers.None); // 同じセルを続けて押すとダブルクリックの編集になる
+        // 選択セルの右下のつまみを 3 行目まで引く
+        var handle = _grid.TranslatePoint(new Point(48 + 69.754 - 1, 24 + 20 - 1), _window)!.Value;
+        _window.MouseDown(handle, MouseButton.Left);
+        _window.MouseMove(CellPoint(3, 1));
+        _window.MouseUp(CellPoint(3, 1), MouseButton.Left);
+        Pump();
+        Assert.Equal(third, _grid.Worksheet.GetCell(3, 1).Formula);
+    }
+
+    [AvaloniaFact]
+    public void ManySheets_TheTabBarScrollsToTheLastTab()
+    {
+        Book();
+        for (int i = 0; i < 30; i++) Press(_excel, "+");
+        var scroller = _excel.FindControl<StackPanel>("SheetTabsPanel")!.GetVisualAncestors().OfType<ScrollViewer>().First();
+        Assert.True(scroller.Viewport.Width < scroller.Extent.Width);
+        Assert.True(scroller.Bounds.Right <= _excel.Bounds.Width);
+        Click(_window, Tab("Sheet31"));
+        Assert.Equal("Sheet31", _grid.Worksheet.Name);
+    }
+
     // ---- 操作の補助 ----
 
     private MainWindow _window = null!;

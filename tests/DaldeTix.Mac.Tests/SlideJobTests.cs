@@ -232,6 +232,16 @@ public class SlideJobTests : IDisposable
         Assert.Equal(FontWeight.Bold, Find<TextBox>(Canvas(slide), t => t.Text == "サブタイトルを入力してください").FontWeight);
     }
 
+    [AvaloniaFact]
+    public void DuplicatingASlide_KeepsItsTable()
+    {
+        var (window, slide) = NewSlide();
+        Ribbon(window, slide, "挿入", "表");
+        Ribbon(window, slide, "ホーム", "複製");
+        Assert.Equal("スライド 2 / 2", Counter(slide));
+        Assert.Contains("製品A", Texts(Canvas(slide)));
+    }
+
     private static (MainWindow, SlideWorkspaceControl) NewSlide()
     {
         var window = Show();

@@ -305,6 +305,20 @@ public class SuiteTests : IDisposable
         OfficeAddinManager.Remove(addin.Id);
     }
 
+    [Fact]
+    public async Task AddinFileServer_AnswersWithAnErrorAndKeepsServingAfterARequestFails()
+    {
+        File.WriteAllText(Path.Combine(_dir, "taskpane.html"), "<html>ok</html>");
+        // 開けないファイル (UNIX ソケット) への要求は失敗する
+        using var socket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.Unix, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Unspecified);
+        socket.Bind(new System.Net.Sockets.UnixDomainSocketEndPoint(Path.Combine(_dir, "broken.js")));
+        using var server = new LocalAddinHttpServer(_dir, "/* shim */");
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+        using var failed = await http.GetAsync($"http://127.0.0.1:{server.Port}/broken.js");
+        Assert.Equal(System.Net.HttpStatusCode.InternalServerError, failed.StatusCode);
+        Assert.Contains("ok", await http.GetStringAsync($"http://127.0.0.1:{server.Port}/taskpane.html"));
+    }
+
     // ---- 操作の補助 ----
 
     internal static MainWindow Show(params string[] args)

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -99,6 +100,68 @@ public class WordJobTests : IDisposable
         Assert.Equal("林檎と林檎青い林檎と赤い林檎", WordText(word));
         Assert.Equal("3 か所置換しました。", status.Text);
         dialog.Close();
+    }
+
+    [AvaloniaFact]
+    public void ReplaceAfterFindingTheSecondParagraph_ReplacesThatMatch()
+    {
+        var (window, word) = NewWord("りんご");
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        window.KeyTextInput("青いりんご");
+        window.KeyPressQwerty(PhysicalKey.F, RawInputModifiers.Control);
+        var dialog = Assert.IsType<FindReplaceDialog>(Assert.Single(window.OwnedWindows));
+        Pump();
+        dialog.KeyTextInput("りんご");
+        Click(dialog, dialog.FindControl<TextBox>("ReplaceBox")!);
+        dialog.KeyTextInput("林檎");
+
+        Press(dialog, "次を検索");
+        Press(dialog, "次を検索");
+        Assert.Equal("段落 2 で見つかりました。", dialog.FindControl<TextBlock>("StatusLabel")!.Text);
+        Press(dialog, "置換して次へ");
+        Assert.Equal("りんご青い林檎", WordText(word));
+        dialog.Close();
+    }
+
+    [AvaloniaFact]
+    public void EnterKeepsTheRunFormat_BackspaceJoinsKeepingTheRuns_AndAtARunStartDeletesOneCharacter()
+    {
+        var doc = new WordDocumentModel();
+        var first = new WordParagraphModel();
+        first.Runs.Add(new WordRunModel { Text = "前段" });
+        var second = new WordParagraphModel();
+        second.Runs.Add(new WordRunModel { Text = "太字", IsBold = true });
+        second.Runs.Add(new WordRunModel { Text = "下線の文", Underline = UnderlineKind.Single });
+        doc.Paragraphs.AddRange([first, second]);
+        doc.Blocks.AddRange([first, second]);
+        string path = Path.Combine(_dir, "runs.docx");
+        WordDocumentIO.Save(doc, path);
+        var window = Show(path);
+        var word = Active<WordWorkspaceControl>(window);
+
+        // 2 段落目の行末を押し、「下線|の文」で Enter: 後ろの文字も下線のまま
+        var canvas = word.GetVisualDescendants().OfType<DocumentPageCanvas>().First();
+        var line = Paragraphs(word).ElementAt(1).Lines.Single();
+        var end = canvas.TranslatePoint(new Point(line.X + line.Width + 30, line.Y + line.Height / 2), window)!.Value;
+        window.MouseDown(end, MouseButton.Left);
+        window.MouseUp(end, MouseButton.Left);
+        window.KeyPressQwerty(PhysicalKey.ArrowLeft, RawInputModifiers.None);
+        window.KeyPressQwerty(PhysicalKey.ArrowLeft, RawInputModifiers.None);
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Pump();
+        Assert.Equal(("の文", UnderlineKind.Single), (Runs(word).Last().Text, Runs(word).Last().Underline));
+
+        // 段落の先頭の Backspace は前の段落につなぎ、ランの書式を残す
+        window.KeyPressQwerty(PhysicalKey.Backspace, RawInputModifiers.None);
+        Pump();
+        Assert.Equal([("前段", false, UnderlineKind.None), ("太字", true, UnderlineKind.None), ("下線", false, UnderlineKind.Single), ("の文", false, UnderlineKind.Single)],
+            Runs(word).Select(r => (r.Text, r.IsBold, r.Underline)));
+
+        // ランの先頭 (「下線」の前) の Backspace は前のランの 1 文字だけを消す
+        window.KeyPressQwerty(PhysicalKey.Home, RawInputModifiers.None);
+        window.KeyPressQwerty(PhysicalKey.Backspace, RawInputModifiers.None);
+        Pump();
+        Assert.Equal(["前段", "太下線の文"], Paragraphs(word).Select(p => string.Concat(p.Lines.SelectMany(l => l.Runs).Select(r => r.Text))));
     }
 
     [AvaloniaFact]
