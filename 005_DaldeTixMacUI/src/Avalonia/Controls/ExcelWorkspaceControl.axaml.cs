@@ -201,10 +201,10 @@ namespace DaldeTix.Mac.UI.Workspaces
         
         private void OnWorkspaceKeyDown(object sender, KeyEventArgs e)
         {
-            var shift = (e.KeyModifiers & (KeyModifiers.Control | KeyModifiers.Meta)) != 0;
+            var ctrl = (e.KeyModifiers & (KeyModifiers.Control | KeyModifiers.Meta)) != 0;
             if (e.Key == Key.F11 && (e.KeyModifiers & KeyModifiers.Shift) != 0) { OnOpenVbaIdeClick(sender, e); e.Handled = true; return; }
             if (e.Key == Key.F9) { OnRecalcClick(sender, e); e.Handled = true; return; }
-            if (e.Key == Key.F && shift) { OnOpenFindReplace(sender, e); e.Handled = true; return; }
+            if (e.Key == Key.F && ctrl) { OnOpenFindReplace(sender, e); e.Handled = true; return; }
         }
         
         private void OnNameBoxKeyDown(object sender, KeyEventArgs e)

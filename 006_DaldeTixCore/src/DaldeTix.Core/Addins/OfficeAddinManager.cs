@@ -307,7 +307,7 @@ public static class OfficeAddinManager
                 using var doc = SpreadsheetDocument.Open(path, false);
                 if (doc.WorkbookPart?.VbaProjectPart is { } vbaPart)
                 {
-                    modules.AddRange(ReadVbaStream(vbaPart));
+                    modules.AddRange(ReadVbaModules(vbaPart));
                 }
             }
             else if (ext == ".dotm" || ext == ".docm")
@@ -315,7 +315,7 @@ public static class OfficeAddinManager
                 using var doc = WordprocessingDocument.Open(path, false);
                 if (doc.MainDocumentPart?.VbaProjectPart is { } vbaPart)
                 {
-                    modules.AddRange(ReadVbaStream(vbaPart));
+                    modules.AddRange(ReadVbaModules(vbaPart));
                 }
             }
             else if (ext == ".ppam" || ext == ".pptm")
@@ -323,7 +323,7 @@ public static class OfficeAddinManager
                 using var doc = PresentationDocument.Open(path, false);
                 if (doc.PresentationPart?.VbaProjectPart is { } vbaPart)
                 {
-                    modules.AddRange(ReadVbaStream(vbaPart));
+                    modules.AddRange(ReadVbaModules(vbaPart));
                 }
             }
             else if (ext == ".xla")
@@ -341,7 +341,7 @@ public static class OfficeAddinManager
         return modules;
     }
 
-    private static List<VbaModuleModel> ReadVbaStream(VbaProjectPart vbaPart) => VbaProjectPartIO.Read(vbaPart).Modules;
+    private static List<VbaModuleModel> ReadVbaModules(VbaProjectPart vbaPart) => VbaProjectPartIO.Read(vbaPart).Modules;
 
     private static OfficeAddinEntry ParseVbaAddinMetadata(string path)
     {

@@ -180,7 +180,7 @@ namespace DaldeTix.Core.VBA
 
         private VbaToken LexIdentifierOrKeyword(List<VbaToken> existing)
         {
-            bool startCol = _atLineStart;
+            bool atLineStart = _atLineStart;
             bool startStmt = _atStmtStart;
             int line = _line;
             int start = _position;
@@ -201,13 +201,13 @@ namespace DaldeTix.Core.VBA
             // 语句开头可能是关键字也可能是标识符；. 后面一定是成员名,不做关键字识别
             if (existing.Count == 0 || existing[existing.Count - 1].Kind != VbaTokenKind.Dot)
                 if (KeywordMap.TryGetValue(value, out var kw))
-                    return new VbaToken(kw, value, line, startCol);
-            return new VbaToken(VbaTokenKind.Identifier, value, line, startCol);
+                    return new VbaToken(kw, value, line, atLineStart);
+            return new VbaToken(VbaTokenKind.Identifier, value, line, atLineStart);
         }
 
         private VbaToken LexNumber()
         {
-            bool startCol = _atLineStart;
+            bool atLineStart = _atLineStart;
             int line = _line;
             int start = _position;
 
@@ -246,13 +246,13 @@ namespace DaldeTix.Core.VBA
                 if (isSuffix) Advance();
             }
 
-            return new VbaToken(VbaTokenKind.NumberLiteral, value, line, startCol);
+            return new VbaToken(VbaTokenKind.NumberLiteral, value, line, atLineStart);
         }
 
         /// <summary>&H255 / &O777 等带前缀的整数字面量。</summary>
         private VbaToken LexPrefixedInteger()
         {
-            bool startCol = _atLineStart;
+            bool atLineStart = _atLineStart;
             int line = _line;
             // 跳过 '&'
             Advance();
@@ -274,7 +274,7 @@ namespace DaldeTix.Core.VBA
                 if (!longSuffix && value is >= 0x8000L and <= 0xFFFFL) value -= 0x10000L;
                 else if (value is >= 0x80000000L and <= 0xFFFFFFFFL) value -= 0x100000000L;
             }
-            return new VbaToken(VbaTokenKind.NumberLiteral, value.ToString(CultureInfo.InvariantCulture), line, startCol);
+            return new VbaToken(VbaTokenKind.NumberLiteral, value.ToString(CultureInfo.InvariantCulture), line, atLineStart);
         }
 
         private static bool IsHexOrOctDigit(char ch, char prefix)
@@ -285,7 +285,7 @@ namespace DaldeTix.Core.VBA
 
         private VbaToken LexString()
         {
-            bool startCol = _atLineStart;
+            bool atLineStart = _atLineStart;
             int line = _line;
             Advance(); // consume opening "
             var sb = new StringBuilder();
@@ -298,67 +298,67 @@ namespace DaldeTix.Core.VBA
                 }
                 sb.Append(CurrentChar); Advance();
             }
-            return new VbaToken(VbaTokenKind.StringLiteral, sb.ToString(), line, startCol);
+            return new VbaToken(VbaTokenKind.StringLiteral, sb.ToString(), line, atLineStart);
         }
 
         private VbaToken LexDateLiteral()
         {
-            bool startCol = _atLineStart;
+            bool atLineStart = _atLineStart;
             int line = _line;
             Advance(); // consume opening #
             int start = _position;
             while (CurrentChar != '\0' && CurrentChar != '#' && CurrentChar != '\r' && CurrentChar != '\n') Advance();
             var value = _source.Substring(start, _position - start).Trim();
             if (CurrentChar == '#') Advance(); // consume closing #
-            return new VbaToken(VbaTokenKind.DateLiteral, value, line, startCol);
+            return new VbaToken(VbaTokenKind.DateLiteral, value, line, atLineStart);
         }
 
         /// <summary>[A1:B2] 或 [Sheet1!A1] 形式的方括号表达式。</summary>
         private VbaToken LexBracketExpr()
         {
-            bool startCol = _atLineStart;
+            bool atLineStart = _atLineStart;
             int line = _line;
             Advance(); // consume opening [
             int start = _position;
             while (CurrentChar != '\0' && CurrentChar != ']' && CurrentChar != '\r' && CurrentChar != '\n') Advance();
             var value = _source.Substring(start, _position - start).Trim();
             if (CurrentChar == ']') Advance();
-            return new VbaToken(VbaTokenKind.BracketExpr, value, line, startCol);
+            return new VbaToken(VbaTokenKind.BracketExpr, value, line, atLineStart);
         }
 
         private VbaToken LexOperatorOrPunctuation()
         {
-            bool startCol = _atLineStart;
+            bool atLineStart = _atLineStart;
             int line = _line;
             char c = CurrentChar;
             char peek = Peek(1);
 
-            if (c == '<' && peek == '>') { Advance(); Advance(); return new VbaToken(VbaTokenKind.NotEqual, "<>", line, startCol); }
-            if (c == '<' && peek == '=') { Advance(); Advance(); return new VbaToken(VbaTokenKind.LessEqual, "<=", line, startCol); }
-            if (c == '>' && peek == '=') { Advance(); Advance(); return new VbaToken(VbaTokenKind.GreaterEqual, ">=", line, startCol); }
+            if (c == '<' && peek == '>') { Advance(); Advance(); return new VbaToken(VbaTokenKind.NotEqual, "<>", line, atLineStart); }
+            if (c == '<' && peek == '=') { Advance(); Advance(); return new VbaToken(VbaTokenKind.LessEqual, "<=", line, atLineStart); }
+            if (c == '>' && peek == '=') { Advance(); Advance(); return new VbaToken(VbaTokenKind.GreaterEqual, ">=", line, atLineStart); }
             // := 命名参数赋值
-            if (c == ':' && peek == '=') { Advance(); Advance(); return new VbaToken(VbaTokenKind.ColonEqual, ":=", line, startCol); }
+            if (c == ':' && peek == '=') { Advance(); Advance(); return new VbaToken(VbaTokenKind.ColonEqual, ":=", line, atLineStart); }
 
             Advance();
             return c switch
             {
-                '<' => new VbaToken(VbaTokenKind.Less, "<", line, startCol),
-                '>' => new VbaToken(VbaTokenKind.Greater, ">", line, startCol),
-                '+' => new VbaToken(VbaTokenKind.Plus, "+", line, startCol),
-                '-' => new VbaToken(VbaTokenKind.Minus, "-", line, startCol),
-                '*' => new VbaToken(VbaTokenKind.Multiply, "*", line, startCol),
-                '/' => new VbaToken(VbaTokenKind.Divide, "/", line, startCol),
-                '\\' => new VbaToken(VbaTokenKind.IntDivide, "\\", line, startCol),
-                '^' => new VbaToken(VbaTokenKind.Power, "^", line, startCol),
-                '=' => new VbaToken(VbaTokenKind.Equal, "=", line, startCol),
-                '&' => new VbaToken(VbaTokenKind.Ampersand, "&", line, startCol),
-                '.' => new VbaToken(VbaTokenKind.Dot, ".", line, startCol),
-                '!' => new VbaToken(VbaTokenKind.Bang, "!", line, startCol),
-                '(' => new VbaToken(VbaTokenKind.LParen, "(", line, startCol),
-                ')' => new VbaToken(VbaTokenKind.RParen, ")", line, startCol),
-                ',' => new VbaToken(VbaTokenKind.Comma, ",", line, startCol),
-                ':' => new VbaToken(VbaTokenKind.Colon, ":", line, startCol),
-                ';' => new VbaToken(VbaTokenKind.SemiColon, ";", line, startCol),
+                '<' => new VbaToken(VbaTokenKind.Less, "<", line, atLineStart),
+                '>' => new VbaToken(VbaTokenKind.Greater, ">", line, atLineStart),
+                '+' => new VbaToken(VbaTokenKind.Plus, "+", line, atLineStart),
+                '-' => new VbaToken(VbaTokenKind.Minus, "-", line, atLineStart),
+                '*' => new VbaToken(VbaTokenKind.Multiply, "*", line, atLineStart),
+                '/' => new VbaToken(VbaTokenKind.Divide, "/", line, atLineStart),
+                '\\' => new VbaToken(VbaTokenKind.IntDivide, "\\", line, atLineStart),
+                '^' => new VbaToken(VbaTokenKind.Power, "^", line, atLineStart),
+                '=' => new VbaToken(VbaTokenKind.Equal, "=", line, atLineStart),
+                '&' => new VbaToken(VbaTokenKind.Ampersand, "&", line, atLineStart),
+                '.' => new VbaToken(VbaTokenKind.Dot, ".", line, atLineStart),
+                '!' => new VbaToken(VbaTokenKind.Bang, "!", line, atLineStart),
+                '(' => new VbaToken(VbaTokenKind.LParen, "(", line, atLineStart),
+                ')' => new VbaToken(VbaTokenKind.RParen, ")", line, atLineStart),
+                ',' => new VbaToken(VbaTokenKind.Comma, ",", line, atLineStart),
+                ':' => new VbaToken(VbaTokenKind.Colon, ":", line, atLineStart),
+                ';' => new VbaToken(VbaTokenKind.SemiColon, ";", line, atLineStart),
                 _ => null
             };
         }

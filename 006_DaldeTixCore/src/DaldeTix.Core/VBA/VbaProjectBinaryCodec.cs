@@ -50,7 +50,7 @@ public static class VbaProjectBinaryCodec
             var chunk = new List<byte>(4096);
             while (pos < chunkEnd)
             {
-                var tokenList = compressed[pos++];
+                var flagByte = compressed[pos++];
                 for (var bit = 0; bit < 8; bit++)
                 {
                     if (pos >= chunkEnd)
@@ -58,7 +58,7 @@ public static class VbaProjectBinaryCodec
                         break;
                     }
 
-                    if (((tokenList >> bit) & 1) == 0)
+                    if (((flagByte >> bit) & 1) == 0)
                     {
                         chunk.Add(compressed[pos++]);
                     }

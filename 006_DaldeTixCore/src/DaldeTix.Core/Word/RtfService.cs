@@ -58,8 +58,8 @@ public sealed class RtfService
         void FlushBytes()
         {
             if (pendingBytes.Count == 0) return;
-            var encGetCodePage = EncodingInit.GetCodePage(codePage);
-            runBuf.Append(encGetCodePage.GetString(pendingBytes.ToArray()));
+            var encoding = EncodingInit.GetCodePage(codePage);
+            runBuf.Append(encoding.GetString(pendingBytes.ToArray()));
             pendingBytes.Clear();
         }
 

@@ -999,7 +999,7 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
                 Child = new Viewbox { Child = canvas }
             };
 
-            var mainStack = new Border
+            var outerBorder = new Border
             {
                 Margin = new Thickness(0, 0, 16, 16),
                 Padding = new Thickness(8),
@@ -1026,7 +1026,7 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
                 }
             };
 
-            mainStack.MouseLeftButtonDown += (_, ev) =>
+            outerBorder.MouseLeftButtonDown += (_, ev) =>
             {
                 _currentSlideIdx = idx;
                 _selectedShape = null;
@@ -1037,7 +1037,7 @@ public partial class SlideWorkspaceControl : UserControl, IDocumentWorkspace
                 }
                 RefreshAll();
             };
-            SlideSorterWrap.Children.Add(mainStack);
+            SlideSorterWrap.Children.Add(outerBorder);
         }
     }
 

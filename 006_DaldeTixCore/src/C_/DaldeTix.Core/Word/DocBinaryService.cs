@@ -258,14 +258,14 @@ public sealed class DocBinaryService {
         if (pieceCount <= 0) return result;
 
         var cpStart = pos;
-        var planStart = pos + (pieceCount + 1) * 4;
+        var pcdStart = pos + (pieceCount + 1) * 4;
 
         for (var i = 0; i < pieceCount; i++) {
             var cpS = BitConverter.ToInt32(tableStream, cpStart + i * 4);
             var cpE = BitConverter.ToInt32(tableStream, cpStart + (i + 1) * 4);
-            var planOff = planStart + i * 8;
-            if (planOff + 8 > tableStream.Length) break;
-            var fcWord = BitConverter.ToUInt32(tableStream, planOff + 2);
+            var pcdOffset = pcdStart + i * 8;
+            if (pcdOffset + 8 > tableStream.Length) break;
+            var fcWord = BitConverter.ToUInt32(tableStream, pcdOffset + 2);
             var compressed = (fcWord & 0x40000000U) != 0;
             var fc = fcWord & 0x3FFFFFFFU;
             if (compressed) fc /= 2;

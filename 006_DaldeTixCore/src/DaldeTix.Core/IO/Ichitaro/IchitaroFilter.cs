@@ -23,17 +23,17 @@ public sealed class IchitaroFilter
             return LoadLegacyIchitaro(raw, Path.GetFileNameWithoutExtension(filePath));
 
         var text = EncodingInit.DecodeAuto(raw);
-        var model2 = new WordDocumentModel { Title = Path.GetFileNameWithoutExtension(filePath) };
+        var model = new WordDocumentModel { Title = Path.GetFileNameWithoutExtension(filePath) };
         var lines = text.Replace("\r\n", "\n").Split('\n');
         if (lines.Length > 1 && lines[^1].Length == 0) lines = lines[..^1];
         foreach (var line in lines)
         {
             var para = new WordParagraphModel();
             para.Runs.Add(new WordRunModel { Text = line, FontFamily = "MS Mincho", FontSizePt = 10.5 });
-            model2.Paragraphs.Add(para);
-            model2.Blocks.Add(para);
+            model.Paragraphs.Add(para);
+            model.Blocks.Add(para);
         }
-        return model2;
+        return model;
     }
 
     public void SaveJtd(WordDocumentModel model, string filePath)

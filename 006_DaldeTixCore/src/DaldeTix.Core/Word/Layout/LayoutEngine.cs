@@ -377,7 +377,7 @@ public static class LayoutEngine
                     foreach (var ln in pl)
                     {
                         ln.Y = innerY;
-                        foreach (var r1 in ln.Runs) r1.Y = innerY;
+                        foreach (var run in ln.Runs) run.Y = innerY;
                         cellLines.Add(ln);
                         innerY += ln.Height;
                     }
@@ -424,7 +424,7 @@ public static class LayoutEngine
                 foreach (var ln in c.Lines)
                 {
                     ln.Y += currentY;
-                    foreach (var rUn in ln.Runs) rUn.Y = ln.Y;
+                    foreach (var run in ln.Runs) run.Y = ln.Y;
                 }
             }
 
