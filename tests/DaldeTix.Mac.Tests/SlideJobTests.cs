@@ -35,7 +35,7 @@ public class SlideJobTests : IDisposable
 
         // サムネイルを押すとそのスライドが選ばれ、下へ・削除はその選ばれたスライドに効く
         var stack = slide.FindControl<StackPanel>("ThumbnailStack")!;
-        Click(window, (Control)stack.Children[0]);
+        Click(window, stack.Children[0]);
         Press(slide, "下へ");
         Assert.Equal(["1. スライド 2 (コピー)", "2. タイトル スライド", "3. スライド 2"], Thumbs(slide));
         Press(slide, "スライド削除");
@@ -117,8 +117,8 @@ public class SlideJobTests : IDisposable
         Assert.Equal(2, sorter.Children.Count);
 
         // 一覧でダブルクリックしたスライドを標準表示で開く
-        Click(window, (Control)sorter.Children[0]);
-        Click(window, (Control)sorter.Children[0]);
+        Click(window, sorter.Children[0]);
+        Click(window, sorter.Children[0]);
         Assert.True(normal.IsVisible);
         Assert.Equal("スライド 1 / 2", Counter(slide));
         Assert.Equal(SlideViewModeKind.Normal, slide.ViewMode);

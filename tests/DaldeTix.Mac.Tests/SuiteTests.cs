@@ -68,14 +68,14 @@ public class SuiteTests : IDisposable
         Assert.Equal(3, tabs.Children.Count);
         Assert.Equal("start.pptx - DaldeTix Suite v6.1", window.Title);
 
-        Click(window, (Control)tabs.Children[0]);
+        Click(window, tabs.Children[0]);
         Assert.Contains("コマンドラインの本文", WordText(Active<WordWorkspaceControl>(window)));
 
-        Click(window, (Control)tabs.Children[1]);
+        Click(window, tabs.Children[1]);
         var grid = Active<ExcelWorkspaceControl>(window).GetVisualDescendants().OfType<SpreadsheetGridControl>().Single();
         Assert.Equal("売上", grid.Worksheet.GetCell(1, 1).Value);
 
-        Click(window, (Control)tabs.Children[2]);
+        Click(window, tabs.Children[2]);
         var slide = Active<SlideWorkspaceControl>(window);
         Assert.Equal("スライド 1 / 2", slide.FindControl<TextBlock>("SlideCounterText")!.Text);
         Assert.Contains("発表", slide.FindControl<Canvas>("SlideCanvas")!.GetVisualDescendants().Select(v => (v as TextBlock)?.Text ?? (v as TextBox)?.Text));
@@ -195,7 +195,7 @@ public class SuiteTests : IDisposable
         Assert.Equal(2, tabs.Children.Count);
         Assert.Equal("下書き", WordText(Active<WordWorkspaceControl>(window)));
 
-        Click(window, (Control)tabs.Children[1]);
+        Click(window, tabs.Children[1]);
         Click(window, Find<Button>(tabs, b => (string?)b.Content == "×"));
         AnswerDialog(window, "いいえ");
         Assert.Single(tabs.Children);

@@ -1591,10 +1591,10 @@ public sealed class SpreadsheetGridControl : Grid
             {
                 foreach (var s in _owner._worksheet.Shapes)
                 {
-                    double left = ResolveColStartX(s.FromCol, colLookup, s.FromCol <= _owner._worksheet.FreezeColumn) + ((double)s.FromColOffsetEmu / 9525.0 * _owner._zoomScale);
-                    double top = ResolveRowStartY(s.FromRow, rowLookup, s.FromRow <= _owner._worksheet.FreezeRow) + ((double)s.FromRowOffsetEmu / 9525.0 * _owner._zoomScale);
-                    double right = ResolveColStartX(s.ToCol, colLookup, s.ToCol <= _owner._worksheet.FreezeColumn) + ((double)s.ToColOffsetEmu / 9525.0 * _owner._zoomScale);
-                    double bottom = ResolveRowStartY(s.ToRow, rowLookup, s.ToRow <= _owner._worksheet.FreezeRow) + ((double)s.ToRowOffsetEmu / 9525.0 * _owner._zoomScale);
+                    double left = ResolveColStartX(s.FromCol, colLookup, s.FromCol <= _owner._worksheet.FreezeColumn) + (s.FromColOffsetEmu / 9525.0 * _owner._zoomScale);
+                    double top = ResolveRowStartY(s.FromRow, rowLookup, s.FromRow <= _owner._worksheet.FreezeRow) + (s.FromRowOffsetEmu / 9525.0 * _owner._zoomScale);
+                    double right = ResolveColStartX(s.ToCol, colLookup, s.ToCol <= _owner._worksheet.FreezeColumn) + (s.ToColOffsetEmu / 9525.0 * _owner._zoomScale);
+                    double bottom = ResolveRowStartY(s.ToRow, rowLookup, s.ToRow <= _owner._worksheet.FreezeRow) + (s.ToRowOffsetEmu / 9525.0 * _owner._zoomScale);
 
                     double rectW = Math.Max(4, right - left);
                     double rectH = Math.Max(4, bottom - top);
@@ -1705,9 +1705,9 @@ public sealed class SpreadsheetGridControl : Grid
             if (_owner.SelMaxRow > _owner.SelMinRow || _owner.SelMaxCol > _owner.SelMinCol)
                 dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(28, 16, 124, 65), 1), null, selRect);
 
-            var charcoalBrush = new SolidColorBrush(Color.FromRgb(16, 124, 65));
-            dc.DrawRectangle(null, new Pen(charcoalBrush, 2), selRect);
-            dc.DrawRectangle(charcoalBrush, new Pen(Brushes.White, 1), new Avalonia.Rect(selRect.Right - 3.5, selRect.Bottom - 3.5, 7.0, 7.0));
+            var mainGreen = new SolidColorBrush(Color.FromRgb(16, 124, 65));
+            dc.DrawRectangle(null, new Pen(mainGreen, 2), selRect);
+            dc.DrawRectangle(mainGreen, new Pen(Brushes.White, 1), new Avalonia.Rect(selRect.Right - 3.5, selRect.Bottom - 3.5, 7.0, 7.0));
 
             if (_owner._isFillDragging && colLookup.TryGetValue(_owner._fillTargetEndCol, out var fc) && rowLookup.TryGetValue(_owner._fillTargetEndRow, out var fr))
             {

@@ -72,8 +72,7 @@ public static class MacClipboardHelper
             if (pb == IntPtr.Zero)
                 return false;
 
-            var clearN = SendNInt(pb, sel_registerName("clearContents"));
-            _ = clearN;
+            SendNInt(pb, sel_registerName("clearContents"));
 
             var setForType = sel_registerName("setString:forType:");
 
@@ -81,14 +80,12 @@ public static class MacClipboardHelper
             {
                 htmlType = CreateNSString("public.html");
                 htmlNs = CreateNSString(html);
-                var ok = SendIntPtr_IntPtr_IntPtr(pb, setForType, htmlNs, htmlType);
-                _ = ok != IntPtr.Zero;
+                SendIntPtr_IntPtr_IntPtr(pb, setForType, htmlNs, htmlType);
             }
 
             plainType = CreateNSString("public.utf8-plain-text");
             plainNs = CreateNSString(plain ?? string.Empty);
-            var okP = SendIntPtr_IntPtr_IntPtr(pb, setForType, plainNs, plainType);
-            _ = okP != IntPtr.Zero;
+            SendIntPtr_IntPtr_IntPtr(pb, setForType, plainNs, plainType);
             return true;
         }
         catch

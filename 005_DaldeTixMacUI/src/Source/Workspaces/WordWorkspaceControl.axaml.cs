@@ -111,9 +111,9 @@ public partial class WordWorkspaceControl : UserControl, IDocumentWorkspace
         if (!(TopLevel.GetTopLevel(this) is Window ownerWindow)) return;
         VbaIdeWindow vbaIdeWindow = new(
             _document.VbaModules,
-            (SpreadsheetWorkbookModel?)null,
+            null,
             _document,
-            (PresentationModel?)null,
+            null,
             () => MarkDirty()
         );
         await vbaIdeWindow.ShowDialog(ownerWindow);

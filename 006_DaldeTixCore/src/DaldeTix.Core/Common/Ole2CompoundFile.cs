@@ -102,8 +102,8 @@ namespace DaldeTix.Core.Common
         /// <summary>ファイルとして保存します。</summary>
         public void Save(string filePath)
         {
-            byte[] portable = ToArray();
-            File.WriteAllBytes(filePath, portable);
+            byte[] bytes = ToArray();
+            File.WriteAllBytes(filePath, bytes);
         }
 
         /// <summary>
@@ -172,9 +172,9 @@ namespace DaldeTix.Core.Common
                 for (int i = 0; i < sectorsNeeded; i++)
                 {
                     var sec = new byte[512];
-                    int providerOff = i * 512;
-                    int copyCount = Math.Min(512, payload.Length - providerOff);
-                    Buffer.BlockCopy(payload, providerOff, sec, 0, copyCount);
+                    int payloadOffset = i * 512;
+                    int copyCount = Math.Min(512, payload.Length - payloadOffset);
+                    Buffer.BlockCopy(payload, payloadOffset, sec, 0, copyCount);
                     sectorBlobs.Add(sec);
                     uint nextSec = (i == sectorsNeeded - 1) ? EndOfChain : (uint)(startSector + i + 1);
                     fat.Add(nextSec);
@@ -215,20 +215,20 @@ namespace DaldeTix.Core.Common
 
             // 4. FAT セクタの物理数計算（収束するまで反復）
             int fatEntriesPerSector = 512 / 4;
-            int FatSectorCount = Math.Max(1, (fat.Count + fatEntriesPerSector - 1) / fatEntriesPerSector);
+            int fatSectorCount = Math.Max(1, (fat.Count + fatEntriesPerSector - 1) / fatEntriesPerSector);
             while (true)
             {
-                int totalNeeded = fat.Count + FatSectorCount;
-                int difCount = FatSectorCount > 109 ? (FatSectorCount - 109 + fatEntriesPerSector - 2) / (fatEntriesPerSector - 1) : 0;
+                int totalNeeded = fat.Count + fatSectorCount;
+                int difCount = fatSectorCount > 109 ? (fatSectorCount - 109 + fatEntriesPerSector - 2) / (fatEntriesPerSector - 1) : 0;
                 int requiredFatSectors = (totalNeeded + difCount + fatEntriesPerSector - 1) / fatEntriesPerSector;
-                if (requiredFatSectors <= FatSectorCount) break;
-                FatSectorCount = requiredFatSectors;
+                if (requiredFatSectors <= fatSectorCount) break;
+                fatSectorCount = requiredFatSectors;
             }
 
-            int DifSectorCount = FatSectorCount > 109 ? (FatSectorCount - 109 + fatEntriesPerSector - 2) / (fatEntriesPerSector - 1) : 0;
+            int difSectorCount = fatSectorCount > 109 ? (fatSectorCount - 109 + fatEntriesPerSector - 2) / (fatEntriesPerSector - 1) : 0;
 
             var fatSectorIndices = new List<uint>();
-            for (int i = 0; i < FatSectorCount; i++)
+            for (int i = 0; i < fatSectorCount; i++)
             {
                 fatSectorIndices.Add((uint)sectorBlobs.Count);
                 sectorBlobs.Add(new byte[512]);
@@ -237,7 +237,7 @@ namespace DaldeTix.Core.Common
 
             uint startDifSector = EndOfChain;
             var difSectorIndices = new List<uint>();
-            for (int d = 0; d < DifSectorCount; d++)
+            for (int d = 0; d < difSectorCount; d++)
             {
                 uint currentDifSector = (uint)sectorBlobs.Count;
                 if (d == 0) startDifSector = currentDifSector;
@@ -247,7 +247,7 @@ namespace DaldeTix.Core.Common
             }
 
             // FAT バイト生成
-            for (int f = 0; f < FatSectorCount; f++)
+            for (int f = 0; f < fatSectorCount; f++)
             {
                 byte[] fatSecBytes = sectorBlobs[(int)fatSectorIndices[f]];
                 for (int e = 0; e < fatEntriesPerSector; e++)
@@ -257,7 +257,7 @@ namespace DaldeTix.Core.Common
                 }
             }
 
-            for (int d = 0; d < DifSectorCount; d++)
+            for (int d = 0; d < difSectorCount; d++)
             {
                 byte[] difSecBytes = sectorBlobs[(int)difSectorIndices[d]];
                 for (int e = 0; e < fatEntriesPerSector - 1; e++)
@@ -278,13 +278,13 @@ namespace DaldeTix.Core.Common
             BitConverter.GetBytes((ushort)0xFFFE).CopyTo(headerSector, 28); // Byte Order Mark
             BitConverter.GetBytes((ushort)9).CopyTo(headerSector, 30);      // Sector Shift (512 bytes)
             BitConverter.GetBytes((ushort)6).CopyTo(headerSector, 32);      // Mini Sector Shift (64 bytes)
-            BitConverter.GetBytes((uint)FatSectorCount).CopyTo(headerSector, 44); // Total FAT Sectors
+            BitConverter.GetBytes((uint)fatSectorCount).CopyTo(headerSector, 44); // Total FAT Sectors
             BitConverter.GetBytes(dirStartSector).CopyTo(headerSector, 48); // Directory Start Sector
             BitConverter.GetBytes((uint)4096).CopyTo(headerSector, 56);     // Mini Stream Cutoff
             BitConverter.GetBytes(miniFatStartSector).CopyTo(headerSector, 60);  // Mini FAT Start
             BitConverter.GetBytes(miniFatSectorsCount).CopyTo(headerSector, 64); // Mini FAT Sectors Count
             BitConverter.GetBytes(startDifSector).CopyTo(headerSector, 68);      // 1st DIF Start Sector
-            BitConverter.GetBytes((uint)DifSectorCount).CopyTo(headerSector, 72);// Total DIF Sectors
+            BitConverter.GetBytes((uint)difSectorCount).CopyTo(headerSector, 72);// Total DIF Sectors
 
             for (int i = 0; i < 109; i++)
             {
@@ -508,7 +508,7 @@ namespace DaldeTix.Core.Common
             int safetyIter = (miniStream.Length / miniSectorSize) + 2;
             while (curr < 0xFFFFFFFA && visited.Add(curr) && visited.Count <= safetyIter)
             {
-                long off = (long)curr * miniSectorSize;
+                long off = curr * miniSectorSize;
                 if (off < 0 || off >= miniStream.Length) break;
                 int wBytes = (int)Math.Min(miniSectorSize, miniStream.Length - off);
                 ms.Write(miniStream, (int)off, wBytes);
@@ -523,7 +523,7 @@ namespace DaldeTix.Core.Common
 
         private static int GetSectorOffset(uint sector, int sectorSize)
         {
-            return (int)((sector + 1) * (long)sectorSize);
+            return (int)((sector + 1) * sectorSize);
         }
 
         private static string NormalizePath(string path)

@@ -307,10 +307,10 @@ public sealed class Lotus123Filter
                 int row17 = BitConverter.ToUInt16(data, off) + 1;
                 int sheetId17 = data[off + 2];
                 int col17 = data[off + 3] + 1;
-                double iVal17 = Decode80BitFloat(data, off + 4);
+                double fVal17 = Decode80BitFloat(data, off + 4);
                 var wksheet17 = getSheet(sheetId17);
                 var c17 = wksheet17.GetCell(row17, col17);
-                c17.Value = double.IsNaN(iVal17) ? "0" : iVal17.ToString("G15", System.Globalization.CultureInfo.InvariantCulture);
+                c17.Value = double.IsNaN(fVal17) ? "0" : fVal17.ToString("G15", System.Globalization.CultureInfo.InvariantCulture);
                 c17.Alignment = TextAlignmentKind.Right;
                 break;
 
@@ -484,7 +484,7 @@ public sealed class Lotus123Filter
         for (int i = off; i < end; i++)
         {
             byte b = data[i];
-            sb.Append((char)(b >= 0x80 ? MapLicsChar(b) : (char)b));
+            sb.Append(b >= 0x80 ? MapLicsChar(b) : (char)b);
         }
         return sb.ToString();
     }

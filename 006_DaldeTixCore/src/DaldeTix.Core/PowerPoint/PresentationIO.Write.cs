@@ -179,7 +179,7 @@ public static partial class PresentationIO
             SlideTransitionKind.Split => new SplitTransition(),
             SlideTransitionKind.Zoom => new ZoomTransition(),
             SlideTransitionKind.Cover => new CoverTransition(),
-            _ => (OpenXmlElement)new FadeTransition()
+            _ => new FadeTransition()
         });
         return transition;
     }

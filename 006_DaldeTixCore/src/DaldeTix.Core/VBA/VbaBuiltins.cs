@@ -200,7 +200,7 @@ public static class VbaBuiltins
         };
         d["SPACE"] = (a, _) => new string(' ', Math.Max(0, VbaValueHelper.ToInt(Arg(a, 0))));
         d["STRING"] = (a, _) => { var n = Math.Max(0, VbaValueHelper.ToInt(Arg(a, 0))); var c = VbaValueHelper.Unwrap(Arg(a, 1)); return new string(c is string cs && cs.Length > 0 ? cs[0] : (char)Math.Clamp(VbaValueHelper.ToInt(c), 0, 65535), n); };
-        d["ASC"] = (a, _) => { var s = VbaValueHelper.ToStr(Arg(a, 0)); return s.Length > 0 ? (int)s[0] : 0; };
+        d["ASC"] = (a, _) => { var s = VbaValueHelper.ToStr(Arg(a, 0)); return s.Length > 0 ? s[0] : 0; };
         d["ASCW"] = d["ASC"];
         d["CHR"] = (a, _) => ((char)Math.Clamp(VbaValueHelper.ToInt(Arg(a, 0)), 0, 65535)).ToString();
         d["CHRW"] = d["CHR"];
@@ -235,8 +235,8 @@ public static class VbaBuiltins
         d["TIMER"] = (_, _) => DateTime.Now.TimeOfDay.TotalSeconds;
         d["DATESERIAL"] = (a, _) => BuildDate(a);
         d["TIMESERIAL"] = (a, _) => new DateTime(1899, 12, 30, Math.Clamp(VbaValueHelper.ToInt(Arg(a, 0)), 0, 23), Math.Clamp(VbaValueHelper.ToInt(Arg(a, 1)), 0, 59), Math.Clamp(VbaValueHelper.ToInt(Arg(a, 2)), 0, 59));
-        d["DATEVALUE"] = (a, _) => TryParseDate(Arg(a, 0), out var dt) ? (object)dt.Date : DateTime.Today;
-        d["TIMEVALUE"] = (a, _) => TryParseDate(Arg(a, 0), out var dt) ? (object)dt : DateTime.Today;
+        d["DATEVALUE"] = (a, _) => TryParseDate(Arg(a, 0), out var dt) ? dt.Date : DateTime.Today;
+        d["TIMEVALUE"] = (a, _) => TryParseDate(Arg(a, 0), out var dt) ? dt : DateTime.Today;
         d["YEAR"] = (a, _) => TryParseDate(Arg(a, 0), out var dt) ? dt.Year : 0;
         d["MONTH"] = (a, _) => TryParseDate(Arg(a, 0), out var dt) ? dt.Month : 0;
         d["DAY"] = (a, _) => TryParseDate(Arg(a, 0), out var dt) ? dt.Day : 0;
@@ -249,7 +249,7 @@ public static class VbaBuiltins
         d["DATEADD"] = (a, _) => CallDateAdd(a);
         d["DATEDIFF"] = (a, _) => CallDateDiff(a);
         d["DATEPART"] = (a, _) => CallDatePart(a);
-        d["ISDATE"] = (a, _rt) => (object)TryParseDate(Arg(a, 0), out var dt);
+        d["ISDATE"] = (a, _rt) => TryParseDate(Arg(a, 0), out var dt);
 
         // ── CONVERSION ──
         d["CBOOL"] = (a, _) => VbaValueHelper.ToBool(Arg(a, 0));

@@ -241,7 +241,7 @@ public sealed class VbaRange : IVbaObject, IEnumerable<VbaRange>
             case "FORMULA":
             {
                 var cell = Sheet.TryGetCell(StartRow, StartCol);
-                return cell != null ? (string.IsNullOrEmpty(cell.Formula) ? cell.Value : cell.Formula) : (object)string.Empty;
+                return cell != null ? (string.IsNullOrEmpty(cell.Formula) ? cell.Value : cell.Formula) : string.Empty;
             }
             case "NUMBERFORMAT":
                 return Sheet.GetCell(StartRow, StartCol).NumberFormat;
@@ -553,7 +553,7 @@ public sealed class VbaRangeAxisCollection : IVbaObject, IEnumerable<VbaRange>
     }
 
     public object GetMember(string name) => name.Equals("Count", StringComparison.OrdinalIgnoreCase)
-        ? (_isRows ? _parent.RowCount : (object)_parent.ColCount)
+        ? (_isRows ? _parent.RowCount : _parent.ColCount)
         : null!;
 
     public void SetMember(string name, object value) { }
@@ -566,18 +566,18 @@ public sealed class VbaRangeAxisCollection : IVbaObject, IEnumerable<VbaRange>
             if (_isRows)
             {
                 int row = _parent.StartRow + idx - 1;
-                return new VbaRange(_runtimeFromParent(), _parent.Sheet, row, _parent.StartCol, row, _parent.EndCol);
+                return new VbaRange(RuntimeFromParent(), _parent.Sheet, row, _parent.StartCol, row, _parent.EndCol);
             }
             else
             {
                 int col = _parent.StartCol + idx - 1;
-                return new VbaRange(_runtimeFromParent(), _parent.Sheet, _parent.StartRow, col, _parent.EndRow, col);
+                return new VbaRange(RuntimeFromParent(), _parent.Sheet, _parent.StartRow, col, _parent.EndRow, col);
             }
         }
         return null!;
     }
 
-    private VbaRuntime _runtimeFromParent() => _parent.Runtime;
+    private VbaRuntime RuntimeFromParent() => _parent.Runtime;
 
     public object? GetDefaultValue() => this;
     public void SetDefaultValue(object? value) { }
@@ -587,12 +587,12 @@ public sealed class VbaRangeAxisCollection : IVbaObject, IEnumerable<VbaRange>
         if (_isRows)
         {
             for (int r = _parent.StartRow; r <= _parent.EndRow; r++)
-                yield return new VbaRange(_runtimeFromParent(), _parent.Sheet, r, _parent.StartCol, r, _parent.EndCol);
+                yield return new VbaRange(RuntimeFromParent(), _parent.Sheet, r, _parent.StartCol, r, _parent.EndCol);
         }
         else
         {
             for (int c = _parent.StartCol; c <= _parent.EndCol; c++)
-                yield return new VbaRange(_runtimeFromParent(), _parent.Sheet, _parent.StartRow, c, _parent.EndRow, c);
+                yield return new VbaRange(RuntimeFromParent(), _parent.Sheet, _parent.StartRow, c, _parent.EndRow, c);
         }
     }
 

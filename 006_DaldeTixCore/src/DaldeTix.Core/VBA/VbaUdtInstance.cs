@@ -13,7 +13,7 @@ namespace DaldeTix.Core.VBA
         public VbaUdtInstance(VbaTypeDecl decl)
         {
             TypeName = decl.Name;
-            foreach (var (name, typeName) in decl.Fields)
+            foreach (var (name, _) in decl.Fields)
                 _fields[name] = null; // 默认 Empty -> null
         }
 

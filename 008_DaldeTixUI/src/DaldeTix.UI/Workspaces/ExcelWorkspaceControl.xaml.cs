@@ -180,8 +180,7 @@ public partial class ExcelWorkspaceControl : UserControl, IDocumentWorkspace
         _suppressUiSync = true;
         try
         {
-            var nameRaw = FormulaEvaluator.ToCellReference(GridControl.ActiveRow, GridControl.ActiveCol);
-            NameBox.Text = nameRaw;
+            NameBox.Text = FormulaEvaluator.ToCellReference(GridControl.ActiveRow, GridControl.ActiveCol);
 
             var cell = _workbook.ActiveSheet.TryGetCell(GridControl.ActiveRow, GridControl.ActiveCol);
             FormulaBarBox.Text = cell == null ? string.Empty : !string.IsNullOrEmpty(cell.Formula) ? cell.Formula : cell.Value;

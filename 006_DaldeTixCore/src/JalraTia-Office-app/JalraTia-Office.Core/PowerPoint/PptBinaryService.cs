@@ -281,13 +281,13 @@ namespace DaldeTix.Core.PowerPoint
 
                 if (recVer == 0xF) continue; // コンテナは中身を続けて走査
 
-                if (recType == 0x0FA0 && recEnd > pos)
+                if (recType == RtTextCharsAtom && recEnd > pos)
                 {
                     string s = System.Text.Encoding.Unicode.GetString(data, pos, recEnd - pos).Replace('\r', '\n');
                     if (sb.Length > 0) sb.AppendLine();
                     sb.Append(s);
                 }
-                else if (recType == 0x0FA8 && recEnd > pos)
+                else if (recType == RtTextBytesAtom && recEnd > pos)
                 {
                     string s = EncodingInit.GetCp932().GetString(data, pos, recEnd - pos).Replace('\r', '\n');
                     if (sb.Length > 0) sb.AppendLine();

@@ -205,7 +205,7 @@ public static class FinancialDatabaseEngFunctions
     {
         if (args.Count < 2 || !FunctionRegistry.ToScalar(args[0], ctx).TryGetNumber(out var rate))
             return FormulaValue.FromError(FormulaErrorKind.Value);
-        FunctionRegistry.TryCollectNumbers(args.Skip(1).ToList(), ctx, out var vals, out var err, includeLiterals: true);
+        FunctionRegistry.TryCollectNumbers(args.Skip(1).ToList(), ctx, out var vals, out _, includeLiterals: true);
         double npv = 0;
         for (int i = 0; i < vals.Count; i++) npv += vals[i] / Math.Pow(1 + rate, i + 1);
         return FormulaValue.FromNumber(npv);
@@ -215,7 +215,7 @@ public static class FinancialDatabaseEngFunctions
     {
         if (args.Count < 3 || !FunctionRegistry.ToScalar(args[0], ctx).TryGetNumber(out var rate))
             return FormulaValue.FromError(FormulaErrorKind.Value);
-        FunctionRegistry.TryCollectNumbers(new List<FormulaValue> { args[1] }, ctx, out var vals, out var err1, includeLiterals: true);
+        FunctionRegistry.TryCollectNumbers(new List<FormulaValue> { args[1] }, ctx, out var vals, out _, includeLiterals: true);
         var dates = FunctionRegistry.FlattenValues(new[] { args[2] }, ctx).Select(v => { if (!FormulaValue.TryParseDateOrSerial(v, out var d)) return (DateTime?)null; return d; }).ToList();
         if (vals.Count == 0 || vals.Count != dates.Count || dates.Any(d => d == null)) return FormulaValue.FromError(FormulaErrorKind.Value);
         var first = dates[0]!.Value;
@@ -231,7 +231,7 @@ public static class FinancialDatabaseEngFunctions
     private static FormulaValue EvalIrr(List<FormulaValue> args, FormulaContext ctx)
     {
         if (args.Count < 1) return FormulaValue.FromError(FormulaErrorKind.Value);
-        FunctionRegistry.TryCollectNumbers(new List<FormulaValue> { args[0] }, ctx, out var vals, out var err, includeLiterals: true);
+        FunctionRegistry.TryCollectNumbers(new List<FormulaValue> { args[0] }, ctx, out var vals, out _, includeLiterals: true);
         if (vals.Count < 2) return FormulaValue.FromError(FormulaErrorKind.Num);
         var guess = args.Count >= 2 && FunctionRegistry.ToScalar(args[1], ctx).TryGetNumber(out var g) ? g : 0.1;
         for (int iter = 0; iter < 100; iter++)
@@ -254,7 +254,7 @@ public static class FinancialDatabaseEngFunctions
     private static FormulaValue EvalXirr(List<FormulaValue> args, FormulaContext ctx)
     {
         if (args.Count < 2) return FormulaValue.FromError(FormulaErrorKind.Value);
-        FunctionRegistry.TryCollectNumbers(new List<FormulaValue> { args[0] }, ctx, out var vals, out var err1, includeLiterals: true);
+        FunctionRegistry.TryCollectNumbers(new List<FormulaValue> { args[0] }, ctx, out var vals, out _, includeLiterals: true);
         var dates = FunctionRegistry.FlattenValues(new[] { args[1] }, ctx).Select(v => { if (!FormulaValue.TryParseDateOrSerial(v, out var d)) return (DateTime?)null; return d; }).ToList();
         if (vals.Count < 2 || vals.Count != dates.Count || dates.Any(d => d == null)) return FormulaValue.FromError(FormulaErrorKind.Value);
         var first = dates[0]!.Value;
@@ -280,7 +280,7 @@ public static class FinancialDatabaseEngFunctions
     private static FormulaValue EvalMirr(List<FormulaValue> args, FormulaContext ctx)
     {
         if (args.Count < 3) return FormulaValue.FromError(FormulaErrorKind.Value);
-        FunctionRegistry.TryCollectNumbers(new List<FormulaValue> { args[0] }, ctx, out var vals, out var err1, includeLiterals: true);
+        FunctionRegistry.TryCollectNumbers(new List<FormulaValue> { args[0] }, ctx, out var vals, out _, includeLiterals: true);
         if (!FunctionRegistry.ToScalar(args[1], ctx).TryGetNumber(out var finRate) || !FunctionRegistry.ToScalar(args[2], ctx).TryGetNumber(out var reinvRate))
             return FormulaValue.FromError(FormulaErrorKind.Value);
         var n = vals.Count;

@@ -562,7 +562,7 @@ public static class LogicalInfoFunctions
         var v = FunctionRegistry.ToScalar(args[0], ctx);
         if (v.Kind == FormulaValueKind.Error) return v;
         if (v.Kind == FormulaValueKind.Number) return v;
-        if (v.Kind == FormulaValueKind.Bool) return FormulaValue.FromNumber(v.BoolValue != false ? 1 : 0);
+        if (v.Kind == FormulaValueKind.Bool) return FormulaValue.FromNumber(v.BoolValue ? 1 : 0);
         return FormulaValue.FromNumber(0);
     }
 

@@ -1455,7 +1455,7 @@ public sealed class SpreadsheetGridControl : System.Windows.Controls.Grid
             string textHex = !string.IsNullOrEmpty(cell.TextColorHex) ? cell.TextColorHex :
                              !string.IsNullOrEmpty(cell.HyperlinkUrl) ? "0563C1" : "111827";
 
-            double? ratio = double.TryParse(cell.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out double vn) ? vn : (double?)null;
+            double? ratio = double.TryParse(cell.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out double vn) ? vn : null;
             double? dbRatio = null;
             var dbColor = Color.FromRgb(99, 142, 198);
 
@@ -1774,7 +1774,7 @@ public sealed class SpreadsheetGridControl : System.Windows.Controls.Grid
             {
                 double totalSum = values.Sum(d => Math.Max(0, d.Value));
                 if (totalSum <= 0) return;
-                double r2 = Math.Min(chartBodyRect.Width, chartBodyRect.Height) * 0.42;
+                double radius = Math.Min(chartBodyRect.Width, chartBodyRect.Height) * 0.42;
                 var center = new Point(chartBodyRect.X + chartBodyRect.Width / 2, chartBodyRect.Y + chartBodyRect.Height / 2);
                 double startA = -Math.PI / 2;
 
@@ -1782,15 +1782,15 @@ public sealed class SpreadsheetGridControl : System.Windows.Controls.Grid
                 {
                     double sweep = (Math.Max(0, values[i].Value) / totalSum) * Math.PI * 2;
                     if (sweep <= 0.001) continue;
-                    var pt1 = new Point(center.X + r2 * Math.Cos(startA), center.Y + r2 * Math.Sin(startA));
-                    var pt2 = new Point(center.X + r2 * Math.Cos(startA + sweep), center.Y + r2 * Math.Sin(startA + sweep));
+                    var pt1 = new Point(center.X + radius * Math.Cos(startA), center.Y + radius * Math.Sin(startA));
+                    var pt2 = new Point(center.X + radius * Math.Cos(startA + sweep), center.Y + radius * Math.Sin(startA + sweep));
 
                     var geo = new StreamGeometry();
                     using (var ctx = geo.Open())
                     {
                         ctx.BeginFigure(center, isFilled: true, isClosed: true);
                         ctx.LineTo(pt1, isStroked: true, isSmoothJoin: false);
-                        ctx.ArcTo(pt2, new Size(r2, r2), 0, sweep > Math.PI, SweepDirection.Clockwise, isStroked: true, isSmoothJoin: false);
+                        ctx.ArcTo(pt2, new Size(radius, radius), 0, sweep > Math.PI, SweepDirection.Clockwise, isStroked: true, isSmoothJoin: false);
                     }
                     geo.Freeze();
                     dc.DrawGeometry(new SolidColorBrush(palette[i % palette.Length]), new System.Windows.Media.Pen(Brushes.White, 1.5), geo);
