@@ -1,3 +1,0 @@
-using DaldeTix.Core.Common;
-
-namespace DaldeTix.Core.Excel.Formula;
