@@ -597,15 +597,6 @@ public sealed class DocBinaryService {
         return ms.ToArray();
     }
 
-    private static byte[] BuildSingleBinTable(uint fcStart, uint fcEnd, uint pn) {
-        using var ms = new MemoryStream();
-        using var bw = new BinaryWriter(ms);
-        bw.Write(fcStart);
-        bw.Write(fcEnd);
-        bw.Write(pn);
-        return ms.ToArray();
-    }
-
     private static byte[] BuildBinTable(List<uint> fcs, uint pn) {
         using var ms = new MemoryStream();
         using var bw = new BinaryWriter(ms);
