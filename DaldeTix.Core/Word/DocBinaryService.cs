@@ -96,7 +96,7 @@ public sealed class DocBinaryService {
         var blocks = model.Blocks.Count > 0 ? model.Blocks : model.Paragraphs.Cast<IWordBlockModel>().Concat(model.Tables).ToList();
         var fullTextSb = new StringBuilder();
         var chpRuns = new List<(int FcStart, int FcEnd, WordRunModel Run)>();
-        var papEntries = new List<(int FcStart, int FcEnd, TextAlignmentKind Align, bool InCell)>();
+        var papEntries = new List<(int FcStart, int FcEnd, TextAlignmentKind Align, bool InCell, bool RowEnd)>();
         var curFc = 2048;
 
         void AppendParaToBinary(WordParagraphModel para, bool endsWithCellMark, bool inCell = false) {
@@ -114,7 +114,7 @@ public sealed class DocBinaryService {
             var mark = endsWithCellMark ? '\x07' : '\r';
             fullTextSb.Append(mark);
             curFc += 2;
-            papEntries.Add((start, curFc, para.Alignment, inCell));
+            papEntries.Add((start, curFc, para.Alignment, inCell, false));
         }
 
         foreach (var block in blocks) {
@@ -136,7 +136,7 @@ public sealed class DocBinaryService {
                     var rowMarkStart = curFc;
                     fullTextSb.Append('\x07');
                     curFc += 2;
-                    papEntries.Add((rowMarkStart, curFc, TextAlignmentKind.Left, false));
+                    papEntries.Add((rowMarkStart, curFc, TextAlignmentKind.Left, false, true));
                 }
             }
         }
@@ -144,7 +144,7 @@ public sealed class DocBinaryService {
         if (fullTextSb.Length == 0) {
             fullTextSb.Append('\r');
             curFc += 2;
-            papEntries.Add((2048, curFc, TextAlignmentKind.Left, false));
+            papEntries.Add((2048, curFc, TextAlignmentKind.Left, false, false));
         }
 
         var fullTextBytes = Encoding.Unicode.GetBytes(fullTextSb.ToString());
@@ -384,6 +384,7 @@ public sealed class DocBinaryService {
             var operandSize = GetSprmOperandSize(sprm, data, pos, end);
             if (pos + operandSize > end) break;
             if (sprm == 0x2416 && operandSize >= 1) span.InTable = data[pos] != 0;
+            if (sprm == 0x2417 && operandSize >= 1) span.RowEnd = data[pos] != 0;
             if (sprm == 0x2403 || sprm == 0x2461) {
                 if (operandSize >= 1) {
                     span.Alignment = data[pos] switch {
@@ -471,7 +472,8 @@ public sealed class DocBinaryService {
                 }
 
                 if (ch == '\x07') {
-                    if (curPara.Runs.Count == 0 && currentTableParagraphs.Count == 0 && currentTableRows.Count > 0) {
+                    // 行末記号は sprmPFTtp で見分ける（それを持たない古い自前ファイルだけ空の記号で見分ける）
+                    if (pap?.RowEnd == true || (!papSpans.Any(p => p.RowEnd) && curPara.Runs.Count == 0 && currentTableParagraphs.Count == 0 && currentTableRows.Count > 0)) {
                         if (currentTable == null) currentTable = new WordTableModel();
                         currentTable.Rows.Add(new List<WordTableCellModel>(currentTableRows));
                         currentTable.RowCount = currentTable.Rows.Count;
@@ -647,7 +649,7 @@ public sealed class DocBinaryService {
         return fkp;
     }
 
-    private static byte[] BuildPapFkp(List<(int FcStart, int FcEnd, TextAlignmentKind Align, bool InCell)> paras) {
+    private static byte[] BuildPapFkp(List<(int FcStart, int FcEnd, TextAlignmentKind Align, bool InCell, bool RowEnd)> paras) {
         var fkp = new byte[512];
         if (paras.Count == 0) return fkp;
 
@@ -669,10 +671,11 @@ public sealed class DocBinaryService {
                 _ => 0
             };
 
-            // istd(2) + sprmPJc80 + sprmPFInTable（セル内の途中段落）
+            // istd(2) + sprmPJc80 + sprmPFInTable（セル内の途中段落）+ sprmPFTtp（行末記号）
             var grpprl = new List<byte> { 0x00, 0x00 };
             if (alignCode != 0) grpprl.AddRange(new byte[] { 0x03, 0x24, alignCode });
             if (paras[i].InCell) grpprl.AddRange(new byte[] { 0x16, 0x24, 0x01 });
+            if (paras[i].RowEnd) grpprl.AddRange(new byte[] { 0x17, 0x24, 0x01 });
             if (grpprl.Count == 2) {
                 continue;
             }
@@ -708,5 +711,6 @@ public sealed class DocBinaryService {
         public int FcEnd { get; set; }
         public TextAlignmentKind Alignment { get; set; }
         public bool InTable { get; set; }
+        public bool RowEnd { get; set; }
     }
 }

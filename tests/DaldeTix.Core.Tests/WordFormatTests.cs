@@ -181,6 +181,17 @@ public class WordFormatTests
     }
 
     [Fact]
+    public void Doc_KeepsAnEmptyCellAfterTheFirstInItsRow()
+    {
+        var doc = Sample();
+        doc.Tables[0].Rows[0][1] = new WordTableCellModel();   // 1 行目 2 列目を空のセルに
+
+        var table = Assert.Single(RoundTrip(".doc", doc).Tables);
+
+        Assert.Equal([["見出し", ""], ["1", "値"]], table.Rows.Select(r => r.Select(c => c.Text).ToArray()).ToArray());
+    }
+
+    [Fact]
     public void Doc_KeepsAlignmentAndRunFormattingPastOneFormattingPage()
     {
         var doc = new WordDocumentModel();
