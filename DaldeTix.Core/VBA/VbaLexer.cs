@@ -187,6 +187,7 @@ namespace DaldeTix.Core.VBA
             while (char.IsLetterOrDigit(CurrentChar) || CurrentChar == '_') Advance();
             var value = _source.Substring(start, _position - start);
             if (CurrentChar == '$') { Advance(); value += "$"; }
+            else if (CurrentChar == '#') Advance(); // 类型后缀 #(Double)，与无后缀的名字是同一个变量,不是日期字面量
 
             // Rem 注释 — 只有出现此种情况才能跳过
             if (startStmt && value.Equals("Rem", StringComparison.OrdinalIgnoreCase)
