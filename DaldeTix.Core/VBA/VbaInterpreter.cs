@@ -952,7 +952,7 @@ public sealed class VbaInterpreter
 
     private static object? EvalPlus(object? left, object? right)
     {
-        if (left is string l && right is string r && !double.TryParse(l, out _) && !double.TryParse(r, out _))
+        if (left is string l && right is string r)
             return l + r;
         if (left is DateTime dt)
             return dt.AddDays(VbaValueHelper.ToDouble(right));

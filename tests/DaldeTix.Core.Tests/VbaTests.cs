@@ -230,6 +230,24 @@ public class VbaTests
         Assert.Equal(["6", "5"], new[] { sheet.GetCell(1, 1).Value, sheet.GetCell(2, 1).Value });
     }
 
+    // 型文字 # の付いた名前は付かない名前と同じ変数; 文字列どうしの + は数字でも連結
+    [Fact]
+    public void ExecuteModules_DoubleSuffixNames_AndPlusOfTwoStrings()
+    {
+        const string code = """
+            Sub Main()
+                Dim x#
+                x# = 1.5
+                Range("A1").Value = x * 2
+                Range("A2").Value = "1" + "2"
+                Range("A3").Value = "1" + 2
+            End Sub
+            """;
+
+        var sheet = RunExcel(code, "Main").ActiveSheet;
+        Assert.Equal(["3", "12", "3"], Enumerable.Range(1, 3).Select(r => sheet.GetCell(r, 1).Value));
+    }
+
     // 空のセルも写す (写し先の古い値・書式が残らない)。End(xlUp) は連続ブロックの端まで進む
     [Fact]
     public void RangeCopy_CopiesEmptyCells_AndEndUpGoesToTheBlockEdge()
