@@ -127,7 +127,7 @@ public sealed class RtfService
                 {
                     if (groupName == "fonttbl")
                     {
-                        i = ParseFontTable(rtf, i, fontTable);
+                        i = ParseFontTable(rtf, i, fontTable, codePage);
                         if (stateStack.Count > 0) state = stateStack.Pop();
                     }
                     else if (groupName == "colortbl")
@@ -542,11 +542,15 @@ public sealed class RtfService
         return pos;
     }
 
-    private static int ParseFontTable(string rtf, int pos, Dictionary<int, string> table)
+    private static int ParseFontTable(string rtf, int pos, Dictionary<int, string> table, int codePage)
     {
         var end = SkipGroup(rtf, pos);
         var body = rtf.Substring(pos, Math.Max(0, end - pos));
-        var matches = Regex.Matches(body, @"\\f(\d+)[^;]*?\s+([^;{}]+);");
+        // {\*\panose …} {\*\falt …} などの入れ子グループを除き、\'hh をコードページで文字に戻す
+        body = Regex.Replace(body, @"\{\\\*[^{}]*\}", string.Empty);
+        body = Regex.Replace(body, @"(\\'[0-9a-fA-F]{2})+", m => EncodingInit.GetCodePage(codePage).GetString(m.Value.Split("\\'", StringSplitOptions.RemoveEmptyEntries).Select(h => Convert.ToByte(h, 16)).ToArray()));
+        // \fN の後の制御語を飛ばし、残りを ; までフォント名とする
+        var matches = Regex.Matches(body, @"\\f(\d+)(?:\\[a-zA-Z]+-?\d* ?)*([^;{}\\]+);");
         foreach (Match m in matches)
         {
             if (int.TryParse(m.Groups[1].Value, out var idx))

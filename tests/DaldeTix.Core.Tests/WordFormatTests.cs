@@ -221,6 +221,19 @@ public class WordFormatTests
         Assert.Equal("ＭＳ 明朝", back.Paragraphs.Single(p => p.FullText == "日本語の段落です。").Runs[0].FontFamily);
     }
 
+    // ワープロが書くフォント表: 入れ子の panose / falt グループと \'hh で書いたフォント名
+    [Fact]
+    public void Rtf_ReadsFontNamesPastNestedGroupsAndHexEscapes()
+    {
+        const string rtf = @"{\rtf1\ansi\ansicpg932\deff0{\fonttbl{\f0\froman\fcharset0\fprq2{\*\panose 02020603050405020304}Times New Roman;}"
+            + @"{\f1\fnil\fcharset128\fprq1{\*\panose 02020609040205080304}\'82\'6c\'82\'72 \'96\'be\'92\'a9{\*\falt MS Mincho};}}"
+            + @"\f0 Roman\par \f1 Mincho\par}";
+
+        var doc = new RtfService().ParseRtf(rtf);
+
+        Assert.Equal(["Times New Roman", "ＭＳ 明朝"], doc.Paragraphs.Take(2).Select(p => p.Runs[0].FontFamily));
+    }
+
     [Fact]
     public void Txt_LoadAndSaveAgain_DoesNotAddABlankParagraph()
     {
