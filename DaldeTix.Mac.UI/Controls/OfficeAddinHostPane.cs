@@ -333,8 +333,8 @@ public partial class OfficeAddinHostPane : UserControl
                     for (var i = 0; i < queue.length; i++) await queue[i]();
                     queue = [];
                     if (rObj._dirty) {
-                      await invokeHost('excel.setRange', { address: address, values: rObj.values, fillColor: rObj.format.fill.color || null });
-                      rObj._dirty = false;
+                      await invokeHost('excel.setRange', { address: address, values: rObj._written, fillColor: rObj.format.fill.color || null });
+                      rObj._dirty = false; rObj._written = null;
                     }
                   },
                   _dirty: false
@@ -342,7 +342,7 @@ public partial class OfficeAddinHostPane : UserControl
                 return new Proxy(rObj, {
                   set: function(t, prop, val) {
                     t[prop] = val;
-                    if (prop === 'values' || prop === 'formulas') t._dirty = true;
+                    if (prop === 'values' || prop === 'formulas') { t._dirty = true; t._written = val; }
                     return true;
                   }
                 });

@@ -324,7 +324,7 @@ namespace DaldeTix.UI.Controls
       address: address || '',
       values: [[]],
       formulas: [[]],
-      format: {{ fill: {{ color: '' }} }},
+      format: {{ fill: {{ _color: '', get color() {{ return this._color; }}, set color(v) {{ this._color = v; rObj._dirty = true; }} }} }},
       load: function() {{
         queue.push(async function() {{
           var d = await invokeHost('excel.getRange', {{ address: address }});
@@ -337,8 +337,8 @@ namespace DaldeTix.UI.Controls
         for (var i = 0; i < queue.length; i++) await queue[i]();
         queue = [];
         if (rObj._dirty) {{
-          await invokeHost('excel.setRange', {{ address: address, values: rObj.values, fillColor: rObj.format.fill.color || null }});
-          rObj._dirty = false;
+          await invokeHost('excel.setRange', {{ address: address, values: rObj._written, fillColor: rObj.format.fill.color || null }});
+          rObj._dirty = false; rObj._written = null;
         }}
       }},
       _dirty: false
@@ -346,7 +346,7 @@ namespace DaldeTix.UI.Controls
     return new Proxy(rObj, {{
       set: function(t, prop, val) {{
         t[prop] = val;
-        if (prop === 'values' || prop === 'formulas') t._dirty = true;
+        if (prop === 'values' || prop === 'formulas') {{ t._dirty = true; t._written = val; }}
         return true;
       }}
     }});
