@@ -91,6 +91,8 @@ public sealed class SpreadsheetCellModel
     public TextAlignmentKind Alignment { get; set; }
     public VerticalAlignmentKind VerticalAlignment { get; set; } = VerticalAlignmentKind.Bottom;
     public CellBordersModel Borders { get; set; } = new();
+
+    public SpreadsheetCellModel Clone() { var copy = (SpreadsheetCellModel)MemberwiseClone(); copy.Borders = Borders.Clone(); return copy; }
 }
 
 /// <summary>セル罫線の一辺</summary>

@@ -17,6 +17,8 @@ public sealed class SpreadsheetChartModel
     public int PositionRow { get; set; }
     public double Width { get; set; } = 480;
     public double Height { get; set; } = 288;
+
+    public SpreadsheetChartModel Clone() => (SpreadsheetChartModel)MemberwiseClone();
 }
 
 public sealed class SpreadsheetPivotModel

@@ -296,12 +296,18 @@ public partial class ExcelWorkspaceControl : UserControl, IDocumentWorkspace
         {
             Name = src.Name + " (2)",
             MaxRow = src.MaxRow,
-            MaxColumn = src.MaxColumn
+            MaxColumn = src.MaxColumn,
+            ColumnWidths = new(src.ColumnWidths),
+            RowHeights = new(src.RowHeights),
+            MergedRanges = new(src.MergedRanges),
+            SpillRanges = new(src.SpillRanges),
+            FreezeRow = src.FreezeRow,
+            FreezeColumn = src.FreezeColumn,
+            Charts = src.Charts.Select(c => c.Clone()).ToList()
         };
         foreach (var kvp in src.Cells.Values)
         {
-            copy.SetCellValue(kvp.Row, kvp.Column, kvp.Value, kvp.Formula);
-            copy.GetCell(kvp.Row, kvp.Column).NumberFormat = kvp.NumberFormat;
+            copy.Cells[(kvp.Row, kvp.Column)] = kvp.Clone();
         }
         _workbook.Worksheets.Add(copy);
         _workbook.ActiveSheetIndex = _workbook.Worksheets.Count - 1;

@@ -34,9 +34,21 @@ public class ExcelJobTests : IDisposable
 
         TabMenu("Sheet1", "シート名の変更");
         Prompt("売上");
+        var sales = _grid.Worksheet;
+        sales.GetCell(1, 1).IsBold = true;
+        sales.GetCell(1, 1).Comment = "メモ";
+        sales.FreezeRow = 1;
+        sales.MergedRanges.Add("B2:C2");
+        sales.Charts.Add(new SpreadsheetChartModel { Title = "推移" });
         TabMenu("売上", "シートの複製");
         Assert.Equal("売上 (2)", _grid.Worksheet.Name);
         Assert.Equal("1", _grid.Worksheet.GetCell(1, 1).Value);
+        // 書式・コメント・結合・ウィンドウ枠の固定・グラフも写る (グラフは元とは別のもの)
+        Assert.True(_grid.Worksheet.GetCell(1, 1).IsBold);
+        Assert.Equal("メモ", _grid.Worksheet.GetCell(1, 1).Comment);
+        Assert.Equal(1, _grid.Worksheet.FreezeRow);
+        Assert.Equal(["B2:C2"], _grid.Worksheet.MergedRanges);
+        Assert.NotSame(sales.Charts[0], Assert.Single(_grid.Worksheet.Charts));
         // 前にあるシートを消しても作業中のシートのまま
         Click(_window, Tab("Sheet2"));
         TabMenu("売上", "シートの削除");
