@@ -54,6 +54,22 @@ public sealed class SpreadsheetWorksheetModel
 
     public SpreadsheetCellModel? TryGetCell(int row, int col) => Cells.TryGetValue((row, col), out var cell) ? cell : null;
 
+    /// <summary>シートの複製。セルは書式ごと写し、結合・列幅・行の高さ・ウィンドウ枠の固定・スピル・グラフも写す</summary>
+    public SpreadsheetWorksheetModel Clone(string name) => new()
+    {
+        Name = name,
+        MaxRow = MaxRow,
+        MaxColumn = MaxColumn,
+        Cells = Cells.ToDictionary(kv => kv.Key, kv => kv.Value.Clone()),
+        ColumnWidths = new(ColumnWidths),
+        RowHeights = new(RowHeights),
+        MergedRanges = new(MergedRanges),
+        SpillRanges = new(SpillRanges),
+        FreezeRow = FreezeRow,
+        FreezeColumn = FreezeColumn,
+        Charts = Charts.Select(c => c.Clone()).ToList()
+    };
+
     public void SetCellValue(int row, int col, string value, string formula = "")
     {
         var cell = GetCell(row, col);

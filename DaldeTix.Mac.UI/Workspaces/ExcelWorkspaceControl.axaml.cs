@@ -180,8 +180,7 @@ namespace DaldeTix.Mac.UI.Workspaces
         private void DuplicateSheet(int idx)
         {
             var src = _workbook.Worksheets[idx];
-            var dup = new SpreadsheetWorksheetModel { Name = src.Name + " (2)", MaxRow = src.MaxRow, MaxColumn = src.MaxColumn, ColumnWidths = new(src.ColumnWidths), RowHeights = new(src.RowHeights), MergedRanges = new(src.MergedRanges), SpillRanges = new(src.SpillRanges), FreezeRow = src.FreezeRow, FreezeColumn = src.FreezeColumn, Charts = src.Charts.Select(c => c.Clone()).ToList() };
-            foreach (var kv in src.Cells.Values) dup.Cells[(kv.Row, kv.Column)] = kv.Clone();
+            var dup = src.Clone(src.Name + " (2)");
             _workbook.Worksheets.Add(dup); _workbook.ActiveSheetIndex = _workbook.Worksheets.Count - 1; _isModified = true; BindWorkbook(); NotifyStateChanged();
         }
         private void DeleteSheet(int idx) { if (_workbook.Worksheets.Count > 1) { _workbook.Worksheets.RemoveAt(idx); _workbook.ActiveSheetIndex = Math.Clamp(_workbook.ActiveSheetIndex - (idx < _workbook.ActiveSheetIndex ? 1 : 0), 0, _workbook.Worksheets.Count - 1); _isModified = true; BindWorkbook(); NotifyStateChanged(); } }

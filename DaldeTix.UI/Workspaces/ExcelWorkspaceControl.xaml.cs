@@ -292,23 +292,7 @@ public partial class ExcelWorkspaceControl : UserControl, IDocumentWorkspace
     private void DuplicateSheet(int idx)
     {
         var src = _workbook.Worksheets[idx];
-        var copy = new SpreadsheetWorksheetModel
-        {
-            Name = src.Name + " (2)",
-            MaxRow = src.MaxRow,
-            MaxColumn = src.MaxColumn,
-            ColumnWidths = new(src.ColumnWidths),
-            RowHeights = new(src.RowHeights),
-            MergedRanges = new(src.MergedRanges),
-            SpillRanges = new(src.SpillRanges),
-            FreezeRow = src.FreezeRow,
-            FreezeColumn = src.FreezeColumn,
-            Charts = src.Charts.Select(c => c.Clone()).ToList()
-        };
-        foreach (var kvp in src.Cells.Values)
-        {
-            copy.Cells[(kvp.Row, kvp.Column)] = kvp.Clone();
-        }
+        var copy = src.Clone(src.Name + " (2)");
         _workbook.Worksheets.Add(copy);
         _workbook.ActiveSheetIndex = _workbook.Worksheets.Count - 1;
         _isModified = true;
