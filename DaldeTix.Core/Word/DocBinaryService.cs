@@ -457,6 +457,8 @@ public sealed class DocBinaryService {
         var currentTable = (WordTableModel?)null;
         var currentTableRows = new List<WordTableCellModel>();
         var currentTableParagraphs = new List<WordParagraphModel>();
+        // 行末記号は sprmPFTtp で見分ける（それを持たない古い自前ファイルだけ空の記号で見分ける）
+        var marksRowEnds = papSpans.Any(p => p.RowEnd);
 
         foreach (var (ch, fc) in allChars) {
             if (ch == '\r' || ch == '\x07' || ch == '\x0C') {
@@ -472,8 +474,7 @@ public sealed class DocBinaryService {
                 }
 
                 if (ch == '\x07') {
-                    // 行末記号は sprmPFTtp で見分ける（それを持たない古い自前ファイルだけ空の記号で見分ける）
-                    if (pap?.RowEnd == true || (!papSpans.Any(p => p.RowEnd) && curPara.Runs.Count == 0 && currentTableParagraphs.Count == 0 && currentTableRows.Count > 0)) {
+                    if (pap?.RowEnd == true || (!marksRowEnds && curPara.Runs.Count == 0 && currentTableParagraphs.Count == 0 && currentTableRows.Count > 0)) {
                         if (currentTable == null) currentTable = new WordTableModel();
                         currentTable.Rows.Add(new List<WordTableCellModel>(currentTableRows));
                         currentTable.RowCount = currentTable.Rows.Count;

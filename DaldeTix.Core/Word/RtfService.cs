@@ -548,7 +548,8 @@ public sealed class RtfService
         var body = rtf.Substring(pos, Math.Max(0, end - pos));
         // {\*\panose …} {\*\falt …} などの入れ子グループを除き、\'hh をコードページで文字に戻す
         body = Regex.Replace(body, @"\{\\\*[^{}]*\}", string.Empty);
-        body = Regex.Replace(body, @"(\\'[0-9a-fA-F]{2})+", m => EncodingInit.GetCodePage(codePage).GetString(m.Value.Split("\\'", StringSplitOptions.RemoveEmptyEntries).Select(h => Convert.ToByte(h, 16)).ToArray()));
+        var encoding = EncodingInit.GetCodePage(codePage);
+        body = Regex.Replace(body, @"(\\'[0-9a-fA-F]{2})+", m => encoding.GetString(m.Value.Split("\\'", StringSplitOptions.RemoveEmptyEntries).Select(h => Convert.ToByte(h, 16)).ToArray()));
         // \fN の後の制御語を飛ばし、残りを ; までフォント名とする
         var matches = Regex.Matches(body, @"\\f(\d+)(?:\\[a-zA-Z]+-?\d* ?)*([^;{}\\]+);");
         foreach (Match m in matches)
